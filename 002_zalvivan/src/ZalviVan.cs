@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace ZalviVan
+{
+	public static class ProfitRules
+	{
+		public static readonly string[] Kinds = new[] { "Récolte", "Craft", "Transport", "Sortie" };
+		public static void Validate(ProfitBook book)
+		{
+			if (book == null || book.Version != 1 || book.Rows == null || book.Rows.Count > 10000) throw new Exception("Historique de rentabilité invalide.");
+			var ids = new HashSet<string>();
+			Guid g;
+			foreach (var r in book.Rows)
+			{
+				bool nums = r != null && new[] { r.Estimated, r.Received }.All(x => !x.HasValue || (x.Value >= 0 && x.Value <= 1000000000000000m)) && (!r.Minutes.HasValue || (r.Minutes.Value > 0 && r.Minutes.Value <= 525600));
+				if (r == null || !Guid.TryParseExact(r.Id, "N", out g) || !ids.Add(r.Id) || !Kinds.Contains(r.Kind) || string.IsNullOrWhiteSpace(r.Player) || r.Player.Length > 100 || r.Player.Any(char.IsControl) || !RecordingRules.Servers.Contains(r.Server) || r.Note == null || r.Note.Length > 1000 || (r.Reference != null && r.Reference.Length > 100) || r.Costs < 0 || r.Costs > 1000000000000000m || !nums) throw new Exception("Bilan d’activité invalide.");
+				UniverseRules.Utc(r.At);
+			}
+		}
+		public static List<ProfitTotal> Totals(IEnumerable<ActivityOutcome> rows)
+		{
+			return Kinds.Select(kind =>
+			{
+				var selected = rows.Where(x => x.Kind == kind).ToList();
+				var profit = selected.Where(x => x.Net.HasValue).ToList();
+				var rate = profit.Where(x => x.Minutes.HasValue).ToList();
+				return new ProfitTotal
+				{
+					Kind = kind,
+					Count = selected.Count,
+					UnknownRevenue = selected.Count(x => !x.Received.HasValue),
+					UnknownCosts = selected.Count(x => !x.CostsComplete),
+					Confirmed = profit.Count,
+					Timed = rate.Count,
+					Estimated = selected.Sum(x => x.Estimated ?? 0m),
+					Received = selected.Sum(x => x.Received ?? 0m),
+					Costs = selected.Sum(x => x.Costs),
+					Net = profit.Sum(x => x.Net.Value),
+					TimedNet = rate.Sum(x => x.Net.Value),
+					Minutes = rate.Sum(x => x.Minutes.Value)
+				};
+			}).ToList();
+		}
+	}
+
+	public static class ActivityItems
+	{
+		private static Dictionary<string, string> Load()
+		{
+			using (var s = typeof(ActivityItems).Assembly.GetManifestResourceStream("ItemIndices"))
+			{
+				if (s == null) return new Dictionary<string, string>();
+				using (var reader = new StreamReader(s))
+					return Model.Json().Deserialize<Dictionary<string, string>>(reader.ReadToEnd());
+			}
+		}
+		private static readonly Dictionary<string, string> map = Load();
+		public static string Unique(int index)
+		{ return map.TryGetValue(index.ToString(), out var item) ? item : null; }
+		public static string Label(int index)
+		{
+			var item = Unique(index);
+			return item == null ? "Objet #" + index + " (non reconnu)" : MailItems.Label(item);
+		}
+	}
+}
