@@ -132,8 +132,8 @@ namespace ZalviVan
             {
                 new KeyValuePair<string, Action>("Page précédente", delegate { if (nativeAdminPage > 0) nativeAdminPage--; var task = RefreshNativeAdmin(); }),
                 new KeyValuePair<string, Action>("Page suivante", delegate { if (nativeAdminAccounts != null && nativeAdminAccounts.more) { nativeAdminPage++; var task = RefreshNativeAdmin(); } }),
-                new KeyValuePair<string, Action>("Suspendre / rétablir l’accès", delegate { var task = ChangeAccountAccess(false); }),
-                new KeyValuePair<string, Action>("Déconnecter le compte", delegate { var task = ChangeAccountAccess(true); })
+                new KeyValuePair<string, Action>("Suspendre / rétablir l’accès", delegate { var task = SetNativeAdminRestricted(false); }),
+                new KeyValuePair<string, Action>("Déconnecter le compte", delegate { var task = SetNativeAdminRestricted(true); })
             })
             {
                 ManagerButton button = HubButton(pager, action.Key, action.Value);
@@ -157,54 +157,12 @@ namespace ZalviVan
         {
             if (playerSession == null || !playerSession.@operator) { ClearNativePrivate(); throw new Exception("Connecte le compte administrateur SOLNERA. Cet espace n’est pas accessible aux autres joueurs."); }
         }
-        async Task RefreshNativeAdmin()
-        {
-            RequireNativeAdmin();
-            string found = adminSearch == null ? "" : adminSearch.Text.Trim();
-            NativeAdmin loaded = await DataClient.NativeAdmin(Backoffice.Base(), playerSession.actor, found, nativeAdminPage);
-            nativeAdminAccounts = loaded;
-            adminAccountsGrid.DataSource = loaded.accounts.Select(r => new
-            {
-                Compte = r.name, ID = r.actor, Courriel = r.email, Patrons = r.members, Gestionnaires = r.operators, Suspendu = r.suspended ? "Oui" : "Non", Connexions_actives = r.login_sessions, Navigateurs_SOLNERA = r.browser_sessions,
-                Active = r.last_active == null ? "Aucune" : r.last_active,
-                Cree = r.created
-            }).ToList();
-        }
-        async Task RefreshSubscriptions()
-        {
-            RequireNativeAdmin();
-            NativeSubscriptions loaded = await DataClient.NativeSubscriptions(Backoffice.Base(), playerSession.actor, subscriptionPage);
-            nativeAdminSubscriptions = loaded;
-            adminSubscriptionsGrid.DataSource = loaded.subscriptions.Select(r => new
-            {
-                Compte = r.account_name,
-                Plan = r.plan,
-                Duree = r.duration + " mois",
-                Montant = r.amount,
-                Devise = r.currency,
-                Statut = r.status == "active" ? "Actif" : r.status == "cancellation_pending" ? "Fin programmée" : r.status,
-                Courtier = r.partner,
-                Debut = r.starts,
-                Prolonge_jusqu = r.extended_until,
-                Demarre = r.started
-            }).ToList();
-        }
         async Task RefreshNativeAdminHealth()
         {
             RequireNativeAdmin();
-            var health = await DataClient.Health(Backoffice.Base());
-            nativeAdminState.Text = "Services : API " + health.api + ", web " + health.web + ", signatures " + health.backup + ", paiements " + health.guild_top_up + ", état " + health.state + ", " + health.operators + " gestionnaire(s).";
-        }
-        async Task ChangeAccountAccess(bool logout)
-        {
-            RequireNativeAdmin();
-            if (nativeAdminAccounts == null || nativeAdminAccounts.accounts.Length == 0 || adminAccountsGrid.CurrentRow == null) throw new Exception("Choisis d’abord un compte affiché dans le tableau.");
-            NativeAccountSummary target = nativeAdminAccounts.accounts[adminAccountsGrid.CurrentRow.Index];
-            bool suspend = !logout && !target.suspended;
-            if (MessageBox.Show(this, suspend ? "Suspendre ce compte retirera ses droits, ses sessions de documents SOLNERA et toute copie partagée en attente de synchronisation. « " + target.name + " » ?" : "Déconnecter toutes les sessions de « " + target.name + " » ?", "Compte admin", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-            await DataClient.AccountAccess(Backoffice.Base(), playerSession.actor, target.actor, suspend);
-            status.Text = suspend ? "Compte suspendu; copie partagée coupée." : "Sessions du compte déconnectées.";
-            var refresh = RefreshNativeAdmin();
+            var health = await HubGet<NativeAdmin>("/api/manager/native-admin?kind=health&page=0");
+            HubRules.Proof(health.actor, health.checked_at, playerSession.actor);
+            nativeAdminState.Text = "Services : site " + (health.web ? "joignable" : "non confirmé") + ", bot Discord " + (health.connected ? "connecté" : "indisponible") + ", sauvegardes " + (health.backups ? "disponibles" : "non confirmées") + ", paiements " + (health.live_billing_enabled ? "actifs" : "inactifs") + ", " + health.guilds + " guilde(s).";
         }
         internal void RenderNativeForTest(string path)
         {

@@ -122,38 +122,12 @@ namespace ZalviVan {
             siteMarketStatus = Theme.Label("Synchronisation arrêtée. Tes prix locaux restent conservés.", 10f, Theme.Muted); siteMarketStatus.AutoSize = true; root.Controls.Add(siteMarketStatus);
             ManagerButton connect = new ManagerButton { Text = "Connecter mon compte Discord", Width = 290, Height = 40 };
             connect.Click += async delegate {
-                Uri origin = new Uri(siteMarketSiteOrigin);
-                PendingSiteLink link = null;
                 try {
-                    await StartPlayerSiteSessionAsync(false);
-                    link = await SetupCompanionLinkAsync(siteMarketSiteOrigin);
-                    Process.Start(SiteWebappOptions.Resolve(
-                        siteMarketWebAppOrigin, siteMarketSiteSigningKey,
-                        "/ao-webapp/#companion-link=" + Uri.EscapeDataString(link.SessionId),
-                        "companion_link").AuthUri.AbsoluteUri);
-                    siteMarketStatus.Text = "Discord s’ouvre. L’activité, la région et la langue se synchroniseront d’elles-mêmes.";
-                    if (!await WaitOrExitProcessAsync(link.SessionId, TimeSpan.FromMinutes(3))) {
-                        link = null;
-                        await FinishCompanionLinkAsync(null);
-                        siteMarketStatus.Text = "Discord n’a pas confirmé la connexion dans le délai prévu. Sélectionne Remettre à zéro ou relance la synchronisation.";
-                        return;
-                    }
-                    siteMarketStatus.Text = "Discord confirmé. Réception de ton activité, de ta région et de ta langue…";
-                    await FinishCompanionLinkAsync(link.SessionId);
-                    link = null;
-                    siteMarketStatus.Text = "Connexion autorisée. L’activité, la région et la langue ont été synchronisées.";
-                } catch (WebException error) when (link == null) {
-                    HttpStatusCode? status = error.Response is HttpWebResponse response ? response.StatusCode : (HttpStatusCode?)null;
-                    siteMarketStatus.Text = status == HttpStatusCode.Forbidden ?
-                        "Connexion refusée. Vérifie que le site autorise les adresses locales." :
-                        "Impossible de joindre la synchronisation. Réessaie dans un instant.";
+                    await OpenPlayerConnection();
+                    siteMarketStatus.Text = playerSession == null ? "Connexion Discord non confirmée. Tes prix locaux restent conservés." : "Connecté avec Discord : " + playerSession.name + ". Les offres consultées seront envoyées à tes sites.";
                 } catch (Exception error) {
                     siteMarketStatus.Text = "La connexion a échoué sans compromettre tes prix. Réessaie dans un instant.";
                     WriteCrashReport("Connexion locale des offres", error);
-                } finally {
-                    if (link != null) {
-                        try { await FinishCompanionLinkAsync(null); } catch { }
-                    }
                 }
             };
             root.Controls.Add(connect);
@@ -161,12 +135,8 @@ namespace ZalviVan {
             sync.Click += async delegate {
                 siteMarketStatus.Text = "Synchronisation lancée. Les offres déjà observées sont en cours de lecture…";
                 try {
-                    foreach (View view in views) view.LoadIncremental();
-                    List<MarketOrder> rows = new List<MarketOrder>();
-                    foreach (View view in views) {
-                        foreach (MarketInputRow row in view.db.MarketOffers()) rows.Add(row.Order);
-                    }
-                    await StartPlayerSiteSessionAsync(false);
+                    List<MarketOrder> rows = new List<MarketOrder>(marketBook.Orders);
+                    await RefreshPlayerConnection(false);
                     siteMarketPending.Clear();
                     QueueSiteMarket(rows, false);
                     await FlushSiteMarket();
@@ -196,43 +166,6 @@ namespace ZalviVan {
                 } catch { }
             }
             if (siteMarketPending.Count > 1000) foreach (string key in siteMarketPending.OrderByDescending(r=>r.Value.Observed).Skip(1000).Select(r=>r.Key).ToArray()) siteMarketPending.Remove(key);
-        }
-        private async Task FlushSiteMarket() {
-            if (siteMarketEnabled == null || !siteMarketEnabled.Checked || playerSession == null) {
-                siteMarketStatus.Text = "Synchronisation désactivée. Tes données restent disponibles dans l’onglet Prix.";
-                return;
-            }
-            if (siteMarketRunning) return;
-            int maximum = siteMarketPending.Count;
-            if (maximum == 0 || maximum < 50) {
-                siteMarketStatus.Text = "Prêt. Consulte ou répète Scanner visible ; les sites seront mis à jour par lots.";
-                return;
-            }
-            if (!siteMarketActor.Equals(playerSession.actor)) throw new InvalidOperationException("Connexion changée");
-            siteMarketRunning = true;
-            siteMarketStatus.Text = "Envoi de " + maximum.ToString(CultureInfo.InvariantCulture) + " offre(s) vers ton site…";
-            try {
-                await StartPlayerSiteSessionAsync(false);
-                SiteMarketClient sender = MakeSiteMarketClient(playerSession.auth);
-                IReadOnlyList<MarketOrder> rows = siteMarketPending.Take(maximum).Select(r => r.Value).ToArray();
-                int accepted = 0;
-                foreach (var part in rows.Select((row, index) => new { row, group = index / 50 }).GroupBy(x => x.group)) {
-                    IEnumerable<MarketOrder> chunk = new List<MarketOrder>(part.Select(x => x.row));
-                    SiteMarketResult result = await sender.SubmitAsync(null, null, chunk);
-                    accepted += result.Accepted ?? 0;
-                }
-                if (!siteMarketActor.Equals(playerSession.actor)) throw new InvalidOperationException("Connexion changée");
-                SiteMarketRemove(rows);
-                siteMarketStatus.Text = (accepted <= 0
-                        ? "Aucune modification nécessaire : ces prix sont déjà à jour."
-                        : (accepted.ToString(CultureInfo.InvariantCulture) + " prix accepté(s)."))
-                    + (siteMarketPending.Count > 0 ? " Le reste partira automatiquement." : "");
-            } catch (Exception error) {
-                siteMarketStatus.Text = "Envoi interrompu sans perte locale : " + error.Message;
-            } finally {
-                siteMarketRunning = false;
-                siteMarketTimer.Stop(); siteMarketTimer.Start();
-            }
         }
         private string StatsMemoryPath { get { return Path.Combine(Path.GetDirectoryName(store.PathName), "statistics-view-v1.json"); } }
         private void RefreshCombatHistory(string force) {

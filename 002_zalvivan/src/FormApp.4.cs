@@ -72,6 +72,7 @@ namespace ZalviVan
             captureToggle.Invalidate();
         }
         private void InitVisualReader() {
+            visualTimer.Tick += VisualTimerTick;
             FormClosed += delegate { visualEnabled=false; visualEpoch++; visualTimer.Stop(); visualTimer.Dispose(); };
         }
         private void ToggleVisualReader() {
@@ -140,34 +141,8 @@ namespace ZalviVan
                 grid.ClipboardCopyMode=DataGridViewClipboardCopyMode.Disable; grid.ReadOnly=false; grid.DataSource=proposal; root.Controls.Add(grid, 0, 1);
                 FlowLayoutPanel actions = Flow();
                 Add(actions, "Annuler", delegate { dialog.Close(); });
-                Add(actions, "Valider les lignes corrigées", delegate { try {
-                    String minuteMessage="", sessionMessage="";
-                    DateTime latestLocal=DateTime.Now.AddMinutes(5);
-                    HashSet<TimeSpan> localOffsets = new HashSet<TimeSpan>();
-                    List<ChestEntry> rows = new List<ChestEntry>();
-                    foreach (DataRow row in proposal.Rows) {
-                        bool fabricatedMinute;
-                        ChestEntry entry = ChestVisualValidation.Row(chest, chest.Id, r => row[r].ToString(),
-                            DateTime.UtcNow.ToString("o"), out fabricatedMinute);
-                        if (entry==null) continue;
-                        if (fabricatedMinute) minuteMessage=" Au moins une heure a été fabriquée depuis un horodatage du jeu à deux chiffres ; elle devra être confirmée.";
-                        DateTime parsed = DateTime.Parse(entry.At, null, DateTimeStyles.RoundtripKind).ToLocalTime();
-                        if (parsed>latestLocal) throw new Exception("La date UTC saisie est ultérieure à l’heure locale. Corrige-la.");
-                        localOffsets.Add(TimeZoneInfo.Local.GetUtcOffset(parsed));
-                        rows.Add(entry);
-                    }
-                    if (rows.Count==0) { MessageBox.Show(dialog,"Aucune ligne exploitable."); return; }
-                    // One visual note can merge several sessions and offsets; never invent one by row.
-                    if (localOffsets.Count>1) throw new Exception("Cette page mélange plusieurs sessions/zones d’heure. Ajoute les notes séparément afin de ne jamais décaler accidentellement une session.");
-                    if (localOffsets.Count==0) throw new Exception("Aucune ligne exploitable.");
-                    String msg=PoolReview.Submit(rows, false, out sessionMessage);
-                    String savedMessage="Une seule ligne identique a été enregistrée (écrasée au lieu de doublée).";
-                    String contributorMessage = PoolReview.LastContributorAutomatic ?
-                        " Date et identité viennent du carnet (Fame/pertes) ou de Discord." :
-                        " Attribution rejetée ou à choisir ; l’heure carnet a été utilisée si elle existait.";
-                    MessageBox.Show(dialog, (msg+" " + savedMessage + contributorMessage + minuteMessage + sessionMessage).Trim(), "Registre guilde");
-                    dialog.Close();
-                } catch(Exception ex){ MessageBox.Show(dialog,ex.Message); } });
+                Add(actions, "Valider les lignes corrigées", delegate { ValidateVisualReview(chest, resumeReader, resumeEpoch, dialog, proposal, grid); });
+                dialog.Shown += delegate { FormatVisualReview(dialog, grid); };
                 TrackRegisterDialog(dialog, chest.DiscordGuildId);
                 root.Controls.Add(actions, 0, 2); PaintControls(dialog);
                 dialog.Shown += delegate { if (resumeReader) { GuildChest fresh=RequireChest();

@@ -273,7 +273,7 @@ namespace ZalviVan
       }
     }
 
-    async System.Threading.Tasks.Task<GuildPermissionSnapshot> VerifiedRegisterRights(string guildId)
+    async System.Threading.Tasks.Task<GuildPermissionSnapshot> FetchRegisterPermissions(string guildId = null)
     {
       if (guildId != null && !GuildPermissionRules.Id(guildId)) throw new Exception("Guilde Discord non associée.");
       string cookie = await centralBrowser.RegisterSessionCookie();

@@ -215,7 +215,7 @@ namespace ZalviVan
             var selected = ChosenActivity(v); if (selected == null) throw new Exception("Aucune session sélectionnée.");
             var items = v.Displayed.Where(x => x.ItemIndex > 0).GroupBy(x => x.ItemIndex).ToDictionary(g => g.Key, g => g.Where(x => x.Confirmed).Sum(x => x.Quantity));
             if (items.Count == 0) throw new Exception("Sélectionne ou importe une session contenant au moins un objet confirmé, puis vérifie que ses lignes sont affichées.");
-            var result = await PriceFind(items, quality: v.Kind == "craft"); if (result == null) return;
+            var result = await PriceFind(v, selected, items); if (result == null) return;
             Record(new { kind = "activity-pricing", id = selected.Id, quantities = items, result }); PriceShow(result);
             foreach (var q in result.Quotes.Where(q => q.Usable))
             {

@@ -59,21 +59,10 @@ namespace ZalviVan {
     void ClearNativeCalls() {
       nativeGeneration++; nativeCallRows.Clear(); if(nativeCallsCards!=null&&!nativeCallsCards.IsDisposed){ foreach(Control c in nativeCallsCards.Controls.Cast<Control>().ToArray())c.Dispose(); nativeCallsCards.Controls.Clear(); } nativeNext=null; if(nativeCallsMore!=null) nativeCallsMore.Visible=false;
     }
-    async Task RefreshNativeCalls(bool append,bool manual) {
-      if(!outingCallsEnabled||!playerConnectionEnabled||!playerConnectionReady||playerSession==null||nativeCallsBusy||DateTime.UtcNow<nativeErrorUntil||(append&&nativeNext==null))return;
-      string view=CurrentCallsView,cursor=append?nativeNext.ToString():"",query="/api/mods/player/"+(view=="history"?"calls/history?limit=50":"calls?limit=25");if(cursor.Length>0)query+="&offset="+cursor;
-      string account=playerSession.actor;int generation=nativeGeneration; DateTime after=nativeCallsAfter;nativeCallsBusy=true;if(manual)nativeCallsState.Text="Actualisation des calls…";
-      try{
-        DashboardData status=await DataLoadQueue.RunMod(()=>ReadyClient().GetManager(query,WidgetTimeoutSeconds(WidgetStyle.Mods)),WidgetStyle.Mods);if(!outingCallsEnabled||nativeGeneration!=generation||playerSession==null||playerSession.actor!=account||CurrentCallsView!=view||workspace.Index!=7) return;
-        PlayerCalls data=status.player_calls;
-        if(data==null)throw new Exception("calls_unavailable");
-        bool hadRows=nativeCallRows.Count>0; nativeCallsAfter=data.checked_at>after?data.checked_at:after.AddSeconds(1);ApplyNativeCallFeed(data,playerSession.actor,view,append);nativeErrorUntil=DateTime.MinValue;SetWorkspaceStatus(playerSession.actor+" · "+(view=="history"?"historique":"calls actifs"));await CheckCallReminders(status, playerSession.actor);await RefreshPlayerHub(status);
-      }catch(Exception ex){ if(!outingCallsEnabled||nativeGeneration!=generation||playerSession==null||playerSession.actor!=account||CurrentCallsView!=view||workspace.Index!=7) return;nativeCallsState.Text="Les calls n'ont pas pu s'actualiser."; nativeErrorUntil=DateTime.UtcNow.AddMinutes(1);ShowError(PlayerConnectionRules.Message(ex));}finally{ nativeCallsBusy=false;if(nativeViewPending&&outingCallsEnabled&&playerConnectionEnabled&&workspace.Index==7&&outingTabs!=null&&outingTabs.SelectedIndex<=1)BeginInvoke(new Action(ShowOutingCalls));nativeViewPending=false;}
-    }
     void ApplyNativeCallFeed(PlayerCalls data, string actor, string view, bool append) {
       callExpansion.Scope(actor);if(!append)nativeCallRows.Clear();
       foreach(PlayerCall row in data.calls)
-        if((view=="active"?PlayerConnectionRules.Active(row):PlayerConnectionRules.History(row))&&nativeCallRows.Count<150&&!nativeCallRows.Any(r=>PlayerConnectionRules.Same(r,row)))nativeCallRows.Add(row); nativeNext=nativeCallRows.Count<150?data.next_offset:null;RenderNativeCalls();
+        if((view=="active"?PlayerConnectionRules.Active(row):PlayerConnectionRules.History(row))&&nativeCallRows.Count<150&&!nativeCallRows.Exists(SameCall(row)))nativeCallRows.Add(row); nativeNext=nativeCallRows.Count<150?data.next_offset:null;RenderNativeCalls();
     }
     void RenderNativeCalls() {
       int top=-nativeCallsCards.AutoScrollPosition.Y;callExpansion.Scope(playerSession==null?null:playerSession.actor);nativeCallsCards.SuspendLayout();
@@ -112,8 +101,8 @@ namespace ZalviVan {
         PictureBox preview=new PictureBox{SizeMode=PictureBoxSizeMode.Zoom,BackColor=Theme.Bg};preview.SetBounds(14,y,width,260);card.PreviewView=preview;card.Controls.Add(preview);y+=270;
         if(card.Preview!=null)preview.Image=card.Preview; else if(card.PreviewFailed)CallImageNote(card,"Image indisponible · ouvre le message dans Discord pour la consulter.");else {CallImageNote(card,"Chargement de la composition…");if(!card.PreviewLoading){card.PreviewLoading=true;_=LoadCallImage(row.image,card,nativeGeneration,card.PreviewSerial);}}
       }
-      if(PlayerConnectionRules.Active(row)){ManagerButton respond=new ManagerButton{Text="Ma participation",Width=Math.Min(280,width),Height=38,Primary=true};respond.SetBounds(14,y,respond.Width,38);respond.Click+=(_,__)=>OpenParticipation(row.message);card.Controls.Add(respond);y+=48;
-        ManagerButton link=new ManagerButton{Text="Associer ma session",Width=Math.Min(280,width),Height=36};link.SetBounds(14,y,link.Width,36);link.Click+=async(_,__)=>{try{await RefreshPlayerConnection(false);if(playerSession!=null)AlertManager.Post("Le call sera suivi pour ce joueur.",AlertLevel.Success);}catch(Exception ex){AlertManager.Post(UserFriendlyError.Text(ex),AlertLevel.Error);}};card.Controls.Add(link);y+=44;}
+      if(PlayerConnectionRules.Active(row)){ManagerButton respond=new ManagerButton{Text="Ma participation",Width=Math.Min(280,width),Height=38,Primary=true};respond.SetBounds(14,y,respond.Width,38);respond.Click+=async(_,__)=>{try{await CallDialog(row);}catch(Exception ex){MessageBox.Show(this,ex.Message,"Ma participation");}};card.Controls.Add(respond);y+=48;
+        ManagerButton link=new ManagerButton{Text="Associer ma session",Width=Math.Min(280,width),Height=36};link.SetBounds(14,y,link.Width,36);link.Click+=async(_,__)=>await AssociateCallAsync(row);card.Controls.Add(link);y+=44;}
       ManagerButton open=new ManagerButton{Text="Ouvrir le call dans Discord",Width=Math.Min(280,width),Height=36};open.SetBounds(14,y,open.Width,36);open.Click+=(_,__)=>{Uri target;if(!string.IsNullOrWhiteSpace(row.url)&&Uri.TryCreate(row.url,UriKind.Absolute,out target)&&(target.Scheme==Uri.UriSchemeHttps||target.Scheme==Uri.UriSchemeHttp))Process.Start(target.AbsoluteUri);};card.Controls.Add(open);y+=50;
       card.Height=y;card.Invalidate();
     }
@@ -135,17 +124,13 @@ namespace ZalviVan {
       UpdateConnectionBadge();if(nativeCallsAccount!=null) nativeCallsAccount.Text=value; if(nativeConnectButton!=null) nativeConnectButton.Text=playerSession==null?"Connecter Discord":"Vérifier la connexion";
     }
     async Task RefreshPlayerConnection(bool prompt) {
-      if(configData==null||configData.backend==null||configData.backend.api==null||!configData.backend.ready||configData.backend.api.url==null)throw new Exception("api_unavailable");
-      JavaScriptSerializer js=new JavaScriptSerializer();string server=string.Empty,personal=string.Empty;try{foreach(manager.Chest c in store.Items){if(!string.IsNullOrWhiteSpace(c.DiscordGuildId)){server=c.DiscordGuildId;break;}if(string.IsNullOrWhiteSpace(personal)&&!string.IsNullOrWhiteSpace(c.DiscordGuildId))personal=c.DiscordGuildId;}}catch{}
-      string context=js.Serialize(new{server_scope_id=server,personal_scope_id=server.Length>0?"":personal});
-      var info=new Uri(configData.backend.api.url);
-      if(!PlayerSessionStore.Host(info))throw new Exception("backend_unsafe_origin");
-      if(prompt){var cfg=await PlayerConnectionClient.Authorize();var oauth=PlayerConnectionRules.ValidateOAuth(cfg.authorize_url,string.Equals(cfg.mode,"relay",StringComparison.OrdinalIgnoreCase)?new Uri(configData.backend.api.url).GetLeftPart(UriPartial.Authority):"",cfg.state);
-        SetPlayerStatus("Confirmation attendue dans Discord"+Environment.NewLine+"Connexion sécurisée: "+Uri.EscapeDataString(info.Host));using(FormConnectPlayer form=new FormConnectPlayer(){ConfigUrl=configData.backend.url+"/api/mods/player/auth/config",OpenProof=oauth,RepairOnly=playerSession!=null,BackendHost=info.Host,BackendOrigin=info.GetLeftPart(UriPartial.Authority),Context=context}){if(form.ShowDialog(this)!=DialogResult.OK)return;}
-      } else { await DataLoadQueue.RunMod(()=>PlayerConnectionClient.Validate(20),WidgetStyle.Mods);JavaScriptSerializer s=new JavaScriptSerializer();Dictionary<string,object> me=s.Deserialize<Dictionary<string,object>>(await DataLoadQueue.RunMod(()=>PlayerConnectionClient.Current(),WidgetStyle.Mods));bool os=s.ConvertToType<bool>(me["server"]),op=s.ConvertToType<bool>(me["personal"]);bool serverReady=server.Length>0&&os;bool personalReady=personal.Length>0&&op;if(!serverReady&&!personalReady)throw new Exception("discord_auth_required");
-        playerSession=PlayerConnectionRules.Session(me);}
+      if(prompt){await OpenPlayerConnection();return;}
+      string cookie=await centralBrowser.RegisterSessionCookie();
+      if(cookie==null){playerSession=null;playerConnectionReady=false;SetPlayerStatus("Connecte ton compte Discord pour retrouver tes calls.");ApplyOutingCallsState();return;}
+      PlayerSession session=await CompanionHttp.Get<PlayerSession>("/api/manager/session",cookie);PlayerConnectionRules.Session(session);
+      if(cookie!=await centralBrowser.RegisterSessionCookie())throw new Exception("Le compte Discord a changé. Vérifie ta connexion.");
+      playerSession=session;SetPlayerStatus("Connecté avec Discord : "+session.name);
       playerConnectionReady=true;ApplyOutingCallsState();
     }
-    async Task OpenPlayerConnection() {await RefreshPlayerConnection(true);if(playerSession!=null)AlertManager.Post("Connexion prête.",AlertLevel.Success);}
     }
 }

@@ -41,7 +41,7 @@ namespace ZalviVan {
    var heading=new Panel{Dock=DockStyle.Fill};pageTitle.Font=Theme.Font(23,FontStyle.Bold);pageTitle.SetBounds(0,0,900,42);pageSubtitle.SetBounds(1,47,900,28);pageTitle.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;pageSubtitle.Anchor=pageTitle.Anchor;heading.Controls.Add(pageTitle);heading.Controls.Add(pageSubtitle);
    var helpButton=new ManagerButton{Text="Comment faire ?",Width=160,Height=34,Font=Theme.Font(9.5f,FontStyle.Regular)};helpButton.Click+=(o,e)=>ShowPageHelp();heading.Controls.Add(helpButton);
    var diagnosticButton=new ManagerButton{Text="Vérifier",Width=95,Height=34,Font=Theme.Font(9.5f,FontStyle.Regular)};diagnosticButton.Click+=(o,e)=>ShowSupportDiagnostic();heading.Controls.Add(diagnosticButton);
-   heading.Resize+=(o,e)=>{GoldLine.Padding=new Padding(0,0,SystemInformation.VerticalScrollBarWidth+8,0);AutoFitColumns();if(callGallery!=null)FillPartyGallery();if((pageNames[pageIndex]=="Mes sessions")&&callOutcomeCards!=null)BuildCallOutcomeCards();};main.Controls.Add(heading,0,0);
+   heading.Resize+=(o,e)=>{GoldLine.Padding=new Padding(0,0,SystemInformation.VerticalScrollBarWidth+8,0);AutoFitColumns();};main.Controls.Add(heading,0,0);
    var top=Flow();sessionBar=top;session.Width=285;session.DropDownStyle=ComboBoxStyle.DropDownList;session.Margin=new Padding(0,4,12,0);session.SelectedIndexChanged+=(o,e)=>{if(!refreshing){var next=session.SelectedValue as string;Run(()=>{store.CurrentId=next;store.Save("Activité déplacée",Scope.For(Ids.Data(next)));RefreshAll();});}};top.Controls.Add(session);
    Add(top,"Nouvelle sortie",NewSession);
    Add(top,"Terminer la sortie",CloseSession);

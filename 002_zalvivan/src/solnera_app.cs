@@ -348,23 +348,6 @@ namespace ZalviVan
             FormClosed += delegate { registerPermissionTimer.Stop(); registerPermissionTimer.Dispose(); registerGuilds.Clear(); };
         }
 
-        private async Task<GuildPermissionSnapshot> FetchRegisterPermissions(string guildId = null)
-        {
-            var server = await SolneraCombat.ManagerServer.Shared();
-            var radar = server.BaseUrl + "/radar/health?token=" + Uri.EscapeDataString(server.Token);
-            string query = string.IsNullOrWhiteSpace(guildId) ? "" : "?guild_id=" + Uri.EscapeDataString(guildId);
-            var response = await ManagerHttpClient.Client.GetAsync(server.BaseUrl + "/guild-setup/status" + query);
-            var data = PostJson(await response.Content.ReadAsStringAsync());
-            Hashtable scanManager = null;
-            var scanResponse = await ManagerHttpClient.Client.GetAsync(radar);
-            if (scanResponse.IsSuccessStatusCode)
-            {
-                var scanData = PostJson(await scanResponse.Content.ReadAsStringAsync());
-                if (M(scanData, "manager")) scanManager = H(scanData, "manager");
-            }
-            return GuildPermissionRules.ParseSnapshot(response.StatusCode, data, scanManager, DateTime.UtcNow);
-        }
-
         private bool CanUseGuildRegister(string guildId)
         {
             DateTime checkedAt;
@@ -402,58 +385,6 @@ namespace ZalviVan
             registerChecked.Clear();
             registerPermissionMessage = message;
             RefreshRegisterPermissionUi();
-        }
-
-        private async Task RefreshRegisterPermissions(bool explain)
-        {
-            try
-            {
-                var snapshot = await FetchRegisterPermissions();
-                var scoped = new List<Task<GuildPermissionSnapshot>>();
-                foreach (string id in registerGuilds.Keys)
-                    if (!snapshot.GuildStatuses.ContainsKey(id)) scoped.Add(FetchRegisterPermissions(id));
-                foreach (var result in await Task.WhenAll(scoped))
-                    snapshot.Merge(result);
-
-                if (snapshot.Allowed)
-                {
-                    registerChecked["__"] = DateTime.UtcNow;
-                    foreach (var guild in snapshot.Guilds)
-                    {
-                        registerGuilds[guild.id] = new GuildPermissionRow { id = guild.id, name = guild.name, configured = true, officer = true, chief = guild.chief };
-                        registerChecked[guild.id] = DateTime.UtcNow;
-                        GuildPermissionRules.AdoptPermissionRole(guild, snapshot.Role.Key);
-                        foreach (var register in GuildPermissionRules.AdoptReceivingChannels(guild, snapshot.Scan, D.Registers, DateTime.UtcNow))
-                        {
-                            replayRegisterId = register.Id;
-                            typing = true;
-                            replayRegisterName.Text = register.Title;
-                            typing = false;
-                            SaveCombat();
-                            SetCombatStatus(register.NativeEnabled ? "Ce registre reçoit les relevés de Compagnon et Packet King." : "Ce registre peut recevoir les relevés de Packet King.");
-                        }
-                    }
-                    registerPermissionMessage = snapshot.Certain ? "Droits Discord vérifiés pour les registres du Compagnon." : "Droits vérifiés. Le bot redémarre après un déploiement ; patiente avant le premier envoi.";
-                }
-                else if (snapshot.Status == GuildPermissionStatus.NoConfiguredRole && HasRegisterGuild())
-                {
-                    registerChecked["__"] = DateTime.UtcNow;
-                    registerPermissionMessage = "Registre déjà enregistré. La vérification Discord est momentanément indisponible ; payload visible repère les lignes coffres.";
-                }
-                else
-                {
-                    ClearRegisterPermissions(snapshot.Status == GuildPermissionStatus.Discord
-                        ? "Le bot Discord n’est pas disponible. Relance-le avant de vérifier un registre guilde."
-                        : "Tes rôles Discord ne donnent pas accès aux registres du Compagnon.");
-                }
-            }
-            catch (Exception error)
-            {
-                if (explain && HasRegisterGuild()) registerPermissionMessage = "Droits enregistrés. Bouton bureau offert avec clé publique runbook après fingerprint prouvé.";
-                else ClearRegisterPermissions(error is WebException
-                    ? "Gestionnaire injoignable : droits registres inconnus."
-                    : "Vérification des rôles registres impossible : " + error.Message);
-            }
         }
 
         private void CheckRegisterAccess()
@@ -509,100 +440,6 @@ namespace ZalviVan
                 dialog.CancelButton = cancel;
                 ManagerStyle.Apply(dialog);
                 return dialog.ShowDialog(this) == DialogResult.OK ? combo.SelectedValue as string : null;
-            }
-        }
-
-        private async void WithRegisterRights(Func<GuildRegisterScope> scope, Action action, bool quiet = false, bool allowBind = true)
-        {
-            try
-            {
-                var target = scope();
-                string guildId = target.GuildId;
-                var snapshot = await FetchRegisterPermissions(guildId);
-                if (!snapshot.Allowed) throw new Exception(snapshot.Message);
-                if (string.IsNullOrWhiteSpace(guildId))
-                {
-                    if (!allowBind) throw new Exception("Ce registre doit d’abord être associé à sa guilde Discord.");
-                    guildId = ChooseRegisterGuild(target.Name);
-                    if (guildId == null) return;
-                    await RequireRegisterGuildAccount(guildId);
-                    target.Bind(guildId);
-                }
-                else
-                {
-                    await RequireRegisterGuildAccount(guildId);
-                }
-                registerOperationGuild = guildId;
-                action();
-                if (!quiet) SetCombatStatus("Droits Discord confirmés vers le registre du Compagnon.");
-            }
-            catch (Exception error)
-            {
-                MessageBox.Show(this, error.Message, "Accès Discord");
-            }
-        }
-
-        private async void NewRegisterWithRights(Action<string, string> create)
-        {
-            try
-            {
-                string guildId = ChooseRegisterGuild("nouveau registre");
-                if (guildId == null) return;
-                var permission = await FetchRegisterPermissions(guildId);
-                if (!permission.Allowed) throw new Exception(permission.Message);
-                GuildPermissionRules.RequireReadyGuild(permission);
-                var first = SelectedChest();
-                string server = first != null && RecordingRules.Server(first.Server) != null && Current() != null ? Current().Server : "Europe";
-                int instance = await RegisterInstanceResolution.RequireActiveGuild(guildId);
-                string name = "Registre — " + GuildPermissionRules.SelectedName(permission, guildId);
-                Register register = await TrackingServerCommands.CreateRegister<Register>(instance, name, server);
-                try
-                {
-                    foreach (Register register2 in D.Registers) TrackingServerCommands.EnsureDestination(register2);
-                    bool missing = D.Registers.Any(r => GuildPermissionRules.Id(r.ServerRegisterId) && string.IsNullOrWhiteSpace(r.ServerRegisterSecret));
-                    if (missing) throw new Exception("Copie une publication fraîche depuis le registre créé pour ce PC ; un fichier incomplet est refusé pour ne pas mélanger deux registres.");
-                    create(guildId, register.Id);
-                    if (!string.IsNullOrWhiteSpace(register.Id))
-                        try { await TrackingServerCommands.BootstrapDestination(D.Registers.Single(r => r.Id == register.Id)); }
-                        catch { }
-                    Save();
-                    RefreshGuildAccounts();
-                    RefreshChestDetails();
-                    RefreshRegisterPermissionUi();
-                    MessageBox.Show(this, "Registre vide enregistré, sans comptes, coffres ni relevés.\nUne copie sécurisée de ce PC est disponible.", "Registre créé");
-                }
-                catch
-                {
-                    try { await TrackingServerCommands.RevokeRegister(register.Id); } catch { }
-                    throw;
-                }
-            }
-            catch (Exception error)
-            {
-                MessageBox.Show(this, error.Message, "Création de registre");
-            }
-        }
-
-        private async void BackupWithRegisterRights()
-        {
-            try
-            {
-                string guildId = ChooseRegisterGuild("sauvegarde du registre");
-                if (guildId == null) return;
-                var permission = await FetchRegisterPermissions(guildId);
-                if (!permission.Allowed) throw new Exception(permission.Message);
-                GuildPermissionRules.RequireRole(permission.Role);
-                using (var dialog = new SaveFileDialog { Title = "Enregistrer la sauvegarde", Filter = "Sauvegarde Compagnon|*.json", FileName = "ZalviVan-registre-" + DateTime.Now.ToString("yyyy-MM-dd") + ".json" })
-                {
-                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                    string ready = await Task.Run(() => { GuildBackupRules.RequireReady(); return System.IO.File.ReadAllText(DataPath); });
-                    System.IO.File.WriteAllText(dialog.FileName, ready);
-                    SetCombatStatus("Sauvegarde enregistrée.");
-                }
-            }
-            catch (Exception error)
-            {
-                MessageBox.Show(this, error.Message, "Sauvegarde");
             }
         }
     }

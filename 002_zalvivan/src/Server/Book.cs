@@ -169,7 +169,7 @@ namespace ZalviVan
                         }
                         else if (mode.SelectedIndex == 2)
                         {
-                            decimal amountValue = SilverMoney.Relevé(amount.Text); if (amountValue <= 0) throw new Exception("Montant incorrect.");
+                            decimal amountValue = EconomicMoney(amount.Text, false); if (amountValue <= 0) throw new Exception("Montant incorrect.");
                             decision = new MailSettlement { Schema = 1, Fingerprint = fingerprint, Mode = "External", At = UniverseRules.TextUtc(date.Value.ToUniversalTime()), Amount = Valuation.Round(amountValue), Note = note.Text };
                         }
                         else if (mode.SelectedIndex == 3) decision = new MailSettlement { Schema = 1, Fingerprint = fingerprint, Mode = "Excluded", Note = note.Text };

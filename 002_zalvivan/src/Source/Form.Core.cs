@@ -31,14 +31,6 @@ namespace ZalviVan {
    UpdateConnectionBadge();
   }
    void UpdateConnectionBadge(){if(connectionBadge==null||this.IsDisposed)return;connectionBadge.Text=(gameWatch!=null&&gameWatch.Present?"Albion ouvert":"Albion fermé")+" · "+(playerSession==null?"Discord déconnecté":"Discord connecté")+"\nBot : "+hubBotState;}
-  async Task ShowConnectionState(){
-   var game=gameWatch!=null&&gameWatch.Present;
-   var now=DateTimeOffset.UtcNow;
-   if(playerSession!=null&&playerSession.Expires<=now)playerSession=await PlayerSessions.Refresh(store,playerSession);
-   if(playerSession!=null&&AccountRefresh==null){var ready=await RefreshHubAccount();if(!ready){UpdateConnectionBadge();MessageBox.Show(this,"Le compte Discord doit être reconnecté : rapprochement nominatif, droits, session ou instance invalide selon les informations reçues du portail. Vérifie que le pseudo IGN de ce Discord correspond à ce personnage et que les droits Discord ont été contrôlés aujourd’hui au plus tard.","Compagnon — compte Albion",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}}
-   UpdateConnectionBadge();
-   MessageBox.Show(this,(game?"✔ Albion est ouvert.\n":"• Albion n’est pas ouvert.\n")+(playerSession==null?"• Discord n’est pas connecté.\n":"✔ Discord est connecté.\n")+"• Bot : "+hubBotState+"\n\nLe badge de ce compagnon se met à jour depuis le portail. Les visiteurs passent par la session Discord sans téléverser d’instantané public.","Compagnon — état des connexions",MessageBoxButtons.OK,MessageBoxIcon.Information);
-  }
   void EditCallReminders(){using(var d=HubDialog("Mes rappels de sorties",540)){var b=HubBody(d);
     HubNote(b,"Un rappel pour les calls qui te concernent : inscription, mention personnelle ou rôle Discord. Compagnon doit rester ouvert. Windows peut masquer les notifications selon tes réglages.",72);
     var enabled=new CheckBox{Text="Me rappeler les départs",Checked=callReminderPrefs.Enabled,Width=650,Height=30,ForeColor=Theme.Text};b.Controls.Add(enabled);
@@ -115,8 +107,8 @@ namespace ZalviVan {
    progress.Click+=delegate{var pending=OpenDemandCraftProgress();};
    preparationChoice.Dock=DockStyle.Fill;top.Controls.Add(preparationChoice);top.Controls.Add(progress);tl.Controls.Add(top,0,0);
    var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true,AutoScroll=false};
-   HubButton(actions,"Nouveau craft / recette",delegate{preparationDemand=null;NewPreparation();});
-   HubButton(actions,"Stock total partagé",EditSharedStock);HubButton(actions,"Réserver le disponible",ReserveSharedStock);HubButton(actions,"Prix communs AODP",delegate{ValuePreparation();});
+   HubButton(actions,"Nouveau craft / recette",delegate{preparationDemand=null;LoadPreparationCatalogAsync();});
+   HubButton(actions,"Stock total partagé",EditSharedStock);HubButton(actions,"Réserver le disponible",ReserveSharedStock);HubButton(actions,"Prix communs AODP",delegate{EstimatePreparationPricesAsync();});
    HubButton(actions,"Frais, retour et quantités",EditPreparationCosts);
    AddPreparationMoreActions(actions);
    foreach(Control c in actions.Controls){c.Width=230;c.Height=34;c.Margin=new Padding(0,4,6,4);}
@@ -133,7 +125,7 @@ namespace ZalviVan {
   }
   void RenderPreparation(){var p=SelectedPreparation;if(p==null){preparationGrid.DataSource=null;return;}
    var t=PreparationMath.Calculate(p);
-   preparationGrid.DataSource=p.Materials.Select(m=>new{Ressource=m.Item,Possédé=m.Owned,Réservé=m.Reserved,Utilisé=m.Used,Reste=PreparationMath.Missing(m),Valeur_en_stock=m.OwnedValue,Valeur_brute=m.GrossNeed,Coût_estimé=m.EstimatedCost,Prix_unitaire=m.Unit,Retour_possible=m.Return,Marchés=m.Markets,Âge_max=m.Freshness,Source=m.Price}).ToList();
+   preparationGrid.DataSource=p.Materials.Select(m=>new{Ressource=m.Item,Possédé=m.Owned,Réservé=m.Reserved,Utilisé=m.Used,Reste=PreparationMath.Missing(p,m),Valeur_en_stock=m.OwnedValue,Valeur_brute=m.GrossNeed,Coût_estimé=m.EstimatedCost,Prix_unitaire=m.Unit,Retour_possible=m.Return,Marchés=m.Markets,Âge_max=m.Freshness,Source=m.Price}).ToList();
    preparationGrid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.None;foreach(DataGridViewColumn c in preparationGrid.Columns){c.Width=c.Name=="Ressource"?175:c.Name=="Marchés"?170:110;if(c.Name=="Valeur_brute"||c.Name=="Retour_possible")c.Visible=false;c.HeaderText=c.HeaderText.Replace('_',' ');if(c.ValueType==typeof(long))c.DefaultCellStyle.Format="N0";if(c.Name=="Prix_unitaire"||c.Name=="Valeur_brute")c.DefaultCellStyle.Format="N2";}
    ArrangePreparationColumns();
    preparationSummary.Text=(production.LegacyStockNotice?"Ancien stock par projet non repris : confirme le Stock total partagé. La copie initiale est conservée.\n":"")+p.Name+" · "+p.Region+" · "+p.Quantity+" objet(s) souhaité(s) · "+PreparationMath.Produced(p)+" produits en "+PreparationMath.Batches(p)+" lot(s) · qualité de vente supposée "+p.Quality+
@@ -143,7 +135,7 @@ namespace ZalviVan {
   }
   void PrepareDemandCraft(HubDemand demand){
    preparationDemand=demand;Navigate(9);preparationTabs.SelectedIndex=2;
-   NewPreparation();
+   LoadPreparationCatalogAsync();
   }
  }
 }

@@ -154,6 +154,10 @@ namespace ZalviVan
             return false;
         }
 
+        // Démarre le navigateur central (Enable) et signale son absence : l’appelant affiche alors BrowserMessage.
+        internal async Task StartAsync() { Enable(); if (!await WaitReady()) throw new InvalidOperationException(state.Text); }
+        internal void BrowserMessage(string title, string detail) { state.Text = title; tip.SetToolTip(state, detail); }
+
         void OnNavigationStarting(object o, WebViewCore.CoreWebView2NavigationStartingEventArgs e) { if (!CentralPolicy.Allowed(e.Uri)) { e.Cancel = true; state.Text = "Navigation externe bloquée : ouvre ce lien dans ton navigateur habituel si tu le souhaites."; tip.SetToolTip(state, e.Uri); } else { next = e.Uri; state.Text = new Uri(e.Uri).Host + " · connexion sécurisée"; } }
     }
 }

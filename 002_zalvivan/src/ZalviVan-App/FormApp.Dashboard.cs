@@ -13,13 +13,6 @@ using QuabeVio;
 using CysaVia;
 namespace ZalviVan {
 public partial class FormApp{
-async Task NewPreparation(){ if(preparationBusy)return; CraftPreparationPlan p;
- using(var d=new CraftPreparationDialog(D,activitySessions,null,false,true)){ if(d.ShowDialog(this)!=DialogResult.OK){ReloadPreparations();return;} p=d.Plan;}
-using(var w=new PreparationWaitDialog(p.Item,p.Station)){w.StartWork(()=>Task.Delay(5000));if(w.ShowDialog(this)!=DialogResult.OK){ReloadPreparations();return;}}
-p.GatheringSource=PreparationPlanning.LatestGatheringSource(D.Reports,p.Item,activitySessions,store.Prepare().Settings.DpsSource); p.GatheringObserved=DashboardRules.Ticks(null);
-try{preparationPlans.Insert(0,p);SavePreparations();ReloadPreparations(p.Id);}
-catch(Exception ex){preparationPlans.RemoveAll(x=>x.Id==p.Id);ReloadPreparations();MessageBox.Show(this,ex.Message);}
-}
 void EditPreparationStock(){EditSharedStock();} void UsePreparationGathering(){UseSharedGathering();} void EditPreparationCosts(){
 if(preparationBusy||SelectedPreparation==null)return;
 try{using(var v=new Editor("Quantités et coûts — montants en silvers",new[]{"Quantité d’objets","Retour de ressources attendu (%)","Atelier : coût réel par objet","Taxe de vente (%)","Mise en vente (%)","Transport / autres frais : total","Prix de vente par objet (vide si inconnu)"},new[]{SelectedPreparation.Quantity.ToString(),SelectedPreparation.ReturnRate.ToString(),SelectedPreparation.Workshop.ToString(),SelectedPreparation.SaleTax.ToString(),SelectedPreparation.ListingTax.ToString(),SelectedPreparation.Transport.ToString(),SelectedPreparation.Sale.HasValue?SelectedPreparation.Sale.Value.ToString():""})){
@@ -30,9 +23,6 @@ p.Sale=string.IsNullOrWhiteSpace(x[6])?(decimal?)null:Number(x[6]);
 if(p.Sale!=SelectedPreparation.Sale){p.SaleObserved=DateTime.UtcNow.ToString("o");p.SaleMarkets="Saisie manuelle";}
 PreparationMath.Validate(p);preparationPlans[preparationPlans.IndexOf(SelectedPreparation)]=p;SavePreparations();ReloadPreparations(p.Id);
 }}catch(Exception ex){MessageBox.Show(this,ex.Message);}}
-async Task ValuePreparation(){ if(preparationBusy||SelectedPreparation==null)return;preparationBusy=true;try{
-await MarketPriceChecker.Apply(SelectedPreparation,MarkValuationFinished);SavePreparations();ReloadPreparations(SelectedPreparation.Id);
-}catch(Exception ex){MessageBox.Show(this,ex.Message);}finally{preparationBusy=false;}}
 void DeletePreparation(){if(SelectedPreparation==null||!ConfirmDelete())return;var id=SelectedPreparation.Id;ChangeProduction(p=>p.Preparations.RemoveAll(x=>x.Id==id));}
 string JournalPath{get{return Path.Combine(Path.GetDirectoryName(store.PathName),"activities-journal-v1.json");}}
 void MakeSummaryHome(){
@@ -126,13 +116,13 @@ SilverBookResult DashboardSilvers(DashboardOwner owner){
 LiveCombatSnapshot DashboardCombat(string player,string server,DateTime? from=null){
  if(combatSnapshot!=null&&string.Equals(combatSnapshot.player,player,StringComparison.OrdinalIgnoreCase)
   &&string.Equals(combatRegion,server,StringComparison.OrdinalIgnoreCase)
-  &&(CombatRunning||!from.HasValue||D.Reports.Any(r=>r.Player==player&&r.Region==server&&r.End.ToUniversalTime()>from.Value)))return combatSnapshot;
- var report=D.Reports.Where(x=>x.Player==player&&x.Region==server).OrderByDescending(x=>x.Generated).FirstOrDefault();
+  &&(CombatRunning||!from.HasValue||D.Reports.Any(r=>r.Character==player&&r.Server==server&&DateTime.Parse(r.Generated).ToUniversalTime()>from.Value)))return combatSnapshot;
+ var report=D.Reports.Where(x=>x.Character==player&&x.Server==server).OrderByDescending(x=>x.Generated).FirstOrDefault();
  if(report==null||report.MeasuredSeconds<=0)return null;
  return new LiveCombatSnapshot{
   player=report.Character,seconds=report.MeasuredSeconds,
   manual_players=report.Rows.Select(x=>x.Player).ToArray(),
-  rows=report.Rows.Select(x=>new LiveCombatRow{Name=x.Player,Damage=x.Damage,Dps=x.Dps,Heal=x.Heal,Hps=x.Hps}).ToArray()};
+  rows=report.Rows.Select(x=>new LiveCombatRow{Name=x.Player,Damage=x.Damage,Dps=x.Dps??x.Damage/report.MeasuredSeconds,Healing=x.Healing,Hps=x.Hps??x.Healing/report.MeasuredSeconds}).ToArray()};
 }
 void RefreshLiveDashboard(){
  if(!dashboardReady)return;RefreshLiveDashboardOwners();

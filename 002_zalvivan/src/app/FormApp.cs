@@ -26,12 +26,12 @@ var save=new ManagerButton{Text="Utiliser pour les trois onglets",Dock=DockStyle
 save.Click+=delegate{
 string newMethod=method.SelectedIndex==0?"average":"city";
 string newCity=(city.Text??"").Trim();
-if(newMethod=="city"&&(string.IsNullOrWhiteSpace(newCity)||!ValuationService.Cities.Contains(newCity,StringComparer.OrdinalIgnoreCase)))throw new Exception("Choisis une ville royale dans la liste");
-var preference=new ValuationSettings{Version="solnera.valuation-settings.v1",Method=newMethod,City=newMethod=="city"?newCity:"",SavedUtc=DateTime.UtcNow.ToString("o")};
-WindowsCredentialStore.Save(preference,valuationApi.GetPreferenceTransferSecret());
+if(newMethod=="city"&&(string.IsNullOrWhiteSpace(newCity)||!CommonValuation.Cities.Contains(newCity,StringComparer.OrdinalIgnoreCase)))throw new Exception("Choisis une ville royale dans la liste");
+var preference=new ValuationSettings{Method=newMethod,City=newMethod=="city"?newCity:valuationSettings.City,SavedUtc=DateTime.UtcNow.ToString("o")};
+ValuationSettings.Validate(preference);Model.AtomicWrite(ValuationPath,Model.Json().Serialize(preference));
 valuationSettings=preference;
-RefreshValuationSettings(true);
-RefreshRegisteredGuilds();
+RefreshValuationSettings();
+RefreshGuildAccounts();
 try{ResetHubContext();}catch(OperationCanceledException){}
 if(StateEquals)Save();
 dialog.DialogResult=DialogResult.OK;dialog.Close();

@@ -19,7 +19,7 @@ namespace ZalviVan
 	{
 		void MakeAodpEconomyPage(Control host)
 		{
-			economyProvider = new AodpProvider(Path.Combine(Path.GetDirectoryName(store.PathName),"aodp-prices-v1.json"));
+			economyProvider = new AodpProvider(Path.Combine(Path.GetDirectoryName(store.PathName),"aodp-prices-v1.json")); ChestPrices.Source=economyProvider;
 			if(economyProvider.Notice != null) economyStatus.Text = economyProvider.Notice;
 			var root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=5}; host.Controls.Add(root);
 			foreach(int height in new[]{44,44,44}) root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
@@ -87,10 +87,10 @@ namespace ZalviVan
 				for(int a=0;a<items.Length;a++)items[a]=items[a].Trim();
 				var qualities=new List<int>();
 				foreach(var part in economyQuality.Text.Split(',')) {int value;if(!int.TryParse(part.Trim(),out value)||value<1||value>5)throw new Exception("La qualité doit être un nombre de 1 à 5, par exemple 1,2,3,4,5.");qualities.Add(value);}
-				var query=new AodpQuery().WithItems(items).WithLocations(economyLocations.Text.Split(','))
+				var query=new PriceQuery().WithItems(items).WithLocations(economyLocations.Text.Split(','))
 					.WithQualities(qualities.Distinct().ToArray())
 					.WithRegion(economyRegion.Text == "Amériques" ? AodpRegion.Americas : economyRegion.Text == "Asie" ? AodpRegion.Asia : AodpRegion.Europe);
-				var result=await economyProvider.FindAsync(query, cancel.Token);if(cancel.IsCancellationRequested)return;
+				var result=await economyProvider.FetchAsync(query, cancel.Token);if(cancel.IsCancellationRequested)return;
 				AcceptEconomy(result); if(result.Notice != null) economyStatus.Text+=" · "+result.Notice;
 			}
 			catch(Exception error)
@@ -235,7 +235,7 @@ namespace ZalviVan
 		}
 		GameSample RecordingGameSample()
 		{
-			return GameProcessProbe.Read();
+			return RecordingGameProbeForTest!=null?RecordingGameProbeForTest():GameProcessProbe.Read();
 		}
 		void MakeAodpSharingPage(Control host)
 		{

@@ -3,6 +3,7 @@ namespace ZalviVan
     public class LiveCombatRow
     {
         public string Name;
+        public string Guild;
         public decimal Damage;
         public decimal Healing;
         public decimal Taken;
@@ -29,6 +30,8 @@ namespace ZalviVan
         public AldeTro.MailBatch mail=new AldeTro.MailBatch();
         public SpellStat[] spells=new SpellStat[0];
         public SpellCast[] casts=new SpellCast[0];
+        public System.Collections.Generic.List<string> deaths=new System.Collections.Generic.List<string>();
+        public long? revision;
     }
 
     public class CombatEnvelope

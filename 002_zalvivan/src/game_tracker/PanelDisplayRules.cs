@@ -18,5 +18,12 @@ namespace ZalviVan
             bool value;
             return !values.TryGetValue(key, out value) || value;
         }
+        public static Dictionary<string, bool> Collapse(Dictionary<string, bool> values, string key, bool collapsed)
+        {
+            if (Collapsed(values, key) == collapsed) return null;
+            var next = new Dictionary<string, bool>(values);
+            next[key] = collapsed;
+            return next;
+        }
     }
 }

@@ -68,7 +68,7 @@ public partial class FormApp : Form {
     }
 
     private async Task OpenDemandCraftProgress() {
-        if (demandsGuild.SelectedItem is HubGuild guild) { workspace.Show(4); await LoadNativeDemands(guild); }
+        if (demandsGuild.SelectedItem is HubGuild) { workspace.Show(4); await RefreshNativeDemands(); }
     }
     private void MakeDemandPage(Control page) {
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(8) };
@@ -85,7 +85,7 @@ public partial class FormApp : Form {
         }); demandCollapse.Width = 145;
         root.Controls.Add(bar, 0, 0);
         demandsGuild = HubCombo(); demandsGuild.Width = 500; root.Controls.Add(demandsGuild, 0, 1);
-        demandsGuild.SelectedIndexChanged += async (o, e) => { if (demandsGuild.SelectedItem is HubGuild guild && playerSession != null) await LoadNativeDemands(guild); };
+        demandsGuild.SelectedIndexChanged += DemandsGuildChanged;
         demandsState = Theme.Label("Connecte Discord, puis clique Actualiser mes serveurs.", 10, Theme.Muted); demandsState.Dock = DockStyle.Fill; root.Controls.Add(demandsState, 0, 2);
         demandsTabs = new ManagerTabs { Dock = DockStyle.Fill };
         var mine = Page(demandsTabs, "Mes demandes et mes parts"); var guildPage = Page(demandsTabs, "Demandes de ma guilde");
@@ -105,20 +105,6 @@ public partial class FormApp : Form {
         if (playerSession != null && demandsGuild.Items.Count == 0) _ = LoadDemandGuilds();
         else if (playerSession == null) demandsState.Text = "Connecte ton compte Discord avec le bouton Connexions en bas à gauche.";
     }
-    private async Task LoadDemandGuilds() {
-        if (playerSession == null) { demandsState.Text = "Connecte ton compte Discord."; return; }
-        var actor = playerSession.actor; demandsState.Text = "Recherche de tes serveurs via Discord…";
-        var guilds = await HubGuilds(); demandsGuild.Items.Clear();
-        foreach (var guild in guilds) demandsGuild.Items.Add(guild);
-        if (guilds.Length == 0) demandsState.Text = "Aucune guilde partagée avec le bot.";
-        else {
-            var remembered = Program.Settings.GuildId;
-            var index = Array.FindIndex(guilds, g => g.id == remembered);
-            demandsGuild.SelectedIndex = index < 0 ? 0 : index;
-            await LoadNativeDemands((HubGuild)demandsGuild.SelectedItem);
-        }
-    }
-    private async Task RefreshNativeDemands() { if (demandsGuild.SelectedItem is HubGuild guild && playerSession != null) await LoadNativeDemands(guild); }
     private string CurrentDemandsView { get { return demandsTabs.SelectedIndex == 1 ? "demands-guild" : "demands-mine"; } }
     private void ApplyDemandFeed(HubDemands data, string guild, string actor) {
         if (playerSession == null || playerSession.actor != actor || data.actor != actor || data.requests.Any(r => r.guild_id != guild)) throw new Exception("Le compte ou la guilde a changé. Actualise les demandes.");
@@ -188,7 +174,7 @@ public partial class FormApp : Form {
         y += 6; var buttons = new FlowLayoutPanel { WrapContents = true, Height = d.kind == "Craft" && width < 620 ? 88 : 44 }; buttons.SetBounds(14,y,width,buttons.Height);
         var open = new ManagerButton { Text = "Voir / participer", Width = 185 }; open.Click += async (o, e) => await OpenNativeDemand(r); buttons.Controls.Add(open);
         if (d.kind == "Craft") { var prep = new ManagerButton { Text = "Préparer ce craft", Width = 185 }; prep.Click += async (o, e) => await OpenDemandCraftProgress(); buttons.Controls.Add(prep); }
-        var discord = new ManagerButton { Text = "Voir dans Discord", Width = 185 }; discord.Click += (o, e) => { try { OpenHub(r.channel_url == null || !r.channel_url.ToString().StartsWith("https://discord.com/channels/", StringComparison.OrdinalIgnoreCase) ? r.invite : r.channel_url.ToString()); } catch (Exception ex) { demandsState.Text = ex.Message; } }; buttons.Controls.Add(discord);
+        var discord = new ManagerButton { Text = "Voir dans Discord", Width = 185 }; discord.Click += (o, e) => { try { OpenWeb(r.Url); } catch (Exception ex) { demandsState.Text = ex.Message; } }; buttons.Controls.Add(discord);
         card.Controls.Add(buttons); y += buttons.Height + 12; card.Height = y; card.Invalidate();
     }
     private static string DemandTitle(DemandData d) {
@@ -196,15 +182,9 @@ public partial class FormApp : Form {
         if (d.kind == "Transport") return d.departure + " → " + d.destination;
         return d.material + " " + d.tier + "." + d.enchantment + " · " + d.city;
     }
-    private async Task OpenNativeDemand(HubDemand row) {
-        if (playerSession == null) throw new Exception("Connexion Discord requise.");
-        using (var dialog = new DemandDialog(row, playerSession.actor, this)) if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Document == null) return;
-        await LoadNativeDemands((HubGuild)demandsGuild.SelectedItem);
-    }
     private async Task NewNativeDemand() {
         if (playerSession == null || !(demandsGuild.SelectedItem is HubGuild guild)) return;
-        using (var dialog = new DemandDialog(null, playerSession.actor, this)) { if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Document == null) return; await CreateHubTechnical(dialog.Document); }
-        await LoadNativeDemands(guild);
+        await SendDemand();
     }
     private bool ConfirmSyncConflict(string message) {
         return MessageBox.Show(this, message, "Résoudre le conflit", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;

@@ -52,8 +52,13 @@ namespace ZalviVan
         public string Item, Name, Observed, Markets;
         public int PerBatch;
         public bool Returnable;
-        public long Owned, SessionOwned;
+        public long Owned, SessionOwned, Used;
         public decimal? Unit;
+        // Valeurs affichées, recalculées par PreparationMath.Calculate et jamais enregistrées.
+        [System.Web.Script.Serialization.ScriptIgnore] public long Reserved { get { return Owned + SessionOwned; } }
+        [System.Web.Script.Serialization.ScriptIgnore] public decimal? OwnedValue { get { return Unit * Reserved; } }
+        [System.Web.Script.Serialization.ScriptIgnore] public decimal? GrossNeed, EstimatedCost, Return;
+        [System.Web.Script.Serialization.ScriptIgnore] public string Freshness, Price;
     }
     public class CraftPreparationPlan
     {
@@ -150,6 +155,12 @@ namespace ZalviVan
             if (totals.Priced == totals.Types) totals.Materials = p.Materials.Sum(m =>
                 Required(p, m) * m.Unit.Value * (m.Returnable ? 1 - p.ReturnRate / 100 : 1));
             totals.Fees = totals.Gross * (p.SaleTax + p.ListingTax) / 100 + p.Transport;
+            foreach (var m in p.Materials)
+            {
+                m.GrossNeed = m.Unit * Required(p, m); m.Return = m.Returnable ? m.GrossNeed * p.ReturnRate / 100 : 0; m.EstimatedCost = m.GrossNeed - m.Return;
+                m.Freshness = "—"; try { if (m.Observed != null) m.Freshness = Math.Max(0, (int)(now - AodpDate(m.Observed)).TotalMinutes) + " min"; } catch { }
+                m.Price = m.Unit == null ? "inconnu" : Fresh(m.Unit, m.Observed, null, now) ? "AODP" : "prix ancien";
+            }
             if (totals.Materials.HasValue && p.CostsConfirmed
                 && Fresh(p.Sale, p.SaleObserved, p.SaleMarkets, now))
                 totals.Profit = totals.Gross - totals.Materials - totals.Workshop - totals.Fees;

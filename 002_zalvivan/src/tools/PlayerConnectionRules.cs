@@ -70,5 +70,24 @@ namespace ZalviVan {
         }
         public static bool Active(PlayerCall row) { return row != null && row.status == "Ouvert"; }
         public static bool History(PlayerCall row) { return row != null && (row.status == "Terminée" || row.status == "Annulée"); }
+        // Réponse de /api/manager/my-calls : même compte, récente, trente calls par page, liens Discord seulement, limites des messages Discord.
+        public static void Calls(PlayerCalls reply, string actor, string view) {
+            if (reply == null || reply.actor != actor || reply.calls == null || reply.calls.Length > 30 || (view != null && reply.view != view)
+                || (reply.next_offset.HasValue && (reply.calls.Length < 30 || reply.next_offset < reply.calls.Length || reply.next_offset > 9999)))
+                throw new Exception("Réponse des calls non vérifiable.");
+            Clock(reply.checked_at);
+            foreach (PlayerCall c in reply.calls) {
+                if (c == null || !GuildPermissionRules.Id(c.guild_id) || string.IsNullOrEmpty(c.id) || c.id.Length > 64 || !Jump(c.url) || (c.image != null && !Image(c.image))
+                    || !Text(c.title, 256) || !Text(c.guild, 200) || !Text(c.channel, 200) || !Text(c.start, 64) || !Text(c.status, 40) || !Text(c.reason, 1024) || !Text(c.text, 4000))
+                    throw new Exception("Call non vérifiable.");
+                CallMessage m = c.message;
+                if (m == null) continue;
+                if (m.embeds == null || m.embeds.Length > 10 || !Text(m.author, 200) || !Text(m.raw_content, 2000) || !Text(m.content, 2000)) throw new Exception("Message de call non vérifiable.");
+                foreach (CallEmbed e in m.embeds)
+                    if (e == null || e.fields == null || e.fields.Length > 25 || !Text(e.title, 256) || !Text(e.description, 4096) || !Text(e.footer, 2048)
+                        || e.fields.Any(f => f == null || !Text(f.name, 256) || !Text(f.value, 1024) || !Text(f.display_value, 1024)))
+                        throw new Exception("Message de call non vérifiable.");
+            }
+        }
     }
 }

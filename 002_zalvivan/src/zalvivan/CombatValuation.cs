@@ -12,6 +12,7 @@ namespace ZalviVan {
 public sealed class ValuationSettings {
     public int Version = 1;
     public string Method = "average", City = "Martlock";
+    public string SavedUtc;
     [ScriptIgnore] public string Location { get { return Method == "average" ? CommonValuation.AverageLocation : City; } }
     [ScriptIgnore] public string QueryLocations { get { return Method == "average" ? string.Join(",", CommonValuation.Cities) : City; } }
     [ScriptIgnore] public string Description { get { return Method == "average" ? "Moyenne des 6 villes" : City; } }

@@ -105,11 +105,11 @@ namespace ZalviVan
       try
       {
         var p = SelectedPreparation;
-        using (var e = new Editor("Stock total partagé — ne compte pas tes récoltes affectées deux fois", p.Materials.Select(m => m.Name).ToArray(), p.Materials.Select(m => m.Available.ToString()).ToArray(), null, false))
+        using (var e = new Editor("Stock total partagé — ne compte pas tes récoltes affectées deux fois", p.Materials.Select(m => m.Name).ToArray(), p.Materials.Select(m => { var b = ProductionRules.Balance(production, p.Region, m.Item); return (b == null ? 0 : b.Quantity).ToString(); }).ToArray(), null, false))
         {
           if (e.ShowDialog(this) != DialogResult.OK) return;
           var values = e.Values().Select(Whole).ToArray();
-          ChangeProduction(b => { var x = b.Plans.First(y => y.Id == p.Id); for (int i = 0; i < values.Length; i++) x.Materials[i].Available = values[i]; });
+          ChangeProduction(b => ProductionRules.SetStock(b, p.Id, values));
         }
       }
       catch (Exception e) { MessageBox.Show(this, e.Message, "Stock partagé"); }
@@ -155,7 +155,7 @@ namespace ZalviVan
         if (form.ShowDialog(this) != DialogResult.OK) return;
         var selected = snapshots[selector.SelectedIndex];
         var values = selected.State.Totals.Where(x => x.Kind == "harvest").GroupBy(x => ActivityItems.Unique(x.ItemIndex)).Where(g => g.Key != null).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
-        ChangeProduction(b => { var rules = b.Plans.First(p => p.Id == SelectedPreparation.Id).SourceRules; rules.Clear(); rules.Add(new ProductionSourceRule { ActivityId = selected.Id, Target = "exact", CoveredAt = DateTime.UtcNow.ToString("u"), Harvests = values }); });
+        string plan = SelectedPreparation.Id; ChangeProduction(b => ProductionRules.AssignHarvest(b, plan, selected.Id, values));
         }
       }
       catch (Exception e) { MessageBox.Show(this, e.Message, "Récoltes partagées"); }

@@ -49,7 +49,7 @@ namespace ZalviVan
 				selector.Padding = Padding.Empty;
 				choice.AccessibleName = "Ma guilde";
 				selector.Controls.Add(choice);
-				owner.Add(selector, "Ajouter ma guilde", () => owner.NewRegisterWithRights(NewAccount));
+				owner.Add(selector, "Ajouter ma guilde", () => owner.AddTypedRegisterGuild(NewAccount));
 				addGuildButton = (ManagerButton)selector.Controls[selector.Controls.Count - 1];
 				owner.Add(selector, "Vérifier mes droits", owner.CheckRegisterAccess);
 				root.Controls.Add(selector, 0, 0);

@@ -115,7 +115,7 @@ namespace ZalviVan {
         HubButton(panel, playerSession == null ? "Connecter Discord"
           : "Reconnecter Discord", () => { reconnect = true; form.DialogResult = DialogResult.OK; });
         HubButton(panel, "Vérifier le bot", () => { verify = true; form.DialogResult = DialogResult.OK; });
-        HubButton(panel, "Régler mes rappels", OpenReminderSettings);
+        HubButton(panel, "Régler mes rappels", EditCallReminders);
         HubButton(panel, "Fermer", () => form.Close());
         ManagerStyle.Apply(form);
         form.ShowDialog(this);

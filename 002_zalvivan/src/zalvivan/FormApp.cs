@@ -111,7 +111,7 @@ public partial class FormApp : Form
     var management=new ContextMenuStrip { BackColor=Theme.Panel, ForeColor=Theme.Text,
       ShowImageMargin=false };
     management.Items.Add("Ajouter un coffre",null,delegate{
-      Run(delegate{NewRegisterWithRights(NewChestWithDiscord);});});
+      Run(delegate{AddTypedRegisterGuild(NewChestWithDiscord);});});
     management.Items.Add("Renommer le coffre",null,delegate{
       Run(delegate{WithRegisterRights(ChestRegisterScope,RenameChest,false,true);});});
     manage.Click += delegate(object o, EventArgs e) {
@@ -137,7 +137,7 @@ public partial class FormApp : Form
     var menu = new ContextMenuStrip { BackColor = Theme.Panel, ForeColor = Theme.Text, ShowImageMargin=false };
     menu.Items.Add("Importer un registre",null,delegate{ Run(delegate{WithRegisterRights(ChestRegisterScope,ImportChestFile,false,true); }); });
     menu.Items.Add("Stock initial",null,delegate{ Run(delegate{WithRegisterRights(ChestRegisterScope,SetChestBaseline,false,true); }); });
-    menu.Items.Add("Lire une capture",null,delegate{ Run(delegate{WithRegisterRights(ChestRegisterScope,ReadVisualFile,false,true); }); });
+    menu.Items.Add("Lire une capture",null,delegate{ Run(delegate{WithRegisterRights(ChestRegisterScope,ImportChestCapture,false,true); }); });
     captureToggle=new ManagerButton{Text="Lecture visuelle de secours",Enabled=false};
     var visualItem=menu.Items.Add(captureToggle.Text,null,delegate{ Run(delegate{WithRegisterRights(ChestRegisterScope,ToggleVisualReader,false,true); }); });
     menu.Opening+=delegate(object o,System.ComponentModel.CancelEventArgs e) {

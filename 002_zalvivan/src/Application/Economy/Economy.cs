@@ -169,7 +169,7 @@ namespace ZalviVan {
             string transition=gameWatch.Observe(sample);
             if(transition=="opened"){ marketAutoAttempted=false; automaticRecordingAttempted=false; automaticRecordingNotice=""; }
             if(!automaticRecordingConfigured && sample.Known && sample.Present && gameWatch.Present && !gameWatch.Unknown && !marketAutoAttempted){ marketAutoAttempted=true;
-                try{ StartMarket(); } catch(Exception ex){ recordingProblems="Marché automatique : "+ex.Message; } }
+                try{ if(AutomaticMarketStartForTest!=null) AutomaticMarketStartForTest(); else StartMarket(); } catch(Exception ex){ recordingProblems="Marché automatique : "+ex.Message; } }
             TryAutomaticRecordings(sample);
             TryResumeTracking(sample);
             if(transition=="opened") gameNotice="";

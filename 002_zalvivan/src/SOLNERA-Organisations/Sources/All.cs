@@ -23,7 +23,7 @@ namespace ZalviVan
             try {
                 RecordingOptions options = new RecordingOptions{Player=D.Recording.Player,Server=D.Recording.Server,Party=combatAutoParty.Checked?"":D.Recording.Party};
                 ValidateRecordingChoice(options);
-                StartEveryRecording(options,false,null,true,true,true,true);
+                if (AutomaticAllStartForTest != null) AutomaticAllStartForTest(options); else StartEveryRecording(options,false,null,true,true,true,true);
                 automaticRecordingNotice = recordingProblems.Length == 0 ? "Relevés démarrés automatiquement." : "Auto partiel : utilise les options pour vérifier les lecteurs.";
             } catch(Exception ex) { automaticRecordingNotice = "Auto à vérifier : " + ex.Message + " Utilise Commencer ma session."; }
             finally { automaticRecordingStarting = false; }
@@ -56,7 +56,7 @@ namespace ZalviVan
             layout.Controls.Add(actions,0,1);
             ManagerTabs files=new ManagerTabs{Dock=DockStyle.Fill}; TabPage localPage=Page(files,"Sur ce PC · 7 copies conservées"),cloudPage=Page(files,"Mon VPS privé · 3 copies conservées"); localPage.Controls.Add(backupLocalList);cloudPage.Controls.Add(backupCloudList);layout.Controls.Add(files,0,2);
             backupLocalList.BackColor=backupCloudList.BackColor=Theme.Panel;backupLocalList.ForeColor=backupCloudList.ForeColor=Theme.Text;
-            backupLocalList.DoubleClick+=async delegate { if(backupLocalList.SelectedItem is LocalBackupRow r) await PreviewRestore(File.ReadAllBytes(r.Path)); }; backupCloudList.DoubleClick+=async delegate { var r=backupCloudList.SelectedItem as CloudBackupRecord; if(r!=null) await PreviewRestore(await Cloud.RestoreBackup(r.BackupId)); };
+            backupLocalList.DoubleClick+=async delegate { if(backupLocalList.SelectedItem is LocalBackupRow r) await PreviewRestore(File.ReadAllBytes(r.Path)); }; backupCloudList.DoubleClick+=async delegate { await RestoreCloudBackup(); };
             FlowLayoutPanel bottom=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true};HubButton(bottom,"Restaurer la copie sélectionnée",async delegate { if(files.SelectedIndex==0) { if(backupLocalList.SelectedItem is LocalBackupRow r) await PreviewRestore(File.ReadAllBytes(r.Path)); } else await RestoreCloudBackup(); });
             HubButton(bottom,"Supprimer une copie du VPS",delegate { DeleteCloudBackup(); });
             backupState=Theme.Label("Double-clique une copie pour la vérifier avant restauration. Le journal économique est inclus sur ce PC, exclu des copies VPS. Les profils de connexion et les caches de prix ne sont pas copiés.",9f,Theme.Muted);backupState.Width=850;backupState.Height=38;bottom.Controls.Add(backupState);layout.Controls.Add(bottom,0,3);
@@ -80,16 +80,6 @@ namespace ZalviVan
             return bytes;
         }
 
-        async Task<byte[]> CreateBackup(bool explain,bool cloudOnly) {
-            BackupPlan plan; lock(backupGate) { plan=backupPlan; if(!cloudOnly) { backupStatus="queued"; backupQueued=true; } }
-            if(cloudOnly) await EnsureCloudSnapshot(plan);
-            else {
-                await backupWorker;
-                lock(backupGate) if(backupPlan.Id!=plan.Id) throw new OperationCanceledException("Copie remplacée par une version plus récente.");
-            }
-            if(plan.Compressed==null) throw new Exception("Copie incomplète.");
-            return CompleteBackup.Pack(plan.Files,plan.Excluded);
-        }
         async void awaitBackupTick() {
             BackupPlan plan=null;lock(backupGate) { if(!backupQueued) { backupWorker=Task.CompletedTask;return; } backupQueued=false;backupStatus="writing";plan=backupPlan; }
             Exception failure=null;
@@ -97,46 +87,19 @@ namespace ZalviVan
             if(failure!=null) Ui("Sauvegarde locale interrompue : "+failure.Message);
         }
 
-        async Task ApplyBackupChoices() {
-            awaitBackupTick();
-            if(backupLocalEnabled.Checked && !backupPreferences.Local) { BackupPlan plan;lock(backupGate) plan=backupPlan;await EnsureLocalSnapshot(plan);if(!File.Exists(Path.Combine(BackupRoot,plan.Id+".tbwbackup"))) throw new Exception("Sauvegarde locale non écrite.");}
-            if(backupCloudEnabled.Checked && !backupPreferences.Cloud) await EnsureCloudSnapshot(null);
-            backupPreferences.Local=backupLocalEnabled.Checked;backupPreferences.Cloud=backupCloudEnabled.Checked;SaveBackupPreferences();
-            if(backupPreferences.Cloud) need=true;RefreshLocalBackups();
-        }
 
         async Task ExportCompleteBackup() {
-            try { FlushForBackup(); byte[] bytes=CompleteBackup.Pack(CompleteBackup.Collect(Path.GetDirectoryName(store.PathName),CompleteBackup.Names),0);if(bytes.Length>20000000) throw new Exception("Export trop volumineux.");using(SaveFileDialog d=new SaveFileDialog{Title="Exporter une sauvegarde",Filter="Sauvegarde SOLNERA|*.tbwbackup",FileName="SOLNERA-export-"+DateTime.Now.ToString("yyyyMMdd-HHmm"),AddExtension=true}) { if(d.ShowDialog(this)!=DialogResult.OK) return; await Cloud.SaveLocalFile(d.FileName,bytes,true); } Ui("Export créé. Il n’a pas été envoyé au VPS ; conserve-le précieusement."); }
+            try { FlushForBackup(); byte[] bytes=CompleteBackup.Pack(CompleteBackup.Collect(Path.GetDirectoryName(store.PathName),CompleteBackup.Names),0);if(bytes.Length>20000000) throw new Exception("Export trop volumineux.");using(SaveFileDialog d=new SaveFileDialog{Title="Exporter une sauvegarde",Filter="Sauvegarde SOLNERA|*.tbwbackup",FileName="SOLNERA-export-"+DateTime.Now.ToString("yyyyMMdd-HHmm"),AddExtension=true}) { if(d.ShowDialog(this)!=DialogResult.OK) return; CompleteBackup.WriteAtomic(d.FileName,bytes); } Ui("Export créé. Il n’a pas été envoyé au VPS ; conserve-le précieusement."); }
             catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
         }
 
         async Task RestoreBackupFile() {
-            try { using(OpenFileDialog d=new OpenFileDialog{Title="Restaurer une sauvegarde SOLNERA",Filter="Sauvegarde SOLNERA|*.tbwbackup"}) { if(d.ShowDialog(this)!=DialogResult.OK) return; byte[] bytes=await Cloud.LocalFile(d.FileName);await PreviewRestore(bytes); } } catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
+            try { await ChooseBackupRestore(); } catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
         }
 
-        async Task PreviewRestore(byte[] bytes) {
-            try { Dictionary<string,string> files=CompleteBackup.Open(bytes);if(!files.ContainsKey("book.json")) throw new Exception("Sauvegarde illisible."); Data archived=GuildPermissionRules.ApplyGrants(Model.Json().Deserialize<Data>(Encoding.UTF8.GetString(CompleteBackup.Decode(files["book.json"]))),GuildPermissionRules.Effective(files.TryGetValue("permissions.json",out string current)?Encoding.UTF8.GetString(CompleteBackup.Decode(current)):null,D));
-                int total=0,revealers=0;foreach(GroupBuy g in archived.GroupBuys) { total+=g.Revelations.Values.Sum(x=>x.Length); if(g.RevealKey.Length>0) revealers+=g.Participants.Concat(g.Reserves).Count(x=>x.Address.Length==0); }
-                DialogResult choice=MessageBox.Show("Archive du "+archived.GetParticipantDate().ToString("g")+Environment.NewLine+archived.GuildDeals.Count+" regroupements • "+archived.GameCharacters.Count+" personnages • "+total+" adresses liées."+(archived.GameCharacters.Count==0?Environment.NewLine+"Personnages absents : relis les noms après restauration.":"")+(revealers>0?Environment.NewLine+revealers+" participants chiffrés à relire.":"")+Environment.NewLine+"Œufs économiques inclus si absents sur ce PC. Préparations remplacées seulement si absentes sur ce PC.", "Restaurer "+archived.CompanyName+" ?",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning);
-                if(choice!=DialogResult.OK) return;var progress=new Progress<string>(Ui);
-                if(await Cloud.RestoreOnlyMissing(bytes,progress)) { Ui("Restauration terminée. Redémarrage…");Close();Process.Start(Application.ExecutablePath); } else { await Cloud.Restore(bytes,progress);Ui("Actualisation prudente en cours…");store=new Store();session.Items.Clear();foreach(string day in store.Data.Sessions.Keys.Where(x=>x.Length==10).OrderByDescending(x=>x))session.Items.Add(day);gameWatch.Reconnect();ReloadFilters();ReloadPlay();LoadPlan();LoadCharacterCodeOptions();Render();Ui("Restauration reçue sans écraser votre client ouvert."); }
-            } catch(OperationCanceledException) { } catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
-        }
 
-        async Task RefreshCloudBackups() {
-            try { IReadOnlyList<CloudBackupRecord> records=await Cloud.Backups();backupCloudList.Items.Clear();foreach(CloudBackupRecord r in records)backupCloudList.Items.Add(r);Ui("Copies VPS actualisées."); } catch(Exception ex) { Ui("Copies VPS : "+ex.Message); }
-        }
 
-        async Task RestoreCloudBackup() {
-            CloudBackupRecord selected=backupCloudList.SelectedItem as CloudBackupRecord; if(selected==null) selected=Cloud.Backups().Result.FirstOrDefault();
-            if(selected==null) return; try { await Cloud.EnsureCurrentBackup();await PreviewRestore(await Cloud.RestoreBackup(selected.BackupId)); } catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
-        }
 
-        async Task DeleteCloudBackup() {
-            CloudBackupRecord selected=backupCloudList.SelectedItem as CloudBackupRecord; if(selected==null) return;
-            if(MessageBox.Show("Supprimer la copie VPS du "+selected.CreatedAt.ToLocalTime().ToString("g")+" ?","Confirmer",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning)!=DialogResult.OK) return;
-            try { await Cloud.Authenticated("DELETE","backups/"+selected.BackupId,null);await RefreshCloudBackups(); } catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
-        }
 
         static Form HubDialog(string title,int height) { return new Form{Text=title,Width=760,Height=height,MinimumSize=new Size(640,480),StartPosition=FormStartPosition.CenterParent,BackColor=Theme.Bg,ForeColor=Theme.Text,Font=Theme.Font(10),MinimizeBox=false,MaximizeBox=false}; }
         static FlowLayoutPanel HubBody(Form form) { var body=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(18)};form.Controls.Add(body);return body; }
@@ -144,19 +107,7 @@ namespace ZalviVan
         static ComboBox HubCombo() { return new ManagerComboBox {Width=670,DropDownStyle=ComboBoxStyle.DropDownList};}
         static void HubField(Control body,string title,Control control) { HubNote(body,title,24); Control label=body.Controls[body.Controls.Count-1]; control.Tag=label;control.Margin=new Padding(0,0,0,10);body.Controls.Add(control); }
         static ManagerButton HubButton(Control body,string text,Action action) { var button=new ManagerButton{Text=text,Width=315,Height=38,Margin=new Padding(0,4,8,4)};button.Click+=delegate { action(); };body.Controls.Add(button);return button; }
-        async Task OpenCallParticipation(PlayerCall row) {
-            try {
-                await Cloud.Operations(); Data data=callCatalog!=null&&callView>=0&&callView<callCatalog.Data.CarnetIdentities.Count?callCatalog.Data:D; PlayerCall[] all=GameOperations.PlayerCalls(data,data.Players).ToArray();
-                using(Form form=HubDialog("Participation · "+row.Player,520)) {
-                    ComboBox @event=HubCombo(),mode=HubCombo();TextBox missing=new TextBox{Width=670};PlainHints.Cue(missing,"Date, information ou confirmation manquante");Label state=Theme.Label("",9,Theme.Muted);ManagerButton save=new ManagerButton{Text="Enregistrer la participation"},returning=new ManagerButton{Text="Retourner sur les participations"}; foreach(ParticipationMode m in Enum.GetValues(typeof(ParticipationMode))) mode.Items.Add(new ParticipationModeItem{Value=m,Label=ParticipationModes.Label(m)}); @event.Items.AddRange(all.Where(x=>FriendlySort(x.Event,row.Event)<=0).Take(100).ToArray()); @event.SelectedIndex=0; string awaitedId="",awaitedRevision="";Action load=delegate { if(@event.SelectedItem is PlayerCall selected && selected.Reference!=awaitedId) { ParticipationMode savedMode;string savedMissing;bool savedAlt; if(participationDrafts.TryGetValue(activeParticipationToken+"\n"+selected.Reference,out savedMode) && participationMissingDrafts.TryGetValue(activeParticipationToken+"\n"+selected.Reference,out savedMissing)) { mode.SelectedItem=mode.Items.OfType<ParticipationModeItem>().First(x=>x.Value==savedMode);missing.Text=savedMissing;save.Enabled=true;state.Text="Message reçu toujours affiché. Un brouillon local est repris pour cette épreuve.";} else { mode.SelectedItem=mode.Items.OfType<ParticipationModeItem>().First(x=>x.Value==selected.Mode);missing.Text=selected.MissingInfo;ParticipationProof proof=AcquireParticipationProof(selected,out savedAlt,out _);save.Enabled=proof.CanIndex && savedAlt==selected.IsAlt;state.Text="Message reçu toujours affiché. "+(save.Enabled?"Les identifiants internes sont prêts.":ReadiProtocol.Value(proof.State,proof.String)+" Actualise avant d’enregistrer.");if(!save.Enabled) return;} awaitedId=selected.Reference;awaitedRevision=selected.Revision; } }; missing.TextChanged+=delegate { if(@event.SelectedItem is PlayerCall selected && selected.Reference==awaitedId) participationMissingDrafts[activeParticipationToken+"\n"+selected.Reference]=missing.Text; }; mode.SelectedIndexChanged+=delegate { if(@event.SelectedItem is PlayerCall selected && selected.Reference==awaitedId) participationDrafts[activeParticipationToken+"\n"+selected.Reference]=((ParticipationModeItem)mode.SelectedItem).Value; }; @event.SelectedIndexChanged+=delegate { if(@event.SelectedItem is PlayerCall selected && selected.Reference==awaitedId) participationDrafts[activeParticipationToken+"\n"+selected.Reference]=((ParticipationModeItem)mode.SelectedItem).Value; load(); }; returning.Click+=delegate { form.Close(); if(ReferenceEquals(view,plates)) Navigate(5); else Render(); };
-                    save.Click+=async delegate { try { if(@event.SelectedItem is PlayerCall target && target.Reference!=awaitedId) throw new Exception("Reclique d’abord l’épreuve sélectionnée pour recharger sa signature."); PlayerCall target2=@event.SelectedItem is PlayerCall item?item:throw new Exception("Choisis une épreuve valide."); if(target2.Revision!=awaitedRevision) throw new Exception("Cette épreuve a changé depuis l’ouverture. Actualise avant d’enregistrer."); PlayerCallSignature signature=await Cloud.PlayerCallSignature(target2.Event.Id); if(!PlayerCallMatching.SameSubject(signature,target2)) throw new Exception("Cette épreuve a changé depuis l’ouverture. Actualise avant d’enregistrer."); ParticipationMode? expected=GameOperations.PlayerParticipationModes(signature).FirstOrDefault(x=>x.Mode==((ParticipationModeItem)mode.SelectedItem).Value)?.Mode;if(expected==null)throw new Exception("Ce mode ne correspond plus aux choix protégés ; actualise l’épreuve."); LocalAccount answer=await Cloud.Account();ProtectedParticipation result=await Cloud.Participation(new ParticipationUpdate{EventId=target2.Event.Id,Mode=expected.Value,MissingInfo=missing.Text});ApplyCloudOperations(result.Operations,answer);participationDrafts.Remove(activeParticipationToken+"\n"+target2.Reference);participationMissingDrafts.Remove(activeParticipationToken+"\n"+target2.Reference);Ui(result.Message);form.Close();if(callView<0 && ReferenceEquals(view,plates)) Navigate(5);else Render(); } catch(Exception ex) { if(IsSessionError(ex)) { form.Close();HandlePlayerCallSessionError(ex);return; }MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); } };
-                    var body=HubBody(form);HubField(body,"Épreuve liée au message résolu",@event);HubField(body,"Mode non secret choisi sur le site",mode);HubField(body,"Confirmation sensible manquante",missing);body.Controls.Add(save);body.Controls.Add(returning);body.Controls.Add(state);form.ShowDialog(this);
-                }
-            } catch(Exception ex) {
-                Ui(ex.Message);
-            }
-        }
-        internal void EnableCentralBrowser() { Shown+=async delegate { try { await centralBrowser.StartAsync(); } catch(Exception ex) { centralBrowser.BrowserMessage("Navigateur central indisponible : "+ex.Message,"Réinstalle le Runtime WebView2 Evergreen, puis rouvre Central. Live, partie et annexes restent utilisables : "+ex.GetType().FullName); } }; }
+        internal void EnableCentralBrowser() { Shown+=async delegate { try { await centralBrowser.StartAsync(); } catch(Exception ex) { centralBrowser.BrowserMessage("Navigateur central indisponible : "+ex.Message,"Réinstalle le Runtime WebView2 Evergreen, puis rouvre Central. Live, partie et annexes restent utilisables : "+ex.GetType().FullName); } try { await InitializePlayerConnection(); } catch(Exception ex) { SetPlayerStatus("Connexion impossible: "+ex.Message); } }; }
         void MakeCentralPage()
         {
             Panel centralHost=workspace.AddPage();
@@ -174,7 +125,7 @@ namespace ZalviVan
             foreach(DataGridView grid in new[]{chestPlayers,chestPlayerTotals,chestChestTotals}){grid.ClipboardCopyMode=DataGridViewClipboardCopyMode.Disable;grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.DisplayedCells;}
             chestPlayerSearch.TextChanged+=delegate { RefreshChestSummary(); };
             chestPriceLocation.TextChanged+=delegate { RefreshChestSummary(); };
-            try { if(File.Exists(ChestPricesPath)) { if(new FileInfo(ChestPricesPath).Length>4000000) throw new Exception();chestPriceBook=Model.Json().Deserialize<ChestPriceBook>(File.ReadAllText(ChestPricesPath)); ChestPrices.Validate(chestPriceBook); } } catch { chestPricesBlocked=true;chestPriceBook=new ChestPriceBook(); }
+            try { if(File.Exists(ChestPricesPath)) { if(new FileInfo(ChestPricesPath).Length>4000000) throw new Exception();chestPriceBook=Model.Json().Deserialize<ChestPriceBook>(File.ReadAllText(ChestPricesPath)); ChestPrices.Validate(chestPriceBook); } } catch { chestPricesBlocked=true;chestPriceBook=new ChestPriceBook(); }ChestPrices.Book=chestPriceBook;ChestPrices.Persist=SaveChestPrices;
         }
         List<GuildChest> SummaryChests() {
             GuildChest selected=SelectedChest();

@@ -124,17 +124,10 @@ namespace ZalviVan {
             return item;
         }
 
-    class CallOptions {
-        public string phase { get; set; }
-        public List<CallProfile> profiles { get; set; }
-        public List<CallChoice> choices { get; set; }
-        public List<CallWeapon> weapons { get; set; }
-        public bool ready { get; set; }
-        public bool waiting { get; set; }
-    }
-    void CallDialog() {
-        var options = callRequest.Call<CallOptions>("/api/webview/call/options", new { });
-        if (options.phase == "working") throw new Exception("Une action d’appel est déjà en cours.");
+    async Task CallDialog(PlayerCall row) {
+        var options = await HubGet<CallOptions>("/api/manager/hub?kind=call&guild_id=" + row.guild_id + "&id=" + row.id);
+        HubRules.Options(options, playerSession.actor);
+        if (hubActionBusy) throw new Exception("Une action d’appel est déjà en cours.");
         string action = null; object payload = null;
         using (var form = new Form()) {
             form.Text = "Choisir mon personnage";
@@ -198,7 +191,7 @@ namespace ZalviVan {
             Action Leave = delegate { action = "leave"; payload = new { }; form.DialogResult = DialogResult.OK; };
             Action Wait = delegate { action = "wait"; payload = new { value = !options.waiting }; form.DialogResult = DialogResult.OK; };
             Action Cancel = delegate { form.Close(); };
-            role.Items.AddRange(options.profiles.Select(x => x.role ?? "").Distinct().OrderBy(x => x).Cast<object>().ToArray());
+            role.Items.AddRange(options.roles.Distinct().OrderBy(x => x).Cast<object>().ToArray());
             branch.Items.AddRange(options.profiles.Select(x => x.branch).Distinct().OrderBy(x => x).Cast<object>().ToArray());
             if (branch.Items.Count > 0) branch.SelectedIndex = 0;
             if (role.Items.Count > 0) role.SelectedIndex = 0;
@@ -214,7 +207,7 @@ namespace ZalviVan {
             close.Click += delegate { Cancel(); };
             form.ClientSize = new Size(596, 440);
             form.ShowDialog(this);
-            if (action != null) callRequest.Call<StatusReply>("/api/webview/call/" + action, payload);
+            if (action != null) await HubAction(row.guild_id, "call", row.id, options.revision, action, payload);
         }
     }
     }

@@ -36,11 +36,7 @@ namespace ZalviVan
                 var note = new ManagerTextBox { Text = row.Note, MaxLength = 1000 }; var confirmed = new CheckBox { Text = "Je confirme cette opération", Checked = row.Confirmed, ForeColor = Theme.Text };
                 add("Personnage", player); add("Serveur", server); add("Opération", kind); add("Date réelle (heure locale)", date); add("Objet · identifiant Albion", item); add("Quantité", qty); add("Prix unitaire · silver", unit); add("Brut · hors frais", gross); add("Taxes et frais de l’opération", taxes); add("Coût d’achat des objets vendus", acquisition); add("Note", note); add("Validation", confirmed);
                 var buttons = Flow(); var ok = new ManagerButton { Text = "Enregistrer", Width = 170 }; var cancel = new ManagerButton { Text = "Annuler", Width = 140, DialogResult = DialogResult.Cancel }; buttons.Controls.Add(ok); buttons.Controls.Add(cancel); root.Controls.Add(buttons, 0, 2); d.CancelButton = cancel;
-                ok.Click += delegate {
-                    EconomicTransaction saved = EconomicManualEdit.Create(row, player.Text, server.Text, EconomicJournal.Kinds[Math.Max(0, kind.SelectedIndex)], date.Value.ToUniversalTime().ToString("o"), item.Text, qty.Text, unit.Text, gross.Text, taxes.Text, acquisition.Text, note.Text, confirmed.Checked);
-                    List<EconomicTransaction> all = EconomicStore().Rows; if (old == null) all.Add(saved); else { int at = all.FindIndex(x => x.Id == old.Id); if (at >= 0) all[at] = saved; }
-                    EconomicStore().Replace(EconomicJournal.Deduplicate(all)); d.DialogResult = DialogResult.OK; d.Close();
-                };
+                ok.Click += new gg { dcp = new ge { row = row, old = old, dcn = this }, dco = new gf { dialog = d }, player = player, server = server, kind = kind, date = date, item = item, quantity = qty, unit = unit, gross = gross, taxes = taxes, acquisition = acquisition, note = note, confirmed = confirmed }.dcr;
                 ManagerStyle.Apply(d);
                 if (d.ShowDialog(this) == DialogResult.OK) RefreshEconomicJournal();
             }

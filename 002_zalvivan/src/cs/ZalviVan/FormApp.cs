@@ -14,88 +14,21 @@ using System.Web.Script.Serialization;
 namespace ZalviVan {
   public partial class FormApp : Form {
     async Task<SyncEnvelope> SyncRequest(string key, SyncDocumentMemory pending = null, bool? consent = null) {
-      using (HttpClient client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate }) { Timeout = TimeSpan.FromSeconds(10) }) {
-      using (HttpRequestMessage request = new HttpRequestMessage(pending == null ? HttpMethod.Get : HttpMethod.Put, DistributionBase + "v2/api/sync/" + Uri.EscapeDataString(playerSession.actor) + "/" + Uri.EscapeDataString(key))) {
-        request.Headers.TryAddWithoutValidation("X-SOLNERA-Player-Auth", playerSession.token);
-        if (pending != null) {
-          DateTime created = DateTime.UtcNow, expires = created.AddHours(48);
-          string operationId = System.Guid.NewGuid().ToString("N");
-          request.Headers.Add("X-SOLNERA-Sync-Operation", operationId);
-          if (consent.HasValue) request.Headers.Add("X-SOLNERA-Sync-Consent", consent.Value ? "yes" : "no");
-          object envelope = new {
-            schema = 1, application = "ZalviVan", kind = "sync-document", id = operationId,
-            uploader = new { app = SolneraTransportKeys.AppManifest, surface = DataSurface }, created_at_utc = created.ToString("o"), expires_at_utc = expires.ToString("o"),
-            blocks = string.IsNullOrEmpty(playerSession.signedLogin) ? new object[0] : new object[] { new { type = "signed-login-event", version = 1, event_encoding = "base64", @event = playerSession.signedLogin } },
-            payload = new { format = "zalvivan/" + key + "/v2", encoding = "utf-8", body = pending.Body }
-          };
-          string json = new JavaScriptSerializer().Serialize(envelope);
-          if (json.Length <= 256 * 1024 || key != "interface") request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-          else using (MemoryStream raw = new MemoryStream(Encoding.UTF8.GetBytes(json))) using (MemoryStream zipped = new MemoryStream()) {
-            using (GZipStream gzip = new GZipStream(zipped, CompressionMode.Compress, true)) raw.CopyTo(gzip);
-            byte[] packed = zipped.ToArray();
-            request.Content = new ByteArrayContent(packed);
-            request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            request.Content.Headers.ContentEncoding.Add("gzip");
-          }
-        }
-        using (HttpResponseMessage response = await client.SendAsync(request))
-        using (Stream stream = await response.Content.ReadAsStreamAsync()) {
-          if (pending == null && (int)response.StatusCode >= 500) throw new Exception("Dernière version importante indisponible (" + (int)response.StatusCode + "). Connexion Discord conservée ; aucune donnée locale changée.");
-          using (Stream body = String.Equals(response.Content.Headers.ContentEncoding.FirstOrDefault(), "gzip", StringComparison.OrdinalIgnoreCase) ? (Stream)new GZipStream(stream, CompressionMode.Decompress) : stream)
-            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<SyncEnvelope>(SolneraTransport.Read(body, 512 * 1024 + 262208));
-        }
-      } }
-    }
-    async Task SynchronizeDevice(bool manual) {
-      if (playerSession == null) {
-        if (manual) syncMessage = "Connecte d’abord le compte sur Accueil ou Mises à jour.";
-        RenderDeviceSync();
-      } else {
-        if (manual) syncMessage = "Vérification...";
-        RenderDeviceSync();
-        try {
-          List<string> keys = DeviceSyncRules.Keys.ToList(); bool changed = false;
-          foreach (string key in keys) {
-            SyncDocumentMemory current = deviceSync.Documents.FirstOrDefault(item => item.Key == key); string local;
-            try { local = LocalSyncDocument(key); } catch { continue; }
-            if (manual && syncConflicts.ContainsKey(key)) continue;
-            SyncEnvelope remote = await SyncRequest(key, null, null);
-            DeviceSyncRules.ValidateRemote(remote, key, playerSession.actor);
-            bool pendingSame = current != null && current.PendingId != null && remote.exists && remote.operation_id == current.PendingId && remote.revision <= current.Revision;
-            bool remoteHasIt = remote.exists && remote.revision == current.BaseRevision && remote.hash == current.BaseHash;
-            bool localAlreadyMatches = remote.exists && remote.revision > current.BaseRevision && remote.hash == DeviceSyncRules.Hash(local);
-            if (remoteHasIt || localAlreadyMatches) {
-              int revision = DeviceSyncRules.ReconcileBase(current, remote, local); changed = true;
-              if (remote.exists && remote.validated && remote.body != local) {
-                ApplySyncDocument(key, remote.body);
-                Model.AtomicWrite(Path.Combine(DataRoot, "sync-before", System.DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + System.Guid.NewGuid().ToString("N") + "-" + key + ".json"), local);
-                syncMessage = "Dernière version reçue avec sauvegarde locale."; manual = true;
-              }
-              if (!remote.exists || current.BaseRevision != revision || pendingSame) {
-                SyncEnvelope posted = await SyncRequest(key, new SyncDocumentMemory { BaseRevision = revision, BaseHash = DeviceSyncRules.Hash(local), Body = local });
-                if (key != "interface" || posted.schema >= 2) DeviceSyncRules.ValidateRemote(posted, key, playerSession.actor);
-                DeviceSyncRules.CommitBase(current, revision, local); changed = true;
-              }
-            } else if (pendingSame && remote.exists) {
-              int revision = DeviceSyncRules.ReconcileBase(current, remote, local); changed = true;
-              if (remote.body == local) continue;
-              syncConflicts[key] = new SyncRow { key = key, @base = current.BaseRevision, exists = true, revision = remote.revision, hash = remote.hash, device = remote.uploader, updated = remote.timestamp, body = remote.body };
-              syncMessage = "Une autre version existe. Choisis le PC avec lequel repartir."; manual = true;
-            } else if (manual || current.PendingId != null) {
-              bool consent = manual ? Confirm("Envoyer cet appareil sur son compte ?", "Envoyer seulement ce que tu vois ici. Un compte catalogué et un compte différent reçoivent la décision exacte que tu choisis.") : current.SyncWithoutPrompt;
-              SyncEnvelope accepted = null;
-              if (consent) {
-                accepted = await SyncRequest(key, new SyncDocumentMemory { BaseRevision = current.BaseRevision, BaseHash = DeviceSyncRules.Hash(local), Body = local }, consent);
-                if (key != "interface" || accepted.schema >= 2) DeviceSyncRules.ValidateRemote(accepted, key, playerSession.actor);
-              }
-              DeviceSyncRules.CommitDecision(current, DeviceSyncRules.Hash(local), consent, accepted); changed = true;
-              if (manual) syncMessage = consent ? "Appareil envoyé." : "Envoi refusé. Comparaison impossible ; aucune écriture.";
-            }
-          }
-          if (changed) store.Save(deviceSync);
-        } catch (Exception ex) { syncMessage = "Déconnecté ou indisponible. La version locale reste intacte et l’envoi pourra reprendre. " + ex.Message; }
-        RenderDeviceSync();
+      if (playerSession == null) throw new CompanionRequestError("Connecte ton compte Discord avec Connexions.", 401, 60);
+      string actor = playerSession.actor, cookie = await centralBrowser.RegisterSessionCookie(), csrf = null;
+      if (pending != null || consent.HasValue) {
+        PlayerSession session = await CompanionHttp.Get<PlayerSession>("/api/manager/session", cookie);
+        PlayerConnectionRules.Session(session);
+        if (session.actor != actor) throw new Exception("Le compte Discord a changé.");
+        csrf = session.csrf;
       }
+      SyncEnvelope reply = consent.HasValue ? await SyncTransport.Send("/api/manager/sync-consent", cookie, csrf, new { enabled = consent.Value })
+        : pending != null ? await SyncTransport.Send("/api/manager/sync", cookie, csrf, new { key = key, body = pending.PendingBody, base_revision = pending.BaseRevision, operation_id = pending.PendingId })
+        : await SyncTransport.Send("/api/manager/sync?key=" + key, cookie);
+      if (reply == null) throw new Exception("Réponse de synchronisation vide.");
+      HubRules.Proof(reply.actor, reply.checked_at, actor);
+      if (cookie != await centralBrowser.RegisterSessionCookie()) throw new Exception("Le compte Discord a changé.");
+      return reply;
     }
     void ApplySyncDocument(string key, string text) {
       DeviceSyncRules.Document(key, text);
@@ -165,35 +98,6 @@ namespace ZalviVan {
       table.Controls.Add(buttons, 0, 1);
       table.Controls.Add(syncGrid, 0, 2);
       syncNotice = Theme.Label(syncMessage, 10, Theme.Gold); syncNotice.Dock = DockStyle.Fill; table.Controls.Add(syncNotice, 0, 3);
-    }
-    async Task EnableDeviceSync() {
-      if (playerSession == null) {
-        foreach (TabPage tab in main.TabPages) if (tab.Text == "Accueil") { main.SelectedTab = tab; break; }
-        syncMessage = "Connecte d’abord le compte utilisé pour l’historique ou les mises à jour."; RenderDeviceSync();
-        Alert("Connexion Discord requise", "Connecte le compte depuis Accueil ou Mises à jour, puis reviens ici pour activer la synchronisation de cet appareil.");
-      } else {
-        bool consent = Confirm("Envoyer cet appareil sur son compte ?", "Envoyer seulement ce que tu vois ici. Un compte catalogué et un compte différent reçoivent la décision exacte que tu choisis.");
-        try { deviceSync = await SyncLocal(playerSession.actor, consent); syncMessage = consent ? "Appareil envoyé." : "Envoi refusé. Comparaison impossible ; aucune écriture."; } catch (Exception ex) { syncMessage = ex.Message; }
-        RenderDeviceSync();
-      }
-    }
-    async Task DisableDeviceSync() { if (!Confirm("Désactiver la synchronisation ?", "Les versions envoyées sur le serveur sont effacées, sans modifier ce PC.")) return;
-      try { await SyncRequest("purge"); deviceSync.Enabled = false; SaveDeviceSync(deviceSync); syncConflicts.Clear(); syncMessage = "Synchronisation désactivée pour cet appareil. Les données locales restent là."; } catch (Exception ex) { syncMessage = ex.Message; }
-      RenderDeviceSync(); }
-    async Task ResolveSyncConflict(bool useLocal) {
-      if (playerSession == null || syncGrid == null) return; DataGridViewRow row = syncGrid.CurrentRow; if (row == null) { ShowInfo("Sélection", "Sélectionne un élément.", null); return; }
-      string key = syncShown[row.Index]; SyncRow other;
-      if (!syncConflicts.TryGetValue(key, out other)) { ShowInfo("Pas de conflit", "Cet élément reçoit une sauvegarde d’abord.", null); return; }
-      string description = SyncDescription(key, useLocal ? LocalSyncDocument(key) : other.body);
-      Alert(useLocal ? "Écraser la version de l’autre PC ?" : "Exporter ce PC puis recevoir l’autre version ?", useLocal ? "Ce choix enverra cette version exacte au serveur." : "Avant d’écraser ce PC, l’ancienne version lui est envoyée en sauvegarde.");
-      if (useLocal) { SyncEnvelope accepted = await SyncRequest(key, new SyncDocumentMemory { BaseRevision = other.@base, BaseHash = other.hash, Body = LocalSyncDocument(key) }, true); DeviceSyncRules.CommitDecision(deviceSync.Documents.First(item => item.Key == key), DeviceSyncRules.Hash(LocalSyncDocument(key)), true, accepted); syncConflicts.Remove(key); SaveDeviceSync(deviceSync); syncMessage = "Cet appareil est conservé."; }
-      else {
-        if (!Confirm("Écraser cet appareil ?", "Ce PC recevra la version de l’autre, déjà copiée dans Maps/SOLNERA/Companion/sync-before.")) return;
-        SyncDocumentMemory memory = deviceSync.Documents.First(item => item.Key == key); string before = Path.Combine(DataRoot, "sync-before");
-        Directory.CreateDirectory(before); Model.AtomicWrite(Path.Combine(before, System.DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + System.Guid.NewGuid().ToString("N") + "-" + key + ".json"), LocalSyncDocument(key));
-        ApplySyncDocument(key, other.body); DeviceSyncRules.CommitBase(memory, other.revision, other.body); memory.PendingId = null; syncConflicts.Remove(key); SaveDeviceSync(deviceSync); syncMessage = "Version de l’autre PC reçue ; ancienne version sauvegardée.";
-      }
-      RenderDeviceSync();
     }
     EconomicJournalStore EconomicStore() { return new EconomicJournalStore(Path.Combine(Path.GetDirectoryName(store.PathName), "economic-journal-v1.sqlite3")); }
     void MakeEconomicJournalPage(Control page) {

@@ -26,6 +26,8 @@ namespace ZalviVan {
   public void Set(string view,string guild,string id,bool expanded){var key=Key(view,guild,id);
    opened.Remove(key);order.Remove(key);if(!expanded)return;opened.Add(key);order.AddLast(key);
    while(order.Count>300){var oldest=order.First.Value;order.RemoveFirst();opened.Remove(oldest);}}
+  public void Toggle(string view,PlayerCall row){Toggle(view,row.guild_id,row.id);}
+  public void Toggle(string view,string guild,string id){Set(view,guild,id,!IsOpen(view,guild,id));}
   public void Collapse(string view){foreach(var key in opened.Where(x=>x.StartsWith(view+"|",StringComparison.Ordinal)).ToArray()){opened.Remove(key);order.Remove(key);}}
   public void Collapse(string view,string guild){Collapse(view+"|"+guild);}
   public int Count{get{return opened.Count;}}

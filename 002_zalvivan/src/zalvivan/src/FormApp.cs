@@ -66,7 +66,7 @@ namespace ZalviVan
                 finally { form.Dispose(); }
                 string message = action == "reserve" ? "Enregistrer ta part sur la demande Discord ?" : action == "receive" ? "Confirmer que tu as réellement reçu cette quantité ?" : action == "withdraw" ? "Libérer ta quantité restante ? Les réceptions déjà confirmées restent enregistrées." : "Terminer cette demande ? Les parts restantes ne pourront plus être livrées sur cette demande.";
                 if (MessageBox.Show(this, message, "Confirmer la modification", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                await ExecuteHubAction(request.guild_id, "demand", request.id, options.revision, action, payload);
+                await HubAction(request.guild_id, "demand", request.id, options.revision, action, payload);
                 await RefreshNativeDemands();
             }
             catch (Exception error) { MessageBox.Show(this, error.Message, "Demande de guilde"); }
@@ -76,7 +76,7 @@ namespace ZalviVan
         {
             try
             {
-                HubContext context = await HubGet<HubContext>(HubApi.DiscordGuildContextUrl());
+                HubContext context = await HubGet<HubContext>("/api/manager/hub?kind=context");
                 HubRules.Proof(context.actor, context.checked_at, playerSession.actor);
                 if (context.guilds == null || context.guilds.Length == 0) throw new Exception("Aucune guilde Discord partagée avec le bot et un salon exploitable.");
                 DemandData sent = null; string gid = null, channelName = null, guildName = null;
@@ -162,11 +162,11 @@ namespace ZalviVan
                     if (form.ShowDialog(this) != DialogResult.OK) return false;
                 }
                 finally { form.Dispose(); }
-                HubContext recheck = await HubGet<HubContext>(HubApi.DiscordGuildContextUrl());
+                HubContext recheck = await HubGet<HubContext>("/api/manager/hub?kind=context");
                 HubRules.Proof(recheck.actor, recheck.checked_at, playerSession.actor);
                 if (!recheck.guilds.Any(x => x.id == gid && x.channels.Any(y => y.id == destination.id))) throw new Exception("La guilde ou le salon Discord n’est plus disponible. Ouvre la demande à nouveau.");
                 if (MessageBox.Show(this, "Publier cette demande dans " + guildName + " / " + channelName + " ?", "Confirmer la publication", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return false;
-                await ExecuteHubAction(gid, "demand", 0, 0, "create", sent);
+                await HubAction(gid, "demand", null, null, "create", sent);
                 MessageBox.Show(this, "Demande publiée dans " + guildName + " / " + channelName + ". Elle apparaît aussi dans l’onglet Demandes.", "Demande créée");
                 await RefreshNativeDemands(); return true;
             }

@@ -6,17 +6,7 @@ namespace ZalviVan
     public partial class FormApp : Form
     {
         private const int StatisticsSaveSeconds = 5;
-        private readonly System.Collections.Generic.List<ActivityView> activityViews =
-            new System.Collections.Generic.List<ActivityView>();
-        private System.Collections.Generic.List<DorriRel.ActivitySession> activitySessions;
-        private DorriRel.ActivitySession activityCurrent;
-        private CombatReaderClient activityReader;
-        private System.Windows.Forms.Timer activityTimer;
-        private bool activityDirty;
-        private bool activityBlocked;
-        private bool activityChanging;
         private bool activityValuing;
-        private DateTime activitySaved;
         private QuabeVio.AodpProvider economyProvider;
         private QuabeVio.PriceSnapshot economySnapshot;
         private System.Threading.CancellationTokenSource economyCancel;
@@ -83,21 +73,18 @@ namespace ZalviVan
         private bool changingChest;
         private readonly System.Collections.Generic.Dictionary<string, CollapsibleRows> displayPanels =
             new System.Collections.Generic.Dictionary<string, CollapsibleRows>(StringComparer.OrdinalIgnoreCase);
-        private ValuationSettings valuationSettings;
         private bool valuationSettingsBlocked;
         private readonly System.Collections.Generic.List<ManagerButton> valuationButtons =
             new System.Collections.Generic.List<ManagerButton>();
         private Store store;
         private ComboBox session;
         private Label totals;
-        private Label status;
         private DataGridView money;
         private DataGridView combat;
         private DataGridView routes;
         private TextBox build;
         private TextBox notes;
         private bool refreshing;
-        private string selected;
         private bool hubActionBusy;
         private System.DateTime hubLastSync;
         private System.DateTime hubPause;
@@ -106,7 +93,6 @@ namespace ZalviVan
         private ToolTip complianceTips;
         private ManagerButton connectionBadge;
         private System.Windows.Forms.NotifyIcon callTray;
-        private CallReminderPrefs callReminderPrefs;
         private bool remindersBusy;
         private bool reminderBlocked;
         private System.DateTime remindersAfter;
@@ -123,11 +109,9 @@ namespace ZalviVan
         private Label preparationSummary;
         private System.Collections.Generic.List<CraftPreparationPlan> preparationPlans;
         private CraftCatalog preparationCatalog;
-        private bool preparationBlocked;
         private bool preparationBusy;
         private HubDemand preparationDemand;
         private ComboBox dashboardOwner;
-        private ComboBox dashboardPeriod;
         private readonly SummaryCard dashSilver;
         private readonly SummaryCard dashFame;
         private readonly SummaryCard dashDps;
@@ -146,9 +130,6 @@ namespace ZalviVan
         private string dashboardOwnersKey;
         private string journalRowsKey;
         private System.Collections.Generic.List<TeldaRen.JournalEntry> displayedJournal;
-        private TabControl progressTabs;
-        private SummaryCard progressFame;
-        private SummaryCard progressDps;
         private ComboBox demandsGuild;
         private Label demandsState;
         private Panel demandCards;
@@ -255,7 +236,6 @@ namespace ZalviVan
         private ManagerButton historyNext;
         private ManagerButton historyPrevious;
         private int historyOffset;
-        private int historyRequest;
         private bool historyReady;
         private bool historyRefreshing;
         private System.Windows.Forms.Timer historyDebounce;

@@ -1,0 +1,16 @@
+using System;
+using System.Windows.Forms;
+
+namespace ZalviVan {
+  // Date picker whose calendar takes the theme's colours, framed like ManagerTextBox (gold when focused).
+  public class ManagerDatePicker : DateTimePicker {
+    public ManagerDatePicker() {
+      CalendarMonthBackground=Theme.Raised; CalendarForeColor=Theme.Text; CalendarTitleBackColor=Theme.Panel; CalendarTitleForeColor=Theme.Gold; CalendarTrailingForeColor=Theme.Muted;
+      BackColor=Theme.Raised; ForeColor=Theme.Text;
+    }
+    protected override void WndProc(ref Message m) {
+      base.WndProc(ref m);
+      if(m.Msg==15 || m.Msg==7 || m.Msg==8) ManagerChrome.TextBorder(this,Focused);
+    }
+  }
+}
