@@ -1,21 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace ZalviVan
 {
-    // Connexion au serveur de guilde : état des calls après connexion, contexte du hub, file de la sauvegarde automatique.
+    // Connexion au serveur de guilde : état des calls après connexion, contexte du hub.
     public partial class FormApp : Form
     {
         bool playerConnectionReady;
         // Le panneau des calls passe de l’onglet « Calls actifs » à « Historique » : il appartient aux calls actifs quand l’onglet 0 est affiché.
         Control activeCalls { get { return outingTabs != null && outingTabs.SelectedIndex == 0 ? nativeCallsRoot : null; } }
-        readonly object backupGate = new object();
-        BackupPlan backupPlan = new BackupPlan(Guid.NewGuid().ToString("N"), new Dictionary<string, string>(), null, 0);
-        bool backupQueued;
-        string backupStatus = "idle";
-        Task backupWorker = Task.CompletedTask;
 
         // Après chaque vérification de la connexion : les calls suivent le compte connecté et s’actualisent toutes les 30 secondes.
         void ApplyOutingCallsState()

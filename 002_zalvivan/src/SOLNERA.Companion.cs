@@ -17,7 +17,7 @@ using System.Data;
 namespace ZalviVan {
     public partial class FormApp : System.Windows.Forms.Form {
     void ReviewNativePage() {
-      manager.Chest c = RequireChest(); RequireRegisterOperation(c.DiscordGuildId); if (nativePage == null || nativePageTarget != c.Id) throw new Exception("Aucune copie de registre en attente pour ce coffre.");
+      GuildChest c = RequireChest(); RequireRegisterOperation(c.DiscordGuildId); if (nativePage == null || nativePageTarget != c.Id) throw new Exception("Aucune copie de registre en attente pour ce coffre.");
       List<ChestEntry> page = nativePage.ToList(); bool was = nativeEnabled; int stop = recordingStopEpoch; StopNativeReader(false);
       using (Form dialog = new Form { Text="Registre natif — vérifier le coffre : "+c.Name, Width=1080, Height=650, StartPosition=FormStartPosition.CenterParent,BackColor=Theme.Bg,ForeColor=Theme.Text }) {
         var root = new TableLayoutPanel { Dock=DockStyle.Fill, ColumnCount=1, RowCount=3, Padding=new Padding(14) }; root.RowStyles.Add(new RowStyle(SizeType.Absolute,70)); root.RowStyles.Add(new RowStyle(SizeType.Percent,100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute,52)); dialog.Controls.Add(root);
@@ -116,6 +116,7 @@ namespace ZalviVan {
       }catch{CallImageNote(card,"Image indisponible · ouvre le message dans Discord pour la consulter.");card.PreviewFailed=true;}finally{card.PreviewLoading=false;}
     }
     internal async Task InitializePlayerConnection() {
+      EnableHubNotifications();playerConnectionTimer.Tick+=async(_,__)=>await PollCallRemindersAsync();playerConnectionTimer.Start();FormClosed+=(_,__)=>playerConnectionTimer.Dispose();
       await RefreshPlayerConnection(false);
     }
     void SetPlayerStatus(string value) {

@@ -42,7 +42,7 @@ namespace ZalviVan {
    var helpButton=new ManagerButton{Text="Comment faire ?",Width=160,Height=34,Font=Theme.Font(9.5f,FontStyle.Regular)};helpButton.Click+=(o,e)=>ShowPageHelp();heading.Controls.Add(helpButton);
    var diagnosticButton=new ManagerButton{Text="Vérifier",Width=95,Height=34,Font=Theme.Font(9.5f,FontStyle.Regular)};diagnosticButton.Click+=(o,e)=>ShowSupportDiagnostic();heading.Controls.Add(diagnosticButton);
    heading.Resize+=(o,e)=>{GoldLine.Padding=new Padding(0,0,SystemInformation.VerticalScrollBarWidth+8,0);AutoFitColumns();};main.Controls.Add(heading,0,0);
-   var top=Flow();sessionBar=top;session.Width=285;session.DropDownStyle=ComboBoxStyle.DropDownList;session.Margin=new Padding(0,4,12,0);session.SelectedIndexChanged+=(o,e)=>{if(!refreshing){var next=session.SelectedValue as string;Run(()=>{store.CurrentId=next;store.Save("Activité déplacée",Scope.For(Ids.Data(next)));RefreshAll();});}};top.Controls.Add(session);
+   var top=Flow();sessionBar=top;session.Width=285;session.DropDownStyle=ComboBoxStyle.DropDownList;session.Margin=new Padding(0,4,12,0);session.SelectedIndexChanged+=(o,e)=>{if(!refreshing){var next=session.SelectedValue as string;Run(()=>{selected=next;RefreshAll();});}};top.Controls.Add(session);
    Add(top,"Nouvelle sortie",NewSession);
    Add(top,"Terminer la sortie",CloseSession);
    Add(top,"Partager les résultats",ExportReport);
@@ -63,7 +63,7 @@ namespace ZalviVan {
    info.Controls.Add(Theme.Label("Crée une session, puis note tes opérations et prépare ta sortie.\nLe flux net distingue tes recettes, tes dépenses et la valeur estimée du loot.\nLes rapports texte et JSON se partagent manuellement dans Discord.\n\nFais régulièrement une sauvegarde de ton carnet.\nExporte aussi tes sessions depuis Fame, Récolte et Fabrication.\nLa restauration remplace tes données après confirmation et conserve une copie.\n\nAlbion détecté : utilise Démarrer tous les relevés dans la barre en haut. Aucune action dans le jeu.\nLes mesures restent locales ; sauvegarde importable dans ton espace privé du portail.\n\nDossier de données :\n"+store.PathName,10,Theme.Text));info.Controls[info.Controls.Count-1].Width=775;info.Controls[info.Controls.Count-1].Height=320;
    Add(info,"Licences et sources",ShowLicenses);
    Add(info,"Sauvegarder mes données",BackupWithRegisterRights);
-   Add(info,"Restaurer une sauvegarde",RestoreWithRegisterRights);
+   Add(info,"Restaurer une sauvegarde",Restore);
    Add(info,"Ouvrir le dossier de données",()=>System.IO.Directory.CreateDirectory(store.PathName));
    status.Dock=DockStyle.Fill;status.ForeColor=Theme.Muted;status.Font=Theme.Font(9);status.Padding=new Padding(0,8,0,0);main.Controls.Add(status,0,4);
    FormClosing+=(o,e)=>{if(PlanDirty()){var r=MessageBox.Show("Enregistrer la préparation modifiée avant de quitter ?","Préparation",MessageBoxButtons.YesNoCancel);if(r==DialogResult.Cancel)e.Cancel=true;else if(r==DialogResult.Yes){try{SavePlan();}catch(Exception ex){MessageBox.Show(ex.Message);e.Cancel=true;}}}};

@@ -407,7 +407,7 @@ namespace ZalviVan
         private void TrackRegisterDialog(Form dialog, string guildId)
         {
             registerDialogs.Add(new KeyValuePair<Form, string>(dialog, guildId));
-            dialog.FormClosed += delegate(object o, FormClosedEventArgs ev) { registerDialogs.Remove(dialog); };
+            dialog.FormClosed += delegate(object o, FormClosedEventArgs ev) { registerDialogs.RemoveAll(x => x.Key == dialog); };
         }
 
         private string ChooseRegisterGuild(string title)

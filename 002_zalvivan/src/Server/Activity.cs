@@ -60,7 +60,7 @@ namespace ZalviVan
                             Planned = plan == null ? null : plan.Id,
                             Player = player.Text,
                             Server = server.SelectedItem as string,
-                            CompleteSession = plan == null ? null : plan.CompleteSession,
+                            CompleteSession = plan == null ? null : plan.GatherSession,
                             Estimated = est,
                             Received = won,
                             Costs = cost,

@@ -111,7 +111,7 @@ namespace ZalviVan
             List<SilverReport> allReports = D.SilverReports;
             List<WalletHistory> history = SilverBook.MergeHistory(D.SilverHistory, allReports);
             HashSet<string> sameOwner = new HashSet<string>(allReports.Where(x => SilverBook.SameOwner(x, mail)).Select(x => x.Id));
-            List<WalletHistory> candidates = history.Where(x => x.Entry.At != null && Valuation.Known(x.Report.State.UsageUnit) && x.Entry.Category != "Solde" && x.Entry.Category != "Écart de reprise" && x.Entry.Category != "Plateforme Silver" && Valuation.Round5(x.Entry.At) == Valuation.Round5(mail.At)).OrderBy(x => Math.Abs(Valuation.Round(Math.Abs(x.Entry.Delta)) - mail.Amount)).ThenBy(x => Math.Abs((SilverBook.Utc(x.Entry.At) - SilverBook.Utc(mail.At)).TotalSeconds)).ToList();
+            List<WalletHistory> candidates = history.Where(x => x.Entry.At != null && allReports.Any(r => r.Id == x.Report && r.State.Known) && x.Entry.Category != "Solde" && x.Entry.Category != "Écart de reprise" && x.Entry.Category != "Plateforme Silver" && Valuation.Round5(x.Entry.At) == Valuation.Round5(mail.At)).OrderBy(x => Math.Abs(Valuation.Round(Math.Abs(x.Entry.Delta)) - mail.Amount)).ThenBy(x => Math.Abs((SilverBook.Utc(x.Entry.At) - SilverBook.Utc(mail.At)).TotalSeconds)).ToList();
             MailSettlement existing = D.MailSettlements.FirstOrDefault(x => x.Fingerprint == fingerprint);
             using (Form dialog = new Form { Text = "Rapprocher le courrier — " + MailRules.Label(mail.Type), Width = 810, Height = 490, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog, BackColor = Theme.Panel, ForeColor = Theme.Text })
             {
@@ -164,7 +164,7 @@ namespace ZalviVan
                         {
                             string selected = wallet.SelectedValue as string; if (String.IsNullOrWhiteSpace(selected)) throw new Exception("Choisis le mouvement déjà compté.");
                             WalletHistory item = candidates.FirstOrDefault(x => SilverBook.WalletKey(x.Report, x.Entry.No) == selected); if (item == null) throw new Exception("Mouvement du direct introuvable.");
-                            if (!sameOwner.Contains(item.Report.Id)) throw new Exception("Ce mouvement ne correspond pas au personnage / serveur du courrier.");
+                            if (!sameOwner.Contains(item.Report)) throw new Exception("Ce mouvement ne correspond pas au personnage / serveur du courrier.");
                             decision = new MailSettlement { Schema = 1, Fingerprint = fingerprint, Mode = "Linked", WalletKey = selected, At = UniverseRules.TextUtc(item.Entry.At), Amount = Valuation.Round(Math.Abs(item.Entry.Delta)), Note = note.Text };
                         }
                         else if (mode.SelectedIndex == 2)

@@ -96,7 +96,7 @@ namespace ZalviVan
             }
         }
 
-        private async Task<NativeAck> CentralActionAsync(string path, object value)
+        private async Task<NativeAck> NativeWrite(string path, object value)
         {
             if (playerSession == null)
                 throw new Exception("Connecte Discord.");

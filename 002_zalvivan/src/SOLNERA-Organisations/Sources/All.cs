@@ -80,14 +80,6 @@ namespace ZalviVan
             return bytes;
         }
 
-        async void awaitBackupTick() {
-            BackupPlan plan=null;lock(backupGate) { if(!backupQueued) { backupWorker=Task.CompletedTask;return; } backupQueued=false;backupStatus="writing";plan=backupPlan; }
-            Exception failure=null;
-            try { FlushForBackup();Dictionary<string,string> files=new Dictionary<string,string>{{"book.json",Model.Json().Serialize(GuildPermissionRules.Exportable(D,registerGuilds.Keys.Where(CanUseGuildRegister)))}};string directory=Path.GetDirectoryName(store.PathName);foreach(string name in CompleteBackup.Names.Where(x=>x!="book.json" && x!="economic-journal-v1.json")) { string path=Path.Combine(directory,name);if(File.Exists(path)) { if(new FileInfo(path).Length>8000000) throw new Exception("Archive trop volumineuse : "+name);files.Add(name,File.ReadAllText(path)); } } string economic=Path.Combine(directory,"economic-journal-v1.sqlite3"); if(backupPreferences!=null && backupPreferences.Local && !backupLocalEnabled.Checked && File.Exists(economic)) { if(new FileInfo(economic).Length>60000000) throw new Exception("Journal économique trop volumineux pour cette copie.");byte[] current=File.ReadAllBytes(economic);if(current.Length>0) files["economic-journal-v1.sqlite3.base64"]=Convert.ToBase64String(current); } foreach(string path in SessionHistory.Files(directory)) { string name="session-history/"+Path.GetFileName(path);if(new FileInfo(path).Length>8000000) throw new Exception("Archive mensuelle trop volumineuse.");files.Add(name,File.ReadAllText(path)); }byte[] compressed=CompleteBackup.Pack(files,D.GuildAccounts.Count+D.GuildChests.Count-GuildPermissionRules.Exportable(D,registerGuilds.Keys.Where(CanUseGuildRegister)).GuildAccounts.Count-GuildPermissionRules.Exportable(D,registerGuilds.Keys.Where(CanUseGuildRegister)).GuildChests.Count);lock(backupGate) if(backupPlan.Id==plan.Id) backupPlan=new BackupPlan(plan.Id,files,compressed,plan.Excluded);backupStatus="written";need=true; } catch(Exception ex) { failure=ex;lock(backupGate) backupStatus="failed"; }
-            if(failure!=null) Ui("Sauvegarde locale interrompue : "+failure.Message);
-        }
-
-
         async Task ExportCompleteBackup() {
             try { FlushForBackup(); byte[] bytes=CompleteBackup.Pack(CompleteBackup.Collect(Path.GetDirectoryName(store.PathName),CompleteBackup.Names),0);if(bytes.Length>20000000) throw new Exception("Export trop volumineux.");using(SaveFileDialog d=new SaveFileDialog{Title="Exporter une sauvegarde",Filter="Sauvegarde SOLNERA|*.tbwbackup",FileName="SOLNERA-export-"+DateTime.Now.ToString("yyyyMMdd-HHmm"),AddExtension=true}) { if(d.ShowDialog(this)!=DialogResult.OK) return; CompleteBackup.WriteAtomic(d.FileName,bytes); } Ui("Export créé. Il n’a pas été envoyé au VPS ; conserve-le précieusement."); }
             catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
@@ -134,7 +126,7 @@ namespace ZalviVan
         }
         Func<GuildChest,ChestEntry,decimal?> ChestPriceLookup(string region) {
             var index=ChestPrices.Index(chestPriceBook,region,chestPriceLocation.Text,DateTime.UtcNow);
-            return (chest,entry)=>entry.UniqueId.Length>0? index.GetById("chest:"+chest.DiscordGuildId+":"+chest.Server+":"+chest.Character+":"+entry.UniqueId):index.Get(entry.Item,entry.ItemCategory);
+            return (chest,entry)=>{decimal unit;return index.TryGetValue(ChestPrices.Variant(entry),out unit)?unit:(decimal?)null;};
         }
         void RefreshChestSummary() {
             var chests=SummaryChests();

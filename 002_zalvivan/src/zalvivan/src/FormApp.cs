@@ -132,7 +132,7 @@ namespace ZalviVan
                     HubField(left, "Cargaison demandée", cargo); HubField(left, "Volume estimé", volume);
                     HubField(left, "Tier", tier); HubField(left, "Enchantement", enchant); HubField(left, "Quantité", amount); HubField(left, "Qualité minimale", quality);
                     HubField(left, "Risque accepté", risk); HubField(left, "", red); HubField(left, "Récompense", reward); HubField(left, "Valeur indicative", value);
-                    HubField(left, new[] { "Remarques", "(500 caractères max.)" }, note); HubField(left, "Date limite (facultatif)", deadline);
+                    HubField(left, "Remarques (500 caractères max.)", note); HubField(left, "Date limite (facultatif)", deadline);
 
                     FlowLayoutPanel row = new FlowLayoutPanel { Width = 680, Height = 110 }; left.Controls.Add(row);
                     HubButton(row, "Créer la demande dans Discord", delegate
