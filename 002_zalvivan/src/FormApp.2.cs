@@ -209,7 +209,7 @@ namespace ZalviVan
             nativeSequence = sequence;
             if (!IsGameWindow(GetClipboardOwner()) && !IsGameWindow(GetForegroundWindow())) return;
             string target = nativeTarget;
-            BeginInvoke(new Action(delegate { TryReadNativeClipboard(false); if (nativeEnabled && target == nativeTarget && GuildChestStore.HasGuild()) BeginInvoke(new Action(ReadCurrentNativeClipboard)); }));
+            BeginInvoke(new Action(delegate { TryReadNativeClipboard(false); if (nativeEnabled && target == nativeTarget && SelectedChest() != null) BeginInvoke(new Action(ReadCurrentNativeClipboard)); }));
         }
         void StopNativeReader(bool clearPage)
         {

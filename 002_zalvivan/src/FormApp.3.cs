@@ -27,7 +27,7 @@ namespace ZalviVan {
             for (int i = 0; i < navigation.Length; i++) {
                 int index = i;
                 navigation[i] = new ManagerButton { Text = pageNames[i], Name="navigation-"+i, Navigation = true, Width = 174, Height = 36, Margin = new Padding(0, 0, 0, 2), Font = Theme.Font(9.5f), Glyph = i };
-                navigation[i].Click += delegate { ShowPage(index); };
+                navigation[i].Click += delegate { Navigate(index); };
                 navigationTips.SetToolTip(navigation[i], subtitles[i]);
             }
             customizeTools = new ManagerButton { Text = "Personnaliser mes outils", Name="customize-tools", Width = 174, Height = 36, Font = Theme.Font(9f), Margin = new Padding(0,0,0,4) };

@@ -32,15 +32,8 @@ namespace ZalviVan
             if (goalGrid == null) return;
             shownGoals = universe.Goals.ToList();
             int reached = 0;
-            goalGrid.DataSource = shownGoals.Select(g => {
-                Progress p = Achievement.Goal(D, g, universe);
-                if (p.Success) reached++;
-                return new { Objectif=g.Title, Compte=g.Character, Serveur=g.Server,
-                    Ressource=AchievementStore.ResourceLabel(g.Resource),
-                    Réalisé=p.Current, Cible=p.Target, Progression=p.Percent.ToString("0.0")+" %",
-                    Échéance=string.IsNullOrEmpty(g.Deadline) ? "Sans date" : g.Deadline.Substring(0,10) };
-            }).ToList();
-            foreach (DataGridViewColumn c in goalGrid.Columns) if (c.Name=="Réalisé" || c.Name=="Cible") c.DefaultCellStyle.Format="N0";
+            goalGrid.DataSource = shownGoals.Select(g => GoalRow(g, ref reached)).ToList();
+            foreach (DataGridViewColumn c in goalGrid.Columns) if (c.Name=="Actuel" || c.Name=="Cible") c.DefaultCellStyle.Format="N0";
             if (dashboardGoalsButton != null) dashboardGoalsButton.Text = universe.Goals.Count==0 ?
                 "Créer mon objectif" : "Objectifs : " + reached + " / " + universe.Goals.Count + " atteints";
         }

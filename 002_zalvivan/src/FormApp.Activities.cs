@@ -180,19 +180,18 @@ namespace ZalviVan
                 var rows = v.Displayed;
                 v.Grid.DataSource = rows.Select(x => new
                 {
-                    Objet = string.IsNullOrEmpty(x.Name) ? "#" + x.ItemIndex : x.Name,
+                    Objet = ActivityItems.Label(x.ItemIndex),
                     Index = x.ItemIndex,
-                    Base = x.BaseQuantity,
-                    Bonus_récolte = x.BonusQuantity,
-                    Bonus_Premium = x.PremiumQuantity * 2,
+                    Base = x.Base,
+                    Bonus_récolte = x.Bonus,
+                    Bonus_Premium = x.Premium * 2,
                     Total = x.Quantity,
                     Actions = x.Actions,
                     Valeur_estimée = ActivityUnit(s, x),
-                    Atelier_annoncé = x.AnnouncedValue,
-                    Unité = Plural(Math.Max(x.BaseQuantity, Math.Max(x.BonusQuantity, x.PremiumQuantity * 2)), s.State.Language),
-                    Qualité_supposée = "★".PadRight(x.Quality, '★') + " " + x.QualityText,
-                    Quantité_confirmée = x.Confirmed ? "" : "non confirmée",
-                    Malchanceux = x.Malchanceux ? "oui" : ""
+                    Atelier_annoncé = x.StationFees,
+                    Unité = Plural(Math.Max(x.Base, Math.Max(x.Bonus, x.Premium * 2)), null),
+                    Qualité_supposée = "".PadRight(Math.Max(1, v.Quality.SelectedIndex + 1), '★'),
+                    Quantité_confirmée = s.State.Partial ? "non confirmée" : ""
                 }).ToList();
                 foreach (DataGridViewColumn c in v.Grid.Columns)
                 {
@@ -213,19 +212,10 @@ namespace ZalviVan
         async void ValueActivity(ActivityView v)
         {
             var selected = ChosenActivity(v); if (selected == null) throw new Exception("Aucune session sélectionnée.");
-            var items = v.Displayed.Where(x => x.ItemIndex > 0).GroupBy(x => x.ItemIndex).ToDictionary(g => g.Key, g => g.Where(x => x.Confirmed).Sum(x => x.Quantity));
+            var items = v.Displayed.Where(x => x.ItemIndex > 0).GroupBy(x => x.ItemIndex).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
             if (items.Count == 0) throw new Exception("Sélectionne ou importe une session contenant au moins un objet confirmé, puis vérifie que ses lignes sont affichées.");
             var result = await PriceFind(v, selected, items); if (result == null) return;
             Record(new { kind = "activity-pricing", id = selected.Id, quantities = items, result }); PriceShow(result);
-            foreach (var q in result.Quotes.Where(q => q.Usable))
-            {
-                var row = selected.State.Totals.Where(r => r.Kind == v.Kind && r.ItemIndex == q.ItemId).OrderByDescending(r => r.Quantity).First();
-                ActivityPriceReference reference = null;
-                if (q.Suggested != null) reference = new ActivityPriceReference { Type = "aggregated", Value = q.Suggested.Unit, Server = q.Source ?? q.Server, ObservedAt = DateTimeOffset.UtcNow.ToString("o"), FetchedAt = result.Updated, Time7d = q.Suggested.Time, Observations = (int)q.Suggested.Observations, Sellers = (int)q.Suggested.Sellers };
-                else if (q.Vendor != null) reference = new ActivityPriceReference { Type = "vendor", Value = q.Vendor.Unit, Server = q.Vendor.Source, Store = q.Vendor.Store };
-                int quality = Math.Max(1, v.Quality.SelectedIndex + 1);
-                row.Valuation = v.Kind == "craft" ? reference == null ? null : ActivityRules.CraftValuation(selected.State, row, reference, quality) : reference == null ? null : ActivityRules.HarvestValuation(selected.State, row, reference);
-            }
             SaveActivities(); RenderActivities();
         }
 

@@ -56,7 +56,7 @@ namespace ZalviVan
             HighlightNavigation(index);
             if (index == 0) ShowSessionHome(false);
             if (otherTools != null) { otherTools.Active = new[] { 3, 4, 6, 7 }.Contains(index); otherTools.Invalidate(); }
-            workspace.Select(index);
+            workspace.Show(index);
             UpdateSessionBar();
             if (index == 7) ShowOutingCalls();
             if (index == 16) ShowDemandPage(); if (index == 21) RenderDeviceSync();

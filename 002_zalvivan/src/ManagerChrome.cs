@@ -19,7 +19,8 @@ namespace ZalviVan {
     }
     public static void TextBorder(Control control,bool focused) {
       if(!control.IsHandleCreated || control.Width<3 || control.Height<3) return;
-      IntPtr dc=GetWindowDC(control.Handle);
+      IntPtr dc;
+      try { dc=GetWindowDC(control.Handle); } catch (DllNotFoundException) { return; } catch (EntryPointNotFoundException) { return; }
       if(dc==IntPtr.Zero) return;
       try {
         using(Graphics g=Graphics.FromHdc(dc)) using(Pen p=new Pen(focused?Theme.Gold:Theme.Line)) g.DrawRectangle(p,0,0,control.Width-1,control.Height-1);

@@ -2,11 +2,11 @@ using System;
 using System.Windows.Forms;
 
 namespace ZalviVan {
-  // Date picker whose calendar takes the theme's colours, framed like ManagerTextBox (gold when focused).
+  // Date picker whose drop-down calendar takes the theme's colours, framed like ManagerTextBox (gold when focused).
   public class ManagerDatePicker : DateTimePicker {
     public ManagerDatePicker() {
       CalendarMonthBackground=Theme.Raised; CalendarForeColor=Theme.Text; CalendarTitleBackColor=Theme.Panel; CalendarTitleForeColor=Theme.Gold; CalendarTrailingForeColor=Theme.Muted;
-      BackColor=Theme.Raised; ForeColor=Theme.Text;
+      ForeColor=System.Drawing.SystemColors.WindowText; // the field itself stays a light system box (Windows draws it so): dark text
     }
     protected override void WndProc(ref Message m) {
       base.WndProc(ref m);

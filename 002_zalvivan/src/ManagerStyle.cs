@@ -9,7 +9,7 @@ namespace ZalviVan {
       var form=root as Form;
       if(form!=null){
         if(form.Font.Equals(Control.DefaultFont)) form.Font=Theme.Font(10);
-        if(form.ShowIcon && form.Icon!=null && !form.Icon.Equals(Theme.AppIcon)) form.Icon=Theme.AppIcon;
+        if(form.ShowIcon) form.Icon=Theme.AppIcon;
         if(form.IsHandleCreated) ManagerChrome.Caption(form); else form.HandleCreated+=delegate{ ManagerChrome.Caption(form); };
       }
       Paint(root);
@@ -28,7 +28,7 @@ namespace ZalviVan {
       }
       else if(c is TabPage){ if(Default(c.BackColor)) c.BackColor=Theme.Panel; ((TabPage)c).UseVisualStyleBackColor=false; }
       else if(c is ToolStrip) Menu((ToolStrip)c);
-      if(c.ForeColor==SystemColors.ControlText || c.ForeColor==SystemColors.WindowText) c.ForeColor=Theme.Text;
+      if(!(c is DateTimePicker) && (c.ForeColor==SystemColors.ControlText || c.ForeColor==SystemColors.WindowText)) c.ForeColor=Theme.Text;
       if(c.ContextMenuStrip!=null) Menu(c.ContextMenuStrip);
       foreach(Control child in c.Controls) Paint(child);
     }

@@ -5,6 +5,20 @@ namespace ZalviVan
 {
   public static class SupportDiagnostics
   {
+    public static string ReportName(string version, DateTimeOffset time)
+    {
+      return "SOLNERA-diagnostic-" + version + "-" + time.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".json";
+    }
+
+    // Contenu du fichier exporté pour le support.
+    public class Report
+    {
+      public string Application;
+      public string ExportedUtc;
+      public object Diagnostic;
+      public Report(string application, string exportedUtc, object diagnostic) { Application = application; ExportedUtc = exportedUtc; Diagnostic = diagnostic; }
+    }
+
     public static ReaderDiagnostic Reader(
       LiveCombatSnapshot s,
       ReaderRecovery recovery,

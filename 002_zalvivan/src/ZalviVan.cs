@@ -25,6 +25,13 @@ namespace ZalviVan
 				UniverseRules.Utc(r.At);
 			}
 		}
+		// Saisies du bilan : vide = inconnu (null), montants positifs, point ou virgule décimale.
+		static decimal? Amount(string text, decimal max, string name) { if (string.IsNullOrWhiteSpace(text)) return null; decimal v; if (!decimal.TryParse(text.Replace(" ", "").Replace("\u00a0", "").Replace("\u202f", "").Replace(',', '.'), System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out v) || v < 0 || v > max) throw new Exception(name + " invalide : nombre positif attendu."); return v; }
+		public static decimal? Parse(string text) { return Amount(text, 1000000000000000m, "Argent reçu"); }
+		public static long? ParseEstimate(string text) { var v = Amount(text, 1000000000000000m, "Valeur estimée"); return v.HasValue ? (long)Math.Round(v.Value) : (long?)null; }
+		public static long ParseCost(string text) { return (long)Math.Round(Amount(text, 1000000000000000m, "Total des coûts") ?? 0m); }
+		public static int? ParseMinutes(string text) { var v = Amount(text, 525600m, "Durée"); if (v.HasValue && (v.Value != decimal.Truncate(v.Value) || v.Value < 1)) throw new Exception("Durée invalide : minutes entières, au moins 1."); return v.HasValue ? (int)v.Value : (int?)null; }
+		public static ActivityOutcome Check(ActivityOutcome row) { if (row.Id == null) row.Id = Guid.NewGuid().ToString("N"); Validate(new ProfitBook { Rows = new List<ActivityOutcome> { row } }); return row; }
 		public static List<ProfitTotal> Totals(IEnumerable<ActivityOutcome> rows)
 		{
 			return Kinds.Select(kind =>

@@ -49,18 +49,18 @@ namespace ZalviVan
                 {
                     try
                     {
-                        decimal won = ProfitRules.Parse(received.Text);
+                        decimal? won = ProfitRules.Parse(received.Text);
                         long?est = ProfitRules.ParseEstimate(estimate.Text);
                         long cost = ProfitRules.ParseCost(costs.Text);
                         int?m = ProfitRules.ParseMinutes(minutes.Text);
                         ActivityOutcome o = ProfitRules.Check(new ActivityOutcome
                         {
+                            Id = row == null ? null : row.Id,
                             At = UniverseRules.TextUtc(at.Value.ToUniversalTime()),
                             Kind = kind.SelectedItem as string,
-                            Planned = plan == null ? null : plan.Id,
+                            Reference = plan == null ? (row == null ? null : row.Reference) : plan.Id,
                             Player = player.Text,
                             Server = server.SelectedItem as string,
-                            CompleteSession = plan == null ? null : plan.GatherSession,
                             Estimated = est,
                             Received = won,
                             Costs = cost,
@@ -68,23 +68,18 @@ namespace ZalviVan
                             Minutes = m,
                             Note = note.Text
                         });
-                        ProfitBook next = profitBook == null ? new ProfitBook { Schema = 1 } : ProfitRules.Decode(Model.Json().Serialize(profitBook));
+                        ProfitBook next = Model.Json().Deserialize<ProfitBook>(Model.Json().Serialize(profitBook));
                         if (row == null)
                         {
-                            next.Items.Add(o);
+                            next.Rows.Add(o);
                         }
                         else
                         {
-                            int ix = next.Items.FindIndex(x => x.Id == row.Id);
+                            int ix = next.Rows.FindIndex(x => x.Id == row.Id);
                             if (ix < 0) throw new Exception("Bilan introuvable dans l’archive.");
-                            if (next.Items[ix].Updated != row.Updated) throw new Exception("Bilan modifié ailleurs ; rouvre-le pour éviter un écrasement.");
-                            next.Items[ix] = o;
+                            next.Rows[ix] = o;
                         }
-                        next.Updated = UniverseRules.TextUtc(DateTime.UtcNow);
-                        ProfitRules.Validate(next);
-                        string p = PendingPath();
-                        Model.AtomicWrite(p, Model.Json().Serialize(next));
-                        profitBook = ProfitRules.Decode(File.ReadAllText(p));
+                        CommitProfit(next);
                         f.DialogResult = DialogResult.OK;
                         f.Close();
                     }

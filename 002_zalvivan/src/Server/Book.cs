@@ -165,14 +165,14 @@ namespace ZalviVan
                             string selected = wallet.SelectedValue as string; if (String.IsNullOrWhiteSpace(selected)) throw new Exception("Choisis le mouvement déjà compté.");
                             WalletHistory item = candidates.FirstOrDefault(x => SilverBook.WalletKey(x.Report, x.Entry.No) == selected); if (item == null) throw new Exception("Mouvement du direct introuvable.");
                             if (!sameOwner.Contains(item.Report)) throw new Exception("Ce mouvement ne correspond pas au personnage / serveur du courrier.");
-                            decision = new MailSettlement { Schema = 1, Fingerprint = fingerprint, Mode = "Linked", WalletKey = selected, At = UniverseRules.TextUtc(item.Entry.At), Amount = Valuation.Round(Math.Abs(item.Entry.Delta)), Note = note.Text };
+                            decision = new MailSettlement { Key = key, Fingerprint = fingerprint, Mode = "Linked", WalletKey = selected, At = item.Entry.At, Amount = Valuation.Round(Math.Abs(item.Entry.Delta)), Note = note.Text };
                         }
                         else if (mode.SelectedIndex == 2)
                         {
                             decimal amountValue = EconomicMoney(amount.Text, false); if (amountValue <= 0) throw new Exception("Montant incorrect.");
-                            decision = new MailSettlement { Schema = 1, Fingerprint = fingerprint, Mode = "External", At = UniverseRules.TextUtc(date.Value.ToUniversalTime()), Amount = Valuation.Round(amountValue), Note = note.Text };
+                            decision = new MailSettlement { Key = key, Fingerprint = fingerprint, Mode = "External", At = UniverseRules.TextUtc(date.Value.ToUniversalTime()), Amount = Valuation.Round(amountValue), Note = note.Text };
                         }
-                        else if (mode.SelectedIndex == 3) decision = new MailSettlement { Schema = 1, Fingerprint = fingerprint, Mode = "Excluded", Note = note.Text };
+                        else if (mode.SelectedIndex == 3) decision = new MailSettlement { Key = key, Fingerprint = fingerprint, Mode = "Ignore", At = mail.At, Note = note.Text };
                         if (!D.MarketMails.Any(x => SilverBook.Fingerprint(x) == fingerprint)) throw new Exception("Le courrier a changé pendant la vérification. Rouvre le rapprochement.");
                         dialog.DialogResult = DialogResult.OK;
                     }

@@ -72,7 +72,7 @@ void BuildToolMenu(ManagerButton button) {
     GripStyle=ToolStripGripStyle.Hidden
   };
   menu.Renderer=new ToolStripProfessionalRenderer(new ManagerMenuColors());
-  menu.Items.Add("Modifier le classement", null, delegate { EditToolOrder(); });
+  menu.Items.Add("Modifier le classement", null, delegate { OpenToolPreferences(); });
   menu.Items.Add(preferences.Simple ? "Passer en disposition dynamique" : "Passer en disposition simple", null, delegate {
     Run(async delegate { await SaveNavigationPreferences(new NavigationPreferences {Simple=!preferences.Simple,Favorites=preferences.Favorites}); });
   });
@@ -81,7 +81,7 @@ void BuildToolMenu(ManagerButton button) {
     RenderNavigation();
   });
   menu.Items.Add("Remettre les groupes par défaut", null, delegate {
-    NavigationGroups=DefaultNavGroups.Select(g=>new NavGroup {Name=g.Name,Color=g.Color,Expanded=true,Pages=g.Pages.ToList()}).ToArray();
+    NavigationGroups=DefaultNavGroups.Select(g=>new NavGroup {Title=g.Title,Expanded=true,Pages=g.Pages.ToArray()}).ToArray();
     foreach(NavGroup group in NavigationGroups) foreach(int page in group.Pages) navGroup[page]=group;
     Run(async delegate { await SaveSharedNavigation(); });
   });
@@ -133,15 +133,15 @@ void OpenToolPreferences() {
     var boxes=new Dictionary<int,CheckBox>();
     string last=null;
     foreach(NavEntry entry in NavEntries) {
-      if(entry.Group.Name!=last) {
-        var heading=Theme.Label(entry.Group.Name,9.5f,entry.Group.Color,true);
+      if(entry.Group.Title!=last) {
+        var heading=Theme.Label(entry.Group.Title,9.5f,Theme.Gold,true);
         heading.Margin=new Padding(4,last==null?0:12,4,8);
         list.Controls.Add(heading);
-        last=entry.Group.Name;
+        last=entry.Group.Title;
       }
       var check=new CheckBox {
-        Text=entry.Page.Label,
-        Tag=entry.Page,
+        Text=pageNames[entry.Index],
+        Tag=entry.Index,
         Checked=preferences.Favorites.Contains(entry.Index),
         AutoSize=false,
         Height=34,

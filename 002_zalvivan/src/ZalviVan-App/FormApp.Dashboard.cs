@@ -23,7 +23,7 @@ p.Sale=string.IsNullOrWhiteSpace(x[6])?(decimal?)null:Number(x[6]);
 if(p.Sale!=SelectedPreparation.Sale){p.SaleObserved=DateTime.UtcNow.ToString("o");p.SaleMarkets="Saisie manuelle";}
 PreparationMath.Validate(p);preparationPlans[preparationPlans.IndexOf(SelectedPreparation)]=p;SavePreparations();ReloadPreparations(p.Id);
 }}catch(Exception ex){MessageBox.Show(this,ex.Message);}}
-void DeletePreparation(){if(SelectedPreparation==null||!ConfirmDelete())return;var id=SelectedPreparation.Id;ChangeProduction(p=>p.Preparations.RemoveAll(x=>x.Id==id));}
+void DeletePreparation(){if(SelectedPreparation==null||!ConfirmDelete())return;var id=SelectedPreparation.Id;ChangeProduction(p=>p.Plans.RemoveAll(x=>x.Id==id));}
 string JournalPath{get{return Path.Combine(Path.GetDirectoryName(store.PathName),"activities-journal-v1.json");}}
 void MakeSummaryHome(){
 var page=workspace.AddPage();

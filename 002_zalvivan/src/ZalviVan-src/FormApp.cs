@@ -155,7 +155,7 @@ namespace ZalviVan
    SilverReport report=SilverSelection(); if(report==null) throw new Exception("Sélectionne un rapport sauvegardé.");
    if(silverWasRunning&&report.Id==silverReportId) throw new Exception("Arrête cette mesure avant de retirer son rapport.");
    if(!ConfirmDelete()) return;
-   D.SilverReports.Remove(report); D.SilverHistory.RemoveAll(x=>x.id==report.Id);
+   D.SilverReports.Remove(report); D.SilverHistory.RemoveAll(x=>x.Report==report.Id);
    if(report.Id==silverReportId){silverSnapshot=null;silverReportId=null;if(silverReader!=null){silverReader.Dispose();silverReader=null;}}
    Save(); RefreshSilverReports();
   }

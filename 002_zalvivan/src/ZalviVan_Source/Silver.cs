@@ -57,6 +57,8 @@ namespace ZalviVan
 
         public static int Direction(MailRecord m) { return MailRules.Purchase(m.Type) ? -1 : 1; }
 
+        public static bool SameOwner(SilverReport r, MailRecord m) { return MailRules.Owner(r.Player, r.Server).Equals(MailRules.Owner(m.Player, m.Server), StringComparison.OrdinalIgnoreCase); }
+
         public static List<WalletHistory> MergeHistory(IList<WalletHistory> history, IList<SilverReport> reports)
         {
             var ids = new HashSet<string>(reports.Select(r => r.Id));

@@ -45,7 +45,7 @@ public partial class FormApp : Form {
  void ReviewChestPage(GuildChest c, List<ChestEntry> page) {
   using (Form dialog = new Form()) {
    StyleDialog(dialog, "Enregistrer la page du coffre", 560, 260);
-   Label text = Theme.Muted(page.Count + " mouvements lus sur cette page. Enregistre-la ou ignore-la.");
+   Label text = Theme.Label(page.Count + " mouvements lus sur cette page. Enregistre-la ou ignore-la.", 10, Theme.Muted);
    text.SetBounds(24, 30, 496, 120);
    Button save = Theme.Button("Enregistrer", () => WithRegisterRights(ChestRegisterScope, delegate {
     RequireRegisterOperation(c.DiscordGuildId);
@@ -69,7 +69,7 @@ public partial class FormApp : Form {
     dialog.Close();
    });
    ignore.SetBounds(312, 170, 90, 34);
-   Button close = Theme.Button(F.T("close"), () => dialog.Close());
+   Button close = Theme.Button("Fermer", () => dialog.Close());
    close.SetBounds(410, 170, 78, 34);
    dialog.Controls.Add(text); dialog.Controls.Add(save); dialog.Controls.Add(ignore); dialog.Controls.Add(close);
    dialog.Shown += (o, e) => {

@@ -117,7 +117,7 @@ namespace ZalviVan
     void ReserveSharedStock()
     {
       if (SelectedPreparation == null) return;
-      try { string id = SelectedPreparation.Id; ChangeProduction(b => ProductionRules.SetReservation(b, id, true)); }
+      try { string id = SelectedPreparation.Id; ChangeProduction(b => ProductionRules.Reserve(b, id)); }
       catch (Exception e) { MessageBox.Show(this, e.Message, "Réserver mon stock"); }
     }
     void ReleaseSharedStock()
@@ -125,7 +125,7 @@ namespace ZalviVan
       if (SelectedPreparation == null) return;
       string id = SelectedPreparation.Id;
       if (MessageBox.Show(this, "Libérer les ressources réservées par ce projet ? Le stock déclaré n’est pas consommé.", "Libérer le stock", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-      try { ChangeProduction(b => ProductionRules.SetReservation(b, id, false)); } catch (Exception e) { MessageBox.Show(this, e.Message); }
+      try { ChangeProduction(b => ProductionRules.Release(b, id)); } catch (Exception e) { MessageBox.Show(this, e.Message); }
     }
     void ConsumeSharedStock()
     {
@@ -140,7 +140,7 @@ namespace ZalviVan
       if (preparationBusy || SelectedPreparation == null) return;
       try
       {
-        var snapshots = activitySessions.Where(x => x != null && x.State != null && x.State.Kind.ToString() == "harvest" && x.State.Mode == "until_full" && x.State.Totals != null).ToList();
+        var snapshots = activitySessions.Where(x => x != null && x.State != null && x.State.Totals != null && x.State.Totals.Any(t => t.Kind == "harvest")).ToList();
         if (snapshots.Count == 0) throw new Exception("Aucune récolte disponible sur ce serveur.");
         Action accept = null, cancel = null;
         using (var form = HubDialog("Réserver une récolte pour ce projet", 510))

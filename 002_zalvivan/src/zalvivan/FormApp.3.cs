@@ -393,7 +393,7 @@ namespace ZalviVan
 					return;
 				owner.WithRegisterRights(Scope, () =>
 				{
-					GuildAccounts.Export(path, account, rows);
+					Model.AtomicWrite(path, GuildAccounts.Export(account, rows));
 					owner.FriendlyMessage("Export enregistré", "Le fichier s’ouvre dans Excel et Google Sheets. Il ne précise pas la guilde : conserve ce nom avec les totaux.");
 				}, false, false);
 			}

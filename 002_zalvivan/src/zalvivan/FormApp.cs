@@ -86,9 +86,8 @@ public partial class FormApp : Form
     var chests=SummaryChests(); if(chests.Count==0) throw new Exception("Aucun coffre autorisé."); string guild=chests[0].DiscordGuildId; string region=chests[0].Server;
     WithRegisterRights(ChestRegisterScope,delegate{
       string path=PickSave("Tableur CSV (*.csv)|*.csv","ZalviVan-bilan-joueurs-coffre-"+SafeName(region)+"-"+DateTime.Now.ToString("yyyy-MM-dd-HHmm")+".csv"); if(path==null) return;
-      var board=ChestLedger.PlayerBoard(chests,""); var lines=new List<string>{"Joueur;Entree_coffre;Sortie_coffre;Entree_hors_coffre;Sortie_hors_coffre;Attribution_connue"};
-      foreach(var r in board.Players)lines.Add(Csv(r.Name)+";"+r.ChestIn+";"+r.ChestOut+";"+r.OtherIn+";"+r.OtherOut+";"+Csv("non"));
-      foreach(var l in board.Errors)lines.Add(Csv(l));
+      var board=ChestSummary.Calculate(chests,null,""); var lines=new List<string>{"Joueur;Entree_coffre;Sortie_coffre;Variation"};
+      foreach(var r in board.Players)lines.Add(Csv(r.Player)+";"+r.Deposits+";"+r.Withdrawals+";"+r.Net);
       RequireRegisterOperation(guild);File.WriteAllLines(path,lines,Encoding.UTF8);status.Text="Bilan exporté.";
     },false,false);
   }
@@ -125,7 +124,7 @@ public partial class FormApp : Form
     Page(tabs,"Noms et mouvements").Controls.Add(chestHistory);
     var playerTab=Page(tabs,"Bilan par joueur");
     MakeChestSummaryPage(playerTab);
-    tabs.SelectedIndexChanged+=delegate{if(tabs.SelectedTab==playerTab)ReviewChestPlayers();};
+    tabs.SelectedIndexChanged+=delegate{if(tabs.SelectedTab==playerTab)RefreshChestSummary();};
     root.Controls.Add(tabs,0,2);
     var footer = Flow(); footer.Padding=Padding.Empty; footer.AutoScroll=false;
     Add(footer,"Vérifier les lignes reçues",

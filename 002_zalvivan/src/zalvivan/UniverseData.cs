@@ -99,6 +99,7 @@ namespace ZalviVan
  public static class UniverseRules
  {
   public static DateTime Utc(string value){return ActivityRules.Utc(value);}
+  public static string TextUtc(DateTime value){return value.ToUniversalTime().ToString("o",System.Globalization.CultureInfo.InvariantCulture);}
   static bool Id(string value){Guid id;return value!=null && Guid.TryParseExact(value,"N",out id);}
   static bool Player(string value){return !string.IsNullOrWhiteSpace(value) && value.Length<=100 && !value.Any(char.IsControl);}
   static void Values(PlayValues v)

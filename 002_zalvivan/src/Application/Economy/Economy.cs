@@ -57,7 +57,7 @@ namespace ZalviVan {
             for(int i=0;i<glyphs.Length;i++){
                 int target=glyphs[i];
                 var card=new ActionTile{Heading=titles[i],Description=bodies[i],Glyph=target,Accent=accents[i],AccessibleName=titles[i]+". "+bodies[i]};
-                card.Click+=delegate{ JumpTo(target); };
+                card.Click+=delegate{ Navigate(target); };
                 cards.Controls.Add(card,i%2,i/2);
             }
             layout.Controls.Add(cards,0,1);
@@ -125,13 +125,13 @@ namespace ZalviVan {
         }
         void AddFriendlyMenu(FlowLayoutPanel nav){
             for(int index=0;index<navigation.Length;index++){ int target=index;
-                navigation[index]=new ManagerButton{Text=pageNames[target],Navigation=true,Width=180,Height=36,Margin=new Padding(0,0,0,3),Font=Theme.Font(9.5f,FontStyle.Regular),Glyph=target}; navigation[index].Click+=delegate{ JumpTo(target); };
+                navigation[index]=new ManagerButton{Text=pageNames[target],Navigation=true,Width=180,Height=36,Margin=new Padding(0,0,0,3),Font=Theme.Font(9.5f,FontStyle.Regular),Glyph=target}; navigation[index].Click+=delegate{ Navigate(target); };
             }
             string[] titles={"MA PARTIE","MA GUILDE","MES OUTILS"}; int[][] groups={new[]{0,1,2,15,14,8,9},new[]{12,13,10},new[]{11,5}};
             for(int g=0;g<titles.Length;g++){ Label title=Theme.Label(titles[g],8,Theme.Muted); title.Width=180; title.Margin=Padding.Empty; title.Height=22; title.Padding=new Padding(9,6,0,0); nav.Controls.Add(title); foreach(int index in groups[g]) nav.Controls.Add(navigation[index]); }
             otherTools=new ManagerButton{Text="Autres outils",Navigation=true,Width=180,Margin=new Padding(0,0,0,3),Height=36,Glyph=3,Font=Theme.Font(9.5f,FontStyle.Regular)};
             var menu=new ContextMenuStrip{BackColor=Theme.Panel,ForeColor=Theme.Text,ShowImageMargin=false};
-            foreach(int index in new[]{3,4,6,7}){ int target=index; menu.Items.Add(pageNames[target],null,delegate{ JumpTo(target);}); }
+            foreach(int index in new[]{3,4,6,7}){ int target=index; menu.Items.Add(pageNames[target],null,delegate{ Navigate(target);}); }
             otherTools.ContextMenuStrip=menu;
             otherTools.Click+=delegate{ bool show=otherTools.ContextMenuStrip.Visible; otherTools.ContextMenuStrip.PerformLayout(); otherTools.ContextMenuStrip.Width=180; otherTools.ContextMenuStrip.Show(otherTools,0,otherTools.Height+2); otherTools.ContextMenuStrip.Visible=!show; };
             nav.Controls.Add(otherTools);

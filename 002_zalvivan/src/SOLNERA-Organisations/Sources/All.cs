@@ -48,8 +48,8 @@ namespace ZalviVan
             backupCloudEnabled=new CheckBox{Text="Copie privée sur mon compte VPS · journal économique exclu (15 minutes)",Width=730,Height=28,ForeColor=Theme.Text};
             policy.Controls.Add(backupLocalEnabled); policy.Controls.Add(backupCloudEnabled);
             ManagerButton save=new ManagerButton{Text="Enregistrer mes choix",Width=230}; save.Click+=async delegate {
-                try { backupPreferences.Local=backupLocalEnabled.Checked; backupPreferences.Cloud=backupCloudEnabled.Checked; backupPreferences.Actor="admin:"+D.Credentials.Id; SaveBackupPreferences(); await ApplyBackupChoices(); Ui("Paramètres de copie enregistrés."); }
-                catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); backupLocalEnabled.Checked=backupPreferences.Local; backupCloudEnabled.Checked=backupPreferences.Cloud; }
+                try { await ApplyBackupChoices(); Ui("Paramètres de copie enregistrés."); }
+                catch(Exception ex) { MessageBox.Show(ex.Message,ProductInfo.Name,MessageBoxButtons.OK,MessageBoxIcon.Warning); backupLocalEnabled.Checked=backupPreferences.Local; backupCloudEnabled.Checked=backupPreferences.Cloud; }
             }; policy.Controls.Add(save); layout.Controls.Add(policy,0,0);
             FlowLayoutPanel actions=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true};
             foreach(KeyValuePair<string,Action> item in new[]{new KeyValuePair<string,Action>("Créer une sauvegarde maintenant",delegate { CreateBackup(true,false); }),new KeyValuePair<string,Action>("Exporter une copie complète",delegate { ExportCompleteBackup(); }),new KeyValuePair<string,Action>("Restaurer un fichier",delegate { RestoreBackupFile(); }),new KeyValuePair<string,Action>("Actualiser mes copies privées",delegate { RefreshCloudBackups(); })}) { var button=HubButton(actions,item.Key,item.Value);button.Width=310;button.Height=34; }
@@ -81,12 +81,12 @@ namespace ZalviVan
         }
 
         async Task ExportCompleteBackup() {
-            try { FlushForBackup(); byte[] bytes=CompleteBackup.Pack(CompleteBackup.Collect(Path.GetDirectoryName(store.PathName),CompleteBackup.Names),0);if(bytes.Length>20000000) throw new Exception("Export trop volumineux.");using(SaveFileDialog d=new SaveFileDialog{Title="Exporter une sauvegarde",Filter="Sauvegarde SOLNERA|*.tbwbackup",FileName="SOLNERA-export-"+DateTime.Now.ToString("yyyyMMdd-HHmm"),AddExtension=true}) { if(d.ShowDialog(this)!=DialogResult.OK) return; CompleteBackup.WriteAtomic(d.FileName,bytes); } Ui("Export créé. Il n’a pas été envoyé au VPS ; conserve-le précieusement."); }
-            catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
+            try { FlushForBackup(); byte[] bytes=BuildBackup();if(bytes.Length>20000000) throw new Exception("Export trop volumineux.");using(SaveFileDialog d=new SaveFileDialog{Title="Exporter une sauvegarde",Filter="Sauvegarde SOLNERA|*.tbwbackup",FileName="SOLNERA-export-"+DateTime.Now.ToString("yyyyMMdd-HHmm"),AddExtension=true}) { if(d.ShowDialog(this)!=DialogResult.OK) return; CompleteBackup.WriteAtomic(d.FileName,bytes); } Ui("Export créé. Il n’a pas été envoyé au VPS ; conserve-le précieusement."); }
+            catch(Exception ex) { MessageBox.Show(ex.Message,ProductInfo.Name,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
         }
 
         async Task RestoreBackupFile() {
-            try { await ChooseBackupRestore(); } catch(Exception ex) { MessageBox.Show(ex.Message,AppName,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
+            try { await ChooseBackupRestore(); } catch(Exception ex) { MessageBox.Show(ex.Message,ProductInfo.Name,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
         }
 
 
@@ -122,7 +122,7 @@ namespace ZalviVan
         List<GuildChest> SummaryChests() {
             GuildChest selected=SelectedChest();
             if(selected==null || !CanUseGuildRegister(selected.DiscordGuildId)) return new List<GuildChest>();
-            return D.GuildChests.Where(x=>x.DiscordGuildId==selected.DiscordGuildId && x.Server==selected.Server && x.ClosedAt.Length==0 && D.CharacterLocks.Keys.Contains(selected.DiscordGuildId+"\n"+selected.Server+"\n"+x.Character)).ToList();
+            return D.GuildChests.Where(x=>x.DiscordGuildId==selected.DiscordGuildId && x.Server==selected.Server).ToList();
         }
         Func<GuildChest,ChestEntry,decimal?> ChestPriceLookup(string region) {
             var index=ChestPrices.Index(chestPriceBook,region,chestPriceLocation.Text,DateTime.UtcNow);

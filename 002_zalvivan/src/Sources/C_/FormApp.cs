@@ -130,8 +130,8 @@ namespace ZalviVan
             string month = historyMonth.SelectedIndex <= 0 ? null : historyMonth.SelectedItem as string;
             string query = historySearch.Text.Trim();
             historyState.Text = "Archive du mois sélectionnée, puis plages de 200 lignes seulement. Les sessions d’aujourd’hui restent les plus rapides.";
-            var monthly = await Task.Run(delegate { var loaded = SessionHistory.Query(DataRoot, universe.Sessions, month, null); return loaded; });
-            var rows = SessionHistory.Filter(monthly, query).Skip(offset).ToList();
+            var monthly = await Task.Run(delegate { var loaded = SessionHistory.Query(DataRoot, universe.Sessions, month, query); return loaded; });
+            var rows = monthly.Skip(offset).ToList();
             RenderHistoryRows(sequence, offset, rows);
         }
         void ExportHistoryMonth()

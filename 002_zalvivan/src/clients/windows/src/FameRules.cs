@@ -63,6 +63,8 @@ public class EconomicMetric : Card {
         amount.Font = Theme.Font(size, FontStyle.Regular); }
     protected override void OnResize(EventArgs e) { base.OnResize(e); heading.SetBounds(13, 10, Width - 26, 20); amount.SetBounds(13, 32, Width - 26, 35); caption.SetBounds(13, 70, Width - 26, 18); Fit(); }
 }
+// The main window's metric cards are the same card under their older name.
+public class Metric : EconomicMetric { public Metric(string title, string detail) : base(title, detail) { } }
 sealed class EconomicSqlite : IDisposable {
     const string Library = "winsqlite3.dll"; IntPtr db;
     [System.Runtime.InteropServices.DllImport(Library, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl), System.Runtime.InteropServices.DefaultDllImportSearchPaths(System.Runtime.InteropServices.DllImportSearchPath.System32)] static extern int sqlite3_open_v2(byte[] name, out IntPtr db, int flags, IntPtr vfs);
@@ -77,7 +79,7 @@ sealed class EconomicSqlite : IDisposable {
     [System.Runtime.InteropServices.DllImport(Library, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl), System.Runtime.InteropServices.DefaultDllImportSearchPaths(System.Runtime.InteropServices.DllImportSearchPath.System32)] static extern int sqlite3_column_bytes(IntPtr statement, int index);
     static byte[] Utf8(string value) { return System.Text.Encoding.UTF8.GetBytes(value + "\0"); }
     public EconomicSqlite(string path) { System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
-        if (!System.IO.File.Exists(System.IO.Path.Combine(System.Environment.SystemDirectory, Library))) throw new Exception("SQLite Windows est absent. Le journal nécessite Windows 10 ou 11 à jour.");
+        if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT && !System.IO.File.Exists(System.IO.Path.Combine(System.Environment.SystemDirectory, Library))) throw new Exception("SQLite Windows est absent. Le journal nécessite Windows 10 ou 11 à jour.");
         int result = sqlite3_open_v2(Utf8(System.IO.Path.GetFullPath(path)), out db, 0x2 | 0x4 | 0x10000, IntPtr.Zero);
         if (result != 0) { Dispose(); throw new Exception("Impossible d’ouvrir le journal SQLite (code " + result + "). Aucun fichier existant n’a été remplacé."); }
         sqlite3_busy_timeout(db, 5000); }
