@@ -10,6 +10,7 @@ namespace ZalviVan {
   void WriteCrashReport(string context,Exception error){try{File.AppendAllText(Path.Combine(DataRoot,"crash-report.txt"),DateTime.UtcNow.ToString("o")+" · "+ProductInfo.Name+" "+ProductInfo.Version+" · "+context+Environment.NewLine+error+Environment.NewLine+Environment.NewLine);}catch{}}
   static string SafeName(string value){string safe=new string((value??"").Select(c=>char.IsLetterOrDigit(c)||c=='-'||c=='_'?c:'-').ToArray()).Trim('-');return safe.Length==0?"sans-nom":safe;}
   void Ui(string text){status.Text=text;}
+  void Record(object entry){try{File.AppendAllText(Path.Combine(DataRoot,"records.jsonl"),Model.Json().Serialize(new{at=DateTime.UtcNow.ToString("o"),entry})+Environment.NewLine);}catch(Exception error){WriteCrashReport("Record",error);}}
   internal void FriendlyMessage(string title,string text){MessageBox.Show(this,text,title,MessageBoxButtons.OK,MessageBoxIcon.Information);}
   void SaveDialogPreview(Form dialog,string path){Application.DoEvents();using(var image=new Bitmap(dialog.Width,dialog.Height)){dialog.DrawToBitmap(image,new Rectangle(Point.Empty,image.Size));image.Save(path);}dialog.DialogResult=DialogResult.Cancel;}
   void ImportGuildClipboard(uint sequence,string target){var view=guildClipboardActive;if(view!=null)new gw{sequence=sequence,view=view,target=target,dei=this}.dej();}

@@ -16,13 +16,9 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using SolneraCombat;
 using AldeTro;
 using LanleTo;
-using SolneraNative;
-using SolneraPlay;
 using CysaVia;
-using SolneraVisual;
 
 namespace ZalviVan
 {

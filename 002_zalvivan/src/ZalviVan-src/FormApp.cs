@@ -8,7 +8,6 @@ using System.Globalization;
 using LanleTo;
 using QuabeVio;
 using CysaVia;
-using SolneraPerformance;
 
 namespace ZalviVan
 {

@@ -33,7 +33,6 @@ valuationSettings=preference;
 RefreshValuationSettings();
 RefreshGuildAccounts();
 try{ResetHubContext();}catch(OperationCanceledException){}
-if(StateEquals)Save();
 dialog.DialogResult=DialogResult.OK;dialog.Close();
 };
 ManagerStyle.Apply(dialog);dialog.ShowDialog(this);}

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using System.Globalization;
 using System.Web.Script.Serialization;
-using ZalviVan.Reports;
 using QuabeVio;
 
 namespace ZalviVan

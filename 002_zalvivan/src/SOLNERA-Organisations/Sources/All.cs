@@ -95,7 +95,7 @@ namespace ZalviVan
 
         static Form HubDialog(string title,int height) { return new Form{Text=title,Width=760,Height=height,MinimumSize=new Size(640,480),StartPosition=FormStartPosition.CenterParent,BackColor=Theme.Bg,ForeColor=Theme.Text,Font=Theme.Font(10),MinimizeBox=false,MaximizeBox=false}; }
         static FlowLayoutPanel HubBody(Form form) { var body=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(18)};form.Controls.Add(body);return body; }
-        static void HubNote(Control body,string text,int height) { Label note=Theme.Label(text,10,Theme.Text);note.Width=675;note.Height=height;note.UseMnemonic=false;body.Controls.Add(note); }
+        static Label HubNote(Control body,string text,int height) { Label note=Theme.Label(text,10,Theme.Text);note.Width=675;note.Height=height;note.UseMnemonic=false;body.Controls.Add(note);return note; }
         static ComboBox HubCombo() { return new ManagerComboBox {Width=670,DropDownStyle=ComboBoxStyle.DropDownList};}
         static void HubField(Control body,string title,Control control) { HubNote(body,title,24); Control label=body.Controls[body.Controls.Count-1]; control.Tag=label;control.Margin=new Padding(0,0,0,10);body.Controls.Add(control); }
         static ManagerButton HubButton(Control body,string text,Action action) { var button=new ManagerButton{Text=text,Width=315,Height=38,Margin=new Padding(0,4,8,4)};button.Click+=delegate { action(); };body.Controls.Add(button);return button; }
