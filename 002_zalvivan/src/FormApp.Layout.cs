@@ -12,7 +12,7 @@ namespace ZalviVan {
         var line=new Panel{Dock=DockStyle.Bottom,Height=3,Margin=Padding.Empty};
         line.Paint+=(o,e)=>{ var r=line.ClientRectangle; int w=r.Width-line.Padding.Horizontal; if(w>0) using(var b=new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(line.Padding.Left,0,w,2),Theme.Gold,Theme.Bg,0f)) e.Graphics.FillRectangle(b,line.Padding.Left,0,w,2); };
         line.Resize+=delegate{ line.Invalidate(); };
-        goldLine=line; pageTitle.Parent.Controls.Add(line);
+        goldLine=line; pageTitle.Parent.Controls.Add(line); line.BringToFront();
       }
       return goldLine;
     } }

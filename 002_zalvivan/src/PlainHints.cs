@@ -7,7 +7,6 @@ namespace ZalviVan {
   public static class PlainHints {
     [DllImport("user32.dll",CharSet=CharSet.Unicode)] static extern IntPtr SendMessage(IntPtr window,int message,IntPtr wParam,string lParam);
     public static void Cue(TextBox box,string hint) {
-      box.AccessibleDescription=hint;
       EventHandler set=delegate{ try { SendMessage(box.Handle,0x1501,(IntPtr)1,hint); } catch(DllNotFoundException) { } catch(EntryPointNotFoundException) { } };
       if(box.IsHandleCreated) set(box,EventArgs.Empty); box.HandleCreated+=set;
     }

@@ -15,7 +15,6 @@ namespace ZalviVan {
       return page;
     }
     public void Show(int index) {
-      if(index<0 || index>=Pages.Count) throw new ArgumentOutOfRangeException("index","Page inconnue.");
       SuspendLayout();
       try { Pages[index].Visible=true; Pages[index].BringToFront(); for(int i=0;i<Pages.Count;i++) if(i!=index) Pages[i].Visible=false; Index=index; }
       finally { ResumeLayout(true); }

@@ -24,7 +24,7 @@ namespace ZalviVan
         public CollapsibleRows(TableLayoutPanel parent, int[] selected, string text, bool collapsed, RowStyle parentStyle = null)
         {
             if (parent == null || selected == null || selected.Length == 0 || selected.Distinct().Count() != selected.Length || selected.Any(r => r < 0 || r >= parent.RowStyles.Count || parent.RowStyles[r].SizeType != SizeType.Absolute)) throw new ArgumentException("Panneau sans lignes fixes.");
-            layout = parent; title = text; ownerStyle = parentStyle; ownerHeight = parentStyle == null ? 0 : parentStyle.Height; headerHeight = 34 * parent.DeviceDpi / 96f;
+            layout = parent; title = text; ownerStyle = parentStyle; ownerHeight = parentStyle == null ? 0 : parentStyle.Height; headerHeight = 34 * Dpi(parent) / 96f;
             var first = selected.Min();
             var old = parent.Controls.Cast<Control>().Select(c => new {Control = c, Row = parent.GetRow(c)}).ToArray();
             heights = selected.Select(r => parent.RowStyles[r].Height).ToArray();
@@ -32,7 +32,7 @@ namespace ZalviVan
             rows = selected.Select(r => r + 1).ToArray();
             enabled = selected.Select(r => true).ToArray();
             var header = new TableLayoutPanel{Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty, Padding = Padding.Empty};
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 265 * parent.DeviceDpi / 96f));
+            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 265 * Dpi(parent) / 96f));
             header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             Toggle = new ManagerButton{Dock=DockStyle.Fill,Margin=new Padding(0,1,7,3),Font=Theme.Font(9),AccessibleName=text};
             Summary = Theme.Label("", 9, Theme.Muted); Summary.Dock=DockStyle.Fill; Summary.AutoEllipsis=true; Summary.TextAlign=System.Drawing.ContentAlignment.MiddleLeft;
@@ -49,6 +49,8 @@ namespace ZalviVan
             Toggle.Click += (o,e) => SetCollapsed(!Collapsed, true);
             SetCollapsed(collapsed, false);
         }
+        // Control.DeviceDpi is missing from Mono: the DPI of the panel's drawing surface serves on both.
+        static float Dpi(Control c) { using (var g = c.CreateGraphics()) return g.DpiX; }
         public void SetCollapsed(bool value, bool notify=false)
         {
             layout.SuspendLayout();

@@ -56,8 +56,8 @@ namespace ZalviVan {
   static void Reject(Action action,string name){bool rejected=false;try{action();}catch{rejected=true;}Check(rejected,name);}
  }
  public static class CentralPolicy {
-  public const string Home="https://craft.guildportal.example/manager/";
-  public static bool Allowed(string value){Uri uri;if(!Uri.TryCreate(value,UriKind.Absolute,out uri)||uri.Scheme!="https"||!uri.IsDefaultPort||uri.UserInfo.Length>0)return false;return uri.Host=="craft.guildportal.example"||uri.Host=="build.guildportal.example"||uri.Host=="solnera.guildportal.example"||uri.Host=="discord.com";}
+  public const string Home="https://craft.portal.example/manager/";
+  public static bool Allowed(string value){Uri uri;if(!Uri.TryCreate(value,UriKind.Absolute,out uri)||uri.Scheme!="https"||!uri.IsDefaultPort||uri.UserInfo.Length>0)return false;return uri.Host=="craft.portal.example"||uri.Host=="build.portal.example"||uri.Host=="bot.portal.example"||uri.Host=="discord.com";}
   public static bool External(string value){Uri uri;return Uri.TryCreate(value,UriKind.Absolute,out uri)&&uri.Scheme=="https"&&uri.IsDefaultPort&&uri.UserInfo.Length==0;}
  }
 }
