@@ -23,8 +23,8 @@ namespace ZalviVan
             DateTime now = DateTime.UtcNow;
             double hours = marketFresh.SelectedIndex == 1 ? 1 : marketFresh.SelectedIndex == 2 ? 0.25 : 24;
             string server = marketRegion.SelectedIndex == 1 ? "europe" : marketRegion.SelectedIndex == 2 ? "americas" : marketRegion.SelectedIndex == 3 ? "asia" : null;
-            string place = marketLocation.SelectedValue as string;
-            marketDisplayed = marketBook.Orders.Where(r => r.Side == marketSide.SelectedItem as string && (server == null || r.Region == server) && (place == null || r.Location == place) && ((now - LanleTo.MarketRules.Utc(r.Observed)).TotalHours <= hours || r.Expires != null && LanleTo.MarketRules.Utc(r.Expires) > now)).OrderByDescending(r => r.Observed).ToList();
+            string place = marketLocation.SelectedValue as string, search = marketSearch.Text.Trim();
+            marketDisplayed = marketBook.Orders.Where(r => (marketSide.SelectedIndex == 0 || r.Side == (marketSide.SelectedIndex == 1 ? "sell" : "buy")) && (search.Length == 0 || (r.Item + " " + MailItems.Label(r.Item)).IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0) && (server == null || r.Region == server) && (string.IsNullOrEmpty(place) || r.Location == place) && ((now - LanleTo.MarketRules.Utc(r.Observed)).TotalHours <= hours || r.Expires != null && LanleTo.MarketRules.Utc(r.Expires) > now)).OrderByDescending(r => r.Observed).ToList();
             marketGrid.DataSource = marketDisplayed.Take(1500).Select(r => new
             {
                 Objet = MailItems.Label(r.Item),
@@ -173,7 +173,7 @@ namespace ZalviVan
         {
             base.OnHandleCreated(e);
             clipboardWindow = Handle;
-            clipboardListener = AddClipboardFormatListener(clipboardWindow);
+            try { clipboardListener = AddClipboardFormatListener(clipboardWindow); } catch (EntryPointNotFoundException) { clipboardListener = false; } // absent sous Mono : « Coller le registre » reste disponible
         }
         protected override void OnHandleDestroyed(EventArgs e)
         {

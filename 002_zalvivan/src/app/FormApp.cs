@@ -23,7 +23,7 @@ var city=new ManagerTextBox{Dock=DockStyle.Fill,Text=valuationSettings.City,MaxL
 method.SelectedIndexChanged+=delegate{city.Enabled=method.SelectedIndex==1;};
 text=Theme.Label("Moyenne arithmétique du prix de vente minimum de chaque ville disposant d’un relevé de moins d’une heure. Villes manquantes exclues et nombre indiqué. Hors taxes et transport ; aucune vente ou disponibilité garantie. Qualité des crafts à confirmer dans leur onglet.",9,Theme.Muted);text.Dock=DockStyle.Fill;layout.Controls.Add(text,0,3);
 var save=new ManagerButton{Text="Utiliser pour les trois onglets",Dock=DockStyle.Fill,Primary=true};layout.Controls.Add(save,0,4);
-save.Click+=delegate{
+save.Click+=delegate{Run(delegate{
 string newMethod=method.SelectedIndex==0?"average":"city";
 string newCity=(city.Text??"").Trim();
 if(newMethod=="city"&&(string.IsNullOrWhiteSpace(newCity)||!CommonValuation.Cities.Contains(newCity,StringComparer.OrdinalIgnoreCase)))throw new Exception("Choisis une ville royale dans la liste");
@@ -34,7 +34,7 @@ RefreshValuationSettings();
 RefreshGuildAccounts();
 try{ResetHubContext();}catch(OperationCanceledException){}
 dialog.DialogResult=DialogResult.OK;dialog.Close();
-};
+});};
 ManagerStyle.Apply(dialog);dialog.ShowDialog(this);}
 }
 Data D=>store.Data;

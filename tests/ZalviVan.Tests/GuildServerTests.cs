@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using LanleTo;
+using QuabeVio;
+using ValleTia;
+using Xunit;
+
+namespace ZalviVan.Tests
+{
+    [CollectionDefinition("GuildServer", DisableParallelization = true)] public class GuildServerCollection : ICollectionFixture<GuildServerFixture> { }
+
+    // The guild-server stand-in (stubs/guild-server) as built, under mono, on port 443 of 127.0.0.2 with a temporary state folder:
+    // stubs/setup.sh must have run, and the tests run as root (.ci/run does both). It holds one call, a second account and two kills.
+    public sealed class GuildServerFixture : IDisposable
+    {
+        public const string Me = "100000000000000001", Guild = "200000000000000001", Alliance = "200000000000000002";
+        public readonly string State = Path.Combine(Path.GetTempPath(), "zalvivan-guild-" + Guid.NewGuid().ToString("N"));
+        readonly Process server;
+        static string Exe
+        {
+            get
+            {
+                var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')); string configuration = bin.Parent.Name;
+                return Path.Combine(bin.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "guild-server", "bin", configuration, "net48", "GuildServer.exe");
+            }
+        }
+        static Process Start(params string[] args)
+        {
+            return Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { Exe }.Concat(args).Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""))) { UseShellExecute = false, RedirectStandardOutput = true });
+        }
+        public void Run(params string[] args) { using (var p = Start(args)) { p.StandardOutput.ReadToEnd(); Assert.True(p.WaitForExit(60000)); Assert.Equal(0, p.ExitCode); } }
+        static string At(double minutes) { return DateTime.UtcNow.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ssZ"); }
+        public GuildServerFixture()
+        {
+            Run("add", State, "calls", "{\"id\":\"C0FFEE01\",\"guild_id\":\"" + Guild + "\",\"title\":\"Avalonien T8\",\"start\":\"" + At(120) + "\",\"text\":\"Départ à la banque\",\"slots\":[{\"weapon\":\"Brisée\",\"role\":\"Tank\",\"branch\":\"Masses\",\"size\":1}],\"weapons\":[{\"weapon\":\"Arc long\",\"branch\":\"Arcs\"}],\"roles\":[\"DPS\"]}");
+            Run("add", State, "accounts", "{\"id\":2,\"discord_id\":\"100000000000000002\",\"name\":\"Autre joueur\",\"created_at\":1}");
+            Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime A\",\"fame\":1000,\"at\":\"" + At(-30) + "\"}");
+            Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime B\",\"fame\":2000,\"at\":\"" + At(-10) + "\"}");
+            server = Start("serve", State);
+            Assert.StartsWith("ready", server.StandardOutput.ReadLine() ?? "");
+            Task.Run(() => server.StandardOutput.ReadToEnd());
+        }
+        public void Dispose() { try { server.Kill(); server.WaitForExit(); } catch { } try { Directory.Delete(State, true); } catch { } }
+
+        // What the central browser does for "Connecter Discord": the stand-in's Discord page, then its callback, which sets craft_session.
+        public string SignIn(string account = null)
+        {
+            var first = (HttpWebRequest)WebRequest.Create("https://guild-tools.example/auth/discord?manager=1" + (account == null ? "" : "&account=" + account)); first.AllowAutoRedirect = false;
+            string next; using (var r = Answer(first)) next = r.Headers["Location"];
+            var back = (HttpWebRequest)WebRequest.Create(next); back.AllowAutoRedirect = false;
+            using (var r = Answer(back)) return Regex.Match(r.Headers["Set-Cookie"] ?? "", "craft_session=([A-Za-z0-9_-]+)").Groups[1].Value;
+        }
+        static HttpWebResponse Answer(HttpWebRequest r) { try { return (HttpWebResponse)r.GetResponse(); } catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; } }
+    }
+
+    [Collection("GuildServer")]
+    public class GuildServerTests
+    {
+        readonly GuildServerFixture server;
+        public GuildServerTests(GuildServerFixture server) { this.server = server; }
+        const string Me = GuildServerFixture.Me, Guild = GuildServerFixture.Guild;
+        static string Op() { return Guid.NewGuid().ToString("N"); }
+        static T Get<T>(string path, string cookie) { return CompanionHttp.Get<T>(path, cookie).Result; }
+        static string Refusal(Action action) { var e = Assert.ThrowsAny<Exception>(action); return (e is AggregateException ? e.InnerException : e).Message; }
+        static int Status(Action action) { try { action(); } catch (Exception e) { var error = (e is AggregateException ? e.InnerException : e) as CompanionRequestError; return error == null ? -1 : error.Status; } return 200; }
+        PlayerSession Session(out string cookie, string account = null) { cookie = server.SignIn(account); var s = Get<PlayerSession>("/api/manager/session", cookie); PlayerConnectionRules.Session(s); return s; }
+        static HubOperation Act(string cookie, PlayerSession s, string kind, string id, string revision, string action, object payload, string guild = Guild)
+        {
+            string op = Op(); var r = CompanionHttp.Post<HubOperation>("/api/manager/hub/action", cookie, s.csrf, new { guild_id = guild, kind, id, revision, action, payload, idempotency_key = op }).Result;
+            HubRules.Receipt(r, s.actor, op); return r;
+        }
+
+        [Fact]
+        public void ConnectDiscordGivesTheSessionAndHubContext()
+        {
+            string cookie; var s = Session(out cookie);
+            Assert.Equal(Me, s.actor); Assert.True(s.@operator); Assert.Matches("\\A[a-f0-9]{64}\\z", s.csrf);
+            var context = Get<HubContext>("/api/manager/hub?kind=context", cookie); HubRules.Proof(context.actor, context.checked_at, Me);
+            Assert.Equal(new[] { "Guilde test", "Alliance test" }, context.guilds.Select(g => g.name));
+        }
+
+        [Fact]
+        public void MesSortiesListsJoinsAndReadsBackTheCall()
+        {
+            string cookie; var s = Session(out cookie);
+            var calls = Get<PlayerCalls>("/api/manager/my-calls?offset=0&view=active", cookie); PlayerConnectionRules.Calls(calls, Me, "active");
+            var call = calls.calls.Single(); Assert.Equal("Avalonien T8", call.title); Assert.True(PlayerConnectionRules.Jump(call.url));
+            string path = "/api/manager/hub?kind=call&guild_id=" + call.guild_id + "&id=" + call.id;
+            var options = Get<CallOptions>(path, cookie); HubRules.Options(options, Me); Assert.False(options.joined);
+            Assert.Equal("rejected", Act(cookie, s, "call", call.id, new string('0', 64), "join", new { choice_id = options.choices[0].id }).status);
+            var joined = Act(cookie, s, "call", call.id, options.revision, "join", new { role = (string)null, weapon = (string)null, specialization = 700, albion_name = "Testeur", choice_id = options.choices[0].id });
+            Assert.Equal("done", joined.status);
+            var receipt = Get<HubOperation>("/api/manager/hub/operation/" + joined.operation_id, cookie); HubRules.Receipt(receipt, Me, joined.operation_id); Assert.Equal("done", receipt.status);
+            options = Get<CallOptions>(path, cookie); Assert.True(options.joined); Assert.Equal(0, options.choices[0].remaining);
+            calls = Get<PlayerCalls>("/api/manager/my-calls?offset=0&view=all", cookie); PlayerConnectionRules.Calls(calls, Me, "all");
+            Assert.Equal("1/1", calls.calls[0].message.embeds[0].fields[0].value);
+        }
+
+        [Fact]
+        public void DemandesCreateReserveAndReceive()
+        {
+            string cookie; var s = Session(out cookie);
+            var made = Act(cookie, s, "demand", null, null, "create", new DemandData { item = "Sac", quantity = 3, category = "Sacs" }); Assert.Equal("done", made.status);
+            var list = Get<HubDemands>("/api/manager/hub?kind=demands&guild_id=" + Guild, cookie); HubRules.Proof(list.actor, list.checked_at, Me);
+            var demand = list.requests.Single(d => d.id == made.id); Assert.True(PlayerConnectionRules.Jump(demand.Url)); Assert.Equal(3, demand.data.quantity);
+            string path = "/api/manager/hub?kind=demand&guild_id=" + Guild + "&id=" + made.id;
+            var d1 = Get<DemandOptions>(path, cookie); Assert.Equal("done", Act(cookie, s, "demand", made.id, d1.revision, "reserve", new { quantity = 2, name = "Testeur", level = "T6" }).status);
+            var d2 = Get<DemandOptions>(path, cookie); Assert.Equal("rejected", Act(cookie, s, "demand", made.id, d2.revision, "receive", new { provider_id = Me, received = 3, current = 0 }).status);
+            Assert.Equal("done", Act(cookie, s, "demand", made.id, d2.revision, "receive", new { provider_id = Me, received = 2, current = 0 }).status);
+            var d3 = Get<DemandOptions>(path, cookie); Assert.Equal(2, d3.request.people[Me].received); Assert.Equal("T6", d3.level);
+        }
+
+        [Fact]
+        public void GuildRegistersFollowTheDiscordRoles()
+        {
+            string cookie; Session(out cookie);
+            var request = typeof(FormApp).GetMethod("GuildRightsRequest", BindingFlags.NonPublic | BindingFlags.Static);
+            Func<string, GuildPermissionSnapshot> rights = guild => ((Task<GuildPermissionSnapshot>)request.Invoke(null, new object[] { cookie, guild })).Result;
+            var all = rights(null); GuildPermissionRules.Validate(all); Assert.Equal(new[] { Guild }, all.guilds.Select(g => g.id)); // officer in one guild, member of the other
+            var other = rights(GuildServerFixture.Alliance); GuildPermissionRules.Validate(other, GuildServerFixture.Alliance); Assert.Empty(other.guilds);
+            var data = new Data(); data.GuildAccounts.Add(new GuildAccount { DiscordGuildId = Guild, Guild = "Guilde test" }); data.GuildAccounts.Add(new GuildAccount { DiscordGuildId = GuildServerFixture.Alliance, Guild = "Alliance test" });
+            Assert.Equal(new[] { Guild }, GuildPermissionRules.Exportable(data, all.guilds.Select(g => g.id)).GuildAccounts.Select(a => a.DiscordGuildId));
+        }
+
+        [Fact]
+        public void SauvegardesGoToTheServerAndComeBack()
+        {
+            string cookie; var s = Session(out cookie);
+            var copy = CompleteBackup.CloudCopy(CompleteBackup.Pack(new Dictionary<string, string> { { "book.json", Model.Json().Serialize(new Data()) } }));
+            Assert.Equal(403, Status(() => UniverseTransport.Blob("/api/manager/backups/upload", cookie, s.csrf, copy).Wait())); // no consent yet
+            Assert.True(CompanionHttp.Post<NativeAck>("/api/manager/backup-consent", cookie, s.csrf, new { enabled = true }).Result.enabled);
+            var ack = Model.Json().Deserialize<NativeAck>(Encoding.UTF8.GetString(UniverseTransport.Blob("/api/manager/backups/upload", cookie, s.csrf, copy).Result));
+            HubRules.Proof(ack.actor, ack.checked_at, Me); string id = CompleteBackup.Open(copy).Manifest.Id; Assert.True(ack.saved); Assert.Equal(id, ack.id);
+            var row = Get<BackupListing>("/api/manager/backups", cookie).backups.Single(b => b.id == id);
+            var back = UniverseTransport.Blob("/api/manager/backups/" + id, cookie).Result;
+            Assert.Equal(row.digest, CompleteBackup.Hash(back)); Assert.True(CompleteBackup.Open(back).Files.ContainsKey("book.json"));
+            Assert.True(CompanionHttp.Post<NativeAck>("/api/manager/backups/delete", cookie, s.csrf, new { id }).Result.deleted);
+            Assert.DoesNotContain(Get<BackupListing>("/api/manager/backups", cookie).backups, b => b.id == id);
+        }
+
+        [Fact]
+        public void MesAppareilsSyncBetweenTwoPcs()
+        {
+            string cookieA, cookieB; var a = Session(out cookieA); var b = Session(out cookieB);
+            Assert.True(SyncTransport.Send("/api/manager/sync-consent", cookieA, a.csrf, new { enabled = true }).Result.enabled);
+            string localA = Model.Json().Serialize(new SyncedReminders { Version = 1, Minutes = 15, Enabled = true }), localB = Model.Json().Serialize(new SyncedReminders { Version = 1, Minutes = 30 });
+            var memoryA = new SyncDocumentMemory { Key = "reminders" }; var memoryB = new SyncDocumentMemory { Key = "reminders" };
+            var remote = SyncTransport.Send("/api/manager/sync?key=reminders", cookieA).Result; Assert.Equal("upload", DeviceSyncRules.Decide(memoryA, localA, remote.row, false));
+            var sent = SyncTransport.Send("/api/manager/sync", cookieA, a.csrf, new { key = "reminders", body = localA, base_revision = 0, operation_id = Op() }).Result;
+            DeviceSyncRules.Remote(sent.row, "reminders"); Assert.False(sent.conflict); Assert.Equal(DeviceSyncRules.Hash(localA), sent.row.digest);
+            var late = SyncTransport.Send("/api/manager/sync", cookieB, b.csrf, new { key = "reminders", body = localB, base_revision = 0, operation_id = Op() }).Result; // second PC writes on an old revision
+            Assert.True(late.conflict); Assert.Equal(sent.row.digest, late.row.digest);
+            remote = SyncTransport.Send("/api/manager/sync?key=reminders", cookieB).Result;
+            Assert.Equal("conflict", DeviceSyncRules.Decide(memoryB, localB, remote.row, false)); Assert.Equal("download", DeviceSyncRules.Decide(memoryB, localB, remote.row, true));
+            Assert.Equal(15, Model.Json().Deserialize<SyncedReminders>(remote.row.body).Minutes);
+        }
+
+        [Fact]
+        public void AdministrationSearchesSubscriptionsAndBlocks()
+        {
+            string cookie, other; Session(out cookie); Session(out other, "100000000000000002");
+            var found = Get<NativeAdmin>("/api/manager/native-admin?kind=accounts&page=0&search=Autre", cookie); HubRules.Proof(found.actor, found.checked_at, Me);
+            var account = found.rows.Single(); Assert.Equal("Autre joueur", account.name);
+            var plans = Get<NativeSubscriptions>("/api/manager/native-admin?kind=subscriptions&page=0", cookie); Assert.All(plans.rows, p => Assert.Equal("unpaid", p.status)); Assert.False(plans.live_billing_enabled);
+            Assert.Equal(403, Status(() => Get<NativeAdmin>("/api/manager/native-admin?kind=health&page=0", other))); // not an operator
+            Assert.Equal(409, Status(() => CompanionHttp.Post<NativeAck>("/api/manager/native-admin/action", cookie, Get<PlayerSession>("/api/manager/session", cookie).csrf, new { account.id, action = "block", reason = "essai", revision = account.revision + 1 }).Wait()));
+            Assert.True(CompanionHttp.Post<NativeAck>("/api/manager/native-admin/action", cookie, Get<PlayerSession>("/api/manager/session", cookie).csrf, new { account.id, action = "block", reason = "essai", account.revision }).Result.saved);
+            Assert.Equal(401, Status(() => Get<PlayerSession>("/api/manager/session", other))); // the blocked account's sessions end
+            Assert.True(Get<NativeAdmin>("/api/manager/native-admin?kind=accounts&page=0&search=Autre", cookie).rows.Single().blocked);
+        }
+
+        static MarketOrder Order(string id, string item, string location, string side, long silver)
+        {
+            return new MarketOrder { Id = id, Item = item, Region = "europe", Location = location, Side = side, Quality = 1, RawPrice = silver * 10000, Quantity = 2, Observed = DateTime.UtcNow.ToString("o"), Expires = DateTime.UtcNow.AddDays(2).ToString("o") };
+        }
+
+        [Fact]
+        public void SitesEtProjetsSendTheMarketObservations()
+        {
+            string cookie; var s = Session(out cookie);
+            var batch = SiteMarketRules.Batch(new[] { Order("77", "T5_BAG", "3005", "sell", 4500), Order("78", "T5_BAG", "2004", "buy", 4000) }, DateTime.UtcNow);
+            var ack = CompanionHttp.Post<SiteMarketAck>("/api/manager/market-observations", cookie, s.csrf, batch).Result;
+            HubRules.Proof(ack.actor, ack.checked_at, Me); Assert.Equal(2, ack.accepted);
+            Assert.Contains("\"price\":4500", File.ReadAllText(Path.Combine(server.State, "state.json")));
+        }
+
+        [Fact]
+        public void AodpSharedOrdersGivePricesAndTheTransportCalculation()
+        {
+            using (var sharing = new AodpContribution(Path.Combine(server.State, "aodp-sharing.json")))
+            {
+                sharing.Enable(true); sharing.ReceiveLive(new MarketBatch { LiveCapture = true, orders = new[] { Order("9001", "T4_BAG", "2004", "sell", 1000), Order("9002", "T4_BAG", "3005", "buy", 1500), Order("9003", "T4_BAG", "3005", "buy", 1200) } });
+                Assert.True(sharing.TrySendAsync(CancellationToken.None).Result, sharing.Message); Assert.Equal(3, sharing.Settings.Acknowledged); Assert.Equal(0, sharing.Pending);
+            }
+            string cache = Path.Combine(server.State, "aodp-cache.json");
+            var prices = new AodpProvider(cache).FetchAsync(PriceQuery.Create("europe", "T4_BAG", "Bridgewatch,Caerleon", "1"), CancellationToken.None).Result;
+            Assert.False(prices.Cached); var from = prices.Snapshot.Rows.Single(r => r.City == "Bridgewatch"); var to = prices.Snapshot.Rows.Single(r => r.City == "Caerleon");
+            Assert.Equal(1000m, from.Sell); Assert.Equal(1500m, to.Buy); Assert.Null(to.Sell);
+            Assert.True(new AodpProvider(cache).FetchAsync(PriceQuery.Create("europe", "T4_BAG", "Caerleon,Bridgewatch", "1"), CancellationToken.None).Result.Cached);
+            var estimate = TransportEconomics.Calculate(from, to, new TransportAssumptions { Quantity = 2, SaleTaxPercent = 4, ListingPercent = 2.5m, TransportTotal = 100, FeesConfirmed = true }, DateTime.UtcNow);
+            Assert.Equal(705m, estimate.Net); Assert.Equal("Estimation · disponibilité à vérifier", estimate.State);
+        }
+
+        [Fact]
+        public void FamePvpReconcilesTheKillboardKills()
+        {
+            var session = new FameSession { Player = "Tueur test", Server = "Europe" };
+            var found = FamePvp.Fetch("tueur test", "Europe", DateTimeOffset.UtcNow.AddMinutes(-20), DateTimeOffset.UtcNow); // only the kill inside the session
+            Assert.Equal(new[] { "Victime B" }, found.Kills.Select(k => k.Victim)); Assert.Equal(2000m, found.Kills[0].Fame);
+            Assert.True(FamePvp.Replace(session, found.Kills.ToArray())); Assert.False(FamePvp.Replace(session, found.Kills.ToArray())); // the same events again change nothing
+            Assert.Equal(2, FamePvp.Fetch("Tueur test", "Europe", DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow).Kills.Count);
+            Assert.Throws<InvalidDataException>(() => FamePvp.Fetch("Personne", "Europe", DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow));
+        }
+
+        [Fact]
+        public void ClientsRefuseWrongHostsMissingCsrfAndExpiredSessions()
+        {
+            string cookie; var s = Session(out cookie);
+            Assert.Equal("Adresse SOLNERA refusée.", Refusal(() => CompanionHttp.Get<PlayerSession>("https://evil.example/api/manager/session", cookie).Wait()));
+            Assert.Throws<ArgumentException>(() => new AodpHttpTransport().Get(new Uri("https://albion-online-data.example/api/v2/stats/prices/T4_BAG"), CancellationToken.None));
+            Assert.Throws<ArgumentException>(() => KillboardClient.Get("Mars", "/api/gameinfo/search?q=x"));
+            Assert.Equal("Confirmation de connexion absente.", Refusal(() => CompanionHttp.Post<HubOperation>("/api/manager/hub/action", cookie, null, new { }).Wait()));
+            Assert.Equal("Connexion de synchronisation invalide.", Refusal(() => SyncTransport.Send("/api/manager/sync", cookie, null, new { key = "reminders" }).Wait()));
+            Assert.Equal(403, Status(() => CompanionHttp.Post<HubOperation>("/api/manager/hub/action", cookie, new string('0', 64), new { }).Wait())); // a token that is not the session's
+            server.Run("expire", server.State);
+            Assert.Equal(401, Status(() => Get<PlayerSession>("/api/manager/session", cookie)));
+            Assert.Equal(401, Status(() => SyncTransport.Send("/api/manager/sync?key=reminders", cookie).Wait()));
+        }
+    }
+}
