@@ -167,7 +167,7 @@ namespace ZalviVan
         internal void RenderNativeForTest(string path)
         {
             GuildChest chest = RequireChest(); nativePage = new List<ChestEntry> { new ChestEntry { At = "2026-10-26T18:35:16.0000000Z", Player = "Joueur fictif", Item = "Canne de l’expert", Quantity = 1, Enchantment = 1, Quality = 2 }, new ChestEntry { At = "2026-10-26T06:50:26.0000000Z", Player = "Artisan fictif", Item = "Sac de l’adepte", Quantity = -2, Quality = 1 } }; nativePageTarget = chest.Id; nativeRenderPath = path;
-            try { ReviewNativePage(); } finally { nativeRenderPath = null; nativePage = null; nativePageTarget = null; }
+            try { ReviewChestPage(chest, nativePage); } finally { nativeRenderPath = null; nativePage = null; nativePageTarget = null; }
         }
         protected override void OnHandleCreated(EventArgs e)
         {

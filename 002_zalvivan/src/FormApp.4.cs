@@ -50,7 +50,7 @@ namespace ZalviVan
                 }
             };
             visualRenderPath = path;
-            try { ReviewVisualPage(); }
+            try { ShowVisualReview(); }
             finally { visualRenderPath = null; pendingVisualPage = null; }
         }
         private void VisualState(String text, String phase) {
@@ -109,9 +109,10 @@ namespace ZalviVan
             RefreshChestDetails();
             status.Text = visualReaderState;
         }
-        private void ReviewVisualPage() {
+        private void ReviewVisualPage() { RequireRegisterOperation(RequireChest().DiscordGuildId); ShowVisualReview(); }
+        // Le rendu de test montre la vérification de lignes fictives ; l’ajout au coffre reste soumis aux droits Discord (ConfirmVisualReview).
+        private void ShowVisualReview() {
             GuildChest chest = RequireChest();
-            RequireRegisterOperation(chest.DiscordGuildId);
             VisualChestPage page = pendingVisualPage;
             if (page == null) { MessageBox.Show(this, visualReaderState + "\n\n" +
                     (visualEnabled ? "La lecture est activée, mais aucune page exploitable n’a été reçue." : "Active la lecture, puis affiche le registre dans Albion."),

@@ -64,7 +64,7 @@ namespace ZalviVan {
    Add(info,"Licences et sources",ShowLicenses);
    Add(info,"Sauvegarder mes données",BackupWithRegisterRights);
    Add(info,"Restaurer une sauvegarde",Restore);
-   Add(info,"Ouvrir le dossier de données",()=>System.IO.Directory.CreateDirectory(store.PathName));
+   Add(info,"Ouvrir le dossier de données",()=>System.Diagnostics.Process.Start(System.IO.Directory.CreateDirectory(Path.GetDirectoryName(store.PathName)).FullName));
    status.Dock=DockStyle.Fill;status.ForeColor=Theme.Muted;status.Font=Theme.Font(9);status.Padding=new Padding(0,8,0,0);main.Controls.Add(status,0,4);
    FormClosing+=(o,e)=>{if(PlanDirty()){var r=MessageBox.Show("Enregistrer la préparation modifiée avant de quitter ?","Préparation",MessageBoxButtons.YesNoCancel);if(r==DialogResult.Cancel)e.Cancel=true;else if(r==DialogResult.Yes){try{SavePlan();}catch(Exception ex){MessageBox.Show(ex.Message);e.Cancel=true;}}}};
    MakeStatisticsPages();

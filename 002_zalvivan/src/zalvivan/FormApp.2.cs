@@ -25,7 +25,7 @@ namespace ZalviVan
       foreach (var control in existing) notes.Controls.Add(control);
       preparationBrowser = new CentralBrowser(null, false);
       builds.Controls.Add(preparationBrowser);
-      preparationBrowser.Navigate("https://build.example/atelier/");
+      preparationBrowser.Navigate("https://build.portal.example/atelier/");
     }
     void EnablePreparationBrowser()
     { if (preparationBrowser != null) preparationBrowser.Enable(); }

@@ -99,7 +99,7 @@ namespace ZalviVan
         static ComboBox HubCombo() { return new ManagerComboBox {Width=670,DropDownStyle=ComboBoxStyle.DropDownList};}
         static void HubField(Control body,string title,Control control) { HubNote(body,title,24); Control label=body.Controls[body.Controls.Count-1]; control.Tag=label;control.Margin=new Padding(0,0,0,10);body.Controls.Add(control); }
         static ManagerButton HubButton(Control body,string text,Action action) { var button=new ManagerButton{Text=text,Width=315,Height=38,Margin=new Padding(0,4,8,4)};button.Click+=delegate { action(); };body.Controls.Add(button);return button; }
-        internal void EnableCentralBrowser() { Shown+=async delegate { try { await centralBrowser.StartAsync(); } catch(Exception ex) { centralBrowser.BrowserMessage("Navigateur central indisponible : "+ex.Message,"Réinstalle le Runtime WebView2 Evergreen, puis rouvre Central. Live, partie et annexes restent utilisables : "+ex.GetType().FullName); } try { await InitializePlayerConnection(); } catch(Exception ex) { SetPlayerStatus("Connexion impossible: "+ex.Message); } }; }
+        internal void EnableCentralBrowser() { Shown+=async delegate { try { await centralBrowser.StartAsync(); } catch(Exception ex) { centralBrowser.BrowserMessage("Navigateur central indisponible : "+ex.Message,"Réinstalle le Runtime WebView2 Evergreen, puis rouvre Central. Live, partie et annexes restent utilisables : "+ex.GetType().FullName); } EnablePreparationBrowser(); try { await InitializePlayerConnection(); } catch(Exception ex) { SetPlayerStatus("Connexion impossible: "+ex.Message); } }; }
         void MakeCentralPage()
         {
             Panel centralHost=workspace.AddPage();
@@ -107,7 +107,7 @@ namespace ZalviVan
             centralHost.Controls.Add(centralBrowser);
         }
         void OpenManager() { Navigate(11);
-            centralBrowser.Navigate("https://portal.example/manager/"); }
+            centralBrowser.Navigate("https://craft.portal.example/manager/"); }
         string ChestPricesPath { get { return Path.Combine(Path.GetDirectoryName(store.PathName),"chest-price-references-v1.json"); } }
         void MakeChestSummaryPage(Control host) {
             host.Padding=Padding.Empty;

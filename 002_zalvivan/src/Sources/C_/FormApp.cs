@@ -74,7 +74,7 @@ namespace ZalviVan
             compareMonthB.Width = 150;
             selectors.Controls.Add(compareMonthA);
             selectors.Controls.Add(compareMonthB);
-            HubButton(selectors, "Comparer les mois", delegate { var comparing = CompareHistoryMonths(); });
+            HubButton(selectors, "Comparer les mois", async delegate { try { await CompareHistoryMonths(); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Comparer les mois"); } });
             selectors.Padding = Padding.Empty;
             foreach (var button in selectors.Controls.OfType<Button>())
             {
@@ -166,8 +166,8 @@ namespace ZalviVan
             string left = compareMonthA.SelectedItem as string, right = compareMonthB.SelectedItem as string;
             if (left == null || right == null) throw new Exception("Aucun mois archivé à comparer.");
             var loaded = await Task.Run(delegate { var all = SessionHistory.Query(DataRoot, universe.Sessions, null, null); return all.Where(x => SessionHistory.Month(x) == left || SessionHistory.Month(x) == right).ToList(); });
-            decimal a = loaded.Where(x => x.Started.StartsWith(left, StringComparison.Ordinal)).Sum(x => x.Totals().SilverOut - x.Totals().SilverIn);
-            decimal b = loaded.Where(x => x.Started.StartsWith(right, StringComparison.Ordinal)).Sum(x => x.Totals().SilverOut - x.Totals().SilverIn);
+            decimal a = loaded.Where(x => x.Started.StartsWith(left, StringComparison.Ordinal)).Sum(x => x.Totals().SilverIn - x.Totals().SilverOut);
+            decimal b = loaded.Where(x => x.Started.StartsWith(right, StringComparison.Ordinal)).Sum(x => x.Totals().SilverIn - x.Totals().SilverOut);
             decimal delta = b - a;
             string percent = Math.Abs(a) < 0.01M ? "n/a" : ((delta / Math.Abs(a)) * 100M).ToString("+0.0;-0.0") + "%";
             historyComparison.Text = "Solde des silvers : " + left + " → " + a.ToString("N0") + " ; " + right + " → " + b.ToString("N0") + " (Δ " + delta.ToString("+0;-0") + ", " + percent + "). Ce flux ne valeur pas profit.";

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ZalviVan.Tests
+{
+    // Issue 11: the app starts. The self-test runs as the built exe, in a temporary HOME; the main window is built
+    // in this process from a Store in a temporary folder, as Program does for --data-dir.
+    public class AppStartTests : IDisposable
+    {
+        readonly string home = Path.Combine(Path.GetTempPath(), "zalvivan-start-" + Guid.NewGuid().ToString("N"));
+        public void Dispose() { try { Directory.Delete(home, true); } catch { } }
+
+        [Fact]
+        public void SelfTestRunsEveryCheckAndSucceeds()
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalviVan.App.exe") + "\" --self-test") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Directory.CreateDirectory(home).FullName };
+            start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share"); start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync(); string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(600000));
+                Assert.True(process.ExitCode == 0, error.Result);
+                var lines = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToList();
+                Assert.Equal("Contrôles du modèle et des statistiques réussis.", lines.Last());
+                Assert.True(lines.Count(l => l.StartsWith("OK : ")) > 500);
+            }
+        }
+
+        static IEnumerable<Control> All(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var inner in All(c)) yield return inner; } }
+        static Button ButtonNamed(Form form, string text) { return All(form).OfType<Button>().First(b => b.Text == text && b.CanSelect); }
+
+        [Fact]
+        public void MainWindowOpensEveryPageAndKeepsASession()
+        {
+            string data = Path.Combine(Directory.CreateDirectory(home).FullName, "data-v2.json"), saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+            var dialogs = new List<string>();
+            try
+            {
+                using (var form = new FormApp(new Store(data)))
+                using (var watch = new Timer { Interval = 100 })
+                {
+                    // Any other window that opens is the session editor (filled in and confirmed) or an error dialog (noted, closed).
+                    watch.Tick += delegate
+                    {
+                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToArray())
+                        {
+                            var editor = open as Editor;
+                            if (editor == null) { dialogs.Add(open.Text + " : " + string.Join(" ", All(open).Select(c => c.Text))); open.Close(); continue; }
+                            var fields = All(editor).OfType<TextBox>().ToArray();
+                            fields[0].Text = "Sortie d'essai"; fields[1].Text = "Joueur essai";
+                            ButtonNamed(editor, "Enregistrer").PerformClick();
+                        }
+                    };
+                    watch.Start();
+                    form.Show(); Application.DoEvents();
+                    Assert.Equal("ZalviVan — SOLNERA Manager", form.Text);
+                    var workspace = All(form).OfType<Workspace>().Single();
+                    Assert.Equal(24, workspace.Pages.Count);
+                    ButtonNamed(form, "Afficher tous les outils").PerformClick(); Application.DoEvents();
+                    foreach (var header in All(form).OfType<ManagerButton>().Where(b => b.Text.StartsWith("▸ ")).ToArray()) header.PerformClick();
+                    var opened = new HashSet<int>();
+                    foreach (var entry in All(form).OfType<ManagerButton>().Where(b => b.Name.StartsWith("navigation-")).ToArray())
+                    {
+                        entry.PerformClick(); Application.DoEvents();
+                        Assert.Equal(int.Parse(entry.Name.Substring(11)), workspace.Index); opened.Add(workspace.Index);
+                    }
+                    // Résultats du groupe (6) and Fame (15) are tabs of Combats & Fame (Navigate sends 6 and 15 there).
+                    var tabs = All(workspace.Pages[2]).OfType<TabControl>().First(t => t.TabPages.Cast<TabPage>().Any(p => p.Text == "Résultats du groupe"));
+                    foreach (TabPage tab in tabs.TabPages) { tabs.SelectedTab = tab; Application.DoEvents(); }
+                    Assert.Equal(Enumerable.Range(0, 24).Except(new[] { 6, 15 }), opened.OrderBy(i => i));
+                    // "Nouvelle sortie" stands in the "Session & relevés" bar, shown on Préparer une sortie once unfolded.
+                    All(form).OfType<ManagerButton>().Single(b => b.Name == "navigation-3").PerformClick();
+                    All(form).OfType<ManagerButton>().Single(b => b.AccessibleName == "Session & relevés").PerformClick(); Application.DoEvents();
+                    ButtonNamed(form, "Nouvelle sortie").PerformClick(); Application.DoEvents();
+                    Assert.Empty(dialogs);
+                    form.Close();
+                }
+                var reloaded = new Store(data);
+                Assert.Equal("Joueur essai", reloaded.Data.Sessions.Single(s => s.Name == "Sortie d'essai").Character);
+                using (var again = new FormApp(reloaded))
+                {
+                    again.Show(); Application.DoEvents();
+                    Assert.Contains(All(again).OfType<ComboBox>(), c => c.Items.Cast<object>().Any(i => c.GetItemText(i) == "Sortie d'essai — Joueur essai • ouverte"));
+                    again.Close();
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved); }
+        }
+    }
+}
