@@ -3,32 +3,56 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
 namespace ZalviVan.Tests
 {
-    // Issue 11: the app starts. The self-test runs as the built exe, in a temporary HOME; the main window is built
-    // in this process from a Store in a temporary folder, as Program does for --data-dir.
+    // Issue 11: the app starts. --self-test, --render-test and --verify-runtime run as the built exe, in a temporary HOME;
+    // the main window is built in this process from a Store in a temporary folder, as Program does for --data-dir.
     public class AppStartTests : IDisposable
     {
         readonly string home = Path.Combine(Path.GetTempPath(), "zalvivan-start-" + Guid.NewGuid().ToString("N"));
         public void Dispose() { try { Directory.Delete(home, true); } catch { } }
 
-        [Fact]
-        public void SelfTestRunsEveryCheckAndSucceeds()
+        // Runs the built app under mono with HOME and XDG folders in the temporary folder; returns its exit code and output.
+        int App(out string output, params string[] args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalviVan.App.exe") + "\" --self-test") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Directory.CreateDirectory(home).FullName };
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalviVan.App.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Directory.CreateDirectory(home).FullName };
             start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share"); start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             using (var process = Process.Start(start))
             {
-                var error = process.StandardError.ReadToEndAsync(); string output = process.StandardOutput.ReadToEnd();
+                var error = process.StandardError.ReadToEndAsync(); output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(600000));
-                Assert.True(process.ExitCode == 0, error.Result);
-                var lines = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToList();
-                Assert.Equal("Contrôles du modèle et des statistiques réussis.", lines.Last());
-                Assert.True(lines.Count(l => l.StartsWith("OK : ")) > 500);
+                output += error.Result; return process.ExitCode;
             }
+        }
+
+        [Fact]
+        public void SelfTestRunsEveryCheckAndSucceeds()
+        {
+            string output; Assert.True(App(out output, "--self-test") == 0, output);
+            var lines = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToList();
+            Assert.Equal("Contrôles du modèle et des statistiques réussis.", lines.Last());
+            Assert.True(lines.Count(l => l.StartsWith("OK : ")) > 500);
+        }
+
+        [Fact]
+        public void RenderTestOpensEveryPageAndVerifyRuntimeResolvesWebView()
+        {
+            string output, shots = Directory.CreateDirectory(Path.Combine(home, "rendu")).FullName;
+            Assert.True(App(out output, "--render-test", Path.Combine(shots, "apercu.png")) == 0, output);
+            Assert.Contains("Rendu des dix-sept écrans réussi.", output);
+            Assert.All(Enumerable.Range(0, 24), i => Assert.True(File.Exists(Path.Combine(shots, "apercu-" + i + ".png"))));
+            Assert.True(File.Exists(Path.Combine(shots, "apercu-registre-natif.png")) && File.Exists(Path.Combine(shots, "apercu-verification-visuelle.png")));
+            // The exe alone, away from the package's copies: the WebView2 assemblies resolve from its own resources.
+            string alone = Directory.CreateDirectory(Path.Combine(home, "seul")).FullName, runtime = Path.Combine(home, "webview");
+            foreach (var file in new[] { "ZalviVan.App.exe", "ZalviVan.App.exe.config" }) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(alone, file));
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(alone, "ZalviVan.App.exe") + "\" --verify-runtime \"" + runtime + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(start)) { output = process.StandardOutput.ReadToEnd(); Assert.True(process.WaitForExit(60000)); Assert.Equal(0, process.ExitCode); }
+            Assert.Equal("WEBVIEW_SINGLE_EXE_RESOLVE_OK", output.Trim());
+            Assert.Equal(new[] { "Microsoft-WebView2-LICENSE.txt", "Microsoft-WebView2-NOTICE.txt", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "SOLNERA-GPL-LICENSE.txt", "WebView2Loader.dll" }, Directory.GetFiles(runtime).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
         }
 
         static IEnumerable<Control> All(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var inner in All(c)) yield return inner; } }
@@ -58,6 +82,8 @@ namespace ZalviVan.Tests
                         }
                     };
                     watch.Start();
+                    // As Program does for --data-dir (internal members: reached by name).
+                    foreach (var step in new[] { "EnableGameDetection", "EnableCentralBrowser", "EnableRegisterPermissions" }) typeof(FormApp).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
                     form.Show(); Application.DoEvents();
                     Assert.Equal("ZalviVan — SOLNERA Manager", form.Text);
                     var workspace = All(form).OfType<Workspace>().Single();
@@ -78,6 +104,10 @@ namespace ZalviVan.Tests
                     All(form).OfType<ManagerButton>().Single(b => b.Name == "navigation-3").PerformClick();
                     All(form).OfType<ManagerButton>().Single(b => b.AccessibleName == "Session & relevés").PerformClick(); Application.DoEvents();
                     ButtonNamed(form, "Nouvelle sortie").PerformClick(); Application.DoEvents();
+                    // No WebView2 runtime here: Sites et projets says so itself and the window goes on working.
+                    var until = DateTime.UtcNow.AddSeconds(40);
+                    while (DateTime.UtcNow < until && !All(workspace.Pages[11]).Any(c => c.Text.StartsWith("Navigateur central indisponible"))) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.Contains(All(workspace.Pages[11]), c => c.Text.StartsWith("Navigateur central indisponible"));
                     Assert.Empty(dialogs);
                     form.Close();
                 }

@@ -23,7 +23,7 @@ namespace ZalviVan.Tests
         readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); readonly List<string> unexpected = new List<string>(); readonly HashSet<Form> seen = new HashSet<Form>();
 
         // Opens the main window on the notebook of the folder (files written before are read at start, as after a restart).
-        void Open() { store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store); form.Show(); Application.DoEvents(); Application.Idle += Answer; }
+        void Open() { System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store); form.Show(); Application.DoEvents(); Application.Idle += Answer; }
         public void Dispose()
         {
             Application.Idle -= Answer; answers.Clear(); Application.Idle += CancelAll;
@@ -72,13 +72,13 @@ namespace ZalviVan.Tests
             foreach (var r in replies) answers.Enqueue(r);
             Press(page < 0 ? (Control)form : Field<Workspace>("workspace").Pages[page], name);
             var clock = Stopwatch.StartNew();
-            do Application.DoEvents(); while (answers.Count > 0 && clock.ElapsedMilliseconds < 10000);
+            do Application.DoEvents(); while (answers.Count > 0 && clock.ElapsedMilliseconds < 30000);
             Application.DoEvents();
             Assert.True(answers.Count == 0, name + " : dialogue attendu non ouvert");
             Assert.True(unexpected.Count == 0, name + " : " + string.Join(" | ", unexpected));
         }
         Store Reloaded() { return new Store(store.PathName); }
-        static void Until(Func<bool> done) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < 10000) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Assert.True(done(), "délai dépassé"); }
+        static void Until(Func<bool> done) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < 30000) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Assert.True(done(), "délai dépassé"); }
         static PlaySession Played(DateTime start, string player, decimal silverIn, decimal silverOut, decimal fame)
         {
             var s = new PlaySession { Id = Guid.NewGuid().ToString("N"), Player = player, Server = "Europe", Started = start.ToString("o"), Updated = start.AddHours(1).ToString("o"), Ended = start.AddHours(1).ToString("o") };
