@@ -9,8 +9,6 @@ using QuabeVio;
 
 namespace ZalviVan
 {
-    /// <summary>Prix retenu pour un objet d’une session d’activité (AODP, méthode commune) ou prix marchand.</summary>
-    public class ActivityPriceReference { public string Type, Server, ObservedAt, FetchedAt, Time7d, Store; public decimal Value; public int Observations, Sellers; }
     public class ActivitySuggestedPrice { public decimal Unit; public string Time; public long Observations, Sellers; }
     public class ActivityVendorPrice { public decimal Unit; public string Source, Store; }
     public class ActivityQuote { public int ItemId; public string Item, Server, Source; public bool Usable; public ActivitySuggestedPrice Suggested; public ActivityVendorPrice Vendor; }
