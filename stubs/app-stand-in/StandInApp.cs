@@ -1,4 +1,4 @@
-// Stand-in for ZalviVan.App.exe (the app does not compile yet): a release file the update feed stand-in can
+// Stand-in for ZalviVan.App.exe in the launcher's tests (small and quick to start): a release file the update feed stand-in can
 // serve and the launcher can start. Started, it appends its own path to LocalAppData/stand-in-app-started.txt.
 using System;
 using System.IO;
