@@ -189,7 +189,7 @@ namespace ZalviVan
                     Actions = x.Actions,
                     Valeur_estimée = ActivityUnit(s, x),
                     Atelier_annoncé = x.StationFees,
-                    Unité = Plural(Math.Max(x.Base, Math.Max(x.Bonus, x.Premium * 2)), null),
+                    Unité = Plural(Math.Max(x.Base, Math.Max(x.Bonus, x.Premium * 2))),
                     Qualité_supposée = "".PadRight(Math.Max(1, v.Quality.SelectedIndex + 1), '★'),
                     Quantité_confirmée = s.State.Partial ? "non confirmée" : ""
                 }).ToList();

@@ -31,10 +31,7 @@ namespace ZalviVan {
       dialog.BackColor=Theme.Panel; dialog.ForeColor=Theme.Text; dialog.Font=Theme.Font(10); dialog.Icon=Theme.AppIcon;
       dialog.HandleCreated+=delegate{ ManagerChrome.Caption(dialog); };
     }
-    // Unit word agreeing with the quantity (French by default, English when the recording says so).
-    static string Plural(long count,string language) {
-      bool many=Math.Abs(count)>=2, english=(language??"").StartsWith("en",StringComparison.OrdinalIgnoreCase);
-      return english?(Math.Abs(count)==1?"unit":"units"):(many?"unités":"unité");
-    }
+    // Unit word agreeing with the quantity.
+    static string Plural(long count) { return Math.Abs(count)>=2?"unités":"unité"; }
   }
 }

@@ -9,9 +9,8 @@ using QuabeVio;
 
 namespace ZalviVan
 {
-    public class ActivitySuggestedPrice { public decimal Unit; public string Time; public long Observations, Sellers; }
-    public class ActivityVendorPrice { public decimal Unit; public string Source, Store; }
-    public class ActivityQuote { public int ItemId; public string Item, Server, Source; public bool Usable; public ActivitySuggestedPrice Suggested; public ActivityVendorPrice Vendor; }
+    public class ActivitySuggestedPrice { public decimal Unit; public string Time; public long Observations; }
+    public class ActivityQuote { public int ItemId; public string Item, Server, Source; public bool Usable; public ActivitySuggestedPrice Suggested; }
     public class ActivityPricing { public string Updated; public List<ActivityQuote> Quotes = new List<ActivityQuote>(); }
 
     public partial class FormApp
@@ -36,7 +35,7 @@ namespace ZalviVan
                 var point = asked.Contains(pair.Value) ? CommonValuation.Calculate(rows, region, pair.Value, quality, settings, now) : null;
                 var quote = new ActivityQuote { ItemId = pair.Key, Item = pair.Value, Server = s.Server, Usable = point != null }; result.Quotes.Add(quote);
                 if (point == null) continue;
-                quote.Source = point.Markets; quote.Suggested = new ActivitySuggestedPrice { Unit = point.Unit, Time = point.Observed, Observations = point.Samples, Sellers = point.Samples };
+                quote.Source = point.Markets; quote.Suggested = new ActivitySuggestedPrice { Unit = point.Unit, Time = point.Observed, Observations = point.Samples };
                 s.Values.RemoveAll(x => x.Kind == v.Kind && x.ItemIndex == pair.Key);
                 s.Values.Add(new ActivityValue { Kind = v.Kind, ItemIndex = pair.Key, Item = pair.Value, Location = point.Location, Quality = quality, Source = "AODP", Method = point.Method, Markets = point.Markets, Samples = point.Samples, Observed = point.Observed, Valued = now.ToString("o"), UnitPrice = point.Unit });
                 activityDirty = true;

@@ -23,7 +23,7 @@ namespace ZalviVan {
         var root = new TableLayoutPanel { Dock=DockStyle.Fill, ColumnCount=1, RowCount=3, Padding=new Padding(14) }; root.RowStyles.Add(new RowStyle(SizeType.Absolute,70)); root.RowStyles.Add(new RowStyle(SizeType.Percent,100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute,52)); dialog.Controls.Add(root);
         Label h=Theme.Label(c.Guild+" / "+c.Name+" / "+c.Server+"\n"+page.Count+" mouvements exportés par Albion. Copie en pause pendant cette vérification. Vérifie que cette page appartient bien au coffre sélectionné.",10,Theme.Muted); h.Dock=DockStyle.Fill; root.Controls.Add(h,0,0);
         var grid=Grid(); grid.ClipboardCopyMode=DataGridViewClipboardCopyMode.Disable; grid.DataSource=page.Select(e=>new{e.At,e.Player,e.Item,e.Enchantment,e.Quality,e.Quantity}).ToList(); root.Controls.Add(grid,0,1);
-        var a=Flow(); Add(a,"Annuler",()=>dialog.Close()); Add(a,"Ignorer cette page",()=>dialog.Close()); Add(a,"Ajouter au coffre sélectionné",()=>dialog.Close()); TrackRegisterDialog(dialog,c.DiscordGuildId); root.Controls.Add(a,0,2);
+        var a=Flow(); Add(a,"Annuler",()=>dialog.Close()); Add(a,"Ignorer cette page",()=>dialog.Close()); Add(a,"Ajouter au coffre sélectionné",()=>{dialog.Close();ReviewChestPage(c,page);}); TrackRegisterDialog(dialog,c.DiscordGuildId); root.Controls.Add(a,0,2);
         PaintControls(dialog); dialog.Shown+=(_,__)=>{}; dialog.ShowDialog(this);
       }
       if(was && CanUseGuildRegister(c.DiscordGuildId) && stop==recordingStopEpoch && SelectedChest()!=null && SelectedChest().Id==c.Id){nativeTarget=c.Id;nativeSequence=GetClipboardSequenceNumber();nativeEnabled=true;UpdateNativeButton();}
