@@ -23,6 +23,7 @@ namespace ZalviVan.Tests
 
         public LocalJobsATests()
         {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
             form.Show(); Application.DoEvents(); Application.Idle += Answer;
         }
