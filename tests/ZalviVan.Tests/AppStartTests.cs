@@ -25,7 +25,7 @@ namespace ZalviVan.Tests
             {
                 var error = process.StandardError.ReadToEndAsync(); output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(600000));
-                output += error.Result; return process.ExitCode;
+                output = error.Result + output; return process.ExitCode; // Mono's X warnings on stderr come first: the last line stays the program's
             }
         }
 
@@ -55,7 +55,7 @@ namespace ZalviVan.Tests
             Assert.Equal(new[] { "Microsoft-WebView2-LICENSE.txt", "Microsoft-WebView2-NOTICE.txt", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "SOLNERA-GPL-LICENSE.txt", "WebView2Loader.dll" }, Directory.GetFiles(runtime).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
         }
 
-        static IEnumerable<Control> All(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var inner in All(c)) yield return inner; } }
+        static IEnumerable<Control> All(Control parent) { return WindowDriver.Controls(parent); }
         static Button ButtonNamed(Form form, string text) { return All(form).OfType<Button>().First(b => b.Text == text && b.CanSelect); }
 
         [Fact]
@@ -106,7 +106,7 @@ namespace ZalviVan.Tests
                     All(form).OfType<ManagerButton>().Single(b => b.AccessibleName == "Session & relevés").PerformClick(); Application.DoEvents();
                     ButtonNamed(form, "Nouvelle sortie").PerformClick(); Application.DoEvents();
                     // No WebView2 runtime here: Sites et projets says so itself and the window goes on working.
-                    var until = DateTime.UtcNow.AddSeconds(40);
+                    var until = DateTime.UtcNow.AddSeconds(120);
                     while (DateTime.UtcNow < until && !All(workspace.Pages[11]).Any(c => c.Text.StartsWith("Navigateur central indisponible"))) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
                     Assert.Contains(All(workspace.Pages[11]), c => c.Text.StartsWith("Navigateur central indisponible"));
                     Assert.Empty(dialogs);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,77 +13,10 @@ namespace ZalviVan.Tests
     // folder, each job started from its button; the dialogs it opens are answered in turn (Editor fields, message boxes,
     // Mono's file dialogs). Needs a display: xvfb-run -a dotnet test.
     [Collection("LocalJobsA")]
-    public class LocalJobsATests : IDisposable
+    public class LocalJobsATests : WindowDriver
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalvivan-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
-        readonly Store store; readonly FormApp form;
-        readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); readonly List<string> unexpected = new List<string>(); readonly HashSet<Form> seen = new HashSet<Form>();
-
-        public LocalJobsATests()
-        {
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
-            form.Show(); Application.DoEvents(); Application.Idle += Answer;
-        }
-        public void Dispose()
-        {
-            Application.Idle -= Answer; answers.Clear(); Application.Idle += CancelAll;
-            try { form.Close(); form.Dispose(); } finally { Application.Idle -= CancelAll; }
-            try { Directory.Delete(dir, true); } catch { }
-        }
-        static void CancelAll(object o, EventArgs e) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; }
-
-        // Each modal dialog the job opens gets the next answer; one nobody expected is cancelled and reported.
-        void Answer(object o, EventArgs e)
-        {
-            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.Contains(f));
-            if (dialog == null) return;
-            seen.Add(dialog);
-            if (answers.Count == 0) { unexpected.Add(Describe(dialog)); dialog.DialogResult = DialogResult.Cancel; return; }
-            answers.Dequeue()(dialog);
-        }
-        static string Describe(Form f) { var text = f.GetType().GetField("msgbox_text", Any); return f.Text + " " + (text == null ? "" : text.GetValue(f)); }
-        T Field<T>(string name) { return (T)typeof(FormApp).GetField(name, Any).GetValue(form); }
+        public LocalJobsATests() : base("zalvivan-jobs-") { Open(); }
         Data D { get { return store.Data; } }
-
-        // Answers: fill an Editor and accept it; reply to a message box; type a path in a file dialog and accept it.
-        static Action<Form> Fill(params string[] values)
-        {
-            return f => {
-                var fields = (List<Control>)f.GetType().GetField("fields", Any).GetValue(f);
-                for (int i = 0; i < values.Length; i++) if (values[i] != null) { if (fields[i] is ComboBox c) c.SelectedItem = values[i]; else fields[i].Text = values[i]; }
-                f.DialogResult = DialogResult.OK;
-            };
-        }
-        Action<Form> Reply(DialogResult result, string expected = null)
-        {
-            return f => { if (expected != null && !Describe(f).Contains(expected)) unexpected.Add(Describe(f)); f.DialogResult = result; };
-        }
-        // Mono's file dialog keeps its settings and recent files in the home folder: both are pointed at temporary files first.
-        Action<Form> File(string path)
-        {
-            return f => {
-                var swf = typeof(Form).Assembly; var owner = f.GetType().GetField("owner", Any).GetValue(f); var vfs = typeof(FileDialog).GetField("vfs", Any).GetValue(owner);
-                var files = swf.GetType("System.Windows.Forms.MWFVFS").GetField("fileSystem", Any).GetValue(vfs); files.GetType().GetField("recently_used_path", Any).SetValue(files, Path.Combine(dir, ".recently-used"));
-                swf.GetType("System.Windows.Forms.MWFConfig+MWFConfigInstance").GetField("full_file_name", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalvivan-tests-mono")).FullName, "mwf_config"));
-                Controls(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; ((Button)f.AcceptButton).PerformClick();
-            };
-        }
-        static IEnumerable<Control> Controls(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var inner in Controls(c)) yield return inner; } }
-        static void Press(Control button) { typeof(Control).GetMethod("OnClick", Any).Invoke(button, new object[] { EventArgs.Empty }); }
-
-        // Clicks the button NAME of workspace page PAGE (the whole window for -1, or of a given tab), with the dialogs answered in turn.
-        void Click(int page, string name, params Action<Form>[] replies) { Click(page < 0 ? (Control)form : Field<Workspace>("workspace").Pages[page], name, replies); }
-        void Click(Control root, string name, params Action<Form>[] replies)
-        {
-            foreach (var r in replies) answers.Enqueue(r);
-            Press(Controls(root).OfType<Button>().First(b => b.Text == name));
-            Application.DoEvents();
-            Assert.True(answers.Count == 0, name + " : dialogue attendu non ouvert");
-            Assert.True(unexpected.Count == 0, name + " : " + string.Join(" | ", unexpected));
-        }
-        Store Reloaded() { return new Store(store.PathName); }
 
         [Fact]
         public void SessionsStartChooseCloseAndShareTheTextAndJsonReport()

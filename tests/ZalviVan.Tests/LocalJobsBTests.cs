@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -15,70 +13,9 @@ namespace ZalviVan.Tests
     // help, support check and backups, each started from its button in the main window on a notebook in a temporary folder;
     // the dialogs it opens are answered in turn. Needs a display: xvfb-run -a dotnet test.
     [Collection("LocalJobsB")]
-    public class LocalJobsBTests : IDisposable
+    public class LocalJobsBTests : WindowDriver
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalvivan-jobs-b-" + Guid.NewGuid().ToString("N"))).FullName;
-        Store store; FormApp form;
-        readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); readonly List<string> unexpected = new List<string>(); readonly HashSet<Form> seen = new HashSet<Form>();
-
-        // Opens the main window on the notebook of the folder (files written before are read at start, as after a restart).
-        void Open() { System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store); form.Show(); Application.DoEvents(); Application.Idle += Answer; }
-        public void Dispose()
-        {
-            Application.Idle -= Answer; answers.Clear(); Application.Idle += CancelAll;
-            try { if (form != null && !form.IsDisposed) { form.Close(); form.Dispose(); } } finally { Application.Idle -= CancelAll; }
-            try { Directory.Delete(dir, true); } catch { }
-        }
-        static void CancelAll(object o, EventArgs e) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; }
-        void Answer(object o, EventArgs e)
-        {
-            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.Contains(f));
-            if (dialog == null) return;
-            seen.Add(dialog);
-            if (answers.Count == 0) { unexpected.Add(Describe(dialog)); dialog.DialogResult = DialogResult.Cancel; return; }
-            answers.Dequeue()(dialog);
-        }
-        static string Describe(Form f) { var text = f.GetType().GetField("msgbox_text", Any); return f.Text + " " + (text == null ? "" : text.GetValue(f)); }
-        T Field<T>(string name) { return (T)typeof(FormApp).GetField(name, Any).GetValue(form); }
-        static Action<Form> Fill(params string[] values)
-        {
-            return f => {
-                var fields = (List<Control>)f.GetType().GetField("fields", Any).GetValue(f);
-                for (int i = 0; i < values.Length; i++) if (values[i] != null) { if (fields[i] is ComboBox c) c.SelectedItem = values[i]; else fields[i].Text = values[i]; }
-                f.DialogResult = DialogResult.OK;
-            };
-        }
-        Action<Form> Reply(DialogResult result, string expected)
-        {
-            return f => { if (!Describe(f).Contains(expected)) unexpected.Add(Describe(f)); f.DialogResult = result; };
-        }
-        // Mono's file dialog keeps its settings and recent files in the home folder: both go to temporary files first.
-        Action<Form> File(string path)
-        {
-            return f => {
-                var swf = typeof(Form).Assembly; var vfs = typeof(FileDialog).GetField("vfs", Any).GetValue(f.GetType().GetField("owner", Any).GetValue(f));
-                var files = swf.GetType("System.Windows.Forms.MWFVFS").GetField("fileSystem", Any).GetValue(vfs); files.GetType().GetField("recently_used_path", Any).SetValue(files, Path.Combine(dir, ".recently-used"));
-                swf.GetType("System.Windows.Forms.MWFConfig+MWFConfigInstance").GetField("full_file_name", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(dir, "mwf_config"));
-                Controls(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; ((Button)f.AcceptButton).PerformClick();
-            };
-        }
-        static IEnumerable<Control> Controls(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var inner in Controls(c)) yield return inner; } }
-        static void Press(Control root, string name) { typeof(Control).GetMethod("OnClick", Any).Invoke(Controls(root).OfType<Button>().First(b => b.Text == name), new object[] { EventArgs.Empty }); }
-
-        // Clicks the button NAME of workspace page PAGE (-1: the whole window); the dialogs it opens, also after an await, get the replies in turn.
-        void Click(int page, string name, params Action<Form>[] replies)
-        {
-            foreach (var r in replies) answers.Enqueue(r);
-            Press(page < 0 ? (Control)form : Field<Workspace>("workspace").Pages[page], name);
-            var clock = Stopwatch.StartNew();
-            do Application.DoEvents(); while (answers.Count > 0 && clock.ElapsedMilliseconds < 30000);
-            Application.DoEvents();
-            Assert.True(answers.Count == 0, name + " : dialogue attendu non ouvert");
-            Assert.True(unexpected.Count == 0, name + " : " + string.Join(" | ", unexpected));
-        }
-        Store Reloaded() { return new Store(store.PathName); }
-        static void Until(Func<bool> done) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < 30000) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Assert.True(done(), "délai dépassé"); }
+        public LocalJobsBTests() : base("zalvivan-jobs-b-") { }
         static PlaySession Played(DateTime start, string player, decimal silverIn, decimal silverOut, decimal fame)
         {
             var s = new PlaySession { Id = Guid.NewGuid().ToString("N"), Player = player, Server = "Europe", Started = start.ToString("o"), Updated = start.AddHours(1).ToString("o"), Ended = start.AddHours(1).ToString("o") };

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ZalviVan.Tests
+{
+    // Drives the main window as a user does: the window on a notebook in a temporary folder, its buttons pressed, and each
+    // modal dialog a job opens (Editor fields, message boxes, Mono's file dialogs) answered in turn from a queue on
+    // Application.Idle. Shared by the local jobs tests. Needs a display: xvfb-run -a dotnet test.
+    public abstract class WindowDriver : IDisposable
+    {
+        protected const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        protected readonly string dir;
+        protected Store store; protected FormApp form;
+        protected readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); protected readonly List<string> unexpected = new List<string>(); readonly HashSet<Form> seen = new HashSet<Form>();
+
+        protected WindowDriver(string prefix) { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"))).FullName; }
+
+        // Opens the main window on the notebook of the folder (files written before are read at start, as after a restart).
+        // The WinForms context comes first, so that the jobs' awaits come back on this thread.
+        protected void Open()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
+            form.Show(); Application.DoEvents(); Application.Idle += Answer;
+        }
+        public void Dispose()
+        {
+            Application.Idle -= Answer; answers.Clear(); Application.Idle += CancelAll;
+            try { if (form != null && !form.IsDisposed) { form.Close(); form.Dispose(); } } finally { Application.Idle -= CancelAll; }
+            try { Directory.Delete(dir, true); } catch { }
+        }
+        static void CancelAll(object o, EventArgs e) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; }
+
+        // Each modal dialog the job opens gets the next answer; one nobody expected is cancelled and reported.
+        void Answer(object o, EventArgs e)
+        {
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.Contains(f));
+            if (dialog == null) return;
+            seen.Add(dialog);
+            if (answers.Count == 0) { unexpected.Add(Describe(dialog)); dialog.DialogResult = DialogResult.Cancel; return; }
+            answers.Dequeue()(dialog);
+        }
+        static string Describe(Form f) { var text = f.GetType().GetField("msgbox_text", Any); return f.Text + " " + (text == null ? "" : text.GetValue(f)); }
+        protected T Field<T>(string name) { return (T)typeof(FormApp).GetField(name, Any).GetValue(form); }
+        protected Store Reloaded() { return new Store(store.PathName); }
+
+        // Answers: fill an Editor and accept it; reply to a message box; type a path in a file dialog and accept it.
+        protected static Action<Form> Fill(params string[] values)
+        {
+            return f => {
+                var fields = (List<Control>)f.GetType().GetField("fields", Any).GetValue(f);
+                for (int i = 0; i < values.Length; i++) if (values[i] != null) { if (fields[i] is ComboBox c) c.SelectedItem = values[i]; else fields[i].Text = values[i]; }
+                f.DialogResult = DialogResult.OK;
+            };
+        }
+        protected Action<Form> Reply(DialogResult result, string expected = null)
+        {
+            return f => { if (expected != null && !Describe(f).Contains(expected)) unexpected.Add(Describe(f)); f.DialogResult = result; };
+        }
+        // Mono's file dialog keeps its settings and recent files in the home folder: both are pointed at temporary files first.
+        protected Action<Form> File(string path)
+        {
+            return f => {
+                var swf = typeof(Form).Assembly; var vfs = typeof(FileDialog).GetField("vfs", Any).GetValue(f.GetType().GetField("owner", Any).GetValue(f));
+                var files = swf.GetType("System.Windows.Forms.MWFVFS").GetField("fileSystem", Any).GetValue(vfs); files.GetType().GetField("recently_used_path", Any).SetValue(files, Path.Combine(dir, ".recently-used"));
+                swf.GetType("System.Windows.Forms.MWFConfig+MWFConfigInstance").GetField("full_file_name", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalvivan-tests-mono")).FullName, "mwf_config"));
+                Controls(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; ((Button)f.AcceptButton).PerformClick();
+            };
+        }
+
+        // Every control below PARENT, at any depth.
+        public static IEnumerable<Control> Controls(Control parent) { foreach (Control c in parent.Controls) { yield return c; foreach (var inner in Controls(c)) yield return inner; } }
+        protected static void Press(Control button) { typeof(Control).GetMethod("OnClick", Any).Invoke(button, new object[] { EventArgs.Empty }); }
+        protected static void Press(Control root, string name) { Press(Controls(root).OfType<Button>().First(b => b.Text == name)); }
+
+        // Clicks the button NAME of workspace page PAGE (-1: the whole window) or of ROOT; the dialogs it opens, also after an await, get the replies in turn.
+        protected void Click(int page, string name, params Action<Form>[] replies) { Click(page < 0 ? (Control)form : Field<Workspace>("workspace").Pages[page], name, replies); }
+        protected void Click(Control root, string name, params Action<Form>[] replies)
+        {
+            foreach (var r in replies) answers.Enqueue(r);
+            Press(root, name);
+            var clock = Stopwatch.StartNew();
+            do Application.DoEvents(); while (answers.Count > 0 && clock.ElapsedMilliseconds < 30000);
+            Application.DoEvents();
+            Assert.True(answers.Count == 0, name + " : dialogue attendu non ouvert");
+            Assert.True(unexpected.Count == 0, name + " : " + string.Join(" | ", unexpected));
+        }
+        protected static void Until(Func<bool> done) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < 30000) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Assert.True(done(), "délai dépassé"); }
+    }
+}
