@@ -64,7 +64,7 @@ namespace ZalviVan.Tests
             string data = Path.Combine(Directory.CreateDirectory(home).FullName, "data-v2.json"), saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
             var dialogs = new List<string>();
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            WindowDriver.UseThisThread();
             try
             {
                 using (var form = new FormApp(new Store(data)))

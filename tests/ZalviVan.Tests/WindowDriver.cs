@@ -19,13 +19,22 @@ namespace ZalviVan.Tests
         protected Store store; protected FormApp form;
         protected readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); protected readonly List<string> unexpected = new List<string>(); readonly HashSet<Form> seen = new HashSet<Form>();
 
+        // Mono's WindowsFormsSynchronizationContext posts every await's continuation to one static control, owned by the first
+        // thread that used it, and reinstalls itself whenever a form is made: the control is moved to the thread that runs the test.
+        internal static void UseThisThread()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+            if (field != null && ((Control)field.GetValue(null)).InvokeRequired) { var mine = new Control(); mine.CreateControl(); field.SetValue(null, mine); }
+        }
+
         protected WindowDriver(string prefix) { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"))).FullName; }
 
         // Opens the main window on the notebook of the folder (files written before are read at start, as after a restart).
-        // The WinForms context comes first, so that the jobs' awaits come back on this thread.
+        // This thread's context comes first, so that the jobs' awaits come back on this thread.
         protected void Open()
         {
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            UseThisThread();
             store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
             form.Show(); Application.DoEvents(); Application.Idle += Answer;
         }
