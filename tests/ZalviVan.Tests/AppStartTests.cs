@@ -23,9 +23,7 @@ namespace ZalviVan.Tests
             start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share"); start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             using (var process = Process.Start(start))
             {
-                var error = process.StandardError.ReadToEndAsync(); output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(600000));
-                output = error.Result + output; return process.ExitCode; // Mono's X warnings on stderr come first: the last line stays the program's
+                output = Processes.Output(process, 600000); return process.ExitCode; // Mono's X warnings on stderr come first: the last line stays the program's
             }
         }
 
@@ -50,7 +48,7 @@ namespace ZalviVan.Tests
             string alone = Directory.CreateDirectory(Path.Combine(home, "seul")).FullName, runtime = Path.Combine(home, "webview");
             foreach (var file in new[] { "ZalviVan.App.exe", "ZalviVan.App.exe.config" }) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(alone, file));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(alone, "ZalviVan.App.exe") + "\" --verify-runtime \"" + runtime + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var process = Process.Start(start)) { output = process.StandardOutput.ReadToEnd(); Assert.True(process.WaitForExit(60000)); Assert.Equal(0, process.ExitCode); }
+            using (var process = Process.Start(start)) { output = Processes.Output(process); Assert.Equal(0, process.ExitCode); }
             Assert.Equal("WEBVIEW_SINGLE_EXE_RESOLVE_OK", output.Trim());
             Assert.Equal(new[] { "Microsoft-WebView2-LICENSE.txt", "Microsoft-WebView2-NOTICE.txt", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "SOLNERA-GPL-LICENSE.txt", "WebView2Loader.dll" }, Directory.GetFiles(runtime).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
         }

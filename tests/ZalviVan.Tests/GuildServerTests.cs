@@ -37,7 +37,7 @@ namespace ZalviVan.Tests
         {
             return Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { Exe }.Concat(args).Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""))) { UseShellExecute = false, RedirectStandardOutput = true });
         }
-        public void Run(params string[] args) { using (var p = Start(args)) { p.StandardOutput.ReadToEnd(); Assert.True(p.WaitForExit(60000)); Assert.Equal(0, p.ExitCode); } }
+        public void Run(params string[] args) { using (var p = Start(args)) { Processes.Output(p); Assert.Equal(0, p.ExitCode); } }
         static string At(double minutes) { return DateTime.UtcNow.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ssZ"); }
         public GuildServerFixture()
         {
@@ -46,7 +46,7 @@ namespace ZalviVan.Tests
             Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime A\",\"fame\":1000,\"at\":\"" + At(-30) + "\"}");
             Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime B\",\"fame\":2000,\"at\":\"" + At(-10) + "\"}");
             server = Start("serve", State);
-            Assert.StartsWith("ready", server.StandardOutput.ReadLine() ?? "");
+            Assert.StartsWith("ready", Processes.FirstLine(server) ?? "");
             Task.Run(() => server.StandardOutput.ReadToEnd());
         }
         public void Dispose() { try { server.Kill(); server.WaitForExit(); } catch { } try { Directory.Delete(State, true); } catch { } }

@@ -34,7 +34,7 @@ namespace ZalviVan.Tests
             start.EnvironmentVariables["HOME"] = home; start.EnvironmentVariables["XDG_DATA_HOME"] = Data; start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             return Process.Start(start);
         }
-        int Run(string exe, params string[] args) { using (var process = Start(exe, args)) { process.StandardOutput.ReadToEnd(); Assert.True(process.WaitForExit(60000)); return process.ExitCode; } }
+        int Run(string exe, params string[] args) { using (var process = Start(exe, args)) { Processes.Output(process); return process.ExitCode; } }
         void Install(string version, params string[] files) { Assert.Equal(0, Run(Path.Combine(Bin, "UpdateFeed.exe"), "install", Path.Combine(Bin, "StandInApp.exe"), version, string.Join(" ", files))); }
         string Started()
         {
@@ -50,7 +50,7 @@ namespace ZalviVan.Tests
             var offered = Path.Combine(home, "releases", "1.1.0.0", "ZalviVan.App.exe"); Directory.CreateDirectory(Path.GetDirectoryName(offered));
             File.WriteAllBytes(offered, File.ReadAllBytes(Path.Combine(Bin, "StandInApp.exe")));
             using (var feed = Start(Path.Combine(Bin, "UpdateFeed.exe"), "serve", Path.GetDirectoryName(Path.GetDirectoryName(offered))))
-                try { Assert.StartsWith("ready", feed.StandardOutput.ReadLine() ?? ""); Assert.Equal(0, Run(Path.Combine(Bin, "ZalviVan.exe"))); }
+                try { Assert.StartsWith("ready", Processes.FirstLine(feed) ?? ""); Assert.Equal(0, Run(Path.Combine(Bin, "ZalviVan.exe"))); }
                 finally { feed.Kill(); feed.WaitForExit(); }
             Assert.Equal("{\"current\":\"1.1.0.0\",\"previous\":\"1.0.0.0\"}", File.ReadAllText(Path.Combine(Root, "current.json")));
             Assert.Equal(File.ReadAllBytes(offered), File.ReadAllBytes(App("1.1.0.0")));

@@ -15,12 +15,13 @@ namespace ZalviVan.Tests
     [Collection("LocalJobsA")]
     public class LocalJobsATests : WindowDriver
     {
-        public LocalJobsATests() : base("zalvivan-jobs-") { Open(); }
+        public LocalJobsATests() : base("zalvivan-jobs-") { }
         Data D { get { return store.Data; } }
 
         [Fact]
         public void SessionsStartChooseCloseAndShareTheTextAndJsonReport()
         {
+            Open();
             Click(-1, "Nouvelle sortie", Fill("", "Zalvi", "Europe"), Reply(DialogResult.OK, "Renseigne le nom"));
             Assert.Empty(D.Sessions);
             Click(-1, "Nouvelle sortie", Fill("Donjon", "Zalvi", "Europe"));
@@ -44,6 +45,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void PreparationIsSavedAndClosingWithUnsavedChangesAsks()
         {
+            Open();
             Click(-1, "Nouvelle sortie", Fill("Avalon", "Zalvi", "Europe"));
             Field<TextBox>("build").Text = "Tank : Zalvi"; Field<TextBox>("notes").Text = "RDV Martlock 20 h";
             Click(3, "Enregistrer la préparation");
@@ -58,6 +60,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void RoutesAreCreatedReadEditedAndDeleted()
         {
+            Open();
             Click(4, "Nouvel itinéraire", Fill("Boucle", "Bois T5", "", ""), Reply(DialogResult.OK, "Renseigne le nom et les étapes"));
             Click(4, "Nouvel itinéraire", Fill("Boucle", "Bois T5", "Lymhurst\nForêt", ""));
             var grid = Field<DataGridView>("routes"); grid.CurrentCell = grid.Rows[0].Cells[0];
@@ -70,6 +73,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void SilverMovementsGiveTheSessionNetAndRefuseNegativeAmounts()
         {
+            Open();
             Click(-1, "Nouvelle sortie", Fill("Marché", "Zalvi", "Europe"));
             Click(1, "Ajouter une opération", Fill("Vente", "-500", ""), Reply(DialogResult.OK, "Nombre invalide"));
             Click(1, "Ajouter une opération", Fill("Vente", "0", ""), Reply(DialogResult.OK, "supérieur à zéro"));
@@ -82,6 +86,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void EconomicJournalManualEntryEditFiltersAndTotals()
         {
+            Open();
             Action<Form> purchase = f => {
                 var boxes = Controls(f).OfType<ManagerTextBox>().ToList(); // personnage, serveur, objet, quantité, prix, brut, frais, coût d’achat, note
                 boxes[0].Text = "Zalvi"; boxes[2].Text = "T4_BAG"; boxes[3].Text = "2"; boxes[4].Text = "1500"; boxes[5].Text = "3000"; boxes[6].Text = "30";
@@ -106,6 +111,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void SilverBookCountsAMailSettledOutsideTheLiveMeasureAndExportsIt()
         {
+            Open();
             var at = DateTime.UtcNow.AddMinutes(-10); var meter = new CysaVia.SilverMeter(); meter.Baseline(1000000); meter.Balance(2000000); meter.Balance(1600000);
             var state = meter.Snapshot(10); foreach (var entry in state.Entries) entry.At = at.ToString("o");
             D.SilverReports.Add(new CysaVia.SilverReport { Id = Guid.NewGuid().ToString(), Player = "Alice", Server = "Europe", Started = at.AddMinutes(-5).ToString("o"), Updated = at.ToString("o"), State = state });
@@ -128,6 +134,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void GroupResultsImportAReportRankItsPlayersAndRefuseDuplicatesAndBadFiles()
         {
+            Open();
             var path = Path.Combine(dir, "combat.json");
             System.IO.File.WriteAllText(path, "{\"schema\":\"solnera.session.v1\",\"reportId\":\"3f2b9c1e-8a4d-4c1b-9e2f-0a1b2c3d4e5f\",\"character\":\"Zalvi\",\"server\":\"Europe\",\"generatedAtUtc\":\"2026-12-10T18:00:00.0000000Z\",\"combatScope\":\"Groupe\",\"lootScope\":\"Groupe\",\"tradeScope\":\"Personnel\"," +
                 "\"combat\":[{\"player\":\"Mira\",\"damage\":80000,\"healing\":90000,\"damageTaken\":12000,\"dps\":266.7,\"hps\":300},{\"player\":\"Zalvi\",\"damage\":120000,\"healing\":5000,\"damageTaken\":30000,\"dps\":400.5,\"hps\":16.7}]," +
@@ -148,6 +155,7 @@ namespace ZalviVan.Tests
         [Fact]
         public void GatheringAndCraftEntriesAreValuedAndTheCommonPriceMethodIsKept()
         {
+            Open();
             Click(-1, "Nouvelle sortie", Fill("Récolte", "Zalvi", "Europe"));
             Click(8, "Ajouter une ressource", Fill("", "T4.0", "1", "0"), Reply(DialogResult.OK, "Renseigne la ressource"));
             Click(8, "Ajouter une ressource", Fill("Bois", "T4.0", "120", "35"));

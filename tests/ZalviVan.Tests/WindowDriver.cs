@@ -31,17 +31,21 @@ namespace ZalviVan.Tests
         protected WindowDriver(string prefix) { dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"))).FullName; }
 
         // Opens the main window on the notebook of the folder (files written before are read at start, as after a restart).
-        // This thread's context comes first, so that the jobs' awaits come back on this thread.
+        // This thread's context comes first, so that the jobs' awaits come back on this thread. Called in the test itself, not in
+        // a constructor: there xunit would keep its own context for the test, wait for every async handler still running when the
+        // test ends, and hang, since nothing pumps this thread's messages any more.
         protected void Open()
         {
             UseThisThread();
             store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
             form.Show(); Application.DoEvents(); Application.Idle += Answer;
         }
+        // Closing the window makes Mono install its context again: xunit's own is put back, so that its next awaits don't wait on this thread's messages.
         public void Dispose()
         {
+            var context = System.Threading.SynchronizationContext.Current;
             Application.Idle -= Answer; answers.Clear(); Application.Idle += CancelAll;
-            try { if (form != null && !form.IsDisposed) { form.Close(); form.Dispose(); } } finally { Application.Idle -= CancelAll; }
+            try { if (form != null && !form.IsDisposed) { form.Close(); form.Dispose(); } } finally { Application.Idle -= CancelAll; System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
             try { Directory.Delete(dir, true); } catch { }
         }
         static void CancelAll(object o, EventArgs e) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; }
