@@ -12,7 +12,7 @@ set -euo pipefail
 DIR=/usr/local/share/zalvivan-stubs
 HOSTS=(
   "127.0.0.1 updates.example"
-  "127.0.0.2 tools.guild-host.example guild-portal.example craft.example manager.sync.example craft.portal.example europe.albion-online-data.com west.albion-online-data.com east.albion-online-data.com guild-tools.example pow.europe.albion-online-data.com pow.west.albion-online-data.com pow.east.albion-online-data.com gameinfo-ams.albiononline.com gameinfo.albiononline.com gameinfo-sgp.albiononline.com"
+  "127.0.0.2 tools.guild-host.example guild-portal.example craft.example manager.sync.example craft.portal.example europe.albion-online-data.com west.albion-online-data.com east.albion-online-data.com bot.portal.example pow.europe.albion-online-data.com pow.west.albion-online-data.com pow.east.albion-online-data.com gameinfo-ams.albiononline.com gameinfo.albiononline.com gameinfo-sgp.albiononline.com"
 )
 export DEBIAN_FRONTEND=noninteractive
 need=""; for p in openssl ca-certificates ca-certificates-mono tesseract-ocr tesseract-ocr-fra; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done

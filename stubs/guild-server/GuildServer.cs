@@ -1,6 +1,6 @@
 // Stand-in for the outside servers the app's clients call, which can't be had here: the SOLNERA guild server
 // (tools.guild-host.example, craft.example, manager.sync.example, guild-portal.example) with its Discord sign-in
-// (guild-tools.example -> craft.portal.example; one local test account, no real Discord), AODP (prices on
+// (bot.portal.example -> craft.portal.example; one local test account, no real Discord), AODP (prices on
 // {europe,west,east}.albion-online-data.com, order sharing on pow.*) and the public killboard (gameinfo*.albiononline.com).
 // It keeps its state in the folder it is given (state.json, backups/): what one call stores, the next reads back.
 // Machine setup (hosts -> 127.0.0.2, certificate): stubs/setup.sh. Run with mono:
@@ -184,7 +184,7 @@ namespace Stubs
         static Reply Route(State s, Request r, string dir)
         {
             string h = r.Host, p = r.Path, server; bool get = r.Method == "GET", post = r.Method == "POST";
-            if (h == "guild-tools.example" && p == "/auth/discord" && get) return SignIn(s, r);
+            if (h == "bot.portal.example" && p == "/auth/discord" && get) return SignIn(s, r);
             if (h == "craft.portal.example" && p == "/auth/callback" && get) return Callback(s, r);
             if (h == "craft.portal.example" && p == "/manager/" && get) { var me = Signed(s, r); return Text(200, me == null ? "Non connecté." : "Connecté avec Discord : " + me.name + "."); }
             if (h == "craft.portal.example" && p == "/auth/logout") { s.sessions.RemoveAll(x => x.token == Cookie(r)); return Text(200, "Déconnecté.", "Set-Cookie: craft_session=; Path=/; Secure; HttpOnly; Max-Age=0"); }

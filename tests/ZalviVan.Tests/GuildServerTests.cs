@@ -54,7 +54,7 @@ namespace ZalviVan.Tests
         // What the central browser does for "Connecter Discord": the stand-in's Discord page, then its callback, which sets craft_session.
         public string SignIn(string account = null)
         {
-            var first = (HttpWebRequest)WebRequest.Create("https://guild-tools.example/auth/discord?manager=1" + (account == null ? "" : "&account=" + account)); first.AllowAutoRedirect = false;
+            var first = (HttpWebRequest)WebRequest.Create("https://bot.portal.example/auth/discord?manager=1" + (account == null ? "" : "&account=" + account)); first.AllowAutoRedirect = false;
             string next; using (var r = Answer(first)) next = r.Headers["Location"];
             var back = (HttpWebRequest)WebRequest.Create(next); back.AllowAutoRedirect = false;
             using (var r = Answer(back)) return Regex.Match(r.Headers["Set-Cookie"] ?? "", "craft_session=([A-Za-z0-9_-]+)").Groups[1].Value;
