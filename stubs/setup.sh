@@ -2,6 +2,7 @@
 # Machine setup for the stand-ins in stubs/ (local servers standing in for the outside hosts that can't
 # be had here). As root, idempotent; .ci/run calls it before the tests. It:
 #  - installs openssl and the CA tools when missing, and tesseract with its French model for the chest image reader;
+#  - maps winsqlite3.dll (the economic journal) to Debian's libsqlite3.so.0 in Mono's own config;
 #  - maps the stand-ins' host names to loopback in /etc/hosts (one line per address; each stand-in
 #    listens on port 443 of the address its names resolve to, so several can run at once);
 #  - makes one local certificate authority and one server certificate naming every host below
@@ -12,10 +13,10 @@ set -euo pipefail
 DIR=/usr/local/share/zalvivan-stubs
 HOSTS=(
   "127.0.0.1 updates.example"
-  "127.0.0.2 tools.guild-host.example guild-portal.example craft.example manager.sync.example craft.portal.example europe.albion-online-data.com west.albion-online-data.com east.albion-online-data.com bot.portal.example pow.europe.albion-online-data.com pow.west.albion-online-data.com pow.east.albion-online-data.com gameinfo-ams.albiononline.com gameinfo.albiononline.com gameinfo-sgp.albiononline.com"
+  "127.0.0.2 tools.guild-host.example guild-portal.example craft.example manager.sync.example craft.portal.example europe.albion-online-data.com west.albion-online-data.com east.albion-online-data.com bot.portal.example pow.europe.albion-online-data.com pow.west.albion-online-data.com pow.east.albion-online-data.com gameinfo-ams.albiononline.com gameinfo.albiononline.com gameinfo-sgp.albiononline.com build.portal.example"
 )
 export DEBIAN_FRONTEND=noninteractive
-need=""; for p in openssl ca-certificates ca-certificates-mono tesseract-ocr tesseract-ocr-fra; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
+need=""; for p in openssl ca-certificates ca-certificates-mono libsqlite3-0 tesseract-ocr tesseract-ocr-fra; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then apt-get update -qq && apt-get install -y -qq $need >/dev/null; fi
 
 # /etc/hosts may be a bind mount: rewrite it in place, never replace the file.
@@ -43,4 +44,7 @@ if ! cmp -s ca.crt /usr/local/share/ca-certificates/zalvivan-stubs-ca.crt; then
   update-ca-certificates >/dev/null 2>&1
   rm -f mono-synced
 fi
+# The economic journal's winsqlite3.dll (a Windows system library) is SQLite: mapped once for this machine's Mono.
+map='<dllmap dll="winsqlite3.dll" target="libsqlite3.so.0" os="!windows" />'
+grep -qF "$map" /etc/mono/config || sed -i "s#</configuration>#\t$map\n</configuration>#" /etc/mono/config
 if [ ! -f mono-synced ]; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null && touch mono-synced; fi

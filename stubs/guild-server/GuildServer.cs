@@ -187,6 +187,7 @@ namespace Stubs
             if (h == "bot.portal.example" && p == "/auth/discord" && get) return SignIn(s, r);
             if (h == "craft.portal.example" && p == "/auth/callback" && get) return Callback(s, r);
             if (h == "craft.portal.example" && p == "/manager/" && get) { var me = Signed(s, r); return Text(200, me == null ? "Non connecté." : "Connecté avec Discord : " + me.name + "."); }
+            if (get && (h == "craft.portal.example" && (p == "/" || p == "/island") || h == "build.portal.example" && p.StartsWith("/atelier/"))) { var me = Signed(s, r); return Text(200, "Page " + h + p + (me == null ? " · non connecté." : " · connecté avec Discord : " + me.name + ".")); }
             if (h == "craft.portal.example" && p == "/auth/logout") { s.sessions.RemoveAll(x => x.token == Cookie(r)); return Text(200, "Déconnecté.", "Set-Cookie: craft_session=; Path=/; Secure; HttpOnly; Max-Age=0"); }
             if (Aodp.TryGetValue(h, out server) && get && p.StartsWith("/api/v2/stats/prices/")) return Prices(s, r, server);
             if (h.StartsWith("pow.") && Aodp.TryGetValue(h.Substring(4), out server)) { if (get && p == "/pow") return Pow(s, server); if (post && p == "/pow/marketorders.ingest") return Ingest(s, r, server); }

@@ -46,7 +46,7 @@ namespace ZalviVan.Tests
             Assert.True(File.Exists(Path.Combine(shots, "apercu-registre-natif.png")) && File.Exists(Path.Combine(shots, "apercu-verification-visuelle.png")));
             // The exe alone, away from the package's copies: the WebView2 assemblies resolve from its own resources.
             string alone = Directory.CreateDirectory(Path.Combine(home, "seul")).FullName, runtime = Path.Combine(home, "webview");
-            foreach (var file in new[] { "ZalviVan.App.exe", "ZalviVan.App.exe.config" }) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(alone, file));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalviVan.App.exe"), Path.Combine(alone, "ZalviVan.App.exe"));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(alone, "ZalviVan.App.exe") + "\" --verify-runtime \"" + runtime + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var process = Process.Start(start)) { output = Processes.Output(process); Assert.Equal(0, process.ExitCode); }
             Assert.Equal("WEBVIEW_SINGLE_EXE_RESOLVE_OK", output.Trim());
@@ -103,10 +103,10 @@ namespace ZalviVan.Tests
                     All(form).OfType<ManagerButton>().Single(b => b.Name == "navigation-3").PerformClick();
                     All(form).OfType<ManagerButton>().Single(b => b.AccessibleName == "Session & relevés").PerformClick(); Application.DoEvents();
                     ButtonNamed(form, "Nouvelle sortie").PerformClick(); Application.DoEvents();
-                    // No WebView2 runtime here: Sites et projets says so itself and the window goes on working.
+                    // Sites et projets opens its first page in the central browser (here the WebView2 stand-in, which shows its address).
                     var until = DateTime.UtcNow.AddSeconds(120);
-                    while (DateTime.UtcNow < until && !All(workspace.Pages[11]).Any(c => c.Text.StartsWith("Navigateur central indisponible"))) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-                    Assert.Contains(All(workspace.Pages[11]), c => c.Text.StartsWith("Navigateur central indisponible"));
+                    while (DateTime.UtcNow < until && !All(workspace.Pages[11]).OfType<TextBox>().Any(c => c.Text.StartsWith("https://craft.portal.example/manager/"))) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.Contains(All(workspace.Pages[11]).OfType<TextBox>(), c => c.Text.StartsWith("https://craft.portal.example/manager/"));
                     Assert.Empty(dialogs);
                     form.Close();
                 }

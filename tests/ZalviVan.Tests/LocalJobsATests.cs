@@ -129,6 +129,11 @@ namespace ZalviVan.Tests
             var csv = Path.Combine(dir, "bilan.csv");
             Click(book, "Exporter ce bilan", File(csv));
             Assert.Contains(";150;", System.IO.File.ReadAllLines(csv)[1]);
+            // The mails' cards: a finished buy order counts as a purchase, an expired sale does not.
+            D.MarketMails.Add(new AldeTro.MailRecord { Id = 2, Type = AldeTro.MailRules.Types[0], At = at.ToString("o"), Item = "T4_BAG", Quantity = 1, OrderQuantity = 1, Amount = 3500, Player = "Alice", Server = "Europe", ImportedAt = at.ToString("o") });
+            D.MarketMails.Add(new AldeTro.MailRecord { Id = 3, Type = AldeTro.MailRules.Types[2], At = at.ToString("o"), Item = "T4_BAG", Quantity = 1, OrderQuantity = 1, Amount = 700, Player = "Alice", Server = "Europe", ImportedAt = at.ToString("o") });
+            var kind = Field<ComboBox>("mailKind"); kind.SelectedIndex = 1; kind.SelectedIndex = 0;
+            Assert.Equal(3500m.ToString("N2"), Field<Metric>("mailPurchases").Controls[1].Text);
         }
 
         [Fact]

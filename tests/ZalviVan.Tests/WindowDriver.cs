@@ -34,10 +34,12 @@ namespace ZalviVan.Tests
         // This thread's context comes first, so that the jobs' awaits come back on this thread. Called in the test itself, not in
         // a constructor: there xunit would keep its own context for the test, wait for every async handler still running when the
         // test ends, and hang, since nothing pumps this thread's messages any more.
-        protected void Open()
+        // ONLINE: as the program starts it, with the central browser and the register rights (the guild jobs).
+        protected void Open(bool online = false)
         {
             UseThisThread();
             store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
+            if (online) foreach (var start in new[] { "EnableCentralBrowser", "EnableRegisterPermissions" }) typeof(FormApp).GetMethod(start, Any).Invoke(form, null);
             form.Show(); Application.DoEvents(); Application.Idle += Answer;
         }
         // Closing the window makes Mono install its context again: xunit's own is put back, so that its next awaits don't wait on this thread's messages.

@@ -35,7 +35,7 @@ async System.Threading.Tasks.Task OpenPlayerConnection() {
     message.Dock=DockStyle.Fill; root.Controls.Add(message,0,0);
     var login=new CentralBrowser(null,true);
     root.Controls.Add(login,0,1);
-    login.Navigate("https://bot.portal.example/auth/discord?manager=1");
+    login.Navigate("https://bot.portal.example/auth/discord?manager=1"); login.Enable();
     var close=new ManagerButton {Text="Continuer sans connexion",Dock=DockStyle.Fill};
     close.Click+=(o,e)=>dialog.Close();
     root.Controls.Add(close,0,2);

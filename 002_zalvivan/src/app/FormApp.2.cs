@@ -199,7 +199,7 @@ namespace ZalviVan
             for (int i = 0; i < displayedMails.Count; i++) { mailGrid.Rows[i].Cells["Objet"].ToolTipText = MailItems.Label(displayedMails[i].Item) + " · " + displayedMails[i].Item; mailGrid.Rows[i].Cells["Montant_annoncé"].ToolTipText = displayedMails[i].Type == AldeTro.MailRules.Types[4] ? "Remboursement annoncé : exclu du total des achats." : "Montant annoncé par le courrier ; aucun ajout au portefeuille."; }
             if (top >= 0 && top < mailGrid.RowCount) mailGrid.FirstDisplayedScrollingRowIndex = top;
             mailSales.UpdateValue(displayedMails.Where(x => x.Type == AldeTro.MailRules.Types[1]).Sum(x => x.Amount).ToString("N2"), Theme.Gold);
-            mailPurchases.UpdateValue(displayedMails.Where(x => x.Type == AldeTro.MailRules.Types[2]).Sum(x => x.Amount).ToString("N2"), Theme.Red);
+            mailPurchases.UpdateValue(displayedMails.Where(x => x.Type == AldeTro.MailRules.Types[0]).Sum(x => x.Amount).ToString("N2"), Theme.Red);
             mailQuantity.UpdateValue(displayedMails.Where(x => x.Type == AldeTro.MailRules.Types[1] || x.Type == AldeTro.MailRules.Types[3]).Sum(x => (long)x.Quantity).ToString("N0"), Theme.Text);
             mailCount.UpdateValue(displayedMails.Count.ToString("N0"), Theme.Text);
             RenderMailStatus();
