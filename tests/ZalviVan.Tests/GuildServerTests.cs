@@ -89,23 +89,6 @@ namespace ZalviVan.Tests
         }
 
         [Fact]
-        public void MesSortiesListsJoinsAndReadsBackTheCall()
-        {
-            string cookie; var s = Session(out cookie);
-            var calls = Get<PlayerCalls>("/api/manager/my-calls?offset=0&view=active", cookie); PlayerConnectionRules.Calls(calls, Me, "active");
-            var call = calls.calls.Single(); Assert.Equal("Avalonien T8", call.title); Assert.True(PlayerConnectionRules.Jump(call.url));
-            string path = "/api/manager/hub?kind=call&guild_id=" + call.guild_id + "&id=" + call.id;
-            var options = Get<CallOptions>(path, cookie); HubRules.Options(options, Me); Assert.False(options.joined);
-            Assert.Equal("rejected", Act(cookie, s, "call", call.id, new string('0', 64), "join", new { choice_id = options.choices[0].id }).status);
-            var joined = Act(cookie, s, "call", call.id, options.revision, "join", new { role = (string)null, weapon = (string)null, specialization = 700, albion_name = "Testeur", choice_id = options.choices[0].id });
-            Assert.Equal("done", joined.status);
-            var receipt = Get<HubOperation>("/api/manager/hub/operation/" + joined.operation_id, cookie); HubRules.Receipt(receipt, Me, joined.operation_id); Assert.Equal("done", receipt.status);
-            options = Get<CallOptions>(path, cookie); Assert.True(options.joined); Assert.Equal(0, options.choices[0].remaining);
-            calls = Get<PlayerCalls>("/api/manager/my-calls?offset=0&view=all", cookie); PlayerConnectionRules.Calls(calls, Me, "all");
-            Assert.Equal("1/1", calls.calls[0].message.embeds[0].fields[0].value);
-        }
-
-        [Fact]
         public void DemandesCreateReserveAndReceive()
         {
             string cookie; var s = Session(out cookie);

@@ -14,15 +14,23 @@ namespace ZalviVan.Tests
         public GuildWindowTests(GuildServerFixture server) : base("zalvivan-guild-window-") { this.server = server; }
         static TextBox Page(Control browser) { return Controls(browser).OfType<TextBox>().Single(); }
 
-        // A dialog that closes by itself: closed after 30 s if it has not, so that the test fails instead of waiting for ever.
-        protected static void Closes(Form dialog) { var timer = new Timer { Interval = 30000 }; timer.Tick += delegate { timer.Dispose(); if (!dialog.IsDisposed) dialog.Close(); }; timer.Start(); }
+        // Presses a button of a dialog once its answer has returned (what the button opens is then answered in turn).
+        protected static void Later(Form dialog, string name) { dialog.BeginInvoke((Action)(() => Press(dialog, name))); }
+
+        // Opens page PAGE from the menu, as a user does ("Afficher tous les outils" first).
+        protected void Show(int page)
+        {
+            var entry = Controls(form).OfType<ManagerButton>().FirstOrDefault(b => b.Name == "navigation-" + page && b.Visible);
+            if (entry == null) { Press(form, "Afficher tous les outils"); foreach (var header in Controls(form).OfType<ManagerButton>().Where(b => b.Text.StartsWith("▸ ")).ToArray()) Press(header); entry = Controls(form).OfType<ManagerButton>().First(b => b.Name == "navigation-" + page); }
+            Press(entry); Application.DoEvents();
+        }
 
         // Opens the window online and signs in through the dialog of Mes sorties (it closes by itself once the session is seen).
         protected void SignIn()
         {
-            Open(true);
+            Open(true); Show(7);
             Until(() => Field<Label>("nativeCallsAccount").Text.StartsWith("Connecte ton compte Discord"));
-            Click(7, "Connecter Discord", Closes);
+            Click(7, "Connecter Discord", f => { }); // the dialog closes by itself once signed in
             Until(() => Field<Label>("nativeCallsAccount").Text == "Connecté avec Discord : Joueur test");
         }
 
@@ -41,5 +49,21 @@ namespace ZalviVan.Tests
             Until(() => Field<PlayerSession>("playerSession") == null);
             Assert.Equal("Connecte ton compte Discord pour retrouver tes calls.", Field<Label>("nativeCallsAccount").Text);
         }
+
+        [Fact]
+        public void MesSortiesListsTheCallsJoinsASlotAndSetsTheReminders()
+        {
+            SignIn();
+            var cards = Field<Panel>("nativeCallsCards");
+            Until(() => Controls(cards).OfType<NativeCallCard>().Any());
+            Click(cards, "▸ Voir les détails");
+            Click(cards, "Ma participation", f => { Controls(f).OfType<ComboBox>().First().SelectedIndex = 1; Controls(f).OfType<ManagerTextBox>().Last().Text = "Testeur"; Later(f, "Gérer mes choix"); }, Reply(DialogResult.OK));
+            Until(() => Controls(cards).OfType<Label>().Any(l => l.Text == "1/1"));
+            Click(cards, "Associer ma session", Reply(DialogResult.OK, "Commence ta session commune"));
+            Click(7, "Mes rappels", f => { Controls(f).OfType<CheckBox>().First().Checked = true; Controls(f).OfType<ComboBox>().First().SelectedItem = 30; Later(f, "Enregistrer mes rappels"); });
+            Assert.Equal("Rappels de sorties enregistrés.", Field<Label>("status").Text);
+            Assert.Equal(30, Field<CallReminderPrefs>("callReminderPrefs").Minutes);
+        }
+
     }
 }

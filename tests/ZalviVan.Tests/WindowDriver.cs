@@ -17,7 +17,9 @@ namespace ZalviVan.Tests
         protected const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
         protected readonly string dir;
         protected Store store; protected FormApp form;
-        protected readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); protected readonly List<string> unexpected = new List<string>(); readonly HashSet<Form> seen = new HashSet<Form>();
+        // A dialog opened by an await's continuation runs inside Application.DoEvents, where Mono raises no Idle: a timer answers it.
+        readonly Timer answering = new Timer { Interval = 50 };
+        protected readonly Queue<Action<Form>> answers = new Queue<Action<Form>>(); protected readonly List<string> unexpected = new List<string>(); readonly Dictionary<Form, DateTime> seen = new Dictionary<Form, DateTime>();
 
         // Mono's WindowsFormsSynchronizationContext posts every await's continuation to one static control, owned by the first
         // thread that used it, and reinstalls itself whenever a form is made: the control is moved to the thread that runs the test.
@@ -38,26 +40,31 @@ namespace ZalviVan.Tests
         protected void Open(bool online = false)
         {
             UseThisThread();
+            // The browser's profile (its Discord cookie) in this test's folder, as on a PC of its own.
+            if (online) Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "local"));
             store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
             if (online) foreach (var start in new[] { "EnableCentralBrowser", "EnableRegisterPermissions" }) typeof(FormApp).GetMethod(start, Any).Invoke(form, null);
-            form.Show(); Application.DoEvents(); Application.Idle += Answer;
+            form.Show(); Application.DoEvents(); Application.Idle += Answer; answering.Tick += Answer; answering.Start();
         }
         // Closing the window makes Mono install its context again: xunit's own is put back, so that its next awaits don't wait on this thread's messages.
         public void Dispose()
         {
             var context = System.Threading.SynchronizationContext.Current;
-            Application.Idle -= Answer; answers.Clear(); Application.Idle += CancelAll;
+            Application.Idle -= Answer; answering.Dispose(); answers.Clear(); Application.Idle += CancelAll;
             try { if (form != null && !form.IsDisposed) { form.Close(); form.Dispose(); } } finally { Application.Idle -= CancelAll; System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             try { Directory.Delete(dir, true); } catch { }
         }
         static void CancelAll(object o, EventArgs e) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; }
 
         // Each modal dialog the job opens gets the next answer; one nobody expected is cancelled and reported.
+        // One still open 30 s after its answer is cancelled and reported, so that the test fails instead of waiting for ever.
         void Answer(object o, EventArgs e)
         {
-            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.Contains(f));
+            foreach (var stuck in seen.Where(p => p.Key.Visible && DateTime.UtcNow - p.Value > TimeSpan.FromSeconds(30)).Select(p => p.Key).ToList()) { seen[stuck] = DateTime.MaxValue; unexpected.Add("resté ouvert : " + Describe(stuck)); stuck.DialogResult = DialogResult.Cancel; }
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.ContainsKey(f));
             if (dialog == null) return;
-            seen.Add(dialog);
+            seen[dialog] = DateTime.UtcNow;
             if (answers.Count == 0) { unexpected.Add(Describe(dialog)); dialog.DialogResult = DialogResult.Cancel; return; }
             answers.Dequeue()(dialog);
         }
