@@ -89,20 +89,6 @@ namespace ZalviVan.Tests
         }
 
         [Fact]
-        public void DemandesCreateReserveAndReceive()
-        {
-            string cookie; var s = Session(out cookie);
-            var made = Act(cookie, s, "demand", null, null, "create", new DemandData { item = "Sac", quantity = 3, category = "Sacs" }); Assert.Equal("done", made.status);
-            var list = Get<HubDemands>("/api/manager/hub?kind=demands&guild_id=" + Guild, cookie); HubRules.Proof(list.actor, list.checked_at, Me);
-            var demand = list.requests.Single(d => d.id == made.id); Assert.True(PlayerConnectionRules.Jump(demand.Url)); Assert.Equal(3, demand.data.quantity);
-            string path = "/api/manager/hub?kind=demand&guild_id=" + Guild + "&id=" + made.id;
-            var d1 = Get<DemandOptions>(path, cookie); Assert.Equal("done", Act(cookie, s, "demand", made.id, d1.revision, "reserve", new { quantity = 2, name = "Testeur", level = "T6" }).status);
-            var d2 = Get<DemandOptions>(path, cookie); Assert.Equal("rejected", Act(cookie, s, "demand", made.id, d2.revision, "receive", new { provider_id = Me, received = 3, current = 0 }).status);
-            Assert.Equal("done", Act(cookie, s, "demand", made.id, d2.revision, "receive", new { provider_id = Me, received = 2, current = 0 }).status);
-            var d3 = Get<DemandOptions>(path, cookie); Assert.Equal(2, d3.request.people[Me].received); Assert.Equal("T6", d3.level);
-        }
-
-        [Fact]
         public void GuildRegistersFollowTheDiscordRoles()
         {
             string cookie; Session(out cookie);

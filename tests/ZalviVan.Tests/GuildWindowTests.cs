@@ -65,5 +65,21 @@ namespace ZalviVan.Tests
             Assert.Equal(30, Field<CallReminderPrefs>("callReminderPrefs").Minutes);
         }
 
+        [Fact]
+        public void DemandesListsTheGuildsCreatesADemandAndTakesAShare()
+        {
+            SignIn(); Show(16);
+            var guilds = Field<ComboBox>("demandsGuild");
+            Until(() => guilds.Items.Count == 2);
+            guilds.SelectedIndex = 0;
+            Click(16, "Nouvelle demande", f => { Controls(f).OfType<ComboBox>().First().SelectedIndex = 0; Later(f, "Créer la demande dans Discord"); }, Reply(DialogResult.OK, "Publier cette demande dans Guilde test / calls"), Reply(DialogResult.OK), Reply(DialogResult.OK, "Demande publiée"));
+            var cards = Field<Panel>("demandCards");
+            Until(() => Controls(cards).OfType<Button>().Any(b => b.Text == "▸ Voir les détails"));
+            Click(cards, "▸ Voir les détails");
+            Click(cards, "Voir / participer", f => { Controls(f).OfType<ManagerTextBox>().First().Text = "Testeur"; Later(f, "Prendre / modifier ma part"); }, Reply(DialogResult.Yes, "Enregistrer ta part"), Reply(DialogResult.OK));
+            Until(() => Controls(cards).OfType<Label>().Any(l => l.Text.StartsWith("Ma part : 1")));
+            Click(cards, "Voir / participer", f => Later(f, "Confirmer cette réception"), Reply(DialogResult.Yes, "réellement reçu"), Reply(DialogResult.OK));
+            Until(() => Controls(cards).OfType<Label>().Any(l => l.Text.StartsWith("Reçu : 1 / 1")));
+        }
     }
 }
