@@ -8,6 +8,7 @@
 //   add DIR LIST JSON      the Discord/game side: adds (or replaces, same id) one entry of a list of the state
 //                          (calls, demands, guilds, accounts, subscriptions, kills, recipes), e.g. a call the bot posted.
 //   expire DIR             ends every session (their cookies then get 401).
+//   discord DIR ID         the Discord account signed in on this PC's browser: the one the next sign-in gives (first account by default).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,7 +49,7 @@ namespace Stubs
     public class Category { public string name; public List<string> items = new List<string>(); }
     public class State
     {
-        public List<Account> accounts = new List<Account>(); public List<Session> sessions = new List<Session>(), codes = new List<Session>();
+        public string discord_user; public List<Account> accounts = new List<Account>(); public List<Session> sessions = new List<Session>(), codes = new List<Session>();
         public List<Guild> guilds = new List<Guild>(); public List<Call> calls = new List<Call>(); public List<Demand> demands = new List<Demand>();
         public List<Operation> operations = new List<Operation>(); public List<Backup> backups = new List<Backup>(); public List<SyncDoc> sync = new List<SyncDoc>();
         public Dictionary<string, bool> backup_consent = new Dictionary<string, bool>(), sync_consent = new Dictionary<string, bool>();
@@ -79,7 +80,8 @@ namespace Stubs
             if (args.Length == 2 && args[0] == "serve") { Serve(args[1]); return 0; }
             if (args.Length == 4 && args[0] == "add") { Change(args[1], s => Add(s, args[2], args[3])); return 0; }
             if (args.Length == 2 && args[0] == "expire") { Change(args[1], s => s.sessions.ForEach(x => x.expires = Now - 1)); return 0; }
-            Console.Error.WriteLine("usage: GuildServer.exe serve DIR | add DIR LIST JSON | expire DIR"); return 2;
+            if (args.Length == 3 && args[0] == "discord") { Change(args[1], s => s.discord_user = args[2]); return 0; }
+            Console.Error.WriteLine("usage: GuildServer.exe serve DIR | add DIR LIST JSON | expire DIR | discord DIR ID"); return 2;
         }
 
         // ---- state: DIR/state.json (made with the test account, two guilds and a small craft catalogue), DIR/backups/<id>
@@ -231,12 +233,12 @@ namespace Stubs
             return Error(404, "Route inconnue.");
         }
 
-        // ---- sign-in: the stand-in for Discord signs in the test account (or ?account=DISCORD_ID of an account in the state)
+        // ---- sign-in: the stand-in for Discord signs in the account of discord_user, else the test account (or ?account=DISCORD_ID of an account in the state)
         static string Cookie(Request r) { return (r.Header("Cookie") ?? "").Split(';').Select(c => c.Trim()).Where(c => c.StartsWith("craft_session=")).Select(c => c.Substring(14)).FirstOrDefault(); }
         static Account Signed(State s, Request r) { var x = s.sessions.FirstOrDefault(y => y.token == Cookie(r) && y.expires > Now); return x == null ? null : s.accounts.FirstOrDefault(y => y.discord_id == x.actor); }
         static Reply SignIn(State s, Request r)
         {
-            var a = r.Q("account") == null ? s.accounts.FirstOrDefault() : s.accounts.FirstOrDefault(x => x.discord_id == r.Q("account"));
+            var a = s.accounts.FirstOrDefault(x => x.discord_id == (r.Q("account") ?? s.discord_user ?? s.accounts[0].discord_id));
             if (a == null || a.blocked) return Text(403, "Compte Discord refusé.");
             var code = Hex(16); s.codes.Add(new Session { token = code, actor = a.discord_id, expires = Now + 120 });
             return Text(302, "Connexion Discord…", "Location: https://craft.portal.example/auth/callback?code=" + code);

@@ -80,15 +80,6 @@ namespace ZalviVan.Tests
         }
 
         [Fact]
-        public void ConnectDiscordGivesTheSessionAndHubContext()
-        {
-            string cookie; var s = Session(out cookie);
-            Assert.Equal(Me, s.actor); Assert.True(s.@operator); Assert.Matches("\\A[a-f0-9]{64}\\z", s.csrf);
-            var context = Get<HubContext>("/api/manager/hub?kind=context", cookie); HubRules.Proof(context.actor, context.checked_at, Me);
-            Assert.Equal(new[] { "Guilde test", "Alliance test" }, context.guilds.Select(g => g.name));
-        }
-
-        [Fact]
         public void GuildRegistersFollowTheDiscordRoles()
         {
             string cookie; Session(out cookie);
@@ -98,53 +89,6 @@ namespace ZalviVan.Tests
             var other = rights(GuildServerFixture.Alliance); GuildPermissionRules.Validate(other, GuildServerFixture.Alliance); Assert.Empty(other.guilds);
             var data = new Data(); data.GuildAccounts.Add(new GuildAccount { DiscordGuildId = Guild, Guild = "Guilde test" }); data.GuildAccounts.Add(new GuildAccount { DiscordGuildId = GuildServerFixture.Alliance, Guild = "Alliance test" });
             Assert.Equal(new[] { Guild }, GuildPermissionRules.Exportable(data, all.guilds.Select(g => g.id)).GuildAccounts.Select(a => a.DiscordGuildId));
-        }
-
-        [Fact]
-        public void SauvegardesGoToTheServerAndComeBack()
-        {
-            string cookie; var s = Session(out cookie);
-            var copy = CompleteBackup.CloudCopy(CompleteBackup.Pack(new Dictionary<string, string> { { "book.json", Model.Json().Serialize(new Data()) } }));
-            Assert.Equal(403, Status(() => UniverseTransport.Blob("/api/manager/backups/upload", cookie, s.csrf, copy).Wait())); // no consent yet
-            Assert.True(CompanionHttp.Post<NativeAck>("/api/manager/backup-consent", cookie, s.csrf, new { enabled = true }).Result.enabled);
-            var ack = Model.Json().Deserialize<NativeAck>(Encoding.UTF8.GetString(UniverseTransport.Blob("/api/manager/backups/upload", cookie, s.csrf, copy).Result));
-            HubRules.Proof(ack.actor, ack.checked_at, Me); string id = CompleteBackup.Open(copy).Manifest.Id; Assert.True(ack.saved); Assert.Equal(id, ack.id);
-            var row = Get<BackupListing>("/api/manager/backups", cookie).backups.Single(b => b.id == id);
-            var back = UniverseTransport.Blob("/api/manager/backups/" + id, cookie).Result;
-            Assert.Equal(row.digest, CompleteBackup.Hash(back)); Assert.True(CompleteBackup.Open(back).Files.ContainsKey("book.json"));
-            Assert.True(CompanionHttp.Post<NativeAck>("/api/manager/backups/delete", cookie, s.csrf, new { id }).Result.deleted);
-            Assert.DoesNotContain(Get<BackupListing>("/api/manager/backups", cookie).backups, b => b.id == id);
-        }
-
-        [Fact]
-        public void MesAppareilsSyncBetweenTwoPcs()
-        {
-            string cookieA, cookieB; var a = Session(out cookieA); var b = Session(out cookieB);
-            Assert.True(SyncTransport.Send("/api/manager/sync-consent", cookieA, a.csrf, new { enabled = true }).Result.enabled);
-            string localA = Model.Json().Serialize(new SyncedReminders { Version = 1, Minutes = 15, Enabled = true }), localB = Model.Json().Serialize(new SyncedReminders { Version = 1, Minutes = 30 });
-            var memoryA = new SyncDocumentMemory { Key = "reminders" }; var memoryB = new SyncDocumentMemory { Key = "reminders" };
-            var remote = SyncTransport.Send("/api/manager/sync?key=reminders", cookieA).Result; Assert.Equal("upload", DeviceSyncRules.Decide(memoryA, localA, remote.row, false));
-            var sent = SyncTransport.Send("/api/manager/sync", cookieA, a.csrf, new { key = "reminders", body = localA, base_revision = 0, operation_id = Op() }).Result;
-            DeviceSyncRules.Remote(sent.row, "reminders"); Assert.False(sent.conflict); Assert.Equal(DeviceSyncRules.Hash(localA), sent.row.digest);
-            var late = SyncTransport.Send("/api/manager/sync", cookieB, b.csrf, new { key = "reminders", body = localB, base_revision = 0, operation_id = Op() }).Result; // second PC writes on an old revision
-            Assert.True(late.conflict); Assert.Equal(sent.row.digest, late.row.digest);
-            remote = SyncTransport.Send("/api/manager/sync?key=reminders", cookieB).Result;
-            Assert.Equal("conflict", DeviceSyncRules.Decide(memoryB, localB, remote.row, false)); Assert.Equal("download", DeviceSyncRules.Decide(memoryB, localB, remote.row, true));
-            Assert.Equal(15, Model.Json().Deserialize<SyncedReminders>(remote.row.body).Minutes);
-        }
-
-        [Fact]
-        public void AdministrationSearchesSubscriptionsAndBlocks()
-        {
-            string cookie, other; Session(out cookie); Session(out other, "100000000000000002");
-            var found = Get<NativeAdmin>("/api/manager/native-admin?kind=accounts&page=0&search=Autre", cookie); HubRules.Proof(found.actor, found.checked_at, Me);
-            var account = found.rows.Single(); Assert.Equal("Autre joueur", account.name);
-            var plans = Get<NativeSubscriptions>("/api/manager/native-admin?kind=subscriptions&page=0", cookie); Assert.All(plans.rows, p => Assert.Equal("unpaid", p.status)); Assert.False(plans.live_billing_enabled);
-            Assert.Equal(403, Status(() => Get<NativeAdmin>("/api/manager/native-admin?kind=health&page=0", other))); // not an operator
-            Assert.Equal(409, Status(() => CompanionHttp.Post<NativeAck>("/api/manager/native-admin/action", cookie, Get<PlayerSession>("/api/manager/session", cookie).csrf, new { account.id, action = "block", reason = "essai", revision = account.revision + 1 }).Wait()));
-            Assert.True(CompanionHttp.Post<NativeAck>("/api/manager/native-admin/action", cookie, Get<PlayerSession>("/api/manager/session", cookie).csrf, new { account.id, action = "block", reason = "essai", account.revision }).Result.saved);
-            Assert.Equal(401, Status(() => Get<PlayerSession>("/api/manager/session", other))); // the blocked account's sessions end
-            Assert.True(Get<NativeAdmin>("/api/manager/native-admin?kind=accounts&page=0&search=Autre", cookie).rows.Single().blocked);
         }
 
         static MarketOrder Order(string id, string item, string location, string side, long silver)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -28,7 +30,11 @@ namespace ZalviVan.Tests
         // Opens the window online and signs in through the dialog of Mes sorties (it closes by itself once the session is seen).
         protected void SignIn()
         {
-            Open(true); Show(7);
+            Open(true); Connect();
+        }
+        protected void Connect()
+        {
+            Show(7);
             Until(() => Field<Label>("nativeCallsAccount").Text.StartsWith("Connecte ton compte Discord"));
             Click(7, "Connecter Discord", f => { }); // the dialog closes by itself once signed in
             Until(() => Field<Label>("nativeCallsAccount").Text == "Connecté avec Discord : Joueur test");
@@ -43,6 +49,8 @@ namespace ZalviVan.Tests
             Until(() => Page(sites).Text.Contains("craft.portal.example/island · connecté avec Discord : Joueur test"));
             sites.Navigate("https://example.org/");
             Assert.Contains("ne fait pas partie des sites SOLNERA autorisés", Controls(sites).OfType<Label>().First().Text);
+            var badge = Field<ManagerButton>("connectionBadge"); Assert.Contains("Discord connecté", badge.Text);
+            Click(-1, badge.Text, f => Later(f, "Vérifier le bot"), Reply(DialogResult.OK, "2 serveur(s) accessible(s)."));
             server.Run("expire", server.State);
             typeof(FormApp).GetField("nativeCallsAfter", Any).SetValue(form, DateTime.MinValue); // the next check, without waiting for the calls' timer
             Click(7, "Actualiser les calls");
@@ -81,5 +89,96 @@ namespace ZalviVan.Tests
             Click(cards, "Voir / participer", f => Later(f, "Confirmer cette réception"), Reply(DialogResult.Yes, "réellement reçu"), Reply(DialogResult.OK));
             Until(() => Controls(cards).OfType<Label>().Any(l => l.Text.StartsWith("Reçu : 1 / 1")));
         }
+
+        [Fact]
+        public void SauvegardesGoToMyPrivateCopyAreListedPreviewedAndDeleted()
+        {
+            Open(true); Show(19);
+            var cloud = Field<CheckBox>("backupCloudEnabled"); cloud.Checked = true;
+            Click(19, "Enregistrer mes choix", Reply(DialogResult.OK, "Connecte ton compte Discord avant"));
+            Assert.False(cloud.Checked); Assert.NotEqual("Paramètres de copie enregistrés.", Field<Label>("status").Text);
+            Connect(); Show(19); cloud.Checked = true;
+            Click(19, "Enregistrer mes choix", Reply(DialogResult.Yes, "Envoyer les relevés"));
+            Until(() => Field<Label>("status").Text == "Paramètres de copie enregistrés.");
+            Click(19, "Créer une sauvegarde maintenant", Reply(DialogResult.OK, "copie privée VPS confirmée"));
+            var list = Field<ListBox>("backupCloudList");
+            Until(() => list.Items.Count == 1);
+            Controls(form).OfType<TabControl>().Single(t => t.TabPages.Cast<TabPage>().Any(p => p.Text.StartsWith("Mon VPS privé"))).SelectedIndex = 1; list.SelectedIndex = 0;
+            Click(19, "Restaurer la copie sélectionnée", Reply(DialogResult.No, "Vérifier avant de restaurer"));
+            Click(19, "Supprimer une copie du VPS", Reply(DialogResult.Yes, "Supprimer cette copie privée"));
+            Until(() => list.Items.Count == 0);
+        }
+
+        [Fact]
+        public void AdministrationListsAccountsAndPlansChecksTheServicesSuspendsAnAccountAndRefusesAPlayer()
+        {
+            SignIn(); Show(20);
+            Click(20, "Actualiser mes données");
+            var grid = Field<DataGridView>("adminAccountsGrid");
+            Until(() => grid.Rows.Count == 2);
+            Click(20, "Vérifier les services");
+            Until(() => Field<Label>("nativeAdminState").Text.StartsWith("Services : site joignable"));
+            var tabs = Controls(Field<Workspace>("workspace").Pages[20]).OfType<TabControl>().First(); tabs.SelectedIndex = 1;
+            var plans = Field<DataGridView>("adminSubscriptionsGrid"); Until(() => plans.Rows.Count > 0);
+            Assert.All(plans.Rows.Cast<DataGridViewRow>(), r => Assert.Equal("unpaid", r.Cells["État"].Value));
+            tabs.SelectedIndex = 0;
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Compte"].Value == "Autre joueur").Cells[0];
+            Click(20, "Suspendre / rétablir l’accès", Fill(""));
+            Assert.Equal("Indique un motif de 1 à 300 caractères.", Field<Label>("nativeAdminState").Text); // nothing was sent
+            Click(20, "Suspendre / rétablir l’accès", Fill("essai"), Reply(DialogResult.Yes, "Suspendre l’accès de « Autre joueur »"));
+            Until(() => Field<NativeAdmin>("nativeAdminAccounts").rows.Single(a => a.name == "Autre joueur").blocked);
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Compte"].Value == "Autre joueur").Cells[0];
+            Click(20, "Suspendre / rétablir l’accès", Fill("retour"), Reply(DialogResult.Yes, "Rétablir l’accès"));
+            Until(() => !Field<NativeAdmin>("nativeAdminAccounts").rows.Single(a => a.name == "Autre joueur").blocked);
+            // A player who is no operator: the Discord account of this browser is now the other one.
+            server.Run("discord", server.State, "100000000000000002");
+            try
+            {
+                Click(7, "Vérifier la connexion", f => { });
+                Until(() => Field<PlayerSession>("playerSession")?.actor == "100000000000000002");
+                Click(20, "Actualiser mes données");
+                Assert.StartsWith("Connecte le compte administrateur SOLNERA", Field<Label>("nativeAdminState").Text);
+            }
+            finally { server.Run("discord", server.State, GuildServerFixture.Me); }
+        }
+
+        [Fact]
+        public void MesAppareilsSynchronizeTwoDataFoldersResolveAConflictAndStop()
+        {
+            SignIn(); Show(21);
+            SetReminders(30);
+            Click(21, "Activer sur ce PC", Reply(DialogResult.Yes, "Activer la synchronisation pour « Joueur test »"));
+            Until(() => Field<Label>("syncNotice").Text.StartsWith("Dernière vérification"), () => Field<Label>("syncNotice").Text);
+            // The same PC, another data folder, whose reminders differ from the default and from the account's: a conflict to resolve.
+            Open(true, Directory.CreateDirectory(Path.Combine(dir, "second")).FullName);
+            Until(() => Field<PlayerSession>("playerSession") != null); Show(21);
+            SetReminders(10);
+            Click(21, "Activer sur ce PC", Reply(DialogResult.Yes, "Activer la synchronisation"));
+            Until(() => Field<Label>("syncNotice").Text.StartsWith("Un choix est nécessaire pour 1 document(s)"), () => Field<Label>("syncNotice").Text);
+            var grid = Field<DataGridView>("syncGrid"); grid.CurrentCell = grid.Rows[Field<List<string>>("syncShown").IndexOf("reminders")].Cells[0];
+            Click(21, "Recevoir l’autre version", Reply(DialogResult.Yes, "Rappels"));
+            Until(() => Field<CallReminderPrefs>("callReminderPrefs").Minutes == 30, () => Field<Label>("syncNotice").Text);
+            Click(21, "Désactiver");
+            Assert.Matches("^(Arrêt immédiat sur ce PC|Synchronisation désactivée pour ce compte)", Field<Label>("syncNotice").Text); // the account is told now or at the next check
+        }
+
+        [Fact]
+        public void PreparerUnCraftLoadsTheGuildRecipeAndEstimatesItsPrices()
+        {
+            SignIn(); Show(9);
+            Click(9, "Nouveau craft / recette", f => { var products = Controls(f).OfType<ComboBox>().First(); products.SelectedItem = products.Items.Cast<CraftCatalogItem>().First(i => i.id == "T4_BAG"); Later(f, "Charger la recette"); });
+            var plans = Field<List<CraftPreparationPlan>>("preparationPlans");
+            Until(() => plans.Count == 1);
+            var loaded = plans[0]; Assert.Equal(new[] { "T4_CLOTH", "T4_LEATHER" }, loaded.Materials.Select(m => m.Item));
+            // AODP takes one request each 10 s: each click fetches the next price, until the estimate is offered.
+            for (bool offered = false; !offered; )
+            {
+                Click(9, "Prix communs AODP", f => { offered = Describe(f).Contains("matériaux avec un prix de moins d’une heure"); Assert.True(offered || Describe(f).Contains("Prochaine requête AODP autorisée"), Describe(f)); f.DialogResult = offered ? DialogResult.Yes : DialogResult.OK; });
+                var wait = System.Diagnostics.Stopwatch.StartNew(); if (!offered) Until(() => wait.ElapsedMilliseconds > 10500);
+            }
+            Until(() => plans[0] != loaded); // the estimate is kept in the project
+        }
+
+        void SetReminders(int minutes) { Click(7, "Mes rappels", f => { Controls(f).OfType<CheckBox>().First().Checked = true; Controls(f).OfType<ComboBox>().First().SelectedItem = minutes; Later(f, "Enregistrer mes rappels"); }); }
     }
 }

@@ -37,14 +37,16 @@ namespace ZalviVan.Tests
         // a constructor: there xunit would keep its own context for the test, wait for every async handler still running when the
         // test ends, and hang, since nothing pumps this thread's messages any more.
         // ONLINE: as the program starts it, with the central browser and the register rights (the guild jobs).
-        protected void Open(bool online = false)
+        // FOLDER: another data folder of the same PC (the window open before is closed first).
+        protected void Open(bool online = false, string folder = null)
         {
+            if (form != null) { form.Close(); form.Dispose(); }
             UseThisThread();
             // The browser's profile (its Discord cookie) in this test's folder, as on a PC of its own.
             if (online) Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "local"));
-            store = new Store(Path.Combine(dir, "data-v2.json")); form = new FormApp(store);
+            store = new Store(Path.Combine(folder ?? dir, "data-v2.json")); form = new FormApp(store);
             if (online) foreach (var start in new[] { "EnableCentralBrowser", "EnableRegisterPermissions" }) typeof(FormApp).GetMethod(start, Any).Invoke(form, null);
-            form.Show(); Application.DoEvents(); Application.Idle += Answer; answering.Tick += Answer; answering.Start();
+            form.Show(); Application.DoEvents(); Application.Idle -= Answer; Application.Idle += Answer; answering.Tick -= Answer; answering.Tick += Answer; answering.Start();
         }
         // Closing the window makes Mono install its context again: xunit's own is put back, so that its next awaits don't wait on this thread's messages.
         public void Dispose()
@@ -58,17 +60,17 @@ namespace ZalviVan.Tests
         static void CancelAll(object o, EventArgs e) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel; }
 
         // Each modal dialog the job opens gets the next answer; one nobody expected is cancelled and reported.
-        // One still open 30 s after its answer is cancelled and reported, so that the test fails instead of waiting for ever.
+        // One still open 90 s after its answer (longer than the app's own 60 s retry) is cancelled and reported, so that the test fails instead of waiting for ever.
         void Answer(object o, EventArgs e)
         {
-            foreach (var stuck in seen.Where(p => p.Key.Visible && DateTime.UtcNow - p.Value > TimeSpan.FromSeconds(30)).Select(p => p.Key).ToList()) { seen[stuck] = DateTime.MaxValue; unexpected.Add("resté ouvert : " + Describe(stuck)); stuck.DialogResult = DialogResult.Cancel; }
+            foreach (var stuck in seen.Where(p => p.Key.Visible && DateTime.UtcNow - p.Value > TimeSpan.FromSeconds(90)).Select(p => p.Key).ToList()) { seen[stuck] = DateTime.MaxValue; unexpected.Add("resté ouvert : " + Describe(stuck)); stuck.DialogResult = DialogResult.Cancel; }
             var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !seen.ContainsKey(f));
             if (dialog == null) return;
             seen[dialog] = DateTime.UtcNow;
             if (answers.Count == 0) { unexpected.Add(Describe(dialog)); dialog.DialogResult = DialogResult.Cancel; return; }
             answers.Dequeue()(dialog);
         }
-        static string Describe(Form f) { var text = f.GetType().GetField("msgbox_text", Any); return f.Text + " " + (text == null ? "" : text.GetValue(f)); }
+        protected static string Describe(Form f) { var text = f.GetType().GetField("msgbox_text", Any); return f.Text + " " + (text == null ? "" : text.GetValue(f)); }
         protected T Field<T>(string name) { return (T)typeof(FormApp).GetField(name, Any).GetValue(form); }
         protected Store Reloaded() { return new Store(store.PathName); }
 
@@ -113,6 +115,6 @@ namespace ZalviVan.Tests
             Assert.True(answers.Count == 0, name + " : dialogue attendu non ouvert");
             Assert.True(unexpected.Count == 0, name + " : " + string.Join(" | ", unexpected));
         }
-        protected static void Until(Func<bool> done) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < 30000) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Assert.True(done(), "délai dépassé"); }
+        protected static void Until(Func<bool> done, Func<string> shown = null) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < 30000) { Application.DoEvents(); System.Threading.Thread.Sleep(10); } Assert.True(done(), "délai dépassé" + (shown == null ? "" : " : " + shown())); }
     }
 }

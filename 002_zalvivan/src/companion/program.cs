@@ -19,6 +19,7 @@ using Microsoft.Web.WebView2.Core;
 namespace ZalviVan {
 public partial class FormApp : Form {
  async Task SetNativeAdminRestricted(bool logout) {
+  bool sent = false;
   try {
    RequireNativeAdmin();
    if (nativeAdminAccounts == null || adminAccountsGrid.CurrentRow == null || adminAccountsGrid.CurrentRow.Index >= nativeAdminAccounts.rows.Length) throw new Exception("Actualise puis sélectionne un compte.");
@@ -29,11 +30,12 @@ public partial class FormApp : Form {
     string reason = box.Values()[0].Trim();
     if (reason.Length < 1 || reason.Length > 300) throw new Exception("Indique un motif de 1 à 300 caractères.");
     if (MessageBox.Show(this, (logout ? "Déconnecter" : (account.blocked ? "Rétablir" : "Suspendre")) + " l’accès de « " + account.name + " » ?\n" + reason, "Confirmer l’action administrateur", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+    sent = true;
     await NativeWrite("/api/manager/native-admin/action", new { id = account.id, action = action, reason = reason, revision = account.revision });
     await RefreshNativeAdmin();
    }
   } catch (Exception ex) {
-   nativeAdminState.Text = ex.Message + " Actualise avant de réessayer ; l’action a pu être enregistrée.";
+   nativeAdminState.Text = ex.Message + (sent ? " Actualise avant de réessayer ; l’action a pu être enregistrée." : "");
   }
  }
  void QueueClipboardCollection(uint sequence, string target) {

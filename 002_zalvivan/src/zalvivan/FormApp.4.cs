@@ -34,7 +34,6 @@ public partial class FormApp : Form
     }
     async Task ApplyBackupChoices()
     {
-        try
         {
             if(backupPrefsBlocked)throw new Exception("Ancien fichier de préférences illisible et conservé.");
             if(backupCloudEnabled.Checked&&playerSession==null)throw new Exception("Connecte ton compte Discord avant d’activer la copie privée.");
@@ -55,7 +54,6 @@ public partial class FormApp : Form
             backupCloudAfter=DateTime.MinValue;backupLocalAfter=DateTime.UtcNow;
             backupState.Text="Choix enregistrés. Tu peux aussi créer une copie immédiatement.";
         }
-        catch(Exception problem){MessageBox.Show(this,problem.Message,"Sauvegardes");}
     }
     async void BackupPreferenceMonitor(object o,EventArgs e)
     {
