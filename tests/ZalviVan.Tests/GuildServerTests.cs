@@ -97,16 +97,6 @@ namespace ZalviVan.Tests
         }
 
         [Fact]
-        public void SitesEtProjetsSendTheMarketObservations()
-        {
-            string cookie; var s = Session(out cookie);
-            var batch = SiteMarketRules.Batch(new[] { Order("77", "T5_BAG", "3005", "sell", 4500), Order("78", "T5_BAG", "2004", "buy", 4000) }, DateTime.UtcNow);
-            var ack = CompanionHttp.Post<SiteMarketAck>("/api/manager/market-observations", cookie, s.csrf, batch).Result;
-            HubRules.Proof(ack.actor, ack.checked_at, Me); Assert.Equal(2, ack.accepted);
-            Assert.Contains("\"price\":4500", File.ReadAllText(Path.Combine(server.State, "state.json")));
-        }
-
-        [Fact]
         public void AodpSharedOrdersGivePricesAndTheTransportCalculation()
         {
             using (var sharing = new AodpContribution(Path.Combine(server.State, "aodp-sharing.json")))

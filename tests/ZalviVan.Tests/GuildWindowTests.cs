@@ -91,7 +91,7 @@ namespace ZalviVan.Tests
         }
 
         [Fact]
-        public void SauvegardesGoToMyPrivateCopyAreListedPreviewedAndDeleted()
+        public void SauvegardesGoToMyPrivateCopyByThemselvesAreListedPreviewedAndDeleted()
         {
             Open(true); Show(19);
             var cloud = Field<CheckBox>("backupCloudEnabled"); cloud.Checked = true;
@@ -100,9 +100,9 @@ namespace ZalviVan.Tests
             Connect(); Show(19); cloud.Checked = true;
             Click(19, "Enregistrer mes choix", Reply(DialogResult.Yes, "Envoyer les relevés"));
             Until(() => Field<Label>("status").Text == "Paramètres de copie enregistrés.");
-            Click(19, "Créer une sauvegarde maintenant", Reply(DialogResult.OK, "copie privée VPS confirmée"));
             var list = Field<ListBox>("backupCloudList");
-            Until(() => list.Items.Count == 1);
+            Until(() => list.Items.Count == 1); // the automatic private copy, sent as soon as it is allowed
+            Click(19, "Créer une sauvegarde maintenant", Reply(DialogResult.OK, "Sauvegarde complète")); // on this PC; the next private copy waits 15 minutes
             Controls(form).OfType<TabControl>().Single(t => t.TabPages.Cast<TabPage>().Any(p => p.Text.StartsWith("Mon VPS privé"))).SelectedIndex = 1; list.SelectedIndex = 0;
             Click(19, "Restaurer la copie sélectionnée", Reply(DialogResult.No, "Vérifier avant de restaurer"));
             Click(19, "Supprimer une copie du VPS", Reply(DialogResult.Yes, "Supprimer cette copie privée"));
@@ -177,6 +177,27 @@ namespace ZalviVan.Tests
                 var wait = System.Diagnostics.Stopwatch.StartNew(); if (!offered) Until(() => wait.ElapsedMilliseconds > 10500);
             }
             Until(() => plans[0] != loaded); // the estimate is kept in the project
+        }
+
+
+        [Fact]
+        public void SitesEtProjetsReceiveTheMarketPricesReadInTheGame()
+        {
+            string orders = Path.Combine(dir, "orders.jsonl"), saved = Environment.GetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS");
+            System.IO.File.WriteAllText(orders, "{\"kind\":\"location\",\"location\":\"3008\",\"region\":\"europe\"}\n{\"id\":1001,\"item\":\"T4_BAG\",\"side\":\"sell\",\"price\":4321,\"quantity\":3,\"expires\":\"" + DateTime.UtcNow.AddDays(2).ToString("o") + "\"}\n");
+            Environment.SetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS", orders);
+            try
+            {
+                SignIn(); Show(14);
+                Click(14, "Démarrer le relevé");
+                Until(() => Field<LanleTo.MarketBook>("marketBook").Orders.Count == 1);
+                Click(14, "Arrêter");
+                Field<CheckBox>("siteMarketEnabled").Checked = true;
+                Click(14, "Synchroniser mes prix récents");
+                Until(() => Field<Label>("siteMarketStatus").Text.StartsWith("Terminé."), () => Field<Label>("siteMarketStatus").Text);
+                Assert.Contains("\"price\":4321", System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")));
+            }
+            finally { Environment.SetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS", saved); }
         }
 
         void SetReminders(int minutes) { Click(7, "Mes rappels", f => { Controls(f).OfType<CheckBox>().First().Checked = true; Controls(f).OfType<ComboBox>().First().SelectedItem = minutes; Later(f, "Enregistrer mes rappels"); }); }
