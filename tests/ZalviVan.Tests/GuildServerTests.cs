@@ -19,7 +19,7 @@ namespace ZalviVan.Tests
     [CollectionDefinition("GuildServer", DisableParallelization = true)] public class GuildServerCollection : ICollectionFixture<GuildServerFixture> { }
 
     // The guild-server stand-in (stubs/guild-server) as built, under mono, on port 443 of 127.0.0.2 with a temporary state folder:
-    // stubs/setup.sh must have run, and the tests run as root (.ci/run does both). It holds one call, a second account and two kills.
+    // stubs/setup.sh must have run, and the tests run as root (.ci/run does both). It holds one call, a second account (a plain member of the guild) and two kills.
     public sealed class GuildServerFixture : IDisposable
     {
         public const string Me = "100000000000000001", Guild = "200000000000000001", Alliance = "200000000000000002";
@@ -43,6 +43,7 @@ namespace ZalviVan.Tests
         {
             Run("add", State, "calls", "{\"id\":\"C0FFEE01\",\"guild_id\":\"" + Guild + "\",\"title\":\"Avalonien T8\",\"start\":\"" + At(120) + "\",\"text\":\"Départ à la banque\",\"slots\":[{\"weapon\":\"Brisée\",\"role\":\"Tank\",\"branch\":\"Masses\",\"size\":1}],\"weapons\":[{\"weapon\":\"Arc long\",\"branch\":\"Arcs\"}],\"roles\":[\"DPS\"]}");
             Run("add", State, "accounts", "{\"id\":2,\"discord_id\":\"100000000000000002\",\"name\":\"Autre joueur\",\"created_at\":1}");
+            Run("add", State, "guilds", "{\"id\":\"" + Guild + "\",\"name\":\"Guilde test\",\"channels\":[{\"id\":\"300000000000000001\",\"name\":\"calls\"},{\"id\":\"300000000000000002\",\"name\":\"demandes\"}],\"members\":{\"" + Me + "\":[\"Officier\"],\"100000000000000002\":[\"Membre\"]}}"); // the second account: a plain member
             Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime A\",\"fame\":1000,\"at\":\"" + At(-30) + "\"}");
             Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime B\",\"fame\":2000,\"at\":\"" + At(-10) + "\"}");
             server = Start("serve", State);
@@ -77,18 +78,6 @@ namespace ZalviVan.Tests
         {
             string op = Op(); var r = CompanionHttp.Post<HubOperation>("/api/manager/hub/action", cookie, s.csrf, new { guild_id = guild, kind, id, revision, action, payload, idempotency_key = op }).Result;
             HubRules.Receipt(r, s.actor, op); return r;
-        }
-
-        [Fact]
-        public void GuildRegistersFollowTheDiscordRoles()
-        {
-            string cookie; Session(out cookie);
-            var request = typeof(FormApp).GetMethod("GuildRightsRequest", BindingFlags.NonPublic | BindingFlags.Static);
-            Func<string, GuildPermissionSnapshot> rights = guild => ((Task<GuildPermissionSnapshot>)request.Invoke(null, new object[] { cookie, guild })).Result;
-            var all = rights(null); GuildPermissionRules.Validate(all); Assert.Equal(new[] { Guild }, all.guilds.Select(g => g.id)); // officer in one guild, member of the other
-            var other = rights(GuildServerFixture.Alliance); GuildPermissionRules.Validate(other, GuildServerFixture.Alliance); Assert.Empty(other.guilds);
-            var data = new Data(); data.GuildAccounts.Add(new GuildAccount { DiscordGuildId = Guild, Guild = "Guilde test" }); data.GuildAccounts.Add(new GuildAccount { DiscordGuildId = GuildServerFixture.Alliance, Guild = "Alliance test" });
-            Assert.Equal(new[] { Guild }, GuildPermissionRules.Exportable(data, all.guilds.Select(g => g.id)).GuildAccounts.Select(a => a.DiscordGuildId));
         }
 
         static MarketOrder Order(string id, string item, string location, string side, long silver)

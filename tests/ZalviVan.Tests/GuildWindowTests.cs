@@ -32,12 +32,12 @@ namespace ZalviVan.Tests
         {
             Open(true); Connect();
         }
-        protected void Connect()
+        protected void Connect(string name = "Joueur test")
         {
             Show(7);
             Until(() => Field<Label>("nativeCallsAccount").Text.StartsWith("Connecte ton compte Discord"));
             Click(7, "Connecter Discord", f => { }); // the dialog closes by itself once signed in
-            Until(() => Field<Label>("nativeCallsAccount").Text == "Connecté avec Discord : Joueur test");
+            Until(() => Field<Label>("nativeCallsAccount").Text == "Connecté avec Discord : " + name);
         }
 
         [Fact]
@@ -198,6 +198,96 @@ namespace ZalviVan.Tests
                 Assert.Contains("\"price\":4321", System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")));
             }
             finally { Environment.SetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS", saved); }
+        }
+
+        // A register's page as Albion's "Copier" gives it: the chest's six columns, or the guild accounts' four.
+        const string ChestPage = "Date\tPlayer\tItem\tEnchantment\tQuality\tAmount\n\"12/01/2026 10:00:00\"\t\"Alice\"\t\"T4_BAG\"\t\"0\"\t\"1\"\t\"3\"\n\"12/01/2026 11:00:00\"\t\"Bob\"\t\"T4_BAG\"\t\"0\"\t\"1\"\t\"-1\"\n";
+        const string AccountPage = "Date\tJoueur\tRaison\tQuantité\n2026-12-01 10:00:00\tAlice\tDépôt\t5000\n2026-12-02 11:00:00\tBob\tRetrait\t-2000\n2026-12-03 12:00:00\tAlice\tRetrait\t-500\n";
+        Action<Form> Confirm { get { return f => { Controls(f).OfType<CheckBox>().Single().Checked = true; Later(f, "Enregistrer ces lignes"); }; } }
+        DataGridView[] Grids(int page) { return Controls(Field<Workspace>("workspace").Pages[page]).OfType<DataGridView>().ToArray(); }
+        static DataGridViewRow Row(DataGridView grid, string column, string value) { return grid.Rows.Cast<DataGridViewRow>().Single(r => Equals(r.Cells[column].Value, value)); }
+
+        [Fact]
+        public void CoffresTakeTheRegisterPricesItReadACaptureAndGoIntoTheBackup()
+        {
+            SignIn(); Show(10);
+            Click(10, "▾ Gérer", "Ajouter un coffre", Reply(DialogResult.OK), Fill(null, null, "Coffre principal"));
+            Clipboard.SetText(ChestPage);
+            Click(10, "Coller le registre", f => Later(f, "Ajouter au coffre sélectionné"), f => Later(f, "Enregistrer"));
+            Assert.Equal(2, Field<DataGridView>("chestHistory").Rows.Count);
+            string csv = Path.Combine(dir, "bilan.csv"), page = Path.Combine(dir, "page.txt");
+            Click(10, "Exporter le bilan", File(csv));
+            Assert.Contains("\"Coffre principal\";\"T4_BAG\";0;1;3;1;2;", System.IO.File.ReadAllText(csv)); // deposited 3, withdrawn 1
+            System.IO.File.WriteAllText(page, ChestPage + "\"12/02/2026 10:00:00\"\t\"Alice\"\t\"T5_BAG\"\t\"1\"\t\"2\"\t\"2\"\n");
+            Click(10, "▾ Autres actions", "Importer un registre", File(page));
+            Assert.Equal("1 nouveaux mouvements · pages répétées ignorées.", Field<Label>("status").Text);
+            // Bilan par joueur: a reference price for T4_BAG (150000 for 100 units), Alice's movements then half priced.
+            Click(10, "Prix de référence", f => f.BeginInvoke((Action)(() => { Controls(f).OfType<DataGridView>().Single().Rows[0].Selected = true; Press(f, "Renseigner le prix sélectionné"); f.Close(); })), Fill("150000"));
+            Field<TextBox>("chestPlayerSearch").Text = "Alice";
+            Assert.Contains("dépôts 5 / retraits 0", Field<Label>("chestSummaryInfo").Text); Assert.Contains("1/2 mouvements chiffrés", Field<Label>("chestSummaryInfo").Text);
+            // A capture of the register, read by the chest reader, goes to a chest of its own (no native rows beside visual ones).
+            Click(10, "▾ Gérer", "Ajouter un coffre", Reply(DialogResult.OK), Fill(null, null, "Coffre visuel"));
+            string png = Path.Combine(dir, "capture.png");
+            using (var image = new System.Drawing.Bitmap(1000, 240))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(image)) using (var font = new System.Drawing.Font("DejaVu Sans", 16))
+                {
+                    g.Clear(System.Drawing.Color.White); var rows = new[] { new[] { "Horodatage", "Joueur", "Objet", "Quantité" }, new[] { "03/11/2026 22:18", "Alice", "Pierre", "-5" }, new[] { "04/11/2026 09:05", "Bob", "Bois", "12" } };
+                    for (int r = 0; r < rows.Length; r++) for (int c = 0; c < 4; c++) g.DrawString(rows[r][c], font, System.Drawing.Brushes.Black, 30 + c * 240, 30 + r * 60);
+                }
+                image.Save(png);
+            }
+            Click(10, "▾ Autres actions", "Lire une capture", File(png), f => Later(f, "Valider les lignes corrigées"));
+            Until(() => Field<DataGridView>("chestHistory").Rows.Count == 2);
+            Assert.Equal(-5L, Row(Field<DataGridView>("chestHistory"), "Joueur", "Alice").Cells["Quantité"].Value);
+            // The backup keeps the registers the rights allow; restoring it brings back the chest's old name.
+            string backup = Path.Combine(dir, "sauvegarde.json");
+            Click(5, "Sauvegarder mes données", File(backup)); Until(() => System.IO.File.Exists(backup));
+            Click(10, "▾ Gérer", "Renommer le coffre", Fill("Coffre renommé"));
+            Click(5, "Restaurer une sauvegarde", File(backup), Reply(DialogResult.Yes, "Une copie de l’état actuel sera conservée"));
+            Until(() => Reloaded().Data.GuildChests.Select(c => c.Name).SequenceEqual(new[] { "Coffre principal", "Coffre visuel" })); // once the rights are read again
+        }
+
+        [Fact]
+        public void TresoreriePastesTheRegisterGivesEachPlayersBalanceFiltersAndExports()
+        {
+            SignIn(); Show(12);
+            Click(12, "Ajouter ma guilde", Reply(DialogResult.OK), Fill());
+            Clipboard.SetText(AccountPage);
+            Click(12, "Coller le registre", Confirm);
+            var grids = Grids(12); Assert.Equal(3, grids[0].Rows.Count);
+            Assert.Equal(4500L, Row(grids[1], "Player", "Alice").Cells["Net"].Value);
+            Controls(Field<Workspace>("workspace").Pages[12]).OfType<ComboBox>().Single(c => c.AccessibleName == "Type de mouvement").SelectedIndex = 2; // Sorties
+            Assert.Equal(2, grids[0].Rows.Count);
+            string csv = Path.Combine(dir, "tresorerie.csv");
+            Click(12, "Enregistrer pour Excel", File(csv), Reply(DialogResult.OK, "Excel"));
+            Assert.Equal(3, System.IO.File.ReadAllLines(csv).Length); // the heading and the two withdrawals
+        }
+
+        [Fact]
+        public void EnergieSiphonneeImportsARegisterFileOnceAndGivesEachPlayersBalance()
+        {
+            SignIn(); Show(13);
+            Click(13, "Ajouter ma guilde", Reply(DialogResult.OK), Fill());
+            string file = Path.Combine(dir, "energie.csv"); System.IO.File.WriteAllText(file, "Date;Joueur;Raison;Quantité\n2026-12-01 10:00:00;Alice;Dépôt;17\n2026-12-01 11:00:00;Bob;Retrait;-10\n");
+            Click(13, "Autres actions", "Ouvrir un fichier de registre…", File(file), Confirm);
+            Assert.Equal(-10L, Row(Grids(13)[1], "Player", "Bob").Cells["Net"].Value);
+            Click(13, "Autres actions", "Ouvrir un fichier de registre…", File(file), Confirm);
+            Assert.Equal(2, Grids(13)[0].Rows.Count); Assert.Contains(Controls(Field<Workspace>("workspace").Pages[13]).OfType<Label>(), l => l.Text == "0 mouvements ajoutés ; 2 lignes déjà comptées ignorées.");
+        }
+
+        [Fact]
+        public void RegistersRefuseAPlayerWhoIsNoOfficer()
+        {
+            server.Run("discord", server.State, "100000000000000002"); // a plain member of Guilde test
+            try
+            {
+                Open(true); Connect("Autre joueur"); Show(12);
+                Click(12, "Ajouter ma guilde", Reply(DialogResult.OK, "Il faut le rôle Chef de guilde ou Officier"));
+                Click(10, "Vérifier mes droits", Reply(DialogResult.OK, "Accès réservé aux rôles Discord Chef de guilde et Officier."));
+                Assert.Empty(Reloaded().Data.GuildAccounts);
+            }
+            finally { server.Run("discord", server.State, GuildServerFixture.Me); }
         }
 
         void SetReminders(int minutes) { Click(7, "Mes rappels", f => { Controls(f).OfType<CheckBox>().First().Checked = true; Controls(f).OfType<ComboBox>().First().SelectedItem = minutes; Later(f, "Enregistrer mes rappels"); }); }

@@ -105,10 +105,20 @@ namespace ZalviVan.Tests
 
         // Clicks the button NAME of workspace page PAGE (-1: the whole window) or of ROOT; the dialogs it opens, also after an await, get the replies in turn.
         protected void Click(int page, string name, params Action<Form>[] replies) { Click(page < 0 ? (Control)form : Field<Workspace>("workspace").Pages[page], name, replies); }
-        protected void Click(Control root, string name, params Action<Form>[] replies)
+        protected void Click(Control root, string name, params Action<Form>[] replies) { Click(name, () => Press(root, name), replies); }
+        // Clicks the item ITEM of the menu that the button NAME of page PAGE opens (a menu and its items are no controls).
+        protected void Click(int page, string name, string item, params Action<Form>[] replies)
+        {
+            Click(name + " → " + item, () => {
+                Press(Field<Workspace>("workspace").Pages[page], name);
+                var menu = ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Select(w => w.Target).OfType<ContextMenuStrip>().Single(m => m.Visible);
+                menu.Close(); menu.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+            }, replies);
+        }
+        void Click(string name, Action press, Action<Form>[] replies)
         {
             foreach (var r in replies) answers.Enqueue(r);
-            Press(root, name);
+            press();
             var clock = Stopwatch.StartNew();
             do Application.DoEvents(); while (answers.Count > 0 && clock.ElapsedMilliseconds < 30000);
             Application.DoEvents();

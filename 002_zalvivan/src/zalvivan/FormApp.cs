@@ -44,6 +44,7 @@ public partial class FormApp : Form
       var buttons=Flow(); buttons.Padding=Padding.Empty; layout.Controls.Add(buttons,0,1);
       var grid=Grid(); grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.DisplayedCells;
       grid.ClipboardCopyMode=DataGridViewClipboardCopyMode.Disable; layout.Controls.Add(grid,0,2);
+      foreach(var h in new[]{"Objet","Enchantement","Qualité","Prix unitaire","Mis à jour","Source"}) grid.Columns.Add(h,h);
       render=()=>{ grid.Rows.Clear(); foreach(var e in entries){ var q=ChestPrices.Get(guild,region,location,e);
         grid.Rows.Add(e.Item,ChestPrices.Name(e.Enchantment),ChestPrices.Name(e.Quality),
           q==null?"—":(q.Stale?"Date inconnue ":"")+ChestPrices.Format(q.Amount),
