@@ -341,6 +341,7 @@ namespace ZalviVan
         {
             Shown += async delegate { await RefreshRegisterPermissions(false); };
             registerPermissionTimer.Tick += async delegate { await RefreshRegisterPermissions(false); };
+            foreach (int page in new[] { 10, 12, 13 }) workspace.Pages[page].VisibleChanged += RegisterTabVisibilityChanged;
             FormClosed += delegate { registerPermissionTimer.Stop(); registerPermissionTimer.Dispose(); registerGuilds.Clear(); };
         }
 

@@ -41,7 +41,7 @@ namespace ZalviVan.Tests
         static string At(double minutes) { return DateTime.UtcNow.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:ssZ"); }
         public GuildServerFixture()
         {
-            Run("add", State, "calls", "{\"id\":\"C0FFEE01\",\"guild_id\":\"" + Guild + "\",\"title\":\"Avalonien T8\",\"start\":\"" + At(120) + "\",\"text\":\"Départ à la banque\",\"slots\":[{\"weapon\":\"Brisée\",\"role\":\"Tank\",\"branch\":\"Masses\",\"size\":1}],\"weapons\":[{\"weapon\":\"Arc long\",\"branch\":\"Arcs\"}],\"roles\":[\"DPS\"]}");
+            Run("add", State, "calls", "{\"id\":\"C0FFEE01\",\"guild_id\":\"" + Guild + "\",\"title\":\"Avalonien T8\",\"start\":\"" + At(25) + "\",\"text\":\"Départ à la banque\",\"slots\":[{\"weapon\":\"Brisée\",\"role\":\"Tank\",\"branch\":\"Masses\",\"size\":1}],\"weapons\":[{\"weapon\":\"Arc long\",\"branch\":\"Arcs\"}],\"roles\":[\"DPS\"]}");
             Run("add", State, "accounts", "{\"id\":2,\"discord_id\":\"100000000000000002\",\"name\":\"Autre joueur\",\"created_at\":1}");
             Run("add", State, "guilds", "{\"id\":\"" + Guild + "\",\"name\":\"Guilde test\",\"channels\":[{\"id\":\"300000000000000001\",\"name\":\"calls\"},{\"id\":\"300000000000000002\",\"name\":\"demandes\"}],\"members\":{\"" + Me + "\":[\"Officier\"],\"100000000000000002\":[\"Membre\"]}}"); // the second account: a plain member
             Run("add", State, "kills", "{\"killer\":\"Tueur test\",\"victim\":\"Victime A\",\"fame\":1000,\"at\":\"" + At(-30) + "\"}");

@@ -59,7 +59,7 @@ namespace ZalviVan.Tests
         }
 
         [Fact]
-        public void MesSortiesListsTheCallsJoinsASlotAndSetsTheReminders()
+        public void MesSortiesListsTheCallsJoinsASlotAndRemindsOfTheCall()
         {
             SignIn();
             var cards = Field<Panel>("nativeCallsCards");
@@ -71,6 +71,9 @@ namespace ZalviVan.Tests
             Click(7, "Mes rappels", f => { Controls(f).OfType<CheckBox>().First().Checked = true; Controls(f).OfType<ComboBox>().First().SelectedItem = 30; Later(f, "Enregistrer mes rappels"); });
             Assert.Equal("Rappels de sorties enregistrés.", Field<Label>("status").Text);
             Assert.Equal(30, Field<CallReminderPrefs>("callReminderPrefs").Minutes);
+            // The next check (each minute) reminds of the call, which starts in less than 30 minutes.
+            typeof(Timer).GetMethod("OnTick", Any).Invoke(Field<Timer>("playerConnectionTimer"), new object[] { EventArgs.Empty });
+            Until(() => Field<CallReminderPrefs>("callReminderPrefs").Seen.Values.Any(v => v.Split('|')[1] != ""));
         }
 
         [Fact]
@@ -196,6 +199,12 @@ namespace ZalviVan.Tests
                 Click(14, "Synchroniser mes prix récents");
                 Until(() => Field<Label>("siteMarketStatus").Text.StartsWith("Terminé."), () => Field<Label>("siteMarketStatus").Text);
                 Assert.Contains("\"price\":4321", System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")));
+                // Sharing on, what the reader reads next goes by the page's timer (at most once each 30 s: that wait is skipped).
+                typeof(FormApp).GetField("siteMarketAfter", Any).SetValue(form, DateTime.MinValue);
+                Click(14, "Démarrer le relevé");
+                System.IO.File.AppendAllText(orders, "{\"id\":1002,\"item\":\"T4_BAG\",\"side\":\"sell\",\"price\":4444,\"quantity\":1,\"expires\":\"" + DateTime.UtcNow.AddDays(2).ToString("o") + "\"}\n");
+                Until(() => System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")).Contains("\"price\":4444"));
+                Click(14, "Arrêter");
             }
             finally { Environment.SetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS", saved); }
         }
@@ -216,7 +225,7 @@ namespace ZalviVan.Tests
             Click(10, "Coller le registre", f => Later(f, "Ajouter au coffre sélectionné"), f => Later(f, "Enregistrer"));
             Assert.Equal(2, Field<DataGridView>("chestHistory").Rows.Count);
             string csv = Path.Combine(dir, "bilan.csv"), page = Path.Combine(dir, "page.txt");
-            Click(10, "Exporter le bilan", File(csv));
+            Click(10, "Exporter le bilan", File(csv)); Until(() => System.IO.File.Exists(csv)); // written once the rights are read again
             Assert.Contains("\"Coffre principal\";\"T4_BAG\";0;1;3;1;2;", System.IO.File.ReadAllText(csv)); // deposited 3, withdrawn 1
             System.IO.File.WriteAllText(page, ChestPage + "\"12/02/2026 10:00:00\"\t\"Alice\"\t\"T5_BAG\"\t\"1\"\t\"2\"\t\"2\"\n");
             Click(10, "▾ Autres actions", "Importer un registre", File(page));
