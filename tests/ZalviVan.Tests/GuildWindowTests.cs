@@ -65,8 +65,7 @@ namespace ZalviVan.Tests
             var cards = Field<Panel>("nativeCallsCards");
             Until(() => Controls(cards).OfType<NativeCallCard>().Any());
             Click(cards, "▸ Voir les détails");
-            Click(cards, "Ma participation", f => { Controls(f).OfType<ComboBox>().First().SelectedIndex = 1; Controls(f).OfType<ManagerTextBox>().Last().Text = "Testeur"; Later(f, "Gérer mes choix"); }, Reply(DialogResult.OK));
-            Until(() => Controls(cards).OfType<Label>().Any(l => l.Text == "1/1"));
+            Join(cards);
             Click(cards, "Associer ma session", Reply(DialogResult.OK, "Commence ta session commune"));
             Click(7, "Mes rappels", f => { Controls(f).OfType<CheckBox>().First().Checked = true; Controls(f).OfType<ComboBox>().First().SelectedItem = 30; Later(f, "Enregistrer mes rappels"); });
             Assert.Equal("Rappels de sorties enregistrés.", Field<Label>("status").Text);
@@ -76,8 +75,28 @@ namespace ZalviVan.Tests
             Until(() => Field<CallReminderPrefs>("callReminderPrefs").Seen.Values.Any(v => v.Split('|')[1] != ""));
         }
 
+        // "Ma participation": the shared call's only slot, unless this account took it in an earlier test.
+        void Join(Panel cards)
+        {
+            if (!Controls(cards).OfType<Label>().Any(l => l.Text == "1/1")) Click(cards, "Ma participation", f => { Controls(f).OfType<ComboBox>().First().SelectedIndex = 1; Controls(f).OfType<ManagerTextBox>().Last().Text = "Testeur"; Later(f, "Gérer mes choix"); }, Reply(DialogResult.OK));
+            Until(() => Controls(cards).OfType<Label>().Any(l => l.Text == "1/1"));
+        }
+
         [Fact]
-        public void DemandesListsTheGuildsCreatesADemandAndTakesAShare()
+        public void MesSortiesShowsTheNextCallsOfTheHistory()
+        {
+            for (int i = 0; i < 31; i++) server.Run("add", server.State, "calls", "{\"id\":\"E" + i.ToString("X7") + "\",\"guild_id\":\"" + GuildServerFixture.Guild + "\",\"title\":\"Ancien call " + i + "\",\"status\":\"Terminée\",\"start\":\"" + DateTime.UtcNow.AddDays(-1 - i).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}");
+            SignIn();
+            var cards = Field<Panel>("nativeCallsCards");
+            Field<ManagerTabs>("outingTabs").SelectedIndex = 1; // Historique
+            Until(() => Controls(cards).OfType<NativeCallCard>().Count() == 30);
+            typeof(FormApp).GetField("nativeCallsAfter", Any).SetValue(form, DateTime.MinValue); // the list's own 25 s pause between two loads, skipped
+            Click(7, "Afficher les calls suivants");
+            Until(() => Controls(cards).OfType<NativeCallCard>().Count() == 31);
+        }
+
+        [Fact]
+        public void DemandesListsTheGuildsCreatesADemandTakesAShareAndPreparesItsCraft()
         {
             SignIn(); Show(16);
             var guilds = Field<ComboBox>("demandsGuild");
@@ -89,6 +108,13 @@ namespace ZalviVan.Tests
             Click(cards, "▸ Voir les détails");
             Click(cards, "Voir / participer", f => { Controls(f).OfType<ManagerTextBox>().First().Text = "Testeur"; Later(f, "Prendre / modifier ma part"); }, Reply(DialogResult.Yes, "Enregistrer ta part"), Reply(DialogResult.OK));
             Until(() => Controls(cards).OfType<Label>().Any(l => l.Text.StartsWith("Ma part : 1")));
+            // The craft prepared from the demand (Fabrication), and its progress.
+            Click(cards, "Préparer ce craft", f => Later(f, "Charger la recette"));
+            Until(() => Field<List<CraftPreparationPlan>>("preparationPlans").Count == 1);
+            string progress = null;
+            Click(9, "Avancement de ma demande", f => { progress = string.Join(" ", Controls(f).OfType<Label>().Select(l => l.Text)); Later(f, "Fermer"); });
+            Assert.Contains("Ma part : 1 · réceptions confirmées : 0", progress);
+            Show(16);
             Click(cards, "Voir / participer", f => Later(f, "Confirmer cette réception"), Reply(DialogResult.Yes, "réellement reçu"), Reply(DialogResult.OK));
             Until(() => Controls(cards).OfType<Label>().Any(l => l.Text.StartsWith("Reçu : 1 / 1")));
         }
@@ -207,6 +233,31 @@ namespace ZalviVan.Tests
                 Click(14, "Arrêter");
             }
             finally { Environment.SetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS", saved); }
+        }
+
+        [Fact]
+        public void MesSessionsLinksTheSessionToTheCallAndSharesItsResult()
+        {
+            // The game, as the app sees it: a process named Albion-Online.
+            string game = Path.Combine(dir, "Albion-Online"); System.IO.File.Copy("/bin/sleep", game);
+            using (var albion = System.Diagnostics.Process.Start(game, "600"))
+                try
+                {
+                    SignIn();
+                    var cards = Field<Panel>("nativeCallsCards");
+                    Until(() => Controls(cards).OfType<NativeCallCard>().Any());
+                    Click(cards, "▸ Voir les détails");
+                    Join(cards);
+                    Click(18, "Commencer ma session", f => { Controls(f).OfType<ManagerTextBox>().First().Text = "Testeur"; Later(f, "Démarrer les relevés"); });
+                    Until(() => Field<PlaySession>("playCurrent") != null);
+                    Show(7);
+                    Click(cards, "Associer ma session", Reply(DialogResult.Yes, "Associer la session de Testeur au call « Avalonien T8 »"), Reply(DialogResult.OK, "Session associée."));
+                    Click(18, "Terminer ma session");
+                    Until(() => Field<PlaySession>("playCurrent").Ended != null);
+                    Click(18, "Partager le bilan du call", Reply(DialogResult.Yes, "Publier dans le salon du call ?"));
+                    Until(() => System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")).Contains(Field<PlaySession>("playCurrent").Id));
+                }
+                finally { albion.Kill(); }
         }
 
         // A register's page as Albion's "Copier" gives it: the chest's six columns, or the guild accounts' four.

@@ -104,7 +104,7 @@ namespace ZalviVan {
    tl.RowStyles.Add(new RowStyle(SizeType.Percent,100F));tl.RowStyles.Add(new RowStyle(SizeType.Absolute,110F));page.Controls.Add(tl);
    preparationChoice=HubCombo();preparationChoice.SelectedIndexChanged+=delegate{RenderPreparation();};
    var top=new Panel{Dock=DockStyle.Fill};var progress=new ManagerButton{Text="Avancement de ma demande",Dock=DockStyle.Right,Width=240};
-   progress.Click+=delegate{var pending=OpenDemandCraftProgress();};
+   progress.Click+=delegate{var pending=ShowDemandProgress();};
    preparationChoice.Dock=DockStyle.Fill;top.Controls.Add(preparationChoice);top.Controls.Add(progress);tl.Controls.Add(top,0,0);
    var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true,AutoScroll=false};
    HubButton(actions,"Nouveau craft / recette",delegate{preparationDemand=null;LoadPreparationCatalogAsync();});

@@ -173,7 +173,7 @@ public partial class FormApp : Form {
         add(string.IsNullOrWhiteSpace(d.note) ? "Aucune consigne supplémentaire." : d.note, 10, Theme.Text, false);
         y += 6; var buttons = new FlowLayoutPanel { WrapContents = true, Height = d.kind == "Craft" && width < 620 ? 88 : 44 }; buttons.SetBounds(14,y,width,buttons.Height);
         var open = new ManagerButton { Text = "Voir / participer", Width = 185 }; open.Click += async (o, e) => await OpenNativeDemand(r); buttons.Controls.Add(open);
-        if (d.kind == "Craft") { var prep = new ManagerButton { Text = "Préparer ce craft", Width = 185 }; prep.Click += async (o, e) => await OpenDemandCraftProgress(); buttons.Controls.Add(prep); }
+        if (d.kind == "Craft") { var prep = new ManagerButton { Text = "Préparer ce craft", Width = 185 }; prep.Click += (o, e) => PrepareDemandCraft(r); buttons.Controls.Add(prep); }
         var discord = new ManagerButton { Text = "Voir dans Discord", Width = 185 }; discord.Click += (o, e) => { try { OpenWeb(r.Url); } catch (Exception ex) { demandsState.Text = ex.Message; } }; buttons.Controls.Add(discord);
         card.Controls.Add(buttons); y += buttons.Height + 12; card.Height = y; card.Invalidate();
     }
