@@ -132,19 +132,7 @@ namespace ZalviVan {
             };
             root.Controls.Add(connect);
             ManagerButton sync = new ManagerButton { Text = "Synchroniser mes prix récents", Width = 290, Height = 40 };
-            sync.Click += async delegate {
-                siteMarketStatus.Text = "Synchronisation lancée. Les offres déjà observées sont en cours de lecture…";
-                try {
-                    List<MarketOrder> rows = new List<MarketOrder>(marketBook.Orders);
-                    await RefreshPlayerConnection(false);
-                    siteMarketPending.Clear();
-                    QueueSiteMarket(rows, false);
-                    await FlushSiteMarket();
-                    siteMarketStatus.Text = "Terminé. Les offres observées sont utilisées par les quatre sites SOLNERA Albion Online.";
-                } catch (Exception error) {
-                    siteMarketStatus.Text = "La synchronisation n’a pas abouti. Tes données restent intactes : " + error.Message;
-                }
-            };
+            sync.Click += delegate { SendSiteMarketNow(); };
             root.Controls.Add(sync);
             siteMarketEnabled.CheckedChanged += delegate {
                 D.Recording.ShareMarketWithSites = siteMarketEnabled.Checked;

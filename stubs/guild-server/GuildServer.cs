@@ -1,6 +1,6 @@
 // Stand-in for the outside servers the app's clients call, which can't be had here: the SOLNERA guild server
 // (tools.guild-host.example, craft.example, manager.sync.example, guild-portal.example) with its Discord sign-in
-// (bot.portal.example -> craft.portal.example; one local test account, no real Discord), AODP (prices on
+// (bot.portal.example -> craft.portal.example, or build.portal.example for the builds site; one local test account, no real Discord), AODP (prices on
 // {europe,west,east}.albion-online-data.com, order sharing on pow.*) and the public killboard (gameinfo*.albiononline.com).
 // It keeps its state in the folder it is given (state.json, backups/): what one call stores, the next reads back.
 // Machine setup (hosts -> 127.0.0.2, certificate): stubs/setup.sh. Run with mono:
@@ -188,6 +188,8 @@ namespace Stubs
             string h = r.Host, p = r.Path, server; bool get = r.Method == "GET", post = r.Method == "POST";
             if (h == "bot.portal.example" && p == "/auth/discord" && get) return SignIn(s, r);
             if (h == "craft.portal.example" && p == "/auth/callback" && get) return Callback(s, r);
+            if (h == "build.portal.example" && p == "/atelier/auth/start" && get) return Text(302, "Connexion Discord…", "Location: https://bot.portal.example/auth/discord?site=build");
+            if (h == "build.portal.example" && p == "/atelier/auth/callback" && get) return Callback(s, r);
             if (h == "craft.portal.example" && p == "/manager/" && get) { var me = Signed(s, r); return Text(200, me == null ? "Non connecté." : "Connecté avec Discord : " + me.name + "."); }
             if (get && (h == "craft.portal.example" && (p == "/" || p == "/island") || h == "build.portal.example" && p.StartsWith("/atelier/"))) { var me = Signed(s, r); return Text(200, "Page " + h + p + (me == null ? " · non connecté." : " · connecté avec Discord : " + me.name + ".")); }
             if (h == "craft.portal.example" && p == "/auth/logout") { s.sessions.RemoveAll(x => x.token == Cookie(r)); return Text(200, "Déconnecté.", "Set-Cookie: craft_session=; Path=/; Secure; HttpOnly; Max-Age=0"); }
@@ -234,21 +236,23 @@ namespace Stubs
         }
 
         // ---- sign-in: the stand-in for Discord signs in the account of discord_user, else the test account (or ?account=DISCORD_ID of an account in the state)
-        static string Cookie(Request r) { return (r.Header("Cookie") ?? "").Split(';').Select(c => c.Trim()).Where(c => c.StartsWith("craft_session=")).Select(c => c.Substring(14)).FirstOrDefault(); }
+        // The builds site (build.portal.example) keeps a session cookie of its own, build_session; every other host reads craft_session.
+        static string Cookie(Request r) { string name = (r.Host == "build.portal.example" ? "build" : "craft") + "_session="; return (r.Header("Cookie") ?? "").Split(';').Select(c => c.Trim()).Where(c => c.StartsWith(name)).Select(c => c.Substring(name.Length)).FirstOrDefault(); }
         static Account Signed(State s, Request r) { var x = s.sessions.FirstOrDefault(y => y.token == Cookie(r) && y.expires > Now); return x == null ? null : s.accounts.FirstOrDefault(y => y.discord_id == x.actor); }
         static Reply SignIn(State s, Request r)
         {
             var a = s.accounts.FirstOrDefault(x => x.discord_id == (r.Q("account") ?? s.discord_user ?? s.accounts[0].discord_id));
             if (a == null || a.blocked) return Text(403, "Compte Discord refusé.");
             var code = Hex(16); s.codes.Add(new Session { token = code, actor = a.discord_id, expires = Now + 120 });
-            return Text(302, "Connexion Discord…", "Location: https://craft.portal.example/auth/callback?code=" + code);
+            return Text(302, "Connexion Discord…", "Location: " + (r.Q("site") == "build" ? "https://build.portal.example/atelier" : "https://craft.portal.example") + "/auth/callback?code=" + code);
         }
         static Reply Callback(State s, Request r)
         {
             var code = s.codes.FirstOrDefault(x => x.token == r.Q("code") && x.expires > Now); if (code == null) return Text(400, "Code de connexion inconnu ou expiré.");
             s.codes.Remove(code); var token = Convert.ToBase64String(Bytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             s.sessions.Add(new Session { token = token, csrf = Hex(32), actor = code.actor, expires = Now + 12 * 3600 });
-            return Text(302, "Connecté.", "Location: https://craft.portal.example/manager/", "Set-Cookie: craft_session=" + token + "; Path=/; Secure; HttpOnly; SameSite=Lax");
+            bool build = r.Host == "build.portal.example";
+            return Text(302, "Connecté.", "Location: https://" + r.Host + (build ? "/atelier/" : "/manager/"), "Set-Cookie: " + (build ? "build" : "craft") + "_session=" + token + "; Path=/; Secure; HttpOnly; SameSite=Lax");
         }
 
         // ---- calls and demands (the Discord bot's side)

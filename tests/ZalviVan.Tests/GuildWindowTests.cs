@@ -47,6 +47,8 @@ namespace ZalviVan.Tests
             var sites = Field<CentralBrowser>("centralBrowser");
             Click(11, "Îles");
             Until(() => Page(sites).Text.Contains("craft.portal.example/island · connecté avec Discord : Joueur test"));
+            Click(11, "Builds"); // the builds site signs in with the browser's Discord account and keeps a session of its own
+            Until(() => Page(sites).Text.Contains("build.portal.example/atelier/ · connecté avec Discord : Joueur test"));
             sites.Navigate("https://example.org/");
             Assert.Contains("ne fait pas partie des sites SOLNERA autorisés", Controls(sites).OfType<Label>().First().Text);
             var badge = Field<ManagerButton>("connectionBadge"); Assert.Contains("Discord connecté", badge.Text);
@@ -221,9 +223,12 @@ namespace ZalviVan.Tests
                 Click(14, "Démarrer le relevé");
                 Until(() => Field<LanleTo.MarketBook>("marketBook").Orders.Count == 1);
                 Click(14, "Arrêter");
+                Click(14, "Synchroniser mes prix récents"); // sharing off: nothing is sent
+                Assert.Equal("Active la synchronisation avant cet envoi.", Field<Label>("siteMarketStatus").Text);
+                Assert.DoesNotContain("\"price\":4321", System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")));
                 Field<CheckBox>("siteMarketEnabled").Checked = true;
                 Click(14, "Synchroniser mes prix récents");
-                Until(() => Field<Label>("siteMarketStatus").Text.StartsWith("Terminé."), () => Field<Label>("siteMarketStatus").Text);
+                Until(() => Field<Label>("siteMarketStatus").Text.StartsWith("1 offre(s) synchronisée(s)"), () => Field<Label>("siteMarketStatus").Text);
                 Assert.Contains("\"price\":4321", System.IO.File.ReadAllText(Path.Combine(server.State, "state.json")));
                 // Sharing on, what the reader reads next goes by the page's timer (at most once each 30 s: that wait is skipped).
                 typeof(FormApp).GetField("siteMarketAfter", Any).SetValue(form, DateTime.MinValue);
@@ -282,7 +287,9 @@ namespace ZalviVan.Tests
             Click(10, "▾ Autres actions", "Importer un registre", File(page));
             Assert.Equal("1 nouveaux mouvements · pages répétées ignorées.", Field<Label>("status").Text);
             // Bilan par joueur: a reference price for T4_BAG (150000 for 100 units), Alice's movements then half priced.
-            Click(10, "Prix de référence", f => f.BeginInvoke((Action)(() => { Controls(f).OfType<DataGridView>().Single().Rows[0].Selected = true; Press(f, "Renseigner le prix sélectionné"); f.Close(); })), Fill("150000"));
+            string source = null;
+            Click(10, "Prix de référence", f => f.BeginInvoke((Action)(() => { var prices = Controls(f).OfType<DataGridView>().Single(); prices.Rows[0].Selected = true; Press(f, "Renseigner le prix sélectionné"); source = (string)prices.Rows[0].Cells[5].Value; f.Close(); })), Fill("150000"));
+            Assert.Equal("manuel", source);
             Field<TextBox>("chestPlayerSearch").Text = "Alice";
             Assert.Contains("dépôts 5 / retraits 0", Field<Label>("chestSummaryInfo").Text); Assert.Contains("1/2 mouvements chiffrés", Field<Label>("chestSummaryInfo").Text);
             // A capture of the register, read by the chest reader, goes to a chest of its own (no native rows beside visual ones).

@@ -134,6 +134,9 @@ namespace ZalviVan.Tests
             D.MarketMails.Add(new AldeTro.MailRecord { Id = 3, Type = AldeTro.MailRules.Types[2], At = at.ToString("o"), Item = "T4_BAG", Quantity = 1, OrderQuantity = 1, Amount = 700, Player = "Alice", Server = "Europe", ImportedAt = at.ToString("o") });
             var kind = Field<ComboBox>("mailKind"); kind.SelectedIndex = 1; kind.SelectedIndex = 0;
             Assert.Equal(3500m.ToString("N2"), Field<Metric>("mailPurchases").Controls[1].Text);
+            // The kind filter: "Achats" lists the finished buy order, "Expirations" the expired sale.
+            kind.SelectedIndex = 2; Assert.Equal(new long[] { 2 }, Field<List<AldeTro.MailRecord>>("displayedMails").Select(m => m.Id));
+            kind.SelectedIndex = 3; Assert.Equal(new long[] { 3 }, Field<List<AldeTro.MailRecord>>("displayedMails").Select(m => m.Id));
         }
 
         [Fact]

@@ -170,7 +170,7 @@ namespace ZalviVan
             string owner = mailOwner.SelectedItem as string;
             displayedMails = D.MarketMails
                 .Where(x => (owner == "Tous les personnages" || AldeTro.MailRules.Owner(x.Player, x.Server) == owner)
-                    && (mailKind.SelectedIndex == 0 || x.Type == AldeTro.MailRules.Types[mailKind.SelectedIndex]) && x.At.CompareTo(mailFrom.Value.ToString("yyyy-MM-dd")) >= 0
+                    && (mailKind.SelectedIndex == 0 || (mailKind.SelectedIndex == 1 ? x.Type == AldeTro.MailRules.Types[1] : mailKind.SelectedIndex == 2 ? AldeTro.MailRules.Purchase(x.Type) : AldeTro.MailRules.Expired(x.Type))) && x.At.CompareTo(mailFrom.Value.ToString("yyyy-MM-dd")) >= 0
                     && (mailSearch.Text.Length == 0 || (x.Item + " " + MailItems.Label(x.Item) + " " + x.Player + " " + x.Server).IndexOf(mailSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0))
                 .OrderByDescending(x => x.At).ThenByDescending(x => x.Id).ToList();
             int top = mailGrid.FirstDisplayedScrollingRowIndex;

@@ -48,7 +48,7 @@ public partial class FormApp : Form
       render=()=>{ grid.Rows.Clear(); foreach(var e in entries){ var q=ChestPrices.Get(guild,region,location,e);
         grid.Rows.Add(e.Item,ChestPrices.Name(e.Enchantment),ChestPrices.Name(e.Quality),
           q==null?"—":(q.Stale?"Date inconnue ":"")+ChestPrices.Format(q.Amount),
-          q==null?"—":q.Updated,q==null?"manuel":"AODP"); } };
+          q==null?"—":q.Updated,q==null||q.Set?"manuel":"AODP"); } };
       fetch=new ManagerButton{Text="Actualiser 10 objets avec AODP",Width=285}; buttons.Controls.Add(fetch);
       var manual=new ManagerButton{Text="Renseigner le prix sélectionné",Width=280}; buttons.Controls.Add(manual);
       dialog.FormClosed+=delegate{cancel.Cancel();};
