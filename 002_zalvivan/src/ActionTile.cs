@@ -9,7 +9,9 @@ namespace ZalviVan {
     public int Glyph=-1;
     public Color Accent=Theme.Gold;
     bool hover;
-    public ActionTile() { Dock=DockStyle.Fill; Margin=new Padding(6); Cursor=Cursors.Hand; TabStop=true; }
+    public ActionTile() { Dock=DockStyle.Fill; Margin=new Padding(6); Cursor=Cursors.Hand; SetStyle(ControlStyles.Selectable,true); TabStop=true; }
+    protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
+    protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
     protected override void OnMouseEnter(EventArgs e) { hover=true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { hover=false; Invalidate(); base.OnMouseLeave(e); }
     protected override void OnKeyDown(KeyEventArgs e) { if(e.KeyCode==Keys.Enter || e.KeyCode==Keys.Space) OnClick(EventArgs.Empty); base.OnKeyDown(e); }
