@@ -150,7 +150,7 @@ namespace ZalviVan {
                 name.Enabled = profile == null || profile.needs_name;
                 spec.Text = profile == null || !profile.specialization.HasValue ? "" : profile.specialization.Value.ToString();
             };
-            foreach (var item in new[] { role, branch }) item.SelectedIndexChanged += delegate { profileChanged(); };
+            foreach (var item in new[] { role, branch, requested }) item.SelectedIndexChanged += delegate { profileChanged(); };
             branch.SelectedIndexChanged += delegate {
                 if (loading) return;
                 loading = true;
