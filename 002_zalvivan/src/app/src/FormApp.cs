@@ -154,7 +154,7 @@ namespace ZalviVan
             if (target == null || target.Server == null || !target.State.Identified) { famePvpInfo[target == null ? "" : target.Id] = "Lancez et identifiez un relevé pour chercher ses éliminations."; if (target == ChosenFame()) RenderFame(); return; }
             try { famePvpAttempt = DateTime.UtcNow; famePvpInfo[target.Id] = "Recherche en cours sur le killboard…"; if (target == ChosenFame()) RenderFame();
                 FamePvpKill[] found = await KillboardClient.Fetch(target.Server, target.Player, target.Started, null);
-                if (FamePvp.Replace(target, found)) { SaveFame(); famePvpInfo[target.Id] = "Vérifié sur le killboard public."; } else famePvpInfo[target.Id] = "Liste inchangée ; la dernière mise à jour est conservée.";
+                if (FamePvp.Replace(target, found)) { fameDirty = true; SaveFame(); famePvpInfo[target.Id] = "Vérifié sur le killboard public."; } else famePvpInfo[target.Id] = "Liste inchangée ; la dernière mise à jour est conservée.";
             } catch { famePvpInfo[target.Id] = "Killboard momentanément indisponible. Essayez « Actualiser le PvP » dans quelques instants."; }
             if (target == ChosenFame()) RenderFame();
         }
