@@ -59,7 +59,7 @@ namespace ZalviVan
 			Add(row,"Modifier la recherche",()=>economyTabs.SelectedIndex=0);candidatesHost.Controls.Add(row,0,2);
 			var warning=Theme.Label("Source AODP · prix hors transport, frais ajoutés séparément · chaque localisation reste distincte, Rest compris\nNi stock disponible ni exécution garantis. Cache 5 min minimum ; requêtes manuelles, sans boucle de relance.",9,Theme.Muted);
 			warning.Dock=DockStyle.Fill;root.Controls.Add(warning,0,4);
-			economyTabs.SelectedIndexChanged+=(o,e)=>{if(economyTabs.SelectedIndex == 2 && economyOpportunities.Rows.Count == 0)FindEconomyOpportunities();};
+			economyTabs.SelectedIndexChanged+=(o,e)=>{if(economyTabs.SelectedIndex == 2 && economyOpportunities.Rows.Count == 0){try{FindEconomyOpportunities();}catch(Exception error){MessageBox.Show(this,error.Message,"Prix AODP");}}};
 			foreach(var grid in new[] {economyPrices, economyOpportunities}) {grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.DisplayedCells;grid.ClipboardCopyMode=DataGridViewClipboardCopyMode.EnableAlwaysIncludeHeaderText;}
 			foreach(var box in new[] {economyTransport, economyOther}) box.TextChanged+=(o,e)=>InvalidateEconomyCalculation();
 			foreach(var box in new[] {economyQuantity, economyTax, economyListing, economyAge}) box.ValueChanged+=(o,e)=>InvalidateEconomyCalculation();
