@@ -41,7 +41,7 @@ namespace ZalviVan
 				var root = new TableLayoutPanel() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 8 };
 				int[] heights = new[] { 46, 62, 44, 0, 66, 28 };
 				for (var i = 0; i < heights.Length; i++)
-					root.RowStyles.Add(new RowStyle(SizeType.Absolute, heights[i]));
+					root.RowStyles.Add(heights[i] == 0 ? new RowStyle(SizeType.AutoSize) : new RowStyle(SizeType.Absolute, heights[i]));
 				root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 				root.RowStyles.Add(new RowStyle(SizeType.Absolute, 50f));
 				page.Controls.Add(root);
