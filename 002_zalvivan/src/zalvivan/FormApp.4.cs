@@ -11,8 +11,8 @@ using Microsoft.Win32;
 namespace ZalviVan;
 public partial class FormApp : Form
 {
-    async void SaveBackupChoices(){await ApplyBackupChoices();}
-    async void RestoreLocalBackup(object o,EventArgs e){if(backupLocalList.SelectedItem is LocalBackupRow row)await PreviewRestore(File.ReadAllBytes(row.Path));}
+    async void SaveBackupChoices(){try{await ApplyBackupChoices();}catch(Exception x){MessageBox.Show(this,x.Message,"Sauvegarde");}}
+    async void RestoreLocalBackup(object o,EventArgs e){try{if(backupLocalList.SelectedItem is LocalBackupRow row)await PreviewRestore(File.ReadAllBytes(row.Path));}catch(Exception x){MessageBox.Show(this,x.Message,"Sauvegarde");}}
     async void RestoreCloudBackupClick(object o,EventArgs e){await RestoreCloudBackup();}
     async Task ExportBackup()
     {

@@ -56,8 +56,8 @@ namespace ZalviVan
             layout.Controls.Add(actions,0,1);
             ManagerTabs files=new ManagerTabs{Dock=DockStyle.Fill}; TabPage localPage=Page(files,"Sur ce PC · 7 copies conservées"),cloudPage=Page(files,"Mon VPS privé · 3 copies conservées"); localPage.Controls.Add(backupLocalList);cloudPage.Controls.Add(backupCloudList);layout.Controls.Add(files,0,2);
             backupLocalList.BackColor=backupCloudList.BackColor=Theme.Panel;backupLocalList.ForeColor=backupCloudList.ForeColor=Theme.Text;
-            backupLocalList.DoubleClick+=async delegate { if(backupLocalList.SelectedItem is LocalBackupRow r) await PreviewRestore(File.ReadAllBytes(r.Path)); }; backupCloudList.DoubleClick+=async delegate { await RestoreCloudBackup(); };
-            FlowLayoutPanel bottom=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true};HubButton(bottom,"Restaurer la copie sélectionnée",async delegate { if(files.SelectedIndex==0) { if(backupLocalList.SelectedItem is LocalBackupRow r) await PreviewRestore(File.ReadAllBytes(r.Path)); } else await RestoreCloudBackup(); });
+            backupLocalList.DoubleClick+=RestoreLocalBackup; backupCloudList.DoubleClick+=async delegate { await RestoreCloudBackup(); };
+            FlowLayoutPanel bottom=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true};HubButton(bottom,"Restaurer la copie sélectionnée",async delegate { if(files.SelectedIndex==0) RestoreLocalBackup(null,EventArgs.Empty); else await RestoreCloudBackup(); });
             HubButton(bottom,"Supprimer une copie du VPS",delegate { DeleteCloudBackup(); });
             backupState=Theme.Label("Double-clique une copie pour la vérifier avant restauration. Le journal économique est inclus sur ce PC, exclu des copies VPS. Les profils de connexion et les caches de prix ne sont pas copiés.",9f,Theme.Muted);backupState.Width=850;backupState.Height=38;bottom.Controls.Add(backupState);layout.Controls.Add(bottom,0,3);
         }
