@@ -31,7 +31,7 @@ public partial class FormApp : Form
       Height = 620, StartPosition = FormStartPosition.CenterParent,
       BackColor = Theme.Panel, ForeColor = Theme.Text };
     try {
-      Action render=null; ManagerButton fetch=null;
+      Action render=null; ManagerButton fetch=null; var shown=entries;
       CancellationTokenSource cancel=new CancellationTokenSource();
       TrackRegisterDialog(dialog,guild);
       var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3,
@@ -45,7 +45,7 @@ public partial class FormApp : Form
       var grid=Grid(); grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.DisplayedCells;
       grid.ClipboardCopyMode=DataGridViewClipboardCopyMode.Disable; layout.Controls.Add(grid,0,2);
       foreach(var h in new[]{"Objet","Enchantement","Qualité","Prix unitaire","Mis à jour","Source"}) grid.Columns.Add(h,h);
-      render=()=>{ grid.Rows.Clear(); foreach(var e in entries){ var q=ChestPrices.Get(guild,region,location,e);
+      render=()=>{ shown=entries; grid.Rows.Clear(); foreach(var e in entries){ var q=ChestPrices.Get(guild,region,location,e);
         grid.Rows.Add(e.Item,ChestPrices.Name(e.Enchantment),ChestPrices.Name(e.Quality),
           q==null?"—":(q.Stale?"Date inconnue ":"")+ChestPrices.Format(q.Amount),
           q==null?"—":q.Updated,q==null||q.Set?"manuel":"AODP"); } };
@@ -53,7 +53,7 @@ public partial class FormApp : Form
       var manual=new ManagerButton{Text="Renseigner le prix sélectionné",Width=280}; buttons.Controls.Add(manual);
       dialog.FormClosed+=delegate{cancel.Cancel();};
       fetch.Click+=async delegate{ Cursor=Cursors.WaitCursor;
-        var targets=entries.Where(x=>ChestPrices.SupportsAutomatic(location,x)).Take(10).ToList();
+        var targets=entries.Where(x=>ChestPrices.SupportsAutomatic(location,x)).Take(10).ToList(); shown=targets;
         fetch.Enabled=false; manual.Enabled=false; info.ForeColor=Theme.Muted;
         info.Text="Actualisation de "+targets.Count+" objets, patientez…"; status.Text=info.Text;
         grid.Rows.Clear();
@@ -75,7 +75,7 @@ public partial class FormApp : Form
         var edit=new Editor("Prix manuel (sans taxe)",
           new[]{"Prix par 100 unités en argent (XXXX.YY)"},new[]{""});
         try{ if(edit.ShowDialog(this)!=DialogResult.OK) return; var q=ChestPrices.Parse(edit.Values()[0],false);
-          q.Set=true; ChestPrices.Save(guild,region,location,entries[i],q); render(); }
+          q.Set=true; ChestPrices.Save(guild,region,location,shown[i],q); render(); }
         catch(Exception ex){ MessageBox.Show(this,ex.Message,ProductInfo.Name);}
         finally{ edit.Dispose();}
       };
