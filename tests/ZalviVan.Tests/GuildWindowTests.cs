@@ -220,6 +220,9 @@ namespace ZalviVan.Tests
             try
             {
                 SignIn(); Show(14);
+                Controls(Field<Workspace>("workspace").Pages[14]).OfType<TabControl>().First().SelectedIndex = 1; Application.DoEvents();
+                answers.Enqueue(Reply(DialogResult.OK, "Consulte d’abord les prix AODP.")); // "Pistes à vérifier" opened before any AODP price
+                Field<ManagerTabs>("economyTabs").SelectedIndex = 2; Until(() => answers.Count == 0);
                 Click(14, "Démarrer le relevé");
                 Until(() => Field<LanleTo.MarketBook>("marketBook").Orders.Count == 1);
                 Click(14, "Arrêter");
@@ -238,6 +241,17 @@ namespace ZalviVan.Tests
                 Click(14, "Arrêter");
             }
             finally { Environment.SetEnvironmentVariable("ZALVIVAN_MARKET_ORDERS", saved); }
+        }
+
+        [Fact]
+        public void FamePvpOfASavedSessionIsKeptOnThisPc()
+        {
+            var saved = new ValleTia.FameSession { Id = Guid.NewGuid().ToString("N"), Player = "Tueur test", Server = "Europe", Started = DateTimeOffset.UtcNow.AddHours(-1).ToString("o"), State = new ValleTia.FameState { Identified = true } };
+            string archive = Path.Combine(dir, "fame-sessions-v1.json"); System.IO.File.WriteAllText(archive, Model.Json().Serialize(new[] { saved }));
+            Open(); Show(2);
+            Click(form, "Actualiser le PvP");
+            Until(() => Field<Dictionary<string, string>>("famePvpInfo")[saved.Id] == "Vérifié sur le killboard public.");
+            Assert.Contains("Victime B", System.IO.File.ReadAllText(archive)); // not only in memory
         }
 
         [Fact]
@@ -292,6 +306,15 @@ namespace ZalviVan.Tests
             Assert.Equal("manuel", source);
             Field<TextBox>("chestPlayerSearch").Text = "Alice";
             Assert.Contains("dépôts 5 / retraits 0", Field<Label>("chestSummaryInfo").Text); Assert.Contains("1/2 mouvements chiffrés", Field<Label>("chestSummaryInfo").Text);
+            // After "Actualiser 10 objets avec AODP" the list holds the items AODP knows only: the manual price goes to the row selected (T4_BAG), not to the unknown item before it.
+            System.IO.File.WriteAllText(page, "Date\tPlayer\tItem\tEnchantment\tQuality\tAmount\n\"12/03/2026 10:00:00\"\t\"Bob\"\t\"Objet inconnu\"\t\"0\"\t\"1\"\t\"1\"\n");
+            Click(10, "▾ Autres actions", "Importer un registre", File(page));
+            string price = null;
+            Click(10, "Prix de référence", f => {
+                var prices = Controls(f).OfType<DataGridView>().Single(); var manual = Controls(f).OfType<Button>().First(b => b.Text == "Renseigner le prix sélectionné"); var refreshed = new Timer { Interval = 50 };
+                refreshed.Tick += delegate { if (!manual.Enabled) return; refreshed.Dispose(); prices.Rows[0].Selected = true; Press(manual); price = (string)Row(prices, "Objet", "T4_BAG").Cells[3].Value; f.Close(); };
+                Press(f, "Actualiser 10 objets avec AODP"); refreshed.Start(); }, Fill("200000"));
+            Assert.Equal(2000m.ToString("N2"), price);
             // A capture of the register, read by the chest reader, goes to a chest of its own (no native rows beside visual ones).
             Click(10, "▾ Gérer", "Ajouter un coffre", Reply(DialogResult.OK), Fill(null, null, "Coffre visuel"));
             string png = Path.Combine(dir, "capture.png");
@@ -326,6 +349,9 @@ namespace ZalviVan.Tests
             Assert.Equal(4500L, Row(grids[1], "Player", "Alice").Cells["Net"].Value);
             Controls(Field<Workspace>("workspace").Pages[12]).OfType<ComboBox>().Single(c => c.AccessibleName == "Type de mouvement").SelectedIndex = 2; // Sorties
             Assert.Equal(2, grids[0].Rows.Count);
+            var period = Controls(Field<Workspace>("workspace").Pages[12]).OfType<ComboBox>().Single(c => c.AccessibleName == "Période du registre"); period.SelectedItem = "Choisir mes dates"; Application.DoEvents();
+            var dates = Controls(Field<Workspace>("workspace").Pages[12]).OfType<DateTimePicker>().First().Parent; Assert.True(dates.Visible && dates.Height >= dates.PreferredSize.Height, "dates du registre cachées"); // its row grows with it
+            period.SelectedItem = "Toutes les dates";
             string csv = Path.Combine(dir, "tresorerie.csv");
             Click(12, "Enregistrer pour Excel", File(csv), Reply(DialogResult.OK, "Excel"));
             Assert.Equal(3, System.IO.File.ReadAllLines(csv).Length); // the heading and the two withdrawals
