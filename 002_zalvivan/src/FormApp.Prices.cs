@@ -15,7 +15,7 @@ namespace ZalviVan
 
     public partial class FormApp
     {
-        // Portées du dialogue « Ajouter / Vérifier une opération » (EditEconomicRow) dont gg.dcr (FormApp.5.cs) est le bouton Enregistrer.
+        // Portées du dialogue « Ajouter / Vérifier une opération » (EditEconomicRow) dont gg.dcr (FormApp.HandlerScopes.cs) est le bouton Enregistrer.
         private sealed class ge { public EconomicTransaction row, old; public FormApp dcn; }
         private sealed class gf { public Form dialog; }
         private sealed partial class gg { public ge dcp; public gf dco; public TextBox quantity, player, server, item, unit, gross, taxes, acquisition, note; public ComboBox kind; public DateTimePicker date; public CheckBox confirmed; }

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Web.WebView2.Core, the WebView2 browser (Microsoft's Edge runtime and its Windows-only native
 // loader, neither of which exists here). A plain browser with only the members the app's CentralBrowser
-// (002_zalvivan/src/Source/Project.cs) uses: Navigate fetches the page over HTTPS with the machine's trust, following each
+// (002_zalvivan/src/CentralBrowser.cs) uses: Navigate fetches the page over HTTPS with the machine's trust, following each
 // redirect after NavigationStarting (whose Cancel stops it), raises ServerCertificateErrorDetected on a certificate error
 // (the load then stops), keeps the cookies the answers set, shared by every browser of the same profile folder while the
 // program runs, and raises NavigationCompleted (IsSuccess: a 2xx answer). It runs no script and shows the page as text.
