@@ -17,32 +17,32 @@ namespace ZalviVan
 {
   public partial class FormApp : Form
   {
-    private sealed partial class gg
+    private sealed partial class EconomicRowSave
     {
-      public void dcr(object o, EventArgs e)
+      public void OnSaveClick(object o, EventArgs e)
       {
         try
         {
           int q;
           if (!int.TryParse(quantity.Text, NumberStyles.None, CultureInfo.InvariantCulture, out q)) throw new Exception("Quantité entière requise.");
-          dcp.row.Player = player.Text.Trim();
-          dcp.row.Server = server.Text.Trim();
-          dcp.row.Kind = EconomicJournal.Kinds[kind.SelectedIndex];
-          dcp.row.At = date.Value.ToUniversalTime().ToString("o");
-          dcp.row.Item = item.Text.Trim().ToUpperInvariant();
-          dcp.row.Quantity = q;
-          dcp.row.UnitPrice = EconomicJournal.ParseAmount(unit.Text.Replace(',', '.'));
-          dcp.row.Gross = EconomicJournal.ParseAmount(gross.Text.Replace(',', '.')) ?? 0m;
-          dcp.row.Taxes = EconomicJournal.ParseAmount(taxes.Text.Replace(',', '.'));
-          dcp.row.AcquisitionCost = EconomicJournal.ParseAmount(acquisition.Text.Replace(',', '.'));
-          dcp.row.Note = note.Text;
-          dcp.row.Confirmed = confirmed.Checked;
-          EconomicJournal.Validate(dcp.row);
-          if (dcp.old == null) dcp.dcn.EconomicStore().Import(new[] { dcp.row }, false); else dcp.dcn.EconomicStore().Edit(dcp.row, dcp.old.Revision);
-          dco.dialog.DialogResult = DialogResult.OK;
-          dco.dialog.Close();
+          edit.row.Player = player.Text.Trim();
+          edit.row.Server = server.Text.Trim();
+          edit.row.Kind = EconomicJournal.Kinds[kind.SelectedIndex];
+          edit.row.At = date.Value.ToUniversalTime().ToString("o");
+          edit.row.Item = item.Text.Trim().ToUpperInvariant();
+          edit.row.Quantity = q;
+          edit.row.UnitPrice = EconomicJournal.ParseAmount(unit.Text.Replace(',', '.'));
+          edit.row.Gross = EconomicJournal.ParseAmount(gross.Text.Replace(',', '.')) ?? 0m;
+          edit.row.Taxes = EconomicJournal.ParseAmount(taxes.Text.Replace(',', '.'));
+          edit.row.AcquisitionCost = EconomicJournal.ParseAmount(acquisition.Text.Replace(',', '.'));
+          edit.row.Note = note.Text;
+          edit.row.Confirmed = confirmed.Checked;
+          EconomicJournal.Validate(edit.row);
+          if (edit.old == null) edit.owner.EconomicStore().Import(new[] { edit.row }, false); else edit.owner.EconomicStore().Edit(edit.row, edit.old.Revision);
+          window.dialog.DialogResult = DialogResult.OK;
+          window.dialog.Close();
         }
-        catch (Exception ex) { MessageBox.Show(dco.dialog, ex.Message, "Opération non enregistrée", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        catch (Exception ex) { MessageBox.Show(window.dialog, ex.Message, "Opération non enregistrée", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
       }
     }
 
@@ -65,121 +65,121 @@ namespace ZalviVan
       }
     }
 
-    private sealed class gm
+    private sealed class MeterWindowScope
     {
       public Form window;
 
       public CheckBox pinned;
 
-      public FormApp ddn;
+      public FormApp owner;
 
-      public void ddo(object o, EventArgs e)
+      public void OnPinnedChanged(object o, EventArgs e)
       {
         window.TopMost = pinned.Checked;
       }
 
-      public void ddp(object o, FormClosedEventArgs e)
+      public void OnWindowClosed(object o, FormClosedEventArgs e)
       {
-        if (ReferenceEquals(ddn.meterWindow, window)) { ddn.meterWindow = null; ddn.floatingMeters = null; }
+        if (ReferenceEquals(owner.meterWindow, window)) { owner.meterWindow = null; owner.floatingMeters = null; }
       }
     }
 
-    private sealed class gn
+    private sealed class NavigateScope
     {
       public int target;
 
-      public FormApp ddq;
+      public FormApp owner;
 
-      public void ddr(object o, EventArgs e)
+      public void OnClick(object o, EventArgs e)
       {
-        ddq.Run(dds);
+        owner.Run(Go);
       }
 
-      public void dds()
+      public void Go()
       {
-        ddq.Navigate(target);
+        owner.Navigate(target);
       }
     }
 
-    private sealed class go
+    private sealed class OtherToolsMenuScope
     {
       public ContextMenuStrip menu;
 
-      public FormApp ddt;
+      public FormApp owner;
 
-      public void ddu(object o, EventArgs e)
+      public void OnClick(object o, EventArgs e)
       {
-        menu.Show(ddt.otherTools, new Point(0, ddt.otherTools.Height));
+        menu.Show(owner.otherTools, new Point(0, owner.otherTools.Height));
       }
 
-      public void ddv(object o, FormClosedEventArgs e)
+      public void OnFormClosed(object o, FormClosedEventArgs e)
       {
         menu.Dispose();
         int[] ids = new[] { 3, 4, 6, 7 };
-        foreach (int id in ids) ddt.navigation[id].Dispose();
+        foreach (int id in ids) owner.navigation[id].Dispose();
       }
     }
 
-    private sealed class gp
+    private sealed class OtherToolsItemScope
     {
-      public go ddw;
+      public OtherToolsMenuScope menu;
 
       public int index;
 
-      public void ddx(object o, EventArgs e)
+      public void OnClick(object o, EventArgs e)
       {
-        ddw.ddt.Run(ddy);
+        menu.owner.Run(Go);
       }
 
-      public void ddy()
+      public void Go()
       {
-        ddw.ddt.Navigate(index);
+        menu.owner.Navigate(index);
       }
     }
 
-    private sealed class gq
+    private sealed class OtherToolsTargetScope
     {
-      public go ddz;
+      public OtherToolsMenuScope menu;
 
       public int target;
 
-      public void dea(object o, EventArgs e)
+      public void OnClick(object o, EventArgs e)
       {
-        ddz.ddt.Run(deb);
+        menu.owner.Run(Go);
       }
 
-      public void deb()
+      public void Go()
       {
-        ddz.ddt.Navigate(target);
+        menu.owner.Navigate(target);
       }
     }
 
-    private sealed class gs
+    private sealed class RecordingDialogScope
     {
       public string chestId;
 
-      public FormApp dec;
+      public FormApp owner;
     }
 
-    private sealed class gt
+    private sealed class RecordingDialogPreview
     {
-      public gs ded;
+      public RecordingDialogScope scope;
 
       public Form dialog;
 
-      public void dee(object o, EventArgs e)
+      public void OnShown(object o, EventArgs e)
       {
         Application.DoEvents();
-        using (Bitmap image = new Bitmap(dialog.Width, dialog.Height)) { dialog.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(ded.dec.gameDialogRenderPath); }
+        using (Bitmap image = new Bitmap(dialog.Width, dialog.Height)) { dialog.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(scope.owner.gameDialogRenderPath); }
         dialog.DialogResult = DialogResult.Cancel;
       }
     }
 
-    private sealed class gu
+    private sealed class RecordingDialogStart
     {
-      public gt def;
+      public RecordingDialogPreview preview;
 
-      public gs deg;
+      public RecordingDialogScope scope;
 
       public ManagerTextBox player;
 
@@ -193,7 +193,7 @@ namespace ZalviVan
 
       public bool wantNative;
 
-      public void deh(object o, EventArgs e)
+      public void OnStartClick(object o, EventArgs e)
       {
         try
         {
@@ -201,22 +201,22 @@ namespace ZalviVan
           {
             Player = player.Text.Trim(),
             Server = server.SelectedItem as string,
-            Party = deg.dec.combatAutoParty.Checked ? "" : party.Text.Trim()
+            Party = scope.owner.combatAutoParty.Checked ? "" : party.Text.Trim()
           };
-          deg.dec.ValidateRecordingChoice(chosen);
-          if (native.Checked && (deg.dec.SelectedChest() == null || deg.dec.SelectedChest().Id != deg.chestId)) throw new Exception("Le coffre sélectionné a changé. Rouvre les options des relevés.");
+          scope.owner.ValidateRecordingChoice(chosen);
+          if (native.Checked && (scope.owner.SelectedChest() == null || scope.owner.SelectedChest().Id != scope.chestId)) throw new Exception("Le coffre sélectionné a changé. Rouvre les options des relevés.");
           wantNative = native.Checked;
-          def.dialog.DialogResult = DialogResult.OK;
+          preview.dialog.DialogResult = DialogResult.OK;
         }
         catch (Exception ex)
         {
           chosen = null;
-          MessageBox.Show(def.dialog, ex.Message, "Démarrage des relevés");
+          MessageBox.Show(preview.dialog, ex.Message, "Démarrage des relevés");
         }
       }
     }
 
-    private sealed class gw
+    private sealed class GuildClipboardImport
     {
       public uint sequence;
 
@@ -224,15 +224,15 @@ namespace ZalviVan
 
       public string target;
 
-      public FormApp dei;
+      public FormApp owner;
 
-      public void dej()
+      public void Run()
       {
-        if (!dei.IsDisposed && ReferenceEquals(dei.guildClipboardActive, view) && view.WatchTarget == target && GetClipboardSequenceNumber() == sequence)
-          dei.WithRegisterRights(view.Scope, dek, true, false);
+        if (!owner.IsDisposed && ReferenceEquals(owner.guildClipboardActive, view) && view.WatchTarget == target && GetClipboardSequenceNumber() == sequence)
+          owner.WithRegisterRights(view.Scope, ReadClipboard, true, false);
       }
 
-      public void dek()
+      public void ReadClipboard()
       {
         if (GetClipboardSequenceNumber() == sequence) view.ReadClipboard(false);
       }

@@ -15,10 +15,10 @@ namespace ZalviVan
 
     public partial class FormApp
     {
-        // Portées du dialogue « Ajouter / Vérifier une opération » (EditEconomicRow) dont gg.dcr (FormApp.HandlerScopes.cs) est le bouton Enregistrer.
-        private sealed class ge { public EconomicTransaction row, old; public FormApp dcn; }
-        private sealed class gf { public Form dialog; }
-        private sealed partial class gg { public ge dcp; public gf dco; public TextBox quantity, player, server, item, unit, gross, taxes, acquisition, note; public ComboBox kind; public DateTimePicker date; public CheckBox confirmed; }
+        // Portées du dialogue « Ajouter / Vérifier une opération » (EditEconomicRow) dont EconomicRowSave.OnSaveClick (FormApp.HandlerScopes.cs) est le bouton Enregistrer.
+        private sealed class EconomicRowEdit { public EconomicTransaction row, old; public FormApp owner; }
+        private sealed class EconomicRowDialog { public Form dialog; }
+        private sealed partial class EconomicRowSave { public EconomicRowEdit edit; public EconomicRowDialog window; public TextBox quantity, player, server, item, unit, gross, taxes, acquisition, note; public ComboBox kind; public DateTimePicker date; public CheckBox confirmed; }
 
         // Chiffre les objets d’une session (10 objets par requête AODP, méthode de prix commune) et garde chaque prix dans la session.
         async Task<ActivityPricing> PriceFind(ActivityView v, ActivitySession s, Dictionary<int, long> items)

@@ -13,7 +13,7 @@ namespace ZalviVan {
   void Record(object entry){try{File.AppendAllText(Path.Combine(DataRoot,"records.jsonl"),Model.Json().Serialize(new{at=DateTime.UtcNow.ToString("o"),entry})+Environment.NewLine);}catch(Exception error){WriteCrashReport("Record",error);}}
   internal void FriendlyMessage(string title,string text){MessageBox.Show(this,text,title,MessageBoxButtons.OK,MessageBoxIcon.Information);}
   void SaveDialogPreview(Form dialog,string path){Application.DoEvents();using(var image=new Bitmap(dialog.Width,dialog.Height)){dialog.DrawToBitmap(image,new Rectangle(Point.Empty,image.Size));image.Save(path);}dialog.DialogResult=DialogResult.Cancel;}
-  void ImportGuildClipboard(uint sequence,string target){var view=guildClipboardActive;if(view!=null)new gw{sequence=sequence,view=view,target=target,dei=this}.dej();}
+  void ImportGuildClipboard(uint sequence,string target){var view=guildClipboardActive;if(view!=null)new GuildClipboardImport{sequence=sequence,view=view,target=target,owner=this}.Run();}
   private sealed partial class GuildAccountView {
    internal GuildRegisterScope Scope(){var a=Require();return new GuildRegisterScope{Key="account:"+a.Id,Name=a.Guild,GuildId=a.DiscordGuildId,Bind=id=>{a.DiscordGuildId=id;owner.Save();Refresh();owner.RefreshRegisterPermissionUi();}};}
   }
