@@ -33,13 +33,13 @@ namespace ZalviVan {
       ActivityRules.ValidateArchive(loaded);
       Check(loaded[0].State.Totals[0].Quantity == 6 && loaded[0].State.Rows.Count == 2,
         "Archive activités conserve quantités et détail par session");
-      var local=ActivityValuation.Calculate(session, "craft"); Check(!local.Complete && local.Net==null,"Sans prix, aucun faux gain net de fabrication");
+      var estimate=ActivityValuation.Calculate(session, "craft"); Check(!estimate.Complete && estimate.Net==null,"Sans prix, aucun faux gain net de fabrication");
       var observed=DateTimeOffset.UtcNow.ToString("o");
       session.Values.Add(new ActivityValue{ Kind="craft", ItemIndex=1000, Item="T4_BAG", Location="Martlock", Quality=1, Source="AODP", Observed=observed, Valued=observed, UnitPrice=100m});
-      ActivityRules.ValidateArchive(list); local=ActivityValuation.Calculate(session,"craft");
-      Check(local.Value==400m && local.Net==null,"Valeur de quatre produits séparée des coûts inconnus");
-      session.MaterialCosts=200m; session.SaleCosts=40m; local=ActivityValuation.Calculate(session,"craft");
-      Check(local.Net==135m,"Résultat indicatif déduit matériaux, atelier et autres frais une seule fois");
+      ActivityRules.ValidateArchive(list); estimate=ActivityValuation.Calculate(session,"craft");
+      Check(estimate.Value==400m && estimate.Net==null,"Valeur de quatre produits séparée des coûts inconnus");
+      session.MaterialCosts=200m; session.SaleCosts=40m; estimate=ActivityValuation.Calculate(session,"craft");
+      Check(estimate.Net==135m,"Résultat indicatif déduit matériaux, atelier et autres frais une seule fois");
       session.State.Totals[1].UnknownFees=1; Check(ActivityValuation.Calculate(session,"craft").Net==null,"Frais d’atelier inconnus empêchent un bénéfice net annoncé");
       session.State.Totals[1].UnknownFees=0;
       session.Values[0].Observed=DateTimeOffset.UtcNow.AddHours(-2).ToString("o");

@@ -26,8 +26,8 @@ namespace ZalviVan {
    Check(CommonValuation.Calculate(stale,"europe","T4_BAG",1,settings,now)==null,"Prix anciens, futurs et absents exclus sans inventer zéro");
    var specific=CommonValuation.Calculate(rows,"europe","T4_BAG",1,new ValuationSettings{Method="city",City="3008"},now);
    Check(specific.Samples==1&&specific.Unit==100,"Ville précise conservée comme alternative commune");
-   var decimals=new[]{Quote("Martlock",100,now),Quote("Lymhurst",101,now)}; var ceremonial=CommonValuation.Calculate(decimals,"europe","T4_BAG",1,settings,now);
-   Check(ceremonial.Unit==100.5m,"Moyenne conserve les décimales sans arrondi prématuré");
+   var decimals=new[]{Quote("Martlock",100,now),Quote("Lymhurst",101,now)}; var decimalAverage=CommonValuation.Calculate(decimals,"europe","T4_BAG",1,settings,now);
+   Check(decimalAverage.Unit==100.5m,"Moyenne conserve les décimales sans arrondi prématuré");
    Reject(()=>ValuationSettings.Validate(new ValuationSettings{Method="invalid"}),"Méthode inconnue refusée");
    Reject(()=>ValuationSettings.Validate(new ValuationSettings{City="Martlock,Thetford"}),"Liste de villes refusée dans le mode ville précise");
    Reject(()=>ValuationSettings.Validate(new ValuationSettings{City="smugglersnetwork"}),"Réseau agrégé jamais assimilé à une seule ville");

@@ -101,8 +101,8 @@ namespace ZalviVan
             using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Read))
             {
                 if (zip.Entries.Count < 2 || zip.Entries.Count > MaxFiles + 1 || zip.Entries.Select(x => x.FullName).Distinct(StringComparer.OrdinalIgnoreCase).Count() != zip.Entries.Count || zip.Entries.Any(x => x.FullName != "manifest.json" && !Allowed(x.FullName))) throw new Exception("Contenu de sauvegarde refusé.");
-                ZipArchiveEntry me = zip.GetEntry("manifest.json"); if (me == null) throw new Exception("Descriptif absent.");
-                BackupManifest m = Model.Json().Deserialize<BackupManifest>(Read(me, 600000)); Guid dummy;
+                ZipArchiveEntry manifestEntry = zip.GetEntry("manifest.json"); if (manifestEntry == null) throw new Exception("Descriptif absent.");
+                BackupManifest m = Model.Json().Deserialize<BackupManifest>(Read(manifestEntry, 600000)); Guid dummy;
                 if (m == null || m.Version != 1 || !Guid.TryParseExact(m.Id, "N", out dummy) || m.Files == null || m.Files.Count != zip.Entries.Count - 1 || m.Files.Count > MaxFiles || m.OmittedRegisters < 0) throw new Exception("Descriptif invalide.");
                 UniverseRules.Utc(m.Created); BackupBundle result = new BackupBundle { Manifest = m }; int expanded = 0;
                 foreach (BackupFile f in m.Files)

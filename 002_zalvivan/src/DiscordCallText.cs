@@ -13,11 +13,11 @@ namespace ZalviVan {
       TimeSpan span=date-DateTimeOffset.Now;
       double minutes=Math.Abs(span.TotalMinutes);
       if(minutes<1)return span.TotalSeconds>=0?"dans quelques instants":"il y a quelques instants";
-      int value2;string unit;
-      if(minutes<60){value2=(int)Math.Ceiling(minutes);unit="minute";}
-      else if(minutes<1440){value2=(int)Math.Ceiling(minutes/60);unit="heure";}
-      else {value2=(int)Math.Ceiling(minutes/1440);unit="jour";}
-      return (span.TotalSeconds>=0?"dans ":"il y a ")+value2+" "+unit+(value2>1?"s":"");
+      int count;string unit;
+      if(minutes<60){count=(int)Math.Ceiling(minutes);unit="minute";}
+      else if(minutes<1440){count=(int)Math.Ceiling(minutes/60);unit="heure";}
+      else {count=(int)Math.Ceiling(minutes/1440);unit="jour";}
+      return (span.TotalSeconds>=0?"dans ":"il y a ")+count+" "+unit+(count>1?"s":"");
      }
      string format=style=="t"?"HH:mm":style=="T"?"HH:mm:ss":style=="d"?"dd/MM/yyyy":style=="D"?"dd MMMM yyyy":style=="F"?"dddd dd MMMM yyyy à HH:mm":"dd MMMM yyyy à HH:mm";
      return date.ToString(format,CultureInfo.GetCultureInfo("fr-FR"));

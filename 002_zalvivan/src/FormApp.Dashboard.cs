@@ -50,8 +50,8 @@ Add(top,"Résumé manuel des sorties",()=>ShowSessionHome(true));layout.Controls
 var cards=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3,RowCount=2,Margin=Padding.Empty};
 for(int i=0;i<3;i++)cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.333333f));
 for(int i=0;i<2;i++)cards.RowStyles.Add(new RowStyle(SizeType.Percent,50f));
-var five=new[]{dashSilver,dashFame,dashDps,dashHarvest,dashCraft,dashActivities};
-for(int i=0;i<five.Length;i++){cards.Controls.Add(five[i],i%3,i/3);five[i].Cursor=Cursors.Hand;}
+var summaryCards=new[]{dashSilver,dashFame,dashDps,dashHarvest,dashCraft,dashActivities};
+for(int i=0;i<summaryCards.Length;i++){cards.Controls.Add(summaryCards[i],i%3,i/3);summaryCards[i].Cursor=Cursors.Hand;}
 layout.Controls.Add(cards,0,1);
 dashSilver.Click+=(o,e)=>Navigate(1);
 dashFame.Click+=(o,e)=>Navigate(15);

@@ -182,21 +182,21 @@ namespace ZalviVan
                     {
                         if (this.deviceSync.Actor != null)
                         {
-                            string a = Path.Combine(this.DataRoot, "sync-accounts", this.deviceSync.Actor + ".json");
-                            Model.AtomicWrite(a, Model.Json().Serialize(this.deviceSync));
+                            string previousAccountFile = Path.Combine(this.DataRoot, "sync-accounts", this.deviceSync.Actor + ".json");
+                            Model.AtomicWrite(previousAccountFile, Model.Json().Serialize(this.deviceSync));
                         }
-                        string b = Path.Combine(this.DataRoot, "sync-accounts", this.playerSession.actor + ".json");
-                        DeviceSyncMemory c = (File.Exists(b) ? Model.Json().Deserialize<DeviceSyncMemory>(File.ReadAllText(b)) : new DeviceSyncMemory
+                        string accountFile = Path.Combine(this.DataRoot, "sync-accounts", this.playerSession.actor + ".json");
+                        DeviceSyncMemory accountSync = (File.Exists(accountFile) ? Model.Json().Deserialize<DeviceSyncMemory>(File.ReadAllText(accountFile)) : new DeviceSyncMemory
                         {
                             Actor = this.playerSession.actor,
                             Device = this.deviceSync.Device
                         });
-                        DeviceSyncRules.Validate(c);
-                        if (c.Actor != this.playerSession.actor)
+                        DeviceSyncRules.Validate(accountSync);
+                        if (accountSync.Actor != this.playerSession.actor)
                         {
                             throw new Exception("État d’un autre compte refusé.");
                         }
-                        this.deviceSync = c;
+                        this.deviceSync = accountSync;
                         this.syncConflicts.Clear();
                     }
                     await this.SyncRequest(null, null, true);
@@ -289,12 +289,12 @@ namespace ZalviVan
                     {
                         if (remote.row.body != null)
                         {
-                            string a = Path.Combine(this.DataRoot, "sync-before");
-                            Directory.CreateDirectory(a);
-                            Model.AtomicWrite(Path.Combine(a, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N") + "-" + key + "-distant.json"), remote.row.body);
-                            foreach (string b in Directory.GetFiles(a, "*.json").OrderByDescending(File.GetLastWriteTimeUtc).Skip(30))
+                            string backupFolder = Path.Combine(this.DataRoot, "sync-before");
+                            Directory.CreateDirectory(backupFolder);
+                            Model.AtomicWrite(Path.Combine(backupFolder, DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N") + "-" + key + "-distant.json"), remote.row.body);
+                            foreach (string oldCopy in Directory.GetFiles(backupFolder, "*.json").OrderByDescending(File.GetLastWriteTimeUtc).Skip(30))
                             {
-                                File.Delete(b);
+                                File.Delete(oldCopy);
                             }
                         }
                         memory.BaseRevision = remote.row.revision;

@@ -10,7 +10,7 @@ private class NavGroup {
 private sealed partial class GuildAccountView {
  public void Review(string renderPath) {
   GuildAccount a=Require(); owner.RequireRegisterOperation(a.DiscordGuildId); if (pending==null || pendingId!=a.Id) throw new Exception("Aucune page reçue. Dans Albion, clique Copier, puis reviens ici et clique Coller le registre.");
-  bool was=Watching; int epoch=owner.recordingStopEpoch; owner.StopGuildClipboard();
+  bool wasWatching=Watching; int epoch=owner.recordingStopEpoch; owner.StopGuildClipboard();
   var rows=pending.ToList();
   Form f=new Form{Text="Vérifier — "+GuildAccounts.Title(kind)+" / "+a.Guild,Width=1100,Height=650,StartPosition=FormStartPosition.CenterParent,BackColor=Theme.Bg,ForeColor=Theme.Text};
   try{
@@ -34,7 +34,7 @@ private sealed partial class GuildAccountView {
    };f.Shown+=delegate{save();};}
    f.ShowDialog(owner);
   }finally{if(f!=null)f.Dispose();}
-  if(was && owner.CanUseGuildRegister(a.DiscordGuildId) && epoch==owner.recordingStopEpoch && Selected()!=null && Selected().Id==a.Id){Watching=true;WatchTarget=a.Id;owner.guildClipboardActive=this;owner.guildClipboardSequence=GetClipboardSequenceNumber();RefreshDetails();}
+  if(wasWatching && owner.CanUseGuildRegister(a.DiscordGuildId) && epoch==owner.recordingStopEpoch && Selected()!=null && Selected().Id==a.Id){Watching=true;WatchTarget=a.Id;owner.guildClipboardActive=this;owner.guildClipboardSequence=GetClipboardSequenceNumber();RefreshDetails();}
  }
  public void Example() { var a=new GuildAccount{Guild="Guilde fictive",Kind=kind}; a.Entries.AddRange(new[]{new GuildAccountEntry{Date="2026-11-05 08:00:00",Player="Artisan exemple",Reason="Dépôt",Amount=kind=="silver"?30000000L:17},new GuildAccountEntry{Date="2026-11-05 09:00:00",Player="Responsable exemple",Reason="Retrait",Amount=kind=="silver"?-4470922L:-10}}); owner.D.GuildAccounts.Add(a); Refresh(); choice.SelectedValue=a.Id; }
 }

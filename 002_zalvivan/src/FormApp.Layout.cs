@@ -17,7 +17,7 @@ namespace ZalviVan {
       return goldLine;
     } }
     // Heading columns: title and subtitle on the left, the heading's buttons right-aligned above the gold rule.
-    void AutoFitColumns() {
+    void LayoutHeading() {
       var heading=pageTitle.Parent; if(heading==null) return;
       GoldLine.Invalidate();
       int right=heading.ClientSize.Width-GoldLine.Padding.Right;

@@ -18,7 +18,7 @@ namespace ZalviVan {
     public partial class FormApp : System.Windows.Forms.Form {
     void ReviewNativePage() {
       GuildChest c = RequireChest(); RequireRegisterOperation(c.DiscordGuildId); if (nativePage == null || nativePageTarget != c.Id) throw new Exception("Aucune copie de registre en attente pour ce coffre.");
-      List<ChestEntry> page = nativePage.ToList(); bool was = nativeEnabled; int stop = recordingStopEpoch; StopNativeReader(false);
+      List<ChestEntry> page = nativePage.ToList(); bool wasEnabled = nativeEnabled; int stopEpoch = recordingStopEpoch; StopNativeReader(false);
       using (Form dialog = new Form { Text="Registre natif — vérifier le coffre : "+c.Name, Width=1080, Height=650, StartPosition=FormStartPosition.CenterParent,BackColor=Theme.Bg,ForeColor=Theme.Text }) {
         var root = new TableLayoutPanel { Dock=DockStyle.Fill, ColumnCount=1, RowCount=3, Padding=new Padding(14) }; root.RowStyles.Add(new RowStyle(SizeType.Absolute,70)); root.RowStyles.Add(new RowStyle(SizeType.Percent,100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute,52)); dialog.Controls.Add(root);
         Label h=Theme.Label(c.Guild+" / "+c.Name+" / "+c.Server+"\n"+page.Count+" mouvements exportés par Albion. Copie en pause pendant cette vérification. Vérifie que cette page appartient bien au coffre sélectionné.",10,Theme.Muted); h.Dock=DockStyle.Fill; root.Controls.Add(h,0,0);
@@ -26,7 +26,7 @@ namespace ZalviVan {
         var a=Flow(); Add(a,"Annuler",()=>dialog.Close()); Add(a,"Ignorer cette page",()=>dialog.Close()); Add(a,"Ajouter au coffre sélectionné",()=>{dialog.Close();ReviewChestPage(c,page);}); TrackRegisterDialog(dialog,c.DiscordGuildId); root.Controls.Add(a,0,2);
         PaintControls(dialog); dialog.Shown+=(_,__)=>{}; dialog.ShowDialog(this);
       }
-      if(was && CanUseGuildRegister(c.DiscordGuildId) && stop==recordingStopEpoch && SelectedChest()!=null && SelectedChest().Id==c.Id){nativeTarget=c.Id;nativeSequence=GetClipboardSequenceNumber();nativeEnabled=true;UpdateNativeButton();}
+      if(wasEnabled && CanUseGuildRegister(c.DiscordGuildId) && stopEpoch==recordingStopEpoch && SelectedChest()!=null && SelectedChest().Id==c.Id){nativeTarget=c.Id;nativeSequence=GetClipboardSequenceNumber();nativeEnabled=true;UpdateNativeButton();}
     }
     void ConnectOutingCalls() {
       Panel page = workspace.Pages[7];

@@ -39,28 +39,28 @@ namespace ZalviVan {
       watch.Observe(Open("game-3"));watch.Later();watch.Observe(Closed());watch.Observe(Open("game-3"));
       Check(watch.Deferred,"Réapparition après une seule absence ne relance pas la proposition");
       int combat=0,silver=0,native=0;
-      List<string> states=RecordingBatch.Start(false,false,false,true,()=>combat++,()=>silver++,()=>native++);
-      Check(states.Count==0 && combat==1 && silver==1 && native==1,
+      List<string> problems=RecordingBatch.Start(false,false,false,true,()=>combat++,()=>silver++,()=>native++);
+      Check(problems.Count==0 && combat==1 && silver==1 && native==1,
         "Démarrage commun des trois lecteurs demandés");
-      states=RecordingBatch.Start(true,true,true,true,()=>combat++,()=>silver++,()=>native++);
-      Check(states.Count==0 && combat==1 && silver==1 && native==1,
+      problems=RecordingBatch.Start(true,true,true,true,()=>combat++,()=>silver++,()=>native++);
+      Check(problems.Count==0 && combat==1 && silver==1 && native==1,
         "Lecteurs déjà actifs jamais redémarrés ni doublés");
-      states=RecordingBatch.Start(true,false,false,false,()=>combat++,()=>silver++,()=>native++);
+      problems=RecordingBatch.Start(true,false,false,false,()=>combat++,()=>silver++,()=>native++);
       Check(combat==1 && silver==2 && native==1,"Compléter uniquement les lecteurs manquants");
-      states=RecordingBatch.Start(false,false,false,true,
+      problems=RecordingBatch.Start(false,false,false,true,
         ()=>{throw new Exception("indisponible");},()=>silver++,()=>native++);
-      Check(states.Count==1 && states[0].StartsWith("Combats") && silver==3 && native==2,
+      Check(problems.Count==1 && problems[0].StartsWith("Combats") && silver==3 && native==2,
         "Échec combat ne bloque pas les autres relevés et reste signalé");
-      states=RecordingBatch.Start(false,false,false,true,
+      problems=RecordingBatch.Start(false,false,false,true,
         ()=>combat++,()=>{throw new Exception("indisponible");},()=>native++);
-      Check(states.Count==1 && combat==2 && native==3,
+      Check(problems.Count==1 && combat==2 && native==3,
         "Échec silvers ne réinitialise pas les autres lecteurs");
-      states=RecordingBatch.Start(true,true,false,false,()=>combat++,()=>silver++,()=>native++);
+      problems=RecordingBatch.Start(true,true,false,false,()=>combat++,()=>silver++,()=>native++);
       Check(native==3,"Copie coffre jamais activée sans sélection utilisateur");
       List<string> stopped=new List<string>();
-      states=RecordingBatch.Stop(()=>{stopped.Add("combat");throw new Exception("disque plein");},
+      problems=RecordingBatch.Stop(()=>{stopped.Add("combat");throw new Exception("disque plein");},
         ()=>stopped.Add("silver"),()=>stopped.Add("native"),()=>stopped.Add("visual"));
-      Check(stopped.SequenceEqual(new[]{"combat","silver","native","visual"})&&states.Count==1,
+      Check(stopped.SequenceEqual(new[]{"combat","silver","native","visual"})&&problems.Count==1,
         "Sauvegarde défaillante n’empêche pas l’arrêt des autres lecteurs");
       var options=new RecordingOptions{Player="Alice",Server="europe",Party="Bob, Bob;Claire"};
       RecordingRules.Validate(options,true);

@@ -47,10 +47,10 @@ namespace ZalviVan {
       Check(GuildAccounts.Filter(a, null, null, "bob", 1).Single().Amount == 30000000L, "Recherche joueur sans distinction de casse");
       Reject(() => GuildAccounts.Filter(a, DateTime.Today, DateTime.Today.AddDays(-1), "", 0).ToList(), "Période inversée refusée");
 
-      var a2 = new GuildAccount { Guild = "Fictive", Kind = "energy" };
-      var rows2 = GuildAccounts.Parse(Example().Replace("-4470922", "-10").Replace("30000000", "17").Replace("-750000", "-10"));
-      GuildAccounts.Merge(a2, rows2, now);
-      Check(GuildAccounts.Totals(a2.Entries).Sum(x => x.Net) == -3, "Énergie : bilan exact en unités d’énergie");
+      var energyAccount = new GuildAccount { Guild = "Fictive", Kind = "energy" };
+      var energyRows = GuildAccounts.Parse(Example().Replace("-4470922", "-10").Replace("30000000", "17").Replace("-750000", "-10"));
+      GuildAccounts.Merge(energyAccount, energyRows, now);
+      Check(GuildAccounts.Totals(energyAccount.Entries).Sum(x => x.Net) == -3, "Énergie : bilan exact en unités d’énergie");
       var sameRow = new GuildAccount { Guild = "Fictive" };
       var duplicate = new GuildAccountEntry[] { rows[0], rows[0] };
       Check(GuildAccounts.Merge(sameRow, duplicate, now) == 2 && GuildAccounts.Merge(sameRow, duplicate, now) == 0, "Multiplicité d’une page préservée sans doublon au réimport");

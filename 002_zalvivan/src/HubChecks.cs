@@ -29,11 +29,11 @@ namespace ZalviVan {
           new PreparationMaterial{ Item="T4_ARTEFACT_TEST", PerBatch=1, Returnable=false, Unit=100, Observed=now.ToString("o") }
         }
       };
-      var out2 = PreparationMath.Calculate(p, now);
+      var totals = PreparationMath.Calculate(p, now);
       Check(PreparationMath.Batches(p)==3 && PreparationMath.Produced(p)==15, "Lots de potions : arrondi supérieur et surplus explicitement produits");
       Check(PreparationMath.Required(p,p.Materials[0])==24 && PreparationMath.Missing(p,p.Materials[0])==11, "Stock initial brut, stock possédé et récoltes affectées séparés");
-      Check(out2.Materials==492, "Retour uniquement sur les matériaux récupérables");
-      Check(out2.Gross==1500 && out2.Profit==870, "Marge après atelier, taxes et transport, stock possédé valorisé");
+      Check(totals.Materials==492, "Retour uniquement sur les matériaux récupérables");
+      Check(totals.Gross==1500 && totals.Profit==870, "Marge après atelier, taxes et transport, stock possédé valorisé");
       p.CostsConfirmed=false; Check(!PreparationMath.Calculate(p, now).Profit.HasValue, "Frais non confirmés empêchent une fausse marge nette");
       p.CostsConfirmed=true; p.Materials[1].Unit=null; Check(!PreparationMath.Calculate(p, now).Profit.HasValue, "Prix inconnu empêche une fausse marge complète");
       p.Materials[1].Unit=100; p.Materials[1].Observed=now.AddHours(-2).ToString("o"); Check(!PreparationMath.Calculate(p, now).Profit.HasValue, "Prix AODP ancien exclu du calcul");

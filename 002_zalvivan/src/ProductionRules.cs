@@ -16,7 +16,7 @@ public static class ProductionRules {
       if(used>h.Quantity)throw new Exception("Récolte affectée plusieurs fois.");}
     foreach(var p in b.Plans)foreach(var m in p.Materials) if(m.SessionOwned>0 && !b.Harvest.Any(x=>x.Session==p.GatherSession&&x.Region==p.Region&&x.Item==m.Item))throw new Exception("Récolte affectée non vérifiable.");
   }
-  public static ProductionBook Migrate(IEnumerable<CraftPreparationPlan> old){var b=new ProductionBook();foreach(var p0 in old){var p=Model.Json().Deserialize<CraftPreparationPlan>(Model.Json().Serialize(p0));b.LegacyStockNotice|=p.Materials.Any(m=>m.Owned>0||m.SessionOwned>0);foreach(var m in p.Materials){m.Owned=0;m.SessionOwned=0;}p.GatherSession=null;b.Plans.Add(p);}Validate(b);return b;}
+  public static ProductionBook Migrate(IEnumerable<CraftPreparationPlan> old){var b=new ProductionBook();foreach(var legacyPlan in old){var p=Model.Json().Deserialize<CraftPreparationPlan>(Model.Json().Serialize(legacyPlan));b.LegacyStockNotice|=p.Materials.Any(m=>m.Owned>0||m.SessionOwned>0);foreach(var m in p.Materials){m.Owned=0;m.SessionOwned=0;}p.GatherSession=null;b.Plans.Add(p);}Validate(b);return b;}
   public static long Reserved(ProductionBook b,string region,string item,string except=null){return b.Plans.Where(p=>p.Region==region&&p.Id!=except).Sum(p=>p.Materials.Where(m=>m.Item==item).Sum(m=>m.Owned));}
   public static StockBalance Balance(ProductionBook b,string region,string item){return b.Stock.FirstOrDefault(x=>x.Region==region&&x.Item==item);}
   public static long Available(ProductionBook b,string region,string item,string except=null){var s=Balance(b,region,item);return s==null||!s.Confirmed?0:Math.Max(0,s.Quantity-Reserved(b,region,item,except));}

@@ -47,9 +47,9 @@ namespace ZalviVan
             ProductionRules.AssignHarvest(book, second.Id, "gather", new Dictionary<string, long> { { "T4_CLOTH", 30 } });
             Check(book.Plans.Take(2).Sum(p => p.Materials[0].SessionOwned) == 30,
                 "Une récolte ne peut pas être affectée deux fois");
-            var j1 = Model.Json().Serialize(book);
-            ProductionRules.Validate(Model.Json().Deserialize<ProductionBook>(j1));
-            Check(j1 == Model.Json().Serialize(Model.Json().Deserialize<ProductionBook>(j1)),
+            var bookJson = Model.Json().Serialize(book);
+            ProductionRules.Validate(Model.Json().Deserialize<ProductionBook>(bookJson));
+            Check(bookJson == Model.Json().Serialize(Model.Json().Deserialize<ProductionBook>(bookJson)),
                 "Projets et réservations sérialisés ensemble sans dérive");
             // Rentability, completeness and separated estimates.
             var row = new ActivityOutcome {
@@ -108,7 +108,7 @@ namespace ZalviVan
                     "Plus de 300 sessions possibles grâce aux archives du mois courant");
                 var archivedFile = SessionHistory.Files(temp).First();
                 var sources = new Dictionary<string, string> {
-                    { "book.json", Model.Json().Serialize(new Data()) }, { "production-v2.json", j1 },
+                    { "book.json", Model.Json().Serialize(new Data()) }, { "production-v2.json", bookJson },
                     { "session-history/" + Path.GetFileName(archivedFile), File.ReadAllText(archivedFile) }
                 };
                 var backup = CompleteBackup.Open(CompleteBackup.Pack(sources, 0));

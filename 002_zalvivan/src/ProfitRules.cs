@@ -20,8 +20,8 @@ namespace ZalviVan
 			Guid g;
 			foreach (var r in book.Rows)
 			{
-				bool nums = r != null && new[] { r.Estimated, r.Received }.All(x => !x.HasValue || (x.Value >= 0 && x.Value <= 1000000000000000m)) && (!r.Minutes.HasValue || (r.Minutes.Value > 0 && r.Minutes.Value <= 525600));
-				if (r == null || !Guid.TryParseExact(r.Id, "N", out g) || !ids.Add(r.Id) || !Kinds.Contains(r.Kind) || string.IsNullOrWhiteSpace(r.Player) || r.Player.Length > 100 || r.Player.Any(char.IsControl) || !RecordingRules.Servers.Contains(r.Server) || r.Note == null || r.Note.Length > 1000 || (r.Reference != null && r.Reference.Length > 100) || r.Costs < 0 || r.Costs > 1000000000000000m || !nums) throw new Exception("Bilan d’activité invalide.");
+				bool amountsInRange = r != null && new[] { r.Estimated, r.Received }.All(x => !x.HasValue || (x.Value >= 0 && x.Value <= 1000000000000000m)) && (!r.Minutes.HasValue || (r.Minutes.Value > 0 && r.Minutes.Value <= 525600));
+				if (r == null || !Guid.TryParseExact(r.Id, "N", out g) || !ids.Add(r.Id) || !Kinds.Contains(r.Kind) || string.IsNullOrWhiteSpace(r.Player) || r.Player.Length > 100 || r.Player.Any(char.IsControl) || !RecordingRules.Servers.Contains(r.Server) || r.Note == null || r.Note.Length > 1000 || (r.Reference != null && r.Reference.Length > 100) || r.Costs < 0 || r.Costs > 1000000000000000m || !amountsInRange) throw new Exception("Bilan d’activité invalide.");
 				UniverseRules.Utc(r.At);
 			}
 		}

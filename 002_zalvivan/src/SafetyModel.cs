@@ -44,8 +44,8 @@ namespace ZalviVan {
    d.Version=5;
    var ids=new HashSet<string>();
    foreach(var s in d.Sessions){if(s==null||string.IsNullOrWhiteSpace(s.Id)||!ids.Add(s.Id)||string.IsNullOrWhiteSpace(s.Name)||!DateTime.TryParse(s.Started,null,System.Globalization.DateTimeStyles.RoundtripKind,out _)||(!string.IsNullOrEmpty(s.Ended)&&(!DateTime.TryParse(s.Ended,null,System.Globalization.DateTimeStyles.RoundtripKind,out _)||DateTime.Parse(s.Ended,null,System.Globalization.DateTimeStyles.RoundtripKind)<DateTime.Parse(s.Started,null,System.Globalization.DateTimeStyles.RoundtripKind))))throw new Exception("Session invalide.");}
-   var mid=new HashSet<string>();
-   foreach(var x in d.Ledger){if(x==null||!ids.Contains(x.Session)||string.IsNullOrEmpty(x.Id)||!mid.Add(x.Id)||x.Amount<=0||x.Amount>1000000000000m||!System.Linq.Enumerable.Contains(Kinds,x.Kind)||!DateTime.TryParse(x.At,null,System.Globalization.DateTimeStyles.RoundtripKind,out _))throw new Exception("Mouvement invalide.");}
+   var ledgerIds=new HashSet<string>();
+   foreach(var x in d.Ledger){if(x==null||!ids.Contains(x.Session)||string.IsNullOrEmpty(x.Id)||!ledgerIds.Add(x.Id)||x.Amount<=0||x.Amount>1000000000000m||!System.Linq.Enumerable.Contains(Kinds,x.Kind)||!DateTime.TryParse(x.At,null,System.Globalization.DateTimeStyles.RoundtripKind,out _))throw new Exception("Mouvement invalide.");}
    foreach(var x in d.Combats)if(x==null||!ids.Contains(x.Session)||string.IsNullOrWhiteSpace(x.Player)||x.Damage<0||x.Healing<0||x.Taken<0||x.Seconds<=0||x.Loot<0||x.Damage>1000000000000||x.Healing>1000000000000||x.Taken>1000000000000||x.Loot>1000000000000m)throw new Exception("Statistiques invalides.");
    foreach(var x in d.Routes)if(x==null||string.IsNullOrWhiteSpace(x.Name)||x.Stops==null||x.Stops.Length>50000)throw new Exception("Itinéraire invalide.");
   }

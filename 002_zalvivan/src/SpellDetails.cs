@@ -111,7 +111,7 @@ namespace ZalviVan
         private void RefreshRows()
         {
             if (updating || metric.SelectedIndex < 0) return;
-            int horizontal = grid.FirstDisplayedScrollingRowIndex, vertical = journal.FirstDisplayedScrollingRowIndex;
+            int gridFirstRow = grid.FirstDisplayedScrollingRowIndex, journalFirstRow = journal.FirstDisplayedScrollingRowIndex;
             int m = metric.SelectedIndex;
             visible = Filtered().Where(x => SpellStatistics.Value(x, m) > 0).OrderByDescending(x => SpellStatistics.Value(x, m)).ThenBy(x => x.Spell).ToList();
             decimal total = rows.Where(x => player.SelectedIndex <= 0 || x.Name == player.SelectedItem as string).Sum(x => SpellStatistics.Value(x, m));
@@ -146,8 +146,8 @@ namespace ZalviVan
             journal.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill; journal.RowTemplate.Height = 34; foreach (DataGridViewRow r in journal.Rows) r.Height = 34;
             if (journal.Columns.Contains("Icône")) { journal.Columns["Icône"].AutoSizeMode = DataGridViewAutoSizeColumnMode.None; journal.Columns["Icône"].Width = 38; journal.Columns["Icône"].HeaderText = ""; }
             if (journal.Columns.Contains("ID")) journal.Columns["ID"].Visible = false;
-            if (horizontal >= 0 && horizontal < grid.RowCount) grid.FirstDisplayedScrollingRowIndex = horizontal;
-            if (vertical >= 0 && vertical < journal.RowCount) journal.FirstDisplayedScrollingRowIndex = vertical;
+            if (gridFirstRow >= 0 && gridFirstRow < grid.RowCount) grid.FirstDisplayedScrollingRowIndex = gridFirstRow;
+            if (journalFirstRow >= 0 && journalFirstRow < journal.RowCount) journal.FirstDisplayedScrollingRowIndex = journalFirstRow;
             chart.UpdateRows(visible.Select(x => new SpellBarItem { Player = x.Name, Spell = x.Spell, Value = SpellStatistics.Value(x, m) }), total, m == 3);
             note.Text = rows.Count == 0 ? "Le détail apparaîtra pendant une nouvelle mesure. Les anciens rapports gardent leurs totaux." : "Couleur = joueur · ? = icône indisponible · activations ≠ impacts · soins observés, sursoins non déduits.";
         }

@@ -152,7 +152,7 @@ namespace Stubs
                     if (length < 0 || length > 33000000) reply = Error(413, "Requête trop volumineuse.");
                     else
                     {
-                        if (length > 0 && string.Equals(r.Header("Expect"), "100-continue", StringComparison.OrdinalIgnoreCase)) { var go = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"); tls.Write(go, 0, go.Length); tls.Flush(); }
+                        if (length > 0 && string.Equals(r.Header("Expect"), "100-continue", StringComparison.OrdinalIgnoreCase)) { var continueReply = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"); tls.Write(continueReply, 0, continueReply.Length); tls.Flush(); }
                         r.Body = new byte[length]; for (int read = 0, n; read < length; read += n) if ((n = tls.Read(r.Body, read, (int)length - read)) <= 0) throw new EndOfStreamException();
                         reply = null; try { Change(dir, s => reply = Route(s, r, dir)); } catch (Exception error) { reply = Error(500, error.GetType().Name + ": " + error.Message); }
                     }

@@ -64,13 +64,13 @@ namespace Stubs
                 {
                     if (e.Kind == "location") { location = Normalize(e.Text("location")); region = Region(e.Text("region")); continue; }
                     if (e.Has("kind") && e.Kind != "order") throw new FormatException("kind");
-                    string at = e.Has("location") ? Normalize(e.Text("location")) : location, zone = e.Has("region") ? Region(e.Text("region")) : region;
-                    if (at == "" || zone == "") { missing++; continue; }
+                    string orderLocation = e.Has("location") ? Normalize(e.Text("location")) : location, orderRegion = e.Has("region") ? Region(e.Text("region")) : region;
+                    if (orderLocation == "" || orderRegion == "") { missing++; continue; }
                     var item = e.Text("item") ?? ""; var id = e.Has("id") ? (long)e.Number("id") : e.Line;
                     decimal price = e.Number("price"), quantity = e.Number("quantity", 1), quality = e.Number("quality", 1);
                     var o = new MarketOrder
                     {
-                        Id = id.ToString(CultureInfo.InvariantCulture), Item = item, Region = zone, Location = at, Side = e.Text("side"), Group = e.Text("group") ?? "",
+                        Id = id.ToString(CultureInfo.InvariantCulture), Item = item, Region = orderRegion, Location = orderLocation, Side = e.Text("side"), Group = e.Text("group") ?? "",
                         Quality = (int)quality, Enchantment = item.Contains("@") ? int.Parse(item.Substring(item.IndexOf('@') + 1), CultureInfo.InvariantCulture) : 0,
                         RawPrice = (long)Math.Round(price * 10000), Quantity = (long)quantity, Observed = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
                         Expires = e.Has("expires") ? DateTimeOffset.Parse(e.Text("expires"), CultureInfo.InvariantCulture).UtcDateTime.ToString("o", CultureInfo.InvariantCulture) : ""

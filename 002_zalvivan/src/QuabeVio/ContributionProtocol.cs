@@ -123,9 +123,9 @@ namespace QuabeVio
                 for (long nonce = 0; clock.Elapsed < TimeSpan.FromSeconds(60); ++nonce)
                 {
                     cancel.ThrowIfCancellationRequested();
-                    string part2 = prefix + nonce.ToString("x16", System.Globalization.CultureInfo.InvariantCulture);
-                    byte[] digest = sha.ComputeHash(Encoding.UTF8.GetBytes("aod^" + part2 + "^" + key));
-                    if (Matches(digest, wanted)) return part2;
+                    string candidate = prefix + nonce.ToString("x16", System.Globalization.CultureInfo.InvariantCulture);
+                    byte[] digest = sha.ComputeHash(Encoding.UTF8.GetBytes("aod^" + candidate + "^" + key));
+                    if (Matches(digest, wanted)) return candidate;
                     if (nonce % 8192 == 0) Thread.Sleep(1);
                 }
             throw new TimeoutException("Le défi AODP prend trop de temps. Contribution mise en pause.");
