@@ -51,10 +51,10 @@ namespace ZalviVan
             }
             else
             {
-                s.rows=r.Rows.Select(x=>new LiveCombatRow{Name=x.Player,Damage=(decimal)x.Damage,
-                    Healing=(decimal)x.Healing,Taken=(decimal)x.Taken,
-                    Dps=x.Dps ?? (r.MeasuredSeconds>0?(decimal)x.Damage/r.MeasuredSeconds:0),
-                    Hps=x.Hps ?? (r.MeasuredSeconds>0?(decimal)x.Healing/r.MeasuredSeconds:0)}).ToArray();
+                s.rows=r.Rows.Select(x=>new LiveCombatRow{Name=x.Player,Damage=x.Damage,
+                    Healing=x.Healing,Taken=x.Taken,
+                    Dps=x.Dps ?? (r.MeasuredSeconds>0?x.Damage/r.MeasuredSeconds:0),
+                    Hps=x.Hps ?? (r.MeasuredSeconds>0?x.Healing/r.MeasuredSeconds:0)}).ToArray();
             }
             CombatReaderClient.Validate(s);
             return s;
@@ -68,7 +68,7 @@ namespace ZalviVan
             foreach(var row in r.Rows)
             {
                 var live=s.rows.SingleOrDefault(x=>x.Name.Equals(row.Player,StringComparison.OrdinalIgnoreCase));
-                if(live==null || Math.Round(live.Damage,0,MidpointRounding.AwayFromZero)!=(decimal)row.Damage || Math.Round(live.Healing,0,MidpointRounding.AwayFromZero)!=(decimal)row.Healing || Math.Round(live.Taken,0,MidpointRounding.AwayFromZero)!=(decimal)row.Taken ||
+                if(live==null || Math.Round(live.Damage,0,MidpointRounding.AwayFromZero)!=row.Damage || Math.Round(live.Healing,0,MidpointRounding.AwayFromZero)!=row.Healing || Math.Round(live.Taken,0,MidpointRounding.AwayFromZero)!=row.Taken ||
                     (row.Dps.HasValue && row.Dps.Value!=live.Dps) ||
                     (row.Hps.HasValue && row.Hps.Value!=live.Hps)) throw new Exception("Mémoire différente du rapport de combat.");
             }

@@ -204,7 +204,7 @@ namespace ZalviVan
                     if (c.Name == "Atelier_annoncé" || c.Name == "Qualité_supposée") c.Visible = v.Kind == "craft";
                 }
                 var result = ActivityValuation.Calculate(s, v.Kind);
-                v.Totals.Text = rows.Sum(x => x.Quantity).ToString("N0") + " objets · " + rows.Sum(x => x.Actions) + " actions · " + ((decimal)s.State.Seconds / 60m).ToString("N1") + " min\nValeur " + (result.Complete ? "estimée" : "partielle") + " : " + result.Value.ToString("N0") + " silvers · " + result.Priced + "/" + result.Types + " types chiffrés" + (v.Kind == "craft" ? " · Résultat estimé : " + (result.Net == null ? "renseigne les prix et les coûts" : result.Net.Value.ToString("N0") + " silvers") : "") + "\nLes objets ne sont pas des silvers encaissés. Prix et qualité supposée sont datés.";
+                v.Totals.Text = rows.Sum(x => x.Quantity).ToString("N0") + " objets · " + rows.Sum(x => x.Actions) + " actions · " + (s.State.Seconds / 60m).ToString("N1") + " min\nValeur " + (result.Complete ? "estimée" : "partielle") + " : " + result.Value.ToString("N0") + " silvers · " + result.Priced + "/" + result.Types + " types chiffrés" + (v.Kind == "craft" ? " · Résultat estimé : " + (result.Net == null ? "renseigne les prix et les coûts" : result.Net.Value.ToString("N0") + " silvers") : "") + "\nLes objets ne sont pas des silvers encaissés. Prix et qualité supposée sont datés.";
                 if (s != activityCurrent) v.State.Text = "Session sauvegardée · " + s.Player + " · " + s.Server + (s.Closed ? " · arrêtée" : " · interrompue ou non clôturée") + (s.State.Partial ? " · relevé partiel" : "");
             }
         }

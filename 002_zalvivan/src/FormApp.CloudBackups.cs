@@ -12,7 +12,7 @@ namespace ZalviVan {
         async Task ChooseBackupRestore() {
             using (var choose = new OpenFileDialog { Filter = "Sauvegarde complète SOLNERA (*.tbwbackup)|*.tbwbackup" }) {
                 if (choose.ShowDialog(this) != DialogResult.OK) return;
-                if (new FileInfo(choose.FileName).Length > 32000000L) {
+                if (new FileInfo(choose.FileName).Length > CompleteBackup.MaxZip) {
                     MessageBox.Show(this, "Fichier trop volumineux."); return;
                 }
                 await PreviewRestore(File.ReadAllBytes(choose.FileName));

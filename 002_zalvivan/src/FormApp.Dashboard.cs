@@ -72,8 +72,8 @@ dashboardPeriod.SelectedIndexChanged+=(o,e)=>RefreshLiveDashboard();
 }
 void InitializeDashboard(){
 try{if(File.Exists(JournalPath)){
- const int maxJournalBytes=8000000;var journalInfo=new FileInfo(JournalPath);
- if(journalInfo.Length>maxJournalBytes)throw new Exception();
+ const int maxJournalBytes=8000000;
+ if(new FileInfo(JournalPath).Length>maxJournalBytes)throw new Exception();
  journalBook=Model.Json().Deserialize<TeldaRen.JournalBook>(File.ReadAllText(JournalPath));
  TeldaRen.JournalRules.Validate(journalBook);
 }}catch{journalBlocked=true;journalBook=new TeldaRen.JournalBook();}

@@ -84,7 +84,6 @@ namespace ZalviVan
 				dates.Controls.Add(dateCaption);
 				root.Controls.Add(dates, 0, 3);
 				dates.Visible = false;
-				var dateRow = dates;
 				var totals = new TableLayoutPanel() { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Margin = Padding.Empty };
 				for (var i = 0; i < 3; i++)
 					totals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / 3));
@@ -130,7 +129,7 @@ namespace ZalviVan
 				choice.SelectedIndexChanged += (o, e) => { if (!changing) { if (owner.guildClipboardActive == this) owner.StopGuildClipboard(); RefreshDetails(); } };
 				period.SelectedIndexChanged += (o, e) => {
 					var custom = period.SelectedIndex == 5;
-					dateRow.Visible = custom;
+					dates.Visible = custom;
 					info.Text = custom ? "Dates du registre : vérifie les dates (pas le fuseau) telles qu’affichées dans Albion." : "";
 					RefreshDetails();
 				};

@@ -130,7 +130,7 @@ namespace ZalviVan
             string month = historyMonth.SelectedIndex <= 0 ? null : historyMonth.SelectedItem as string;
             string query = historySearch.Text.Trim();
             historyState.Text = "Archive du mois sélectionnée, puis plages de 200 lignes seulement. Les sessions d’aujourd’hui restent les plus rapides.";
-            var monthly = await Task.Run(delegate { var loaded = SessionHistory.Query(DataRoot, universe.Sessions, month, query); return loaded; });
+            var monthly = await Task.Run(delegate { return SessionHistory.Query(DataRoot, universe.Sessions, month, query); });
             var rows = monthly.Skip(offset).ToList();
             RenderHistoryRows(sequence, offset, rows);
         }
@@ -165,7 +165,7 @@ namespace ZalviVan
         {
             string left = compareMonthA.SelectedItem as string, right = compareMonthB.SelectedItem as string;
             if (left == null || right == null) throw new Exception("Aucun mois archivé à comparer.");
-            var loaded = await Task.Run(delegate { var all = SessionHistory.Query(DataRoot, universe.Sessions, null, null); return all.Where(x => SessionHistory.Month(x) == left || SessionHistory.Month(x) == right).ToList(); });
+            var loaded = await Task.Run(delegate { return SessionHistory.Query(DataRoot, universe.Sessions, null, null).Where(x => SessionHistory.Month(x) == left || SessionHistory.Month(x) == right).ToList(); });
             decimal a = loaded.Where(x => x.Started.StartsWith(left, StringComparison.Ordinal)).Sum(x => x.Totals().SilverIn - x.Totals().SilverOut);
             decimal b = loaded.Where(x => x.Started.StartsWith(right, StringComparison.Ordinal)).Sum(x => x.Totals().SilverIn - x.Totals().SilverOut);
             decimal delta = b - a;

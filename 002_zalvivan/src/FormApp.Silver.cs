@@ -37,13 +37,10 @@ namespace ZalviVan
    FlowLayoutPanel actionsMoney=Flow(); Add(actionsMoney,"Ajouter une opération", AddMovement); Add(actionsMoney,"Supprimer la sélection", DeleteMovement); Add(actionsMoney,"Exporter CSV", ExportCsv);
    AddGrid(manuelle,money,actionsMoney);
 
-   TabPage courrierMarche=Page(silverTabs,"Courriers du marché");
-   MakeMailPage(courrierMarche);
+   MakeMailPage(Page(silverTabs,"Courriers du marché"));
 
-   TabPage bilanSilvers=Page(silverTabs,"Bilan des silvers");
-   MakeSilverBookPage(bilanSilvers);
-   TabPage journal=Page(silverTabs,"Journal économique");
-   MakeEconomicJournalPage(journal);
+   MakeSilverBookPage(Page(silverTabs,"Bilan des silvers"));
+   MakeEconomicJournalPage(Page(silverTabs,"Journal économique"));
    silverTabs.SelectedIndex=4;
    TableLayoutPanel body=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=6};
    foreach(int h in new[]{44,44,125,55,42}) body.RowStyles.Add(new RowStyle(SizeType.Absolute,h)); body.RowStyles.Add(new RowStyle(SizeType.Percent,100));

@@ -20,7 +20,7 @@ namespace ZalviVan
             try
             {
                 PersonalGoal goal=new PersonalGoal(){Id=Guid.NewGuid().ToString("N"),Player=player.Text.Trim(),Server=server.SelectedItem as string,Kind=new[]{"fame","silver","harvest","craft"}[kind.SelectedIndex],Period=period.SelectedIndex,Target=target.Value};
-                UniverseBook book=Model.Json().Deserialize<UniverseBook>(Model.Json().Serialize((object)universe));
+                UniverseBook book=Model.Json().Deserialize<UniverseBook>(Model.Json().Serialize(universe));
                 book.Goals.Add(goal);
                 UniverseRules.Validate(book);
                 universe=book;
@@ -167,7 +167,7 @@ namespace ZalviVan
                 if(!DateTime.TryParseExact((string)row["Date_UTC"],"yyyy-MM-dd HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal,out at)||at>DateTime.UtcNow||!long.TryParse((string)row["Quantité"],NumberStyles.AllowLeadingSign,CultureInfo.InvariantCulture,out quantity)||!int.TryParse((string)row["Enchantement"],out enchantment)||!int.TryParse((string)row["Qualité"],out quality))throw new Exception("Corrige toutes les dates, quantités et variantes avant de valider.");
                 entries.Add(new ChestEntry(){At=at.ToString("o"),Player=(string)row["Joueur"],Item=(string)row["Objet"],Quantity=quantity,Enchantment=enchantment,Quality=quality,Visual=true});
             }
-            GuildChest updated=Model.Json().Deserialize<GuildChest>(Model.Json().Serialize((object)chest));
+            GuildChest updated=Model.Json().Deserialize<GuildChest>(Model.Json().Serialize(chest));
             int added=ChestLedger.MergePage(updated,entries,DateTime.UtcNow.ToString("o"));
             GuildChest previous=D.GuildChests[D.GuildChests.IndexOf(chest)];
             int index=D.GuildChests.IndexOf(chest);

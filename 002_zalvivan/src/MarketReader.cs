@@ -86,7 +86,7 @@ namespace ZalviVan
                         LanleTo.MarketRules.Validate(envelope.data);
                         lock (gate)
                         {
-                            if (pending.Count + envelope.data.orders.Length > 10000)
+                            if (pending.Count + envelope.data.orders.Length > LanleTo.MarketRules.Limit)
                                 throw new Exception("Tampon du relevé plein. Les dernières offres reçues sont conservées ; redémarre la lecture.");
                             pending.AddRange(envelope.data.orders);
                             latest = envelope.data;

@@ -38,7 +38,7 @@ namespace ZalviVan
    Check(old.Version==5 && old.Reports.Count==0 && old.Gathering.Count==0,"Migration ancienne sauvegarde sans données perdues");
    var harvest = new Data(); harvest.Sessions.Add(new Outing{Id="s",Name="Test",Started=DateTime.UtcNow.ToString("o")});
    harvest.Gathering.Add(new GatherEntry{Id="g",Session="s",Resource="Bois",Quantity=200,UnitValue=150});
-   Model.Validate(harvest); Check(harvest.Gathering.Sum(x=>(decimal)x.Quantity*x.UnitValue)==30000 && Model.Net(harvest.Ledger)==0,"Récolte estimée distincte des recettes");
+   Model.Validate(harvest); Check(harvest.Gathering.Sum(x=>x.Quantity*x.UnitValue)==30000 && Model.Net(harvest.Ledger)==0,"Récolte estimée distincte des recettes");
    harvest.Gathering[0].Session="inconnu"; Reject(()=>Model.Validate(harvest),"Rejet récolte orpheline");
    Reject(()=>Model.ReadData("{}"),"Rejet faux fichier de sauvegarde vide");
    Reject(()=>Model.ReadData(Example()),"Un rapport ne peut pas écraser le carnet par restauration");

@@ -22,7 +22,7 @@ namespace ZalviVan {
   public static async Task<byte[]> Blob(string path,string cookie,string csrf=null,byte[] data=null){
    if(!((data!=null&&path=="/api/manager/backups/upload")||(data==null&&System.Text.RegularExpressions.Regex.IsMatch(path??"","\\A/api/manager/backups/[a-f0-9]{32}\\z"))))throw new Exception("Adresse de sauvegarde refusée.");
    if(cookie==null||!System.Text.RegularExpressions.Regex.IsMatch(cookie,"\\A[A-Za-z0-9_-]{32,200}\\z")||(data!=null&&(csrf==null||!System.Text.RegularExpressions.Regex.IsMatch(csrf,"\\A[a-f0-9]{64}\\z"))))throw new CompanionRequestError("Connecte ton compte Discord.",401,60);
-   if(data!=null&&data.Length>32000000)throw new Exception("Sauvegarde trop volumineuse.");
+   if(data!=null&&data.Length>CompleteBackup.MaxZip)throw new Exception("Sauvegarde trop volumineuse.");
    ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;var request=(HttpWebRequest)WebRequest.Create("https://craft.example"+path);request.Method=data==null?"GET":"POST";request.AllowAutoRedirect=false;request.Timeout=60000;request.ReadWriteTimeout=60000;request.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);request.CookieContainer=new CookieContainer();request.CookieContainer.Add(new Uri("https://craft.example/"),new Cookie("craft_session",cookie,"/","craft.example"){Secure=true,HttpOnly=true});
    if(data!=null){request.ContentType="application/octet-stream";request.Headers["Origin"]="https://craft.example";request.Headers["X-Manager-CSRF"]=csrf;request.ContentLength=data.Length;}
    using(var cancellation=new CancellationTokenSource(60000))using(cancellation.Token.Register(request.Abort)){try{

@@ -83,7 +83,7 @@ namespace LorneRen
             var state = ReadState(); try { var manifest = getManifest(); var release = Verify(manifest, PublicKey, state.current); if (VersionOf(release.version) > VersionOf(state.current)) { announce("Installation de la nouvelle version…"); InstallRelease(manifest, getApp(release), state.current); state = new State { current = release.version, previous = state.current }; SaveState(state); } }
             catch (Exception error) { try { File.WriteAllText(Path.Combine(Root, "update-status.txt"), DateTime.UtcNow.ToString("o") + " : " + error.GetType().Name); } catch { } }
             try { return VerifiedApp(state.current); }
-            catch { if (state.previous == null) throw; var previous = VerifiedApp(state.previous); var old = new State { current = state.previous }; SaveState(old); return previous; }
+            catch { if (state.previous == null) throw; var previous = VerifiedApp(state.previous); SaveState(new State { current = state.previous }); return previous; }
         }
     }
 

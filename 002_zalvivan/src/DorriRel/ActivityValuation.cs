@@ -35,7 +35,7 @@ namespace DorriRel
                 decimal? price=Unit(session,row);
                 if(price==null)continue;
                 result.Priced++;
-                result.Value+=(decimal)row.Quantity*price.Value;
+                result.Value+=row.Quantity*price.Value;
             }
             if(kind=="craft" && result.Complete && session.MaterialCosts!=null && session.SaleCosts!=null
                 && System.Linq.Enumerable.All(rows,delegate(ActivityTotal x){return x.UnknownFees==0;}))
