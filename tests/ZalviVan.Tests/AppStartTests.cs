@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ZalviVan.Tests
 {
-    // Issue 11: the app starts. --self-test, --render-test and --verify-runtime run as the built exe, in a temporary HOME;
+    // The app starts. --self-test, --render-test and --verify-runtime run as the built exe, in a temporary HOME;
     // the main window is built in this process from a Store in a temporary folder, as Program does for --data-dir.
     public class AppStartTests : IDisposable
     {

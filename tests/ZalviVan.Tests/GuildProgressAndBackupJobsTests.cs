@@ -7,15 +7,15 @@ using Xunit;
 
 namespace ZalviVan.Tests
 {
-    [CollectionDefinition("LocalJobsB", DisableParallelization = true)] public class LocalJobsBCollection { }
+    [CollectionDefinition("GuildProgressAndBackupJobs", DisableParallelization = true)] public class GuildProgressAndBackupJobsCollection { }
 
-    // The window's local jobs (issue 12, part B): guild notes and registers, goals, sessions, history, profit, dashboard,
+    // The window's local jobs: guild notes and registers, goals, sessions, history, profit, dashboard,
     // help, support check and backups, each started from its button in the main window on a notebook in a temporary folder;
     // the dialogs it opens are answered in turn. Needs a display: xvfb-run -a dotnet test.
-    [Collection("LocalJobsB")]
-    public class LocalJobsBTests : WindowDriver
+    [Collection("GuildProgressAndBackupJobs")]
+    public class GuildProgressAndBackupJobsTests : WindowDriver
     {
-        public LocalJobsBTests() : base("zalvivan-jobs-b-") { }
+        public GuildProgressAndBackupJobsTests() : base("zalvivan-progress-jobs-") { }
         static PlaySession Played(DateTime start, string player, decimal silverIn, decimal silverOut, decimal fame)
         {
             var s = new PlaySession { Id = Guid.NewGuid().ToString("N"), Player = player, Server = "Europe", Started = start.ToString("o"), Updated = start.AddHours(1).ToString("o"), Ended = start.AddHours(1).ToString("o") };

@@ -7,15 +7,15 @@ using Xunit;
 
 namespace ZalviVan.Tests
 {
-    [CollectionDefinition("LocalJobsA", DisableParallelization = true)] public class LocalJobsACollection { }
+    [CollectionDefinition("OutingAndEconomyJobs", DisableParallelization = true)] public class OutingAndEconomyJobsCollection { }
 
-    // The window's local jobs (issue 12, part A), run as a user runs them: the main window on a notebook in a temporary
+    // The window's local jobs of a player (outings, preparation, routes, silvers, economic journal, silver book, group results, gathering and craft), run as a user runs them: the main window on a notebook in a temporary
     // folder, each job started from its button; the dialogs it opens are answered in turn (Editor fields, message boxes,
     // Mono's file dialogs). Needs a display: xvfb-run -a dotnet test.
-    [Collection("LocalJobsA")]
-    public class LocalJobsATests : WindowDriver
+    [Collection("OutingAndEconomyJobs")]
+    public class OutingAndEconomyJobsTests : WindowDriver
     {
-        public LocalJobsATests() : base("zalvivan-jobs-") { }
+        public OutingAndEconomyJobsTests() : base("zalvivan-jobs-") { }
         Data D { get { return store.Data; } }
 
         [Fact]
